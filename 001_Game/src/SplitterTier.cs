@@ -1,0 +1,2 @@
+// SplitterTier — size ladder, ordered largest → smallest.
+public enum SplitterTier { King, Medium, Small }
