@@ -1,0 +1,61 @@
+// Stand-in for Unity's Resources: reads the game's Resources folder beside the program. A ScriptableObject is
+// `<path>.json` (JsonUtility over a new instance); a texture or sprite is a blank placeholder for `<path>.png`;
+// anything else, or an absent file, is null.
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace UnityEngine
+{
+    public static class Resources
+    {
+        public static string Root => Path.Combine(AppContext.BaseDirectory, "Resources");
+
+        public static Object Load(string path) => Load(path, typeof(Object));
+        public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
+
+        public static Object Load(string path, Type type)
+        {
+            string basePath = Path.Combine(Root, path);
+            if (typeof(ScriptableObject).IsAssignableFrom(type) && File.Exists(basePath + ".json"))
+            {
+                return LoadAsset(basePath + ".json", type);
+            }
+            if (File.Exists(basePath + ".png"))
+            {
+                var tex = new Texture2D(4, 4) { name = Path.GetFileName(path) };
+                if (type == typeof(Sprite)) return Sprite.Create(tex, new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0.5f));
+                if (type.IsAssignableFrom(typeof(Texture2D))) return tex;
+            }
+            return null;
+        }
+
+        public static T[] LoadAll<T>(string path) where T : Object
+        {
+            var list = new List<T>();
+            string dir = Path.Combine(Root, path);
+            if (Directory.Exists(dir) && typeof(ScriptableObject).IsAssignableFrom(typeof(T)))
+            {
+                foreach (var file in Directory.GetFiles(dir, "*.json"))
+                {
+                    if (LoadAsset(file, typeof(T)) is T asset) list.Add(asset);
+                }
+            }
+            return list.ToArray();
+        }
+
+        public static T GetBuiltinResource<T>(string path) where T : Object
+        {
+            if (typeof(T) == typeof(Font)) return new Font(path) as T;
+            return null;
+        }
+
+        static Object LoadAsset(string file, Type type)
+        {
+            var so = ScriptableObject.CreateInstance(type);
+            so.name = Path.GetFileNameWithoutExtension(file);
+            JsonUtility.FromJsonOverwrite(File.ReadAllText(file), so);
+            return so;
+        }
+    }
+}

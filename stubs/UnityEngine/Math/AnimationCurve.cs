@@ -1,0 +1,80 @@
+// Stand-in for Unity's AnimationCurve and Keyframe: keyed float curves evaluated by cubic Hermite interpolation.
+using System;
+
+namespace UnityEngine
+{
+    [Serializable]
+    public struct Keyframe
+    {
+        public float time;
+        public float value;
+        public float inTangent;
+        public float outTangent;
+
+        public Keyframe(float time, float value)
+        {
+            this.time = time;
+            this.value = value;
+            inTangent = 0f;
+            outTangent = 0f;
+        }
+
+        public Keyframe(float time, float value, float inTangent, float outTangent)
+        {
+            this.time = time;
+            this.value = value;
+            this.inTangent = inTangent;
+            this.outTangent = outTangent;
+        }
+    }
+
+    [Serializable]
+    public class AnimationCurve
+    {
+        private Keyframe[] m_Keys;
+
+        public AnimationCurve(params Keyframe[] keys)
+        {
+            this.keys = keys;
+        }
+
+        public AnimationCurve()
+        {
+            m_Keys = new Keyframe[0];
+        }
+
+        public Keyframe[] keys
+        {
+            get => (Keyframe[])m_Keys.Clone();
+            set
+            {
+                m_Keys = value == null ? new Keyframe[0] : (Keyframe[])value.Clone();
+                Array.Sort(m_Keys, (a, b) => a.time.CompareTo(b.time));
+            }
+        }
+
+        public int length => m_Keys.Length;
+
+        // Clamped outside the keyed range; an infinite tangent holds the left key's value (stepped).
+        public float Evaluate(float time)
+        {
+            Keyframe[] k = m_Keys;
+            if (k.Length == 0) return 0f;
+            if (time <= k[0].time) return k[0].value;
+            if (time >= k[k.Length - 1].time) return k[k.Length - 1].value;
+            int i = 0;
+            while (time >= k[i + 1].time) i++;
+            Keyframe a = k[i], b = k[i + 1];
+            float dt = b.time - a.time;
+            if (dt <= 0f) return b.value;
+            if (float.IsInfinity(a.outTangent) || float.IsInfinity(b.inTangent)) return a.value;
+            float s = (time - a.time) / dt;
+            float s2 = s * s, s3 = s2 * s;
+            float h00 = 2f * s3 - 3f * s2 + 1f;
+            float h10 = s3 - 2f * s2 + s;
+            float h01 = -2f * s3 + 3f * s2;
+            float h11 = s3 - s2;
+            return h00 * a.value + h10 * dt * a.outTangent + h01 * b.value + h11 * dt * b.inTangent;
+        }
+    }
+}
