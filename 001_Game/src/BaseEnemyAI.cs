@@ -872,7 +872,7 @@ public class BaseEnemyAI : MonoBehaviour, IDamageable, IPoolable
                 slowEndTime = Time.time + slowDur;
 
                 if (PlayerStats.Instance != null)
-                    PlayerStats.Instance.AddStatXP((int)StatType.Evasion, GameBalanceConfig.Instance != null ? GameBalanceConfig.Instance.evaXPPerActiveDodge : 28f);
+                    PlayerStats.Instance.AddStatXP((int)StatType.EVA, GameBalanceConfig.Instance != null ? GameBalanceConfig.Instance.evaXPPerActiveDodge : 28f);
                 break;
             }
             yield return null;
@@ -1003,7 +1003,7 @@ public class BaseEnemyAI : MonoBehaviour, IDamageable, IPoolable
         {
             DamageNumbers.SpawnDodge(cachedPlayerTransform.position);
             if (PlayerStats.Instance != null)
-                PlayerStats.Instance.AddStatXP((int)StatType.Evasion, GameBalanceConfig.Instance != null ? GameBalanceConfig.Instance.evaXPPerDodge : 14f);
+                PlayerStats.Instance.AddStatXP((int)StatType.EVA, GameBalanceConfig.Instance != null ? GameBalanceConfig.Instance.evaXPPerDodge : 14f);
             return 0f;
         }
 
@@ -1556,7 +1556,7 @@ public class BaseEnemyAI : MonoBehaviour, IDamageable, IPoolable
             GameManager.Instance.AddEnemyKilled();
 
         if (lastHitWasMana && PlayerStats.Instance != null)
-            PlayerStats.Instance.AddStatXP((int)StatType.Intelligence, GameBalanceConfig.Instance != null ? GameBalanceConfig.Instance.intXPPerManaKill : 27f);
+            PlayerStats.Instance.AddStatXP((int)StatType.INT, GameBalanceConfig.Instance != null ? GameBalanceConfig.Instance.intXPPerManaKill : 27f);
 
         OnEnemyDeath?.Invoke(this);
 

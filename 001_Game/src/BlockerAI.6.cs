@@ -88,7 +88,7 @@ public partial class BlockerAI : BaseEnemyAI
 
             // Leap only if still locked, on its post and standing.
             if (held == null || !held.IsAlive() || !held.locked || held.awayFromPost
-                || held.state != FlipState.Standing || !held.BeginLeap())
+                || held.state != FlipState.Settling || !held.BeginLeap())
             {
                 BeginLeapGap();
                 return;
@@ -183,7 +183,7 @@ public partial class BlockerAI : BaseEnemyAI
             // and the same slot is asked again on a later frame, so nobody is skipped for being
             // busy.
             if (holder.awayFromPost) { return null; }
-            if (holder.state != FlipState.Standing) { return null; }
+            if (holder.state != FlipState.Settling) { return null; }
 
             // The turn is spent here, before the leap is attempted. If the highlighted corner then
             // fails its checks, its turn is lost for this round.

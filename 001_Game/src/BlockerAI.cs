@@ -6,7 +6,6 @@ using UnityEngine;
 /// </summary>
 public partial class BlockerAI : BaseEnemyAI
 {
-    public enum FaceMood { Calm, Set, Angry, Hurt, Shut }
 
     float nextBlinkAt;       // Time.time gate on the next eye blink.
     float blinkUntil;        // End of the current blink; 0 while eyes are open.
@@ -70,7 +69,7 @@ public partial class BlockerAI : BaseEnemyAI
     const float LockFlashSeconds = 0.22f;
 
     protected Transform playerTransform;
-    protected FlipState state = FlipState.Sliding;
+    protected FlipState state = FlipState.Settling;
     protected float settleTimer;
     float jiggleSeed;
     protected const float groundY = 0f;
@@ -136,12 +135,11 @@ public partial class BlockerAI : BaseEnemyAI
     static BlockerAI pendingLeaper;
     static float slamAnnounceUntil;
     static float boxFirstLockAt = -1f;
-    LeapStep leapStep = LeapStep.None;
+    LeapStep leapStep = LeapStep.Rise;
     float leapStepUntil;
     Vector3 leapFrom;
     Vector3 leapTo;
 
-    bool leapHitSpent;
 
     bool awayFromPost;
     float backOnPostAt;

@@ -75,7 +75,7 @@ public class GameManager : MonoBehaviour
         // was pushed before it was subscribed.
         isPaused = true;
         // Apply saved volume settings.
-        EdgeSurvive.SettingsAudio.Apply();
+        SettingsAudio.Apply();
         
         if (FindFirstObjectByType<MetaProgression>() == null)
         {
@@ -131,10 +131,10 @@ public class GameManager : MonoBehaviour
             vfxGO.AddComponent<HitEffectManager>();
         }
 
-        if (FindFirstObjectByType<EdgeSurvive.SFXManager>() == null)
+        if (FindFirstObjectByType<SFXManager>() == null)
         {
             GameObject sfxGO = new GameObject("SFXManager");
-            sfxGO.AddComponent<EdgeSurvive.SFXManager>();
+            sfxGO.AddComponent<SFXManager>();
         }
 
         if (FindFirstObjectByType<InventoryManager>() == null)
@@ -559,7 +559,7 @@ public class GameManager : MonoBehaviour
             int[] waves = new int[tickCount];
             for (int i = 0; i < tickCount; i++) waves[i] = (i + 1) * 5;
             Debug.Log($"[GameManager] FireClaimBossRewards START waveReached={waveReachedLocal} maxTick={maxTick} runId={runId}");
-            var r = await Game.Shell.Backend.SupabaseClient.ClaimBossRewardsAsync(runId, waves);
+            var r = await SupabaseClient.ClaimBossRewardsAsync(runId, waves);
             // A null result or ok=false is only logged. There is no retry of the boss claim here.
             if (r != null && r.ok)
             {
@@ -589,7 +589,7 @@ public class GameManager : MonoBehaviour
     {
         try
         {
-            var p = await Game.Shell.Backend.SupabaseClient.GetProgressionAsync();
+            var p = await SupabaseClient.GetProgressionAsync();
             if (p == null || MetaProgression.Instance == null) return;
             MetaProgression.Instance.OverrideFromServer(p);
             if (PlayerStats.Instance != null)
@@ -609,7 +609,7 @@ public class GameManager : MonoBehaviour
             // Refresh quest state from the server after the extract, without
             // activating quest state and without forcing past the throttle.
             if (QuestSystem.Instance != null)
-                QuestSystem.Instance.RefreshFromServerAsync(activateQuestState: false, force: false);
+                QuestSystem.Instance.RefreshFromServerAsync(includeTutorial: false, force: false);
         }
         catch (System.Exception)
         {
@@ -643,7 +643,7 @@ public class GameManager : MonoBehaviour
             RunLedger.Instance.SetResetGeneration(p.reset_generation);
         }
 
-        EdgeSurvive.TutorialState.ApplyServerFlags(p.tutorial_done, p.tut_potion_claimed);
+        TutorialState.ApplyServerFlags(p.tutorial_done, p.tut_potion_claimed);
     }
 
     private void HandleSubmitResult(SupabaseClient.SubmitExtractResult result)
@@ -796,13 +796,13 @@ public class GameManager : MonoBehaviour
         // Cancel any in-progress tutorial tour when the run ends in a death.
         if (!wasExtraction && TutorialManager.IsTourActive)
         {
-            TutorialManager.Instance?.StopTour(completed: false);
+            TutorialManager.Instance?.StopTour(markComplete: false);
             TutorialRunController.Instance?.End();
         }
 
         // Outcome cue for extraction or death.
-        EdgeSurvive.SFXManager.Instance?.Play(
-            wasExtraction ? EdgeSurvive.SFXType.RoundWhammy : EdgeSurvive.SFXType.RoundDip, 0.8f);
+        SFXManager.Instance?.Play(
+            wasExtraction ? SFXType.RoundWhammy : SFXType.RoundDip, 0.8f);
 
         // Stop gameplay immediately, before any cleanup/world-destruction work.
         PauseManager.Instance.PushPause("runEnded");

@@ -118,7 +118,7 @@ public class HammerAttack : BaseAttack
 
                 // No strength XP is given for hitting an enemy in its fatality window.
                 if (PlayerStats.Instance != null && !enemy.IsInFatalityWindow)
-                    PlayerStats.Instance.AddStatXP(StatType.STR, cfg != null ? cfg.strXPPerHit : 5.6f);
+                    PlayerStats.Instance.AddStatXP((int)StatType.STR, cfg != null ? cfg.strXPPerHit : 5.6f);
             }
             else
             {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using SysStopwatch = System.Diagnostics.Stopwatch;
 using UnityEngine;
+using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 using EdgeSurvive.Client.Backpack;
 using EdgeSurvive.Client.NPCs;
@@ -466,3 +467,7 @@ public static class ItemIconStudio {
         return p;
     }
 }
+
+namespace EdgeSurvive.Client.Backpack { }
+
+namespace EdgeSurvive.Client.NPCs { }

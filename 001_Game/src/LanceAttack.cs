@@ -205,7 +205,7 @@ public class LanceAttack : BaseAttack
                             if (ai.CanHitStopOn) ai.Stun(stabFreeze);
                             // The fatality window still owns the kill.
                             if (PlayerStats.Instance != null && !ai.IsInFatalityWindow && xpAwarded.Add(target))
-                                PlayerStats.Instance.AddStatXP(StatCode.STR, strXP);
+                                PlayerStats.Instance.AddStatXP((int)StatType.STR, strXP);
                         }
                         else
                         {

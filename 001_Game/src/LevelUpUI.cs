@@ -2,6 +2,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using System.Collections.Generic;
 using Game.Shell;
+using Game.View;
 
 /// <summary>
 /// Level-up choice overlay: up to three cards plus a skip and an auto-pick button.
@@ -1411,9 +1412,9 @@ public class LevelUpUI : MonoBehaviour
     static bool IsPhysicalCard(AttackType type)
     {
         return type == AttackType.Punch
-            || type == AttackType.Slash    || type == AttackType.Impale
-            || type == AttackType.Spin     || type == AttackType.Thunderclap
-            || type == AttackType.PullSwing
+            || type == AttackType.SwordShield || type == AttackType.Lance
+            || type == AttackType.TwoHandedAxe || type == AttackType.Hammer
+            || type == AttackType.BowArrow || type == AttackType.Boomerang
             ;
     }
 

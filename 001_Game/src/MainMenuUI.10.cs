@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
+using Game.View;
 
 public partial class MainMenuUI : MonoBehaviour
 {

@@ -4,6 +4,7 @@ using UnityEngine.UI;
 using UnityEngine.InputSystem.UI;   // for InputSystemUIInputModule
 using UnityEngine.EventSystems;      // for EventSystem, BaseInputModule
 using Game.View.Audio;               // for MusicPlayer.StopShop()
+using Game.View;
 
 public partial class MainMenuUI : MonoBehaviour
 {

@@ -534,7 +534,7 @@ public partial class MainMenuUI : MonoBehaviour
 
         // Refreshed from the server so that rows now paid drop out of the banner. A refresh
         // failure is swallowed so the in-flight flag below is always cleared.
-        try { await QuestSystem.Instance.RefreshFromServerAsync(silent: false, forceRefresh: true); }
+        try { await QuestSystem.Instance.RefreshFromServerAsync(includeTutorial: false, force: true); }
         catch (System.Exception) { }
 
         // Success means at least one run reported a positive paid count; otherwise the bar shows a

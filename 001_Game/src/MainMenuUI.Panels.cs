@@ -431,7 +431,7 @@ public partial class MainMenuUI : MonoBehaviour
         ShowWarning("Replay the starting tutorial?", () =>
         {
             LaunchTutorialTour(replay: true);
-        }, showCost: true);
+        }, instant: true);
     }
 
     /// <summary>
@@ -446,7 +446,7 @@ public partial class MainMenuUI : MonoBehaviour
             TutorialState.ResetForReplay();
 
         NavGoHome();
-        TutorialManager.Get().StartTour(BuildTutorialSteps(), starter: !replay, replay: replay);
+        TutorialManager.Get().StartTour(BuildTutorialSteps(), resume: !replay, canSkip: replay);
     }
 
     private Slider MakeVolumeSlider(string name, Transform parent, float xMin, float yMin, float xMax, float yMax,

@@ -5,6 +5,7 @@ using Solana.Unity.Wallet;
 using Game.Shell.Backend;
 using Game.View.Audio;
 using System.Collections.Generic;
+using Game.View;
 
 // ============================================================
 // MAIN MENU UI - hierarchical menu with sub-windows
@@ -13,9 +14,6 @@ using System.Collections.Generic;
 public partial class MainMenuUI : MonoBehaviour
 {
     // Character screen colors
-    private static readonly Color CharPreviewStageColor = new Color(0.05f, 0.05f, 0.12f, 0.95f);
-    private static readonly Color CharBarTrack = new Color(0.063f, 0.09f, 0.13f, 1f);
-    private static readonly Color CharStatSelected = new Color(0.12f, 0.14f, 0.24f, 1f);
 
     private UnityEngine.Coroutine invMessageCoroutine;
 
@@ -35,11 +33,6 @@ public partial class MainMenuUI : MonoBehaviour
     private GameObject unlocksSkinsRow;
     private Text unlocksBossSummary;
 
-    private static readonly Color UNLOCKS_BG_COLOR = new Color(0.118f, 0.129f, 0.173f, 1f);
-    private static readonly Color UNLOCKS_LIT_COLOR = new Color(0.16f, 0.22f, 0.18f, 1f);
-    private static readonly Color UNLOCKS_LOCKED_COLOR = new Color(0.08f, 0.10f, 0.13f, 1f);
-    private static readonly Color UNLOCKS_BORDER_GOLD = new Color(0.788f, 0.635f, 0.153f, 1f);
-    private static readonly Color UNLOCKS_BORDER_DIM = new Color(0.35f, 0.40f, 0.47f, 1f);
 
     // ---- Panel references ----
     private GameObject hubPanel;
@@ -214,7 +207,6 @@ public partial class MainMenuUI : MonoBehaviour
     /// This is static and not readonly, so it is shared by every instance and can be replaced at
     /// run time. The fallbacks below apply when no live value is available.
     /// </summary>
-    private static float CC_PER_MC;
     /// <summary>
     /// This equals 1 / 1250. A rate of 1000 raised by the 20% discount gives 1000 / (1 − 0.20) =
     /// 1250 MC per CC, matching BANK_BATCH_MC.
@@ -238,16 +230,11 @@ public partial class MainMenuUI : MonoBehaviour
     // ---- How to play ----
     private Text htpContentText;
     private ScrollRect htpScrollRect;
-    private static readonly string[] htpTabNames;
-    private static readonly string[] htpTabContent;
-    private static readonly Color htpTabActiveColor;
-    private static readonly Color htpTabInactiveColor;
 
     // ---- Guild ----
     private Text guildHubCCText;
     private Text guildHistoryCCText;
     private Text guildBankCCText;
-    private static readonly Color GUILD_CC_COLOR;
 
     // ---- Boss retry banner ----
     private GameObject bossRetryBanner;
@@ -256,36 +243,10 @@ public partial class MainMenuUI : MonoBehaviour
     private bool bossRetryInFlight;
 
     // ---- Hub styling ----
-    private static readonly Color HubSkyTop;
-    private static readonly Color HubSkyBottom;
-    private static readonly Color HubBtnFresh;
-    private static readonly Color HubBtnContinue;
-    private static readonly Color HubBtnStore;
-    private static readonly Color HubBtnChar;
-    private static readonly Color HubBtnLoadout;
-    private static readonly Color HubBtnHowTo;
-    private static readonly Color HubBtnGuild;
-    private static readonly Color HubBtnLogout;
-    private static readonly Color HubBtnSettings;
-    private static readonly Color HubTitleColor;
-    private static readonly Color HubTitleOutline;
-    private static readonly Color HubBodyText;
     private const int HubBtnCorner = 22;
     private static Sprite cachedHubSky;
 
     // ---- Inventory screen ----
-    private static readonly Color InvInk;
-    private static readonly Color InvSubText;
-    private static readonly Color InvMuted;
-    private static readonly Color InvGold;
-    private static readonly Color InvGoldText;
-    private static readonly Color InvGreen;
-    private static readonly Color InvGreenText;
-    private static readonly Color InvViolet;
-    private static readonly Color InvGlass;
-    private static readonly Color InvSlotFill;
-    private static readonly Color InvBagTop;
-    private static readonly Color InvBagBorder;
     /// <summary>
     /// The storage grid is seven cells wide. Item index i lands in row i / 7 and column i % 7.
     /// </summary>
@@ -314,11 +275,7 @@ public partial class MainMenuUI : MonoBehaviour
     private QuestSampleType invSelQuest;
 
     // ---- Loadout / cards ----
-    private static readonly AttackType[] LoadoutManaCards;
-    private static readonly AttackType[] LoadoutWeaponCards;
-    private static readonly PerkType[] LoadoutPerkCards;
     private List<LoadoutCard> loadoutCardMaster;
-    private static readonly Color LoadoutDraftColor;
     private GameObject loadoutScreenPanel;
     private GameObject cardsScreenPanel;
     private Transform cardsGridContent;
@@ -338,7 +295,6 @@ public partial class MainMenuUI : MonoBehaviour
     private const int CARDS_COLS = 5;
 
     // ---- Pets ----
-    private static readonly List<PetEntry> PetCatalog;
     private GameObject petsScreenPanel;
     private int petsActiveTab;
     private GameObject petsCardPanel;
@@ -357,7 +313,6 @@ public partial class MainMenuUI : MonoBehaviour
     private GameObject petsNextButton;
 
     // ---- Equipment ----
-    private static readonly ShopItemType[] EquipBagTiers;
     private GameObject equipmentScreenPanel;
     private Image equipHeroIcon;
     private Text equipHeroName;
@@ -377,7 +332,6 @@ public partial class MainMenuUI : MonoBehaviour
     private Button questDetailAcceptButton;
     private Text questDetailAcceptLabel;
     private string questDetailQuestId;
-    private static readonly Color QUEST_MODAL_DIM;
     private Text questsHeaderText;
     private Text questsCCBalanceText;
     private GameObject signUpSection;
@@ -405,17 +359,6 @@ public partial class MainMenuUI : MonoBehaviour
     private float loudQuestEventClearAt;
     private string pendingAbandonId;
     private float pendingAbandonExpireAt;
-    private static readonly Color QUEST_BG_COLOR;
-    private static readonly Color QUEST_GREEN;
-    private static readonly Color QUEST_BLUE;
-    private static readonly Color QUEST_LABEL_COLOR;
-    private static readonly Color QUEST_DIM_COLOR;
-    private static readonly Color QUEST_ACCENT_GOLD;
-    private static readonly Color QUEST_LORE_COLOR;
-    private static readonly Color QUEST_BAR_TAKE;
-    private static readonly Color QUEST_BAR_ACTIVE;
-    private static readonly Color QUEST_BAR_LOCKED;
-    private static readonly Color QUEST_BAR_UNAFFORD;
     private bool questsServerBusy;
 
     // ---- Settings ----
@@ -435,7 +378,6 @@ public partial class MainMenuUI : MonoBehaviour
     /// <summary>
     /// The section order here is the order in which the store labels its sections.
     /// </summary>
-    private static readonly string[] StoreSectionLabels = { "CC PACKAGES", "MC PACKAGES", "COSMETICS" };
 
     private bool _ybotPurchaseInFlight;
 

@@ -1086,3 +1086,5 @@ public class PlayerStats : MonoBehaviour
     {
     }
 }
+
+namespace Game.Progression { }

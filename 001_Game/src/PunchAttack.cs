@@ -538,7 +538,7 @@ public class PunchAttack : BaseAttack
                         StartCoroutine(KnockbackCoroutine(enemy, knockDir, knockbackSpeed));
                         // Skip stat XP once the enemy has entered the fatality window.
                         if (PlayerStats.Instance != null && !enemy.IsInFatalityWindow)
-                            PlayerStats.Instance.AddStatXP(StatType.STR, balanceCfg != null ? balanceCfg.strXPPerHit : 5.6f);
+                            PlayerStats.Instance.AddStatXP((int)StatType.STR, balanceCfg != null ? balanceCfg.strXPPerHit : 5.6f);
                     }
                     else
                     {

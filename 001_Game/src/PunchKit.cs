@@ -2,17 +2,6 @@ using System;
 using UnityEngine;
 
 /// <summary>
-/// How a kit's punch sprite is chosen.
-/// Single = one sprite used for every swing (size-driven effect).
-/// Directional = band chosen by the screen angle of the punch.
-/// </summary>
-public enum PunchKitMode
-{
-    Single,
-    Directional
-}
-
-/// <summary>
 /// Visual data for a punch weapon kit: either ONE sprite reused for every punch
 /// or a directional set whose sprites are picked by the punch angle.
 /// Hit timings, geometry and damage stay on GameBalanceConfig — a kit owns sprites and scale only.

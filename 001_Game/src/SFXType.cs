@@ -64,4 +64,7 @@ public enum SFXType
     /// GravityCrush sits under Quest, though its name suggests combat.
     /// </summary>
     GravityCrush,
+    // Round end: extraction and death stings
+    RoundWhammy,
+    RoundDip,
 }

@@ -366,7 +366,7 @@ public class SwordShieldAttack : BaseAttack
                             StartCoroutine(KnockbackCoroutine(enemy, knockDir, knockbackSpeed));
                             // Hits landed during the fatality window give no STR XP.
                             if (PlayerStats.Instance != null && !enemy.IsInFatalityWindow)
-                                PlayerStats.Instance.AddStatXP(StatType.STR, _bc != null ? _bc.strXPPerHit : 5.6f);
+                                PlayerStats.Instance.AddStatXP((int)StatType.STR, _bc != null ? _bc.strXPPerHit : 5.6f);
                         }
                         else hitDmg.TakeDamage(dmg);
                     }
@@ -458,7 +458,7 @@ public class SwordShieldAttack : BaseAttack
             {
                 var _bc = GameBalanceConfig.Instance;
                 PlayerStats.Instance.AddStatXP(
-                    StatType.DEF, _bc != null ? _bc.defXPPerShieldBlock : 8.5f);
+                    (int)StatType.DEF, _bc != null ? _bc.defXPPerShieldBlock : 8.5f);
             }
 
             DamageNumbers.SpawnDodge(playerTransform.position);

@@ -690,7 +690,7 @@ public class TutorialRunController : MonoBehaviour
         {
             // The portals open as a boss wave, with wave 1 used when there is no WaveManager.
             int wave = wm != null ? wm.CurrentWave : 1;
-            portal.ShowPortals(wave, isBossWave: true);
+            portal.ShowPortals(wave, extractOnly: true);
             portal.OnPlayerExtract += OnExtract;
             portalSubscribed = true;
         }

@@ -517,3 +517,7 @@ public class WalletManager : MonoBehaviour
         return new DesktopBrowserWallet(RpcCluster.DevNet, clientRpc, null, false);
     }
 }
+
+namespace Game.Platform { }
+
+namespace Game.Shell.Bridge.Wallet { }

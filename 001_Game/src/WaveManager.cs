@@ -1155,7 +1155,7 @@ public class WaveManager : MonoBehaviour, IWaveContributor
             bar.SetSolidColor(new Color(0.85f, 0.55f, 0.2f));
             bar.SetHealth(1f, 1f);
             BossHealthBarDriver driver = bar.gameObject.AddComponent<BossHealthBarDriver>();
-            driver.Init(kingAI, bar, boss.transform, barWidth, steadyHeight: true);
+            driver.Init(kingAI, bar, boss.transform, barWidth, holdSteadyHeight: true);
         }
 
         activeEnemies.Add(boss);

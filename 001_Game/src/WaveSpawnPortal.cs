@@ -189,7 +189,7 @@ public class WaveSpawnPortal : BaseEnemyAI
         }
 
         DamageNumbers.Spawn(transform.position + Vector3.up * 2f, intDamage, false,
-            targetId: GetInstanceID(), boxSeparation: float.NegativeInfinity);
+            targetId: GetInstanceID(), minWorldY: float.NegativeInfinity);
 
         SFXManager.Instance?.Play(SFXType.StoneHit, 0.5f);
 
