@@ -126,11 +126,10 @@ public class BoomerangAttack : BaseAttack
         // Disk component configures damage and hit tick.
         BoomerangDisk disk = chevron.GetComponent<BoomerangDisk>();
         disk.Initialize(GetDamage(), GetTickInterval());
-        // Set before OnPoolSpawn, which resets hitstopLevel to 1, so the level assigned here is
-        // overwritten.
-        disk.hitstopLevel = level;
         chevron.SetActive(true);
+        // Pool reset runs before the level is set, so the level-5 hit-stop is not cleared.
         disk.OnPoolSpawn();
+        disk.hitstopLevel = level;
         return chevron;
     }
 

@@ -391,7 +391,7 @@ public class GameManager : MonoBehaviour
                         result.unspent_points);
                 }
 
-                Debug.Log($"[GameManager] Login sync: server tier={result.rating_tier} core={result.permanent_cores} reset={result.reset_generation}");
+                Debug.Log($"[GameManager] Login sync: server tier={result.license_rank} core={result.total_mc_balance} reset={result.reset_generation}");
 
                 ApplyServerOwnedClientState(result);
             }
@@ -572,7 +572,7 @@ public class GameManager : MonoBehaviour
             }
             else
             {
-                Debug.LogError($"[GameManager] ClaimBossRewards FAILED err={r?.error} detail={r?.detail}");
+                Debug.LogError($"[GameManager] ClaimBossRewards FAILED err={r?.error} reason={r?.reason_code}");
             }
         }
         catch (System.Exception)
@@ -1367,7 +1367,7 @@ public class GameManager : MonoBehaviour
                 }
                 else
                 {
-                    Debug.LogWarning($"[GameManager] run_start returned no seed; canonical fallback. err={result?.error} detail={result?.detail}");
+                    Debug.LogWarning($"[GameManager] run_start returned no seed; canonical fallback. reason={result?.reason_code}");
                 }
             }
             else

@@ -83,7 +83,7 @@ public partial class MainMenuUI : MonoBehaviour
         // The lambdas below capture this local, so each card's buttons report their own slot
         // index.
         int capturedIndex = index;
-        GameObject mcBtnObj = MakeBrightHubButton("ShopBuyMc_" + index, slotPanel.transform, 0.05f, 0.05f, 0.49f, 0.25f, "BUY MC", InvGreen, () => OnBuyClicked(capturedIndex, false), 14);
+        GameObject mcBtnObj = MakeBrightHubButton("ShopBuyMc_" + index, slotPanel.transform, 0.05f, 0.05f, 0.49f, 0.25f, "BUY MC", InvGreen, () => HandleClick(capturedIndex, false), 14);
         itemBuyButtons[index] = mcBtnObj.GetComponentInChildren<Button>();
         if (itemBuyButtons[index] != null)
         {
@@ -93,7 +93,7 @@ public partial class MainMenuUI : MonoBehaviour
         TutorialAnchors.Register(TutorialAnchors.ShopBuyKey(index),
             mcBtnObj.GetComponent<RectTransform>());
 
-        GameObject ccBtnObj = MakeBrightHubButton("ShopBuyCc_" + index, slotPanel.transform, 0.51f, 0.05f, 0.96f, 0.25f, "BUY CC", InvViolet, () => OnBuyClicked(capturedIndex, true), 14);
+        GameObject ccBtnObj = MakeBrightHubButton("ShopBuyCc_" + index, slotPanel.transform, 0.51f, 0.05f, 0.96f, 0.25f, "BUY CC", InvViolet, () => HandleClick(capturedIndex, true), 14);
         itemBuyCcButtons[index] = ccBtnObj.GetComponentInChildren<Button>();
         if (itemBuyCcButtons[index] != null)
         {
@@ -382,7 +382,7 @@ public partial class MainMenuUI : MonoBehaviour
 
     private void RefreshShopDisplay()
     {
-        int cores = MetaProgression.Instance != null ? MetaProgression.Instance.permanentCores : 0;
+        long cores = MetaProgression.Instance != null ? MetaProgression.Instance.permanentCores : 0;
         if (shopCoresText != null)
         {
             shopCoresText.text = string.Format("MC: {0:N0}", cores);

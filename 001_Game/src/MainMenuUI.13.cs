@@ -493,7 +493,7 @@ public partial class MainMenuUI : MonoBehaviour
     // This reapplies the last chosen section, so reopening the store keeps the previous tab. It
     // also restores tab colours after HideAll.
     SwitchStoreSection(currentStoreSection);
-    MoveArrowTo(null);
+    MoveArrowTo((RectTransform)null);
   }
 
 

@@ -543,8 +543,8 @@ public partial class MainMenuUI : MonoBehaviour
         {
             txBar?.Complete(
                 $"Claimed {paidGroups} reward group{(paidGroups == 1 ? "" : "s")}",
-                totalCC: null,
-                totalCCORE: (long?)totalPaidDust);
+                url: null,
+                ccDeltaDust: (long?)totalPaidDust);
         }
         else
         {

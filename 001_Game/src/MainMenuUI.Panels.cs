@@ -103,7 +103,7 @@ public partial class MainMenuUI : MonoBehaviour
         {
             GameObject turnInGo = MakeButton("TurnIn_" + def.questId, rowGo.transform,
                 colBtn, 0.18f, 0.86f, 0.82f, "TURN IN", new Color(0.30f, 0.75f, 0.40f),
-                () => OnQuestTurnInClicked(capturedId), 20);
+                () => OnTurnInClicked(capturedId), 20);
             // Tutorial can glow this exact button when the guide's green sample is in hand.
             TutorialAnchors.Register(TutorialAnchors.TurnInKey(def.questId), turnInGo.GetComponent<RectTransform>());
             var turnOutline = turnInGo.AddComponent<Outline>();

@@ -45,7 +45,7 @@ namespace UnityEngine.StandIn
             return true;
         }
 
-        static bool IsVisible(Behaviour b)
+        public static bool IsVisible(Behaviour b)
         {
             if (!b.isActiveAndEnabled || !IsOnEnabledCanvas(b)) return false;
             foreach (var group in b.GetComponentsInParent<CanvasGroup>(true))
