@@ -1,0 +1,56 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Threading;
+
+// The server stand-in (stubs/backend) on a free port of this machine, with GAME_URL_MAP pointing the game's fixed
+// server, crash and chain addresses at it.
+public sealed class Server : IDisposable
+{
+    public readonly string Url;
+    readonly Process process;
+
+    public Server()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        Url = "http://127.0.0.1:" + port;
+        string dll = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/backend/bin/Debug/net10.0/Backend.dll"));
+        process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {Url}") { RedirectStandardOutput = true, UseShellExecute = false });
+        process.OutputDataReceived += (_, e) => { };
+        process.BeginOutputReadLine();
+        using var http = new HttpClient();
+        for (int i = 0; i < 100; i++)
+        {
+            try
+            {
+                http.GetAsync(Url + "/functions/v1/report-crash").Result.EnsureSuccessStatusCode();
+                break;
+            }
+            catch (AggregateException)
+            {
+                Thread.Sleep(100);
+            }
+        }
+        Environment.SetEnvironmentVariable("GAME_URL_MAP",
+            $"https://your-project.supabase.example={Url};https://crash-reports.example={Url};https://api.devnet.solana.com={Url}/rpc");
+    }
+
+    public string Get(string path)
+    {
+        using var http = new HttpClient();
+        return http.GetStringAsync(Url + path).Result;
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("GAME_URL_MAP", null);
+        if (!process.HasExited) process.Kill(true);
+        process.Dispose();
+    }
+}
