@@ -17,7 +17,7 @@ public class RockShotAttack : BaseAttack
 
     // Safety net for a stone that never reaches its range (one circling a live target).
     private const float MaxFlightSeconds = 3f;
-    private const float LaunchHeight = 0.9f;
+    private const float LaunchHeight = 0.3f;
     private const float TumbleDegreesPerSecond = 540f;
 
     private static readonly Color RockColor = new Color(0.52f, 0.40f, 0.28f);
@@ -120,7 +120,16 @@ public class RockShotAttack : BaseAttack
 
         playerTransform.rotation = Quaternion.LookRotation(dir);
 
-        rock.transform.position = OutwardSpawnPoint(LaunchHeight) + dir * 0.5f;
+        Vector3 start = OutwardSpawnPoint(LaunchHeight) + dir * 0.5f;
+        // A locked throw is aimed at the body's middle, so it drops onto small enemies and
+        // rises to tall ones instead of sailing over or under them.
+        if (target != null)
+        {
+            Vector3 toAim = AimPoint(target) - start;
+            if (toAim.sqrMagnitude > 0.0001f) dir = toAim.normalized;
+        }
+
+        rock.transform.position = start;
         rock.transform.rotation = Quaternion.LookRotation(dir);
         rock.transform.localScale = Vector3.one * rockSize;
         rock.SetActive(true);
@@ -182,15 +191,12 @@ public class RockShotAttack : BaseAttack
             // Steer after the locked target until the last committed stretch.
             if (target != null && target.IsAlive() && homingTurnRate > 0f)
             {
-                Vector3 toTarget = target.transform.position - pos;
-                toTarget.y = 0f;
-                if (toTarget.magnitude > homingLockDistance && toTarget.sqrMagnitude > 0.0001f)
+                Vector3 toTarget = AimPoint(target) - pos;
+                if (toTarget.magnitude > homingLockDistance)
                 {
                     Quaternion turned = Quaternion.RotateTowards(
                         Quaternion.LookRotation(dir), Quaternion.LookRotation(toTarget), homingTurnRate * dt);
-                    dir = turned * Vector3.forward;
-                    dir.y = 0f;
-                    dir.Normalize();
+                    dir = (turned * Vector3.forward).normalized;
                 }
             }
             if (rb != null) rb.linearVelocity = dir * projectileSpeed;
@@ -201,6 +207,12 @@ public class RockShotAttack : BaseAttack
         }
 
         inFlight.Remove(rock);
+    }
+
+    private static Vector3 AimPoint(BaseEnemyAI target)
+    {
+        Collider col = target.GetComponent<Collider>();
+        return col != null && col.enabled ? col.bounds.center : target.transform.position;
     }
 
     private void Strike(IDamageable hit, Vector3 point, Vector3 dir, float damage)

@@ -340,9 +340,9 @@ public class SporeKingBehavior : MonoBehaviour
         if (!IsAlive()) yield break;
 
         SFXManager.Instance?.Play(SFXType.SlamHit, 0.8f);
-        HitEffectManager.Instance?.SpawnGroundSlam(landing, slamRadius * 0.3f);
+        HitEffectManager.Instance?.SpawnGroundSlam(new Vector3(landing.x, 0f, landing.z), slamRadius * 0.3f);
         HitJuice.Shake(0.35f, 0.25f);
-        SporekinAnimator.SpawnSporeBurstAt(landing + Vector3.up * 0.5f, puddleSporeScale, SporeBurstCount);
+        SporekinAnimator.SpawnSporeBurstAt(new Vector3(landing.x, 0.5f, landing.z), puddleSporeScale, SporeBurstCount);
 
         if (playerTransform != null)
         {
@@ -405,7 +405,8 @@ public class SporeKingBehavior : MonoBehaviour
         float edge = BodyEdge();
         Vector3 from = transform.position + Vector3.up * edge * 0.9f;
         Vector3 to = transform.position + back * (edge * 0.5f + crystalBackDistanceEdges * edge);
-        to.y = groundY + crystalSize * 0.5f;
+        // Stood on the ground, not at the height of his (scaled) pivot.
+        to.y = crystalSize * 0.5f;
 
         crystal = new GameObject("SporeKingCrystal");
         crystal.AddComponent<CombatCleanupTag>();
