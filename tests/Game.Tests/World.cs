@@ -25,6 +25,19 @@ public sealed class World : IDisposable
 
     public void Boot() => Engine.Boot(typeof(GameManager).Assembly, GameScene.Build);
 
+    // Starts the game again on the data this session left, with these values saved as an earlier session would have
+    // left them (the PlayerPrefs keys the game writes; LocalAccountReset.cs lists them). Ints stay ints, others strings.
+    public void Relaunch(params (string key, object value)[] saved)
+    {
+        foreach (var (key, value) in saved)
+        {
+            if (value is int i) PlayerPrefs.SetInt(key, i);
+            else PlayerPrefs.SetString(key, value.ToString());
+        }
+        PlayerPrefs.Save();
+        Boot();
+    }
+
     public void Seconds(float s) => Engine.RunSeconds(s);
 
     public void Until(Func<bool> condition, float maxSeconds = 30f, string what = "condition") =>
@@ -35,7 +48,9 @@ public sealed class World : IDisposable
     public bool Shows(string text) => Texts().Any(t => t != null && t.Contains(text, StringComparison.OrdinalIgnoreCase))
         || UiQuery.VisibleButtons().Any(b => Label(b).Contains(text, StringComparison.OrdinalIgnoreCase));
 
-    public Button Button(string label) => UiQuery.VisibleButtons().FirstOrDefault(b => Label(b).Contains(label, StringComparison.OrdinalIgnoreCase));
+    // By label, else by object name (as the host's click finds them).
+    public Button Button(string label) => UiQuery.VisibleButtons().FirstOrDefault(b => Label(b).Contains(label, StringComparison.OrdinalIgnoreCase))
+        ?? UiQuery.VisibleButtons().FirstOrDefault(b => b.name.Contains(label, StringComparison.OrdinalIgnoreCase));
 
     static string Label(Button b) => System.Text.RegularExpressions.Regex.Replace(UiQuery.LabelOf(b).Replace("\u200A", ""), @"\s+", " ");
 
