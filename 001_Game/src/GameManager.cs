@@ -101,6 +101,13 @@ public class GameManager : MonoBehaviour
             runResUI.AddComponent<RunResultsUI>();
         }
         
+        // Wallet session manager, before MainMenuUI: its panels subscribe to the wallet's events.
+        if (FindFirstObjectByType<WalletManager>() == null)
+        {
+            GameObject walletGO = new GameObject("WalletManager");
+            walletGO.AddComponent<WalletManager>();
+        }
+
         if (FindFirstObjectByType<MainMenuUI>() == null)
         {
             GameObject menuUI = new GameObject("MainMenuUI");
@@ -202,13 +209,6 @@ public class GameManager : MonoBehaviour
         {
             GameObject dispatcherGO = new GameObject("MainThreadDispatcher");
             dispatcherGO.AddComponent<MainThreadDispatcher>();
-        }
-
-        // Wallet session manager.
-        if (FindFirstObjectByType<WalletManager>() == null)
-        {
-            GameObject walletGO = new GameObject("WalletManager");
-            walletGO.AddComponent<WalletManager>();
         }
 
         if (PoolManager.Instance != null)
