@@ -63,17 +63,13 @@ public partial class BlockerAI : BaseEnemyAI
 
     private bool TryBeginCharge(Transform target)
     {
-        // A charge needs an assigned job and an in-range target. It is limited by a cooldown and a
-        // count of cubes charging at once, shared by all cubes, and Aggro skips both limits.
+        // A charge needs an in-range target. It is limited by a cooldown and a count of cubes
+        // charging at once, shared by all cubes, and Aggro skips both limits.
         if (charging || locked || target == null)
         {
             return false;
         }
         if (siegingTree || !StopsNearPlayer)
-        {
-            return false;
-        }
-        if (job == default(Job))
         {
             return false;
         }

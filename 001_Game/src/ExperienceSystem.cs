@@ -267,9 +267,8 @@ public class ExperienceSystem : MonoBehaviour
     public int GetTotalXPEarned()
     {
         int total = currentXP;
-        // This sums the costs of levels 1 through currentLevel - 1, while GainXP charged the costs
-        // of levels 2 through currentLevel.
-        for (int i = 1; i < currentLevel; i++)
+        // GainXP charged the costs of levels 2 through currentLevel.
+        for (int i = 2; i <= currentLevel; i++)
             total += CalculateXPRequired(i);
         return total;
     }

@@ -565,7 +565,7 @@ public class LightBeamAttack : BaseAttack
         float tps = (cfg != null ? cfg.lightBeamTicksPerSecondBase : 4f) + (level - 1) * (cfg != null ? cfg.lightBeamTicksPerSecondPerLevel : 0.5f);
         float totalTicks = GetBeamDuration() * tps;
         float totalDmgPerTarget = GetTickDamage() * totalTicks;
-        string crushTxt = level >= 3 ? $" + {GetCrushDamage():F0} Crush" : "";
+        string crushTxt = level >= (cfg != null ? cfg.lightBeamCrushMinLevel : 3) ? $" + {GetCrushDamage():F0} Crush" : "";
         return $"Lv{level} | {totalDmgPerTarget:F0} Total DMG | {GetBeamDuration():F1}s Beam{crushTxt}";
     }
 }

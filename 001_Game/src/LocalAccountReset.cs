@@ -83,8 +83,10 @@ public static class LocalAccountReset
             Del($"inv_mc_{s}");
             Del($"inv_cc_{s}");
             Del($"quest_{s}");
+            Del($"inv_hub_{s}");
             for (int i = 0; i < MaxBagSlots; i++)
             {
+                Del($"inv_bag_{i}_{s}");
                 // Typed slots use the numeric enum value, e.g. the type with value 3, slot 5 gives
                 // "bag_t3_5".
                 Del($"bag_t{(int)s}_{i}");
@@ -93,6 +95,7 @@ public static class LocalAccountReset
         }
         // Untyped slot keys are cleared alongside the typed ones.
         for (int i = 0; i < MaxBagSlots; i++) { Del($"bag_{i}"); Del($"bagCount_{i}"); }
+        foreach (QuestSampleType q in System.Enum.GetValues(typeof(QuestSampleType))) Del($"quest_{q}");
         Del("pet_slot_type");
         Del("bag_slot_type");
 

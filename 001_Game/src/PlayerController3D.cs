@@ -488,7 +488,7 @@ public class PlayerController3D : MonoBehaviour
         lastMoveDirection = Vector3.zero;
         isMoving = false;
         spdXPTimer = 0f;
-        lastSPDPosition = new Vector3(0, 1f, -8f);
+        lastSPDPosition = new Vector3(0f, 1f, -15f);
         speedMultiplier = 1f;
         // Clear any stale shove/stun from a previous room's abilities — a leftover shockedUntil would freeze the new player.
         shoveUntil = -999f;

@@ -313,8 +313,8 @@ public class PlayerStats : MonoBehaviour
     }
 
     /// <summary>
-    /// Permanent stats are rebuilt from XP levels on load, so XP levels are the source for the
-    /// eight XP stats. PER has no XP track and is loaded separately.
+    /// Sets the eight XP stats from their XP levels; on load the saved totals replace them where
+    /// present. PER has no XP track and is loaded separately.
     /// </summary>
     void SyncPermanentFromXPLevels()
     {
@@ -1009,6 +1009,17 @@ public class PlayerStats : MonoBehaviour
             PlayerPrefs.SetInt("pEVA", PlayerPrefs.GetInt("pDODGE", 0));
             PlayerPrefs.DeleteKey("pDODGE");
         }
+
+        // The saved totals also hold manual, playstyle and restored points; the XP levels are only
+        // the fallback when none were saved.
+        _permanentSTR = PlayerPrefs.GetInt("pSTR", _permanentSTR);
+        _permanentVIT = PlayerPrefs.GetInt("pVIT", _permanentVIT);
+        _permanentSPD = PlayerPrefs.GetInt("pSPD", _permanentSPD);
+        _permanentDEX = PlayerPrefs.GetInt("pDEX", _permanentDEX);
+        _permanentINT = PlayerPrefs.GetInt("pINT", _permanentINT);
+        _permanentDEF = PlayerPrefs.GetInt("pDEF", _permanentDEF);
+        _permanentEVA = PlayerPrefs.GetInt("pEVA", _permanentEVA);
+        _permanentFAVOR = PlayerPrefs.GetInt("pFAVOR", _permanentFAVOR);
 
         for (int i = 0; i < 8; i++)
         {

@@ -45,9 +45,6 @@ public class TreeAttackerAI : BaseEnemyAI
     {
         base.Start();
 
-        // Darkens both tier colours to 65 percent, matching the scaling applied in SetColorTier.
-        colorTier.bright *= 0.65f;
-        colorTier.dark *= 0.65f;
         SetupSlimeMaterial(colorTier.bright, colorTier.emission);
     }
 
@@ -290,7 +287,7 @@ public class TreeAttackerAI : BaseEnemyAI
 
     public override void SetColorTier(EnemyColorTier tier)
     {
-        // Same 65 percent darkening as Start, so tiers assigned later match.
+        // Tier colours are darkened to 65 percent, once, here.
         tier.bright *= 0.65f;
         tier.dark *= 0.65f;
         base.SetColorTier(tier);

@@ -1,0 +1,54 @@
+using UnityEngine;
+using Xunit;
+
+// The plain slips of the first commit that gave wrong results, each through the game's own code.
+[Collection("Engine")]
+public class SlipTests
+{
+    [Fact]
+    public void TotalXpEarnedIsWhatTheLevelUpsCharged()
+    {
+        using var world = new World();
+        world.FreshRun();
+        var xp = ExperienceSystem.Instance;
+        xp.GainXP(1000);
+        Assert.True(xp.CurrentLevel > 2);
+        Assert.Equal(1000, xp.GetTotalXPEarned());
+    }
+
+    [Fact]
+    public void StandingStillAtRunStartEarnsNoSpeedXp()
+    {
+        using var world = new World();
+        world.FreshRun();
+        world.Seconds(1.5f);
+        Assert.Equal(0f, PlayerStats.Instance.statXP[2]);
+        Assert.Equal(0, PlayerStats.Instance.statXPLevel[2]);
+    }
+
+    [Fact]
+    public void AnAppliedStatPointOutlivesARelaunch()
+    {
+        using var world = new World();
+        world.Relaunch(("pUnspent", 1));
+        world.ToHub();
+        world.Click("CHARACTER");
+        world.Click("CPlus_STR");
+        world.Click("APPLY");
+        world.Relaunch();
+        Assert.Equal(1, PlayerStats.Instance.permanentSTR);
+        Assert.Equal(0, PlayerStats.Instance.unspentStatPoints);
+    }
+
+    [Fact]
+    public void TheUpdateWipeClearsTheInventoryAndSamples()
+    {
+        using var world = new World();
+        // The next launch is of another build, over a hub potion, a bag potion and samples an earlier one left.
+        world.Relaunch(("edge_local_data_version", "0.9.0"), ("inv_hub_HealthPotion", 2), ("inv_bag_0_HealthPotion", 1),
+            ("quest_SlimeSample", 3));
+        Assert.Equal(0, InventoryManager.Instance.GetCountAt(ShopItemType.HealthPotion, InventoryManager.LocHub));
+        Assert.Equal(0, InventoryManager.Instance.GetCountAt(ShopItemType.HealthPotion, InventoryManager.LocBag(0)));
+        Assert.Equal(0, InventoryManager.Instance.GetQuestSampleCount(QuestSampleType.SlimeSample));
+    }
+}
