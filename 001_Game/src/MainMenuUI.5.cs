@@ -249,7 +249,13 @@ public partial class MainMenuUI : MonoBehaviour
             {
                 // The added buttons.Count keeps the index from going negative when wrapping
                 // upward. With 4 buttons, moving up from 0 gives (0 - 1 + 4) % 4 = 3.
-                currentButtonIndex = (navY > 0) ? (currentButtonIndex - 1 + buttons.Count) % buttons.Count : (currentButtonIndex + 1) % buttons.Count;
+                // A button whose row is hidden (CONTINUE with no checkpoint, DISCONNECT offline) is
+                // stepped over, as SelectButton skips it.
+                for (int n = 0; n < buttons.Count; n++)
+                {
+                    currentButtonIndex = (navY > 0) ? (currentButtonIndex - 1 + buttons.Count) % buttons.Count : (currentButtonIndex + 1) % buttons.Count;
+                    if (buttons[currentButtonIndex] != null && buttons[currentButtonIndex].gameObject.activeInHierarchy) break;
+                }
                 MoveArrowTo(buttons[currentButtonIndex]);
                 SFXManager.Instance?.Play(SFXType.UIDecline, 0.4f);
             }

@@ -69,10 +69,11 @@ public sealed class World : IDisposable
         Seconds(0.05f);
     }
 
-    // Title: accept the disclosure, PLAY OFFLINE, skip the tour offer.
+    // Title: accept the disclosure (shown until it has been accepted once), PLAY OFFLINE, skip the tour offer.
     public void ToHub()
     {
-        Click("ACCEPT");
+        Seconds(0.1f);
+        if (Button("ACCEPT") != null) Click("ACCEPT");
         Click("PLAY OFFLINE");
         Until(() => Shows("FRESH RUN"), 10f, "hub");
         if (Button("SKIP FOR NOW") != null) Click("SKIP FOR NOW");
