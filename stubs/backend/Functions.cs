@@ -746,7 +746,7 @@ namespace Backend
                 {
                     wave = r.Wave,
                     ccore_amount_dust = r.Dust,
-                    status = "paid",
+                    status = "completed",   // the client counts a boss wave as cleared on "completed"
                     paid_at = r.PaidAt,
                     tx_signature = r.Tx,
                     run_id = r.RunId,

@@ -1,0 +1,126 @@
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+
+// Guild and run jobs against the server stand-in: J11 quests, J12 history and bank, J17 run seed, J27 forfeit on
+// death, J28 boss-wave extraction and its parked retry, J30 parked run snapshot, J31 the tour's finish.
+[Collection("Engine")]
+public class ServerRunTests
+{
+    static void SignIn(World world)
+    {
+        world.Click("ACCEPT");
+        world.Click("CONNECT WALLET");
+        world.Until(() => WalletManager.Instance != null && WalletManager.Instance.IsAuthenticated, 20f, "sign-in");
+        world.Until(() => world.Shows("FRESH RUN"), 20f, "hub");
+    }
+
+    // Steers the player with the movement keys until it stands at the point.
+    static void WalkTo(World world, Vector3 target)
+    {
+        Transform player = PlayerController3D.Instance.transform;
+        for (int i = 0; i < 300; i++)
+        {
+            // Level-up cards from the start at a later wave pause the run: let the game pick them.
+            if (world.Button("AUTO PICK") != null) world.Click("AUTO PICK");
+            Vector3 d = target - player.position;
+            if (new Vector2(d.x, d.z).magnitude < 1f) return;
+            Key key = Mathf.Abs(d.x) > Mathf.Abs(d.z) ? (d.x > 0 ? Key.D : Key.A) : (d.z > 0 ? Key.W : Key.S);
+            world.Hold(key, 0.15f);
+        }
+        Assert.Fail($"player stuck at {player.position}, short of {target} ts={Time.timeScale} paused={PauseManager.Instance.IsPaused} " + string.Join(" | ", UnityEngine.StandIn.UiQuery.VisibleTexts().Select(t=>t.text)));
+    }
+
+    [Fact]
+    public void GuildBankConvertsMcToCcAndHistoryListsTheConversion()
+    {
+        using var server = new Server();
+        using var world = new World();
+        SignIn(world);
+        world.Click("SKIP FOR NOW");
+        world.Click("ADVENTURER'S GUILD");
+        world.Click("GUILD BANK");
+        world.Until(() => world.Shows("Balance: 5,000 MC"), 10f, "the bank with the server's MC");
+        world.Click("-");
+        world.Click("CONVERT");
+        world.Until(() => world.Shows("Balance: 1,250 MC"), 20f, "the conversion");
+        world.Until(() => world.Shows("Converted 3.000 CC"), 10f, "the transaction chip");
+        world.Click("BACK");
+        world.Click("HISTORY");
+        world.Until(() => world.Shows("3,750 MC → 3 CC"), 20f, "the conversion in the history");
+    }
+
+    [Fact]
+    public void ASignedInRunPlaysTheSeedTheServerIssued()
+    {
+        using var server = new Server();
+        using var world = new World();
+        SignIn(world);
+        world.Click("SKIP FOR NOW");
+        world.Click("FRESH RUN");
+        world.Until(() => WaveManager.Instance.CurrentRunSeed != 0, 20f, "the server's run seed");
+        string issued = world.Log.Single(l => l.Contains("run_start OK"));
+        Assert.EndsWith("seed=" + WaveManager.Instance.CurrentRunSeed.ToString("x16"), issued);
+    }
+
+    [Fact]
+    public void ARunSnapshotParkedByAnUpdateIsUploadedAtSignIn()
+    {
+        using var server = new Server();
+        using var world = new World();
+        world.FreshRun();
+        world.Until(() => PlayerPrefs.HasKey("EdgeRunSnapshot"), 30f, "the wave-start snapshot");
+        string snapshot = PlayerPrefs.GetString("EdgeRunSnapshot", "");
+        // The next launch is of another build: the marker the earlier build left differs from this version.
+        PlayerPrefs.SetString("edge_local_data_version", "0.9.0");
+        PlayerPrefs.Save();
+        world.Boot();
+        string parked = Path.Combine(world.DataDir, "parked_run_snapshot.json");
+        Assert.True(File.Exists(parked), "the update wipe parks the snapshot");
+        Assert.False(PlayerPrefs.HasKey("EdgeRunSnapshot"));
+        // The disclosure was accepted on the title before; this session asks again at the sign-in.
+        world.Click("CONNECT WALLET");
+        world.Click("ACCEPT");
+        world.Until(() => !File.Exists(parked), 20f, "the upload");
+        // The login sync brings the server's run save back: the uploaded snapshot.
+        world.Until(() => PlayerPrefs.GetString("EdgeRunSnapshot", "") == snapshot, 20f, "the server's run save");
+    }
+
+    [Fact]
+    public void ABossWaveExtractionIsSubmittedAndPaidAndParkedWhileTheServerIsDown()
+    {
+        var server = new Server();
+        using var world = new World();
+        SignIn(world);
+        world.Click("SKIP FOR NOW");
+        // CONTINUE from the wave-10 checkpoint, skipping the boss: the portals open at once.
+        GameManager.Instance.StartRun(10, false, true);
+        world.Until(() => BossPortal.Instance.IsActive(), 30f, "the boss-wave portals");
+        WalkTo(world, BossPortal.Instance.ExtractPortalTransform.position);
+        world.Until(() => world.Shows("MC banked"), 30f, "the accepted submission");
+        world.Until(() => world.Log.Any(l => l.Contains("ClaimBossRewards OK paid=2")), 20f, "the boss rewards for waves 5 and 10");
+        world.Until(() => world.Shows("HOLD TO RETURN"), 10f, "the results' return");
+        world.Hold(Key.Enter, 2f);
+        world.Until(() => world.Shows("FRESH RUN"), 10f, "the hub");
+        // The progression refresh after the extract brings the paid boss waves into CHARACTER → UNLOCKS.
+        world.Click("CHARACTER");
+        world.Click("UNLOCKS");
+        world.Until(() => world.Shows("2 / 40 cleared"), 20f, "the paid boss waves");
+
+        // The server stops (its address now answers nothing): the next extraction is parked on disk.
+        string addresses = System.Environment.GetEnvironmentVariable("GAME_URL_MAP");
+        server.Dispose();
+        System.Environment.SetEnvironmentVariable("GAME_URL_MAP", addresses);
+        GameManager.Instance.StartRun(10, false, true);
+        world.Until(() => BossPortal.Instance.IsActive(), 30f, "the boss-wave portals again");
+        WalkTo(world, BossPortal.Instance.ExtractPortalTransform.position);
+        world.Until(() => world.Shows("retrying in background"), 40f, "the parked submission");
+        Assert.True(RunLedger.HasPending);
+        // A server is back: the background loop signs in again and sends the parked submission.
+        using var back = new Server();
+        world.Until(() => !RunLedger.HasPending, 90f, "the parked submission sent");
+        Assert.True(world.Shows("MC banked"));
+    }
+}
