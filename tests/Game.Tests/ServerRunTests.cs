@@ -17,6 +17,14 @@ public class ServerRunTests
         world.Until(() => world.Shows("FRESH RUN"), 20f, "hub");
     }
 
+    // The quest board refreshes from the server as it opens; its buttons wait until the loading toast goes.
+    static void OpenQuests(World world)
+    {
+        world.Click("ADVENTURER'S GUILD");
+        world.Click("QUESTS");
+        world.Until(() => !world.Shows("Loading contracts"), 30f, "the contracts");
+    }
+
     // Steers the player with the movement keys until it stands at the point.
     static void WalkTo(World world, Vector3 target)
     {
@@ -122,5 +130,65 @@ public class ServerRunTests
         using var back = new Server();
         world.Until(() => !RunLedger.HasPending, 90f, "the parked submission sent");
         Assert.True(world.Shows("MC banked"));
+    }
+
+    // J11 and J27: the tour opens the quest board to a new player; a contract above the player's rank is refused, an MC
+    // contract is taken and abandoned (double click), taken again with the tutorial cull, and after a run lost to
+    // death the server has forfeited it while the cull stands complete, to be turned in.
+    [Fact]
+    public void GuildQuestsAreTakenAbandonedForfeitedOnDeathAndTurnedIn()
+    {
+        using var server = new Server();
+        using var world = new World();
+        SignIn(world);
+        world.Click("TAKE THE TOUR");
+        OpenQuests(world);
+
+        world.Click("Slime Samples");
+        Assert.True(world.Shows("Requires a G license."));
+        Assert.False(world.Button("LOCKED").IsInteractable());
+        world.Click("CLOSE");
+
+        world.Click("Splitter Cull");
+        world.Click("PAY 200 MC");
+        world.Until(() => world.Shows("ACTIVE CONTRACTS   1/5"), 20f, "the accepted contract");
+        world.Click("X");
+        world.Click("OK?");
+        world.Until(() => world.Shows("Abandoned: Splitter Cull"), 20f, "the abandon");
+        Assert.True(world.Shows("ACTIVE CONTRACTS   0/5"));
+
+        world.Click("Splitter Cull");
+        world.Click("PAY 200 MC");
+        world.Until(() => world.Shows("ACTIVE CONTRACTS   1/5"), 20f, "the contract taken again");
+        world.Click("Slime Culling");
+        world.Click("ACCEPT");
+        world.Until(() => world.Shows("ACTIVE CONTRACTS   2/5"), 20f, "the tutorial cull");
+
+        // Leave the tour (hold Escape), and lose a run: the idle guardian falls.
+        world.Hold(Key.Escape, 2.5f);
+        world.Click("BACK");
+        world.Click("BACK");
+        world.Click("FRESH RUN");
+        world.Until(() => world.Shows("HOLD TO RETURN"), 120f, "the death results");
+        world.Hold(Key.Enter, 2f);
+        world.Until(() => !QuestSystem.Instance.HasActiveContract("splitter_cull"), 20f, "the forfeit on death");
+
+        // Without a G license the board gives way to the proving quest.
+        OpenQuests(world);
+        world.Click("ACCEPT PROVING QUEST");
+        world.Until(() => world.Shows("QUEST IN PROGRESS"), 5f, "the proving quest");
+
+        // Back in the tour, the submitted run finished the cull: TURN IN pays it.
+        world.Click("BACK");
+        world.Click("BACK");
+        world.Click("RESUME TUTORIAL");
+        world.Until(() => TutorialManager.IsTourActive, 20f, "the resumed tour");
+        world.Seconds(1);   // the resumed step sends the player home first
+        OpenQuests(world);
+        Assert.True(world.Shows("5 / 5  COMPLETE"));
+        long mc = MetaProgression.Instance.permanentCores;
+        world.Click("TURN IN");
+        world.Until(() => world.Shows("ACTIVE CONTRACTS   0/5"), 20f, "the turn-in");
+        Assert.Equal(mc + 250, MetaProgression.Instance.permanentCores);
     }
 }
