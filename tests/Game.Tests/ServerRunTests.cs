@@ -5,7 +5,7 @@ using UnityEngine.InputSystem;
 using Xunit;
 
 // Guild and run jobs against the server stand-in: J11 quests, J12 history and bank, J17 run seed, J27 forfeit on
-// death, J28 boss-wave extraction and its parked retry, J30 parked run snapshot, J31 the tour's finish.
+// death, J28 boss-wave extraction and its parked retry, J30 parked run snapshot.
 [Collection("Engine")]
 public class ServerRunTests
 {
@@ -38,7 +38,7 @@ public class ServerRunTests
             Key key = Mathf.Abs(d.x) > Mathf.Abs(d.z) ? (d.x > 0 ? Key.D : Key.A) : (d.z > 0 ? Key.W : Key.S);
             world.Hold(key, 0.15f);
         }
-        Assert.Fail($"player stuck at {player.position}, short of {target} ts={Time.timeScale} paused={PauseManager.Instance.IsPaused} " + string.Join(" | ", UnityEngine.StandIn.UiQuery.VisibleTexts().Select(t=>t.text)));
+        Assert.Fail($"the player stopped at {player.position}, short of {target}");
     }
 
     [Fact]
@@ -99,27 +99,29 @@ public class ServerRunTests
     [Fact]
     public void ABossWaveExtractionIsSubmittedAndPaidAndParkedWhileTheServerIsDown()
     {
-        var server = new Server();
         using var world = new World();
-        SignIn(world);
-        world.Click("SKIP FOR NOW");
-        // CONTINUE from the wave-10 checkpoint, skipping the boss: the portals open at once.
-        GameManager.Instance.StartRun(10, false, true);
-        world.Until(() => BossPortal.Instance.IsActive(), 30f, "the boss-wave portals");
-        WalkTo(world, BossPortal.Instance.ExtractPortalTransform.position);
-        world.Until(() => world.Shows("MC banked"), 30f, "the accepted submission");
-        world.Until(() => world.Log.Any(l => l.Contains("ClaimBossRewards OK paid=2")), 20f, "the boss rewards for waves 5 and 10");
-        world.Until(() => world.Shows("HOLD TO RETURN"), 10f, "the results' return");
-        world.Hold(Key.Enter, 2f);
-        world.Until(() => world.Shows("FRESH RUN"), 10f, "the hub");
-        // The progression refresh after the extract brings the paid boss waves into CHARACTER → UNLOCKS.
-        world.Click("CHARACTER");
-        world.Click("UNLOCKS");
-        world.Until(() => world.Shows("2 / 40 cleared"), 20f, "the paid boss waves");
+        string addresses;
+        using (var server = new Server())
+        {
+            addresses = System.Environment.GetEnvironmentVariable("GAME_URL_MAP");
+            SignIn(world);
+            world.Click("SKIP FOR NOW");
+            // CONTINUE from the wave-10 checkpoint, skipping the boss: the portals open at once.
+            GameManager.Instance.StartRun(10, false, true);
+            world.Until(() => BossPortal.Instance.IsActive(), 30f, "the boss-wave portals");
+            WalkTo(world, BossPortal.Instance.ExtractPortalTransform.position);
+            world.Until(() => world.Shows("MC banked"), 30f, "the accepted submission");
+            world.Until(() => world.Log.Any(l => l.Contains("ClaimBossRewards OK paid=2")), 20f, "the boss rewards for waves 5 and 10");
+            world.Until(() => world.Shows("HOLD TO RETURN"), 10f, "the results' return");
+            world.Hold(Key.Enter, 2f);
+            world.Until(() => world.Shows("FRESH RUN"), 10f, "the hub");
+            // After the extract the refreshed progression holds the paid boss waves: CHARACTER → UNLOCKS.
+            world.Click("CHARACTER");
+            world.Click("UNLOCKS");
+            world.Until(() => world.Shows("2 / 40 cleared"), 20f, "the paid boss waves");
+        }
 
-        // The server stops (its address now answers nothing): the next extraction is parked on disk.
-        string addresses = System.Environment.GetEnvironmentVariable("GAME_URL_MAP");
-        server.Dispose();
+        // The server has stopped and its address answers nothing: the next extraction is parked on disk.
         System.Environment.SetEnvironmentVariable("GAME_URL_MAP", addresses);
         GameManager.Instance.StartRun(10, false, true);
         world.Until(() => BossPortal.Instance.IsActive(), 30f, "the boss-wave portals again");
