@@ -67,11 +67,7 @@ public class AdvanceWaveButton : MonoBehaviour
     {
         Font font = Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");
 
-        RectTransform root = (RectTransform)transform;
-        root.anchorMin = Vector2.zero;
-        root.anchorMax = Vector2.one;
-        root.offsetMin = Vector2.zero;
-        root.offsetMax = Vector2.zero;
+        UIHelper.StretchFull((RectTransform)transform);
 
         panel = new GameObject("AdvanceWavePanel");
         panel.transform.SetParent(transform, false);
@@ -91,28 +87,13 @@ public class AdvanceWaveButton : MonoBehaviour
         outline.effectDistance = new Vector2(2f, -2f);
 
         // The bar along the bottom empties as the break runs out.
-        GameObject fillGO = new GameObject("TimerFill");
-        fillGO.transform.SetParent(panel.transform, false);
-        RectTransform frt = fillGO.AddComponent<RectTransform>();
-        frt.anchorMin = new Vector2(0f, 0f);
-        frt.anchorMax = new Vector2(1f, 0.1f);
-        frt.offsetMin = Vector2.zero;
-        frt.offsetMax = Vector2.zero;
-        timerFill = fillGO.AddComponent<Image>();
-        timerFill.color = FillColor;
+        timerFill = UIHelper.MakeImage("TimerFill", panel.transform, new Vector2(0f, 0f), new Vector2(1f, 0.1f), FillColor);
         timerFill.type = Image.Type.Filled;
         timerFill.fillMethod = Image.FillMethod.Horizontal;
         timerFill.fillOrigin = (int)Image.OriginHorizontal.Left;
         timerFill.raycastTarget = false;
 
-        GameObject textGO = new GameObject("Label");
-        textGO.transform.SetParent(panel.transform, false);
-        RectTransform trt = textGO.AddComponent<RectTransform>();
-        trt.anchorMin = new Vector2(0f, 0.1f);
-        trt.anchorMax = Vector2.one;
-        trt.offsetMin = Vector2.zero;
-        trt.offsetMax = Vector2.zero;
-        label = textGO.AddComponent<Text>();
+        label = UIHelper.MakeRect("Label", panel.transform, new Vector2(0f, 0.1f), Vector2.one).gameObject.AddComponent<Text>();
         label.font = font;
         label.fontSize = 26;
         label.fontStyle = FontStyle.Bold;

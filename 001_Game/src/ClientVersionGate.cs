@@ -1,6 +1,4 @@
 using UnityEngine;
-using UnityEngine.EventSystems;
-using UnityEngine.InputSystem.UI;
 using UnityEngine.UI;
 
 /// <summary>
@@ -56,43 +54,19 @@ public static class ClientVersionGate
     static void BuildModal()
     {
         // Clicks need an EventSystem, and the gate can fire before any menu has made one.
-        if (Object.FindFirstObjectByType<EventSystem>() == null)
-        {
-            var esGo = new GameObject("EventSystem");
-            esGo.AddComponent<EventSystem>();
-            esGo.AddComponent<InputSystemUIInputModule>();
-        }
+        UIHelper.EnsureEventSystem();
 
         modalRoot = new GameObject("ClientVersionGateCanvas");
         Object.DontDestroyOnLoad(modalRoot);
-        Canvas canvas = modalRoot.AddComponent<Canvas>();
-        canvas.renderMode = RenderMode.ScreenSpaceOverlay;
-        canvas.sortingOrder = SortingOrder;
-        CanvasScaler scaler = modalRoot.AddComponent<CanvasScaler>();
-        scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-        scaler.referenceResolution = new Vector2(1920f, 1080f);
-        scaler.matchWidthOrHeight = 0.5f;
+        UIHelper.AddOverlayCanvas(modalRoot, SortingOrder, 0.5f);
         modalRoot.AddComponent<GraphicRaycaster>();
 
         // Full-screen dim that swallows every click meant for the game underneath.
-        GameObject dimGo = new GameObject("Dim", typeof(RectTransform), typeof(Image));
-        dimGo.transform.SetParent(modalRoot.transform, false);
-        RectTransform dimRt = dimGo.GetComponent<RectTransform>();
-        dimRt.anchorMin = Vector2.zero;
-        dimRt.anchorMax = Vector2.one;
-        dimRt.offsetMin = Vector2.zero;
-        dimRt.offsetMax = Vector2.zero;
-        Image dim = dimGo.GetComponent<Image>();
-        dim.color = new Color(0.04f, 0.07f, 0.14f, 0.8f);
+        Image dim = UIHelper.MakeImage("Dim", modalRoot.transform, Vector2.zero, Vector2.one, new Color(0.04f, 0.07f, 0.14f, 0.8f));
         dim.raycastTarget = true;
 
-        GameObject cardAnchor = new GameObject("CardAnchor", typeof(RectTransform));
-        cardAnchor.transform.SetParent(modalRoot.transform, false);
-        RectTransform anchorRt = cardAnchor.GetComponent<RectTransform>();
-        anchorRt.anchorMin = new Vector2(0.3f, 0.3f);
-        anchorRt.anchorMax = new Vector2(0.7f, 0.7f);
-        anchorRt.offsetMin = Vector2.zero;
-        anchorRt.offsetMax = Vector2.zero;
+        RectTransform anchorRt = UIHelper.MakeRect("CardAnchor", modalRoot.transform,
+            new Vector2(0.3f, 0.3f), new Vector2(0.7f, 0.7f));
         GameObject card = UITheme.MakeCard(anchorRt, "Card", UITheme.BgPanel, 24, UITheme.AccentPrimary, true);
         RectTransform cardRt = card.GetComponent<RectTransform>();
 

@@ -1,7 +1,5 @@
 using System.Threading.Tasks;
 using UnityEngine;
-using UnityEngine.EventSystems;
-using UnityEngine.InputSystem.UI;
 using UnityEngine.UI;
 
 /// <summary>
@@ -106,43 +104,19 @@ public class DisclosureModal : MonoBehaviour
     private void Build()
     {
         // Clicks need an EventSystem, and on first launch no menu has made one yet.
-        if (FindFirstObjectByType<EventSystem>() == null)
-        {
-            GameObject esGo = new GameObject("EventSystem");
-            esGo.AddComponent<EventSystem>();
-            esGo.AddComponent<InputSystemUIInputModule>();
-        }
+        UIHelper.EnsureEventSystem();
 
         canvasRoot = new GameObject("DisclosureCanvas");
         canvasRoot.transform.SetParent(transform, false);
-        Canvas canvas = canvasRoot.AddComponent<Canvas>();
-        canvas.renderMode = RenderMode.ScreenSpaceOverlay;
-        canvas.sortingOrder = SortingOrder;
-        CanvasScaler scaler = canvasRoot.AddComponent<CanvasScaler>();
-        scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-        scaler.referenceResolution = new Vector2(1920f, 1080f);
-        scaler.matchWidthOrHeight = 0.5f;
+        UIHelper.AddOverlayCanvas(canvasRoot, SortingOrder, 0.5f);
         canvasRoot.AddComponent<GraphicRaycaster>();
 
         // The dim catches every click, so only the two answers can be pressed.
-        GameObject dimGo = new GameObject("Dim", typeof(RectTransform), typeof(Image));
-        dimGo.transform.SetParent(canvasRoot.transform, false);
-        RectTransform dimRt = dimGo.GetComponent<RectTransform>();
-        dimRt.anchorMin = Vector2.zero;
-        dimRt.anchorMax = Vector2.one;
-        dimRt.offsetMin = Vector2.zero;
-        dimRt.offsetMax = Vector2.zero;
-        Image dim = dimGo.GetComponent<Image>();
-        dim.color = new Color(0.04f, 0.07f, 0.14f, 0.85f);
+        Image dim = UIHelper.MakeImage("Dim", canvasRoot.transform, Vector2.zero, Vector2.one, new Color(0.04f, 0.07f, 0.14f, 0.85f));
         dim.raycastTarget = true;
 
-        GameObject cardAnchor = new GameObject("CardAnchor", typeof(RectTransform));
-        cardAnchor.transform.SetParent(canvasRoot.transform, false);
-        RectTransform anchorRt = cardAnchor.GetComponent<RectTransform>();
-        anchorRt.anchorMin = new Vector2(0.2f, 0.14f);
-        anchorRt.anchorMax = new Vector2(0.8f, 0.86f);
-        anchorRt.offsetMin = Vector2.zero;
-        anchorRt.offsetMax = Vector2.zero;
+        RectTransform anchorRt = UIHelper.MakeRect("CardAnchor", canvasRoot.transform,
+            new Vector2(0.2f, 0.14f), new Vector2(0.8f, 0.86f));
         GameObject card = UITheme.MakeCard(anchorRt, "Card", UITheme.BgPanel, 24, UITheme.AccentRose, true);
         RectTransform cardRt = card.GetComponent<RectTransform>();
 

@@ -26,15 +26,8 @@ public class OrbyAI : MonoBehaviour
 
     private void BuildBody()
     {
-        GameObject body = UIHelper.CreatePrimitive(PrimitiveType.Sphere);
-        body.name = "OrbyBody";
-        body.transform.SetParent(transform, false);
-        body.transform.localScale = Vector3.one * 0.7f;
         // The pet never blocks enemies, shots or the player.
-        Collider c = body.GetComponent<Collider>();
-        if (c != null) Destroy(c);
-        Renderer r = body.GetComponent<Renderer>();
-        if (r != null) MaterialHelper.SetBaseAndEmission(r, BodyColor, BodyColor * 0.8f);
+        UIHelper.CreateGlowSphere("OrbyBody", transform, 0.7f, BodyColor, BodyColor * 0.8f);
     }
 
     private void Update()

@@ -290,20 +290,15 @@ public class RunResultsUI : MonoBehaviour
     {
         GameObject canvasObj = new GameObject("RunResultsCanvas");
         canvasObj.transform.SetParent(transform, false);
-        Canvas canvas = canvasObj.AddComponent<Canvas>();
-        canvas.renderMode = RenderMode.ScreenSpaceOverlay;
         // Above the HUD and the level-up screen, below the pet popup, pause menu and title.
-        canvas.sortingOrder = 180;
-        CanvasScaler scaler = canvasObj.AddComponent<CanvasScaler>();
-        scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-        scaler.referenceResolution = new Vector2(1920, 1080);
+        UIHelper.AddOverlayCanvas(canvasObj, 180, 0f);
         canvasObj.AddComponent<GraphicRaycaster>();
 
-        Image back = MakeImage("RunResultsPanel", canvasObj.transform, new Vector2(0f, 0f), new Vector2(1f, 1f), new Color(0.02f, 0.03f, 0.06f, 0.92f));
+        Image back = UIHelper.MakeImage("RunResultsPanel", canvasObj.transform, new Vector2(0f, 0f), new Vector2(1f, 1f), new Color(0.02f, 0.03f, 0.06f, 0.92f));
         panel = back.gameObject;
         Transform root = panel.transform;
 
-        RectTransform hero = MakeRect("ResultsHero", root, new Vector2(0.1f, 0.67f), new Vector2(0.9f, 0.93f));
+        RectTransform hero = UIHelper.MakeRect("ResultsHero", root, new Vector2(0.1f, 0.67f), new Vector2(0.9f, 0.93f));
         titleText = MakeText("Title", hero, new Vector2(0f, 0.55f), new Vector2(1f, 1f), 64, FontStyle.Bold, TextAnchor.MiddleCenter, Color.white);
         stages[StageTitle] = titleText.gameObject;
         summaryText = MakeText("Summary", hero, new Vector2(0f, 0.3f), new Vector2(1f, 0.55f), 26, FontStyle.Normal, TextAnchor.MiddleCenter, new Color(0.8f, 0.85f, 0.95f));
@@ -315,7 +310,7 @@ public class RunResultsUI : MonoBehaviour
         RectTransform left = MakeCard("ResultsLeft", root, new Vector2(0.06f, 0.25f), new Vector2(0.485f, 0.64f), "RUN REWARDS");
         rewardsText = MakeText("Rewards", left, new Vector2(0.05f, 0.45f), new Vector2(0.95f, 0.86f), 22, FontStyle.Normal, TextAnchor.UpperLeft, Color.white);
         stages[StageLeft] = left.gameObject;
-        RectTransform payout = MakeRect("Payout", left, new Vector2(0.05f, 0.03f), new Vector2(0.95f, 0.45f));
+        RectTransform payout = UIHelper.MakeRect("Payout", left, new Vector2(0.05f, 0.03f), new Vector2(0.95f, 0.45f));
         segmentsText = MakeText("Segments", payout, new Vector2(0f, 0.4f), new Vector2(1f, 1f), 20, FontStyle.Normal, TextAnchor.UpperLeft, new Color(0.85f, 0.9f, 1f));
         statusText = MakeText("PayoutStatus", payout, new Vector2(0f, 0.18f), new Vector2(0.8f, 0.4f), 20, FontStyle.Bold, TextAnchor.MiddleLeft, PendingColor);
         promoText = MakeText("Promo", payout, new Vector2(0f, 0f), new Vector2(1f, 0.18f), 16, FontStyle.Italic, TextAnchor.MiddleLeft, new Color(0.7f, 0.7f, 0.8f));
@@ -334,9 +329,9 @@ public class RunResultsUI : MonoBehaviour
         stages[StageStats] = stats.gameObject;
         TutorialAnchors.Register("ResultsStats", stats);
 
-        Image returnBack = MakeImage("ReturnHold", root, new Vector2(0.36f, 0.025f), new Vector2(0.64f, 0.1f), new Color(0.2f, 0.45f, 0.55f, 1f));
+        Image returnBack = UIHelper.MakeImage("ReturnHold", root, new Vector2(0.36f, 0.025f), new Vector2(0.64f, 0.1f), new Color(0.2f, 0.45f, 0.55f, 1f));
         returnRect = returnBack.rectTransform;
-        returnFill = MakeImage("Fill", returnRect, Vector2.zero, Vector2.one, new Color(1f, 1f, 1f, 0.3f));
+        returnFill = UIHelper.MakeImage("Fill", returnRect, Vector2.zero, Vector2.one, new Color(1f, 1f, 1f, 0.3f));
         returnFill.type = Image.Type.Filled;
         returnFill.fillMethod = Image.FillMethod.Horizontal;
         returnFill.fillOrigin = (int)Image.OriginHorizontal.Left;
@@ -350,7 +345,7 @@ public class RunResultsUI : MonoBehaviour
 
     private RectTransform MakeCard(string name, Transform parent, Vector2 anchorMin, Vector2 anchorMax, string heading)
     {
-        Image card = MakeImage(name, parent, anchorMin, anchorMax, CardColor);
+        Image card = UIHelper.MakeImage(name, parent, anchorMin, anchorMax, CardColor);
         Outline outline = card.gameObject.AddComponent<Outline>();
         outline.effectColor = new Color(0.45f, 0.7f, 1f, 0.5f);
         outline.effectDistance = new Vector2(2f, 2f);
@@ -359,28 +354,9 @@ public class RunResultsUI : MonoBehaviour
         return card.rectTransform;
     }
 
-    private RectTransform MakeRect(string name, Transform parent, Vector2 anchorMin, Vector2 anchorMax)
-    {
-        GameObject go = new GameObject(name, typeof(RectTransform));
-        go.transform.SetParent(parent, false);
-        RectTransform rt = go.GetComponent<RectTransform>();
-        rt.anchorMin = anchorMin;
-        rt.anchorMax = anchorMax;
-        rt.offsetMin = Vector2.zero;
-        rt.offsetMax = Vector2.zero;
-        return rt;
-    }
-
-    private Image MakeImage(string name, Transform parent, Vector2 anchorMin, Vector2 anchorMax, Color color)
-    {
-        Image img = MakeRect(name, parent, anchorMin, anchorMax).gameObject.AddComponent<Image>();
-        img.color = color;
-        return img;
-    }
-
     private Text MakeText(string name, Transform parent, Vector2 anchorMin, Vector2 anchorMax, int size, FontStyle style, TextAnchor align, Color color)
     {
-        Text t = MakeRect(name, parent, anchorMin, anchorMax).gameObject.AddComponent<Text>();
+        Text t = UIHelper.MakeRect(name, parent, anchorMin, anchorMax).gameObject.AddComponent<Text>();
         t.font = uiFont;
         t.fontSize = size;
         t.fontStyle = style;
@@ -392,7 +368,7 @@ public class RunResultsUI : MonoBehaviour
 
     private GameObject MakeButton(string name, Transform parent, Vector2 anchorMin, Vector2 anchorMax, string label, UnityEngine.Events.UnityAction onClick)
     {
-        Image img = MakeImage(name, parent, anchorMin, anchorMax, new Color(0.2f, 0.45f, 0.55f, 1f));
+        Image img = UIHelper.MakeImage(name, parent, anchorMin, anchorMax, new Color(0.2f, 0.45f, 0.55f, 1f));
         Button btn = img.gameObject.AddComponent<Button>();
         btn.targetGraphic = img;
         btn.onClick.AddListener(onClick);

@@ -43,11 +43,7 @@ public class RushWaveAnnouncement : MonoBehaviour
     {
         Font font = Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");
 
-        RectTransform root = (RectTransform)transform;
-        root.anchorMin = Vector2.zero;
-        root.anchorMax = Vector2.one;
-        root.offsetMin = Vector2.zero;
-        root.offsetMax = Vector2.zero;
+        UIHelper.StretchFull((RectTransform)transform);
         group = gameObject.AddComponent<CanvasGroup>();
         group.blocksRaycasts = false;
         group.interactable = false;
@@ -64,41 +60,30 @@ public class RushWaveAnnouncement : MonoBehaviour
         strip.color = new Color(0.55f, 0.05f, 0.05f, 0.82f);
         strip.raycastTarget = false;
 
-        GameObject titleGO = new GameObject("Title");
-        titleGO.transform.SetParent(bannerGO.transform, false);
-        RectTransform trt = titleGO.AddComponent<RectTransform>();
-        trt.anchorMin = new Vector2(0f, 0.35f);
-        trt.anchorMax = Vector2.one;
-        trt.offsetMin = Vector2.zero;
-        trt.offsetMax = Vector2.zero;
-        Text title = titleGO.AddComponent<Text>();
-        title.font = font;
-        title.text = "RUSH WAVE!";
-        title.fontSize = 64;
+        Text title = MakeText("Title", bannerGO.transform, new Vector2(0f, 0.35f), Vector2.one, font,
+            "RUSH WAVE!", 64, new Color(1f, 0.86f, 0.3f));
         title.fontStyle = FontStyle.Bold;
-        title.alignment = TextAnchor.MiddleCenter;
-        title.color = new Color(1f, 0.86f, 0.3f);
-        title.raycastTarget = false;
-        Outline outline = titleGO.AddComponent<Outline>();
+        Outline outline = title.gameObject.AddComponent<Outline>();
         outline.effectColor = Color.black;
         outline.effectDistance = new Vector2(3f, -3f);
 
-        GameObject subGO = new GameObject("Subtitle");
-        subGO.transform.SetParent(bannerGO.transform, false);
-        RectTransform srt = subGO.AddComponent<RectTransform>();
-        srt.anchorMin = Vector2.zero;
-        srt.anchorMax = new Vector2(1f, 0.38f);
-        srt.offsetMin = Vector2.zero;
-        srt.offsetMax = Vector2.zero;
-        Text sub = subGO.AddComponent<Text>();
-        sub.font = font;
-        sub.text = "Every portal is open";
-        sub.fontSize = 28;
-        sub.alignment = TextAnchor.MiddleCenter;
-        sub.color = Color.white;
-        sub.raycastTarget = false;
+        MakeText("Subtitle", bannerGO.transform, Vector2.zero, new Vector2(1f, 0.38f), font,
+            "Every portal is open", 28, Color.white);
 
         bannerGO.SetActive(false);
+    }
+
+    private static Text MakeText(string name, Transform parent, Vector2 anchorMin, Vector2 anchorMax, Font font,
+        string content, int size, Color color)
+    {
+        Text t = UIHelper.MakeRect(name, parent, anchorMin, anchorMax).gameObject.AddComponent<Text>();
+        t.font = font;
+        t.text = content;
+        t.fontSize = size;
+        t.alignment = TextAnchor.MiddleCenter;
+        t.color = color;
+        t.raycastTarget = false;
+        return t;
     }
 
     private void Play()

@@ -34,15 +34,8 @@ public class SproutPetAI : MonoBehaviour
 
     private void BuildBody()
     {
-        GameObject body = UIHelper.CreatePrimitive(PrimitiveType.Sphere);
-        body.name = "SproutBody";
-        body.transform.SetParent(transform, false);
-        body.transform.localScale = Vector3.one * 0.55f;
         // The pet never blocks enemies or the player.
-        Collider c = body.GetComponent<Collider>();
-        if (c != null) Destroy(c);
-        Renderer r = body.GetComponent<Renderer>();
-        if (r != null) MaterialHelper.SetBaseAndEmission(r, BodyColor, BodyColor * 0.6f);
+        UIHelper.CreateGlowSphere("SproutBody", transform, 0.55f, BodyColor, BodyColor * 0.6f);
     }
 
     private void Update()

@@ -73,13 +73,7 @@ public class TreeSpeechBubble : MonoBehaviour
         if (instance == null)
         {
             GameObject go = new GameObject("TreeSpeechBubbleCanvas");
-            Canvas c = go.AddComponent<Canvas>();
-            c.renderMode = RenderMode.ScreenSpaceOverlay;
-            c.sortingOrder = DefaultSortOrder;
-            CanvasScaler scaler = go.AddComponent<CanvasScaler>();
-            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-            scaler.referenceResolution = new Vector2(1920, 1080);
-            scaler.matchWidthOrHeight = 0.5f;
+            Canvas c = UIHelper.AddOverlayCanvas(go, DefaultSortOrder, 0.5f);
             go.AddComponent<GraphicRaycaster>();
             instance = go.AddComponent<TreeSpeechBubble>();
             instance.canvas = c;

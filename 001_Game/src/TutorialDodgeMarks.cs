@@ -38,13 +38,7 @@ public class TutorialDodgeMarks : MonoBehaviour
         if (Instance == null)
         {
             GameObject go = new GameObject("TutorialDodgeMarksCanvas");
-            Canvas canvas = go.AddComponent<Canvas>();
-            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
-            canvas.sortingOrder = SortOrder;
-            CanvasScaler scaler = go.AddComponent<CanvasScaler>();
-            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-            scaler.referenceResolution = new Vector2(1920, 1080);
-            scaler.matchWidthOrHeight = 0.5f;
+            UIHelper.AddOverlayCanvas(go, SortOrder, 0.5f);
             Instance = go.AddComponent<TutorialDodgeMarks>();
             Instance.Build();
             go.SetActive(false);
@@ -63,7 +57,7 @@ public class TutorialDodgeMarks : MonoBehaviour
         // The tally is read, never pressed.
         group.blocksRaycasts = false;
         font = Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");
-        markSprite = MakeCircleSprite();
+        markSprite = UIHelper.MakeCircleSprite();
 
         GameObject r = new GameObject("DodgeMarks", typeof(RectTransform));
         r.transform.SetParent(transform, false);
@@ -87,27 +81,6 @@ public class TutorialDodgeMarks : MonoBehaviour
         cr.pivot = new Vector2(0.5f, 0f);
         cr.sizeDelta = new Vector2(320f, 34f);
         cr.anchoredPosition = new Vector2(0f, 8f);
-    }
-
-    private static Sprite MakeCircleSprite()
-    {
-        const int n = 64;
-        Texture2D tex = new Texture2D(n, n, TextureFormat.RGBA32, false);
-        tex.wrapMode = TextureWrapMode.Clamp;
-        Color32[] px = new Color32[n * n];
-        float r = n * 0.5f;
-        for (int y = 0; y < n; y++)
-        {
-            for (int x = 0; x < n; x++)
-            {
-                float dx = x + 0.5f - r, dy = y + 0.5f - r;
-                float edge = r - Mathf.Sqrt(dx * dx + dy * dy);
-                px[y * n + x] = new Color32(255, 255, 255, (byte)(Mathf.Clamp01(edge) * 255f));
-            }
-        }
-        tex.SetPixels32(px);
-        tex.Apply();
-        return Sprite.Create(tex, new Rect(0, 0, n, n), new Vector2(0.5f, 0.5f));
     }
 
     /// <summary>Shows <paramref name="total"/> empty marks.</summary>

@@ -51,15 +51,8 @@ public class TutorialGuideOrb : MonoBehaviour
         }
         Instance = this;
 
-        GameObject sphere = UIHelper.CreatePrimitive(PrimitiveType.Sphere);
-        sphere.name = "OrbGlow";
         // The orb is a guide, not a body: no collider to block movement or catch a tap meant for loot.
-        Collider col = sphere.GetComponent<Collider>();
-        if (col != null) Destroy(col);
-        sphere.transform.SetParent(transform, false);
-        sphere.transform.localScale = Vector3.one * OrbScale;
-        MaterialHelper.SetBaseAndEmission(sphere.GetComponent<Renderer>(), OrbColor, OrbGlow);
-        glow = sphere.transform;
+        glow = UIHelper.CreateGlowSphere("OrbGlow", transform, OrbScale, OrbColor, OrbGlow).transform;
     }
 
     private void OnDestroy()

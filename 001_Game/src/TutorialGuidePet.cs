@@ -33,13 +33,7 @@ public class TutorialGuidePet : MonoBehaviour
         if (instance == null)
         {
             GameObject go = new GameObject("TutorialGuidePetCanvas");
-            Canvas canvas = go.AddComponent<Canvas>();
-            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
-            canvas.sortingOrder = SortOrder;
-            CanvasScaler scaler = go.AddComponent<CanvasScaler>();
-            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-            scaler.referenceResolution = new Vector2(1920, 1080);
-            scaler.matchWidthOrHeight = 0.5f;
+            UIHelper.AddOverlayCanvas(go, SortOrder, 0.5f);
             instance = go.AddComponent<TutorialGuidePet>();
             instance.Build();
             go.SetActive(false);
@@ -68,7 +62,7 @@ public class TutorialGuidePet : MonoBehaviour
         root = r.GetComponent<RectTransform>();
         root.sizeDelta = new Vector2(Size, Size);
 
-        Sprite circle = MakeCircleSprite();
+        Sprite circle = UIHelper.MakeCircleSprite();
 
         // The body bobs inside the root, so the root's position is only ever the flight position.
         bodyRect = MakeImage("Body", root, circle, new Color(0.42f, 0.80f, 0.36f), Vector2.zero, new Vector2(Size * 0.78f, Size * 0.78f));
@@ -93,27 +87,6 @@ public class TutorialGuidePet : MonoBehaviour
         rt.sizeDelta = size;
         rt.anchoredPosition = pos;
         return rt;
-    }
-
-    private static Sprite MakeCircleSprite()
-    {
-        const int n = 64;
-        Texture2D tex = new Texture2D(n, n, TextureFormat.RGBA32, false);
-        tex.wrapMode = TextureWrapMode.Clamp;
-        Color32[] px = new Color32[n * n];
-        float r = n * 0.5f;
-        for (int y = 0; y < n; y++)
-        {
-            for (int x = 0; x < n; x++)
-            {
-                float dx = x + 0.5f - r, dy = y + 0.5f - r;
-                float edge = r - Mathf.Sqrt(dx * dx + dy * dy);
-                px[y * n + x] = new Color32(255, 255, 255, (byte)(Mathf.Clamp01(edge) * 255f));
-            }
-        }
-        tex.SetPixels32(px);
-        tex.Apply();
-        return Sprite.Create(tex, new Rect(0, 0, n, n), new Vector2(0.5f, 0.5f));
     }
 
     public void Show()

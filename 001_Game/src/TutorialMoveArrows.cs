@@ -34,13 +34,7 @@ public class TutorialMoveArrows : MonoBehaviour
         if (Instance == null)
         {
             GameObject go = new GameObject("TutorialMoveArrowsCanvas");
-            Canvas canvas = go.AddComponent<Canvas>();
-            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
-            canvas.sortingOrder = SortOrder;
-            CanvasScaler scaler = go.AddComponent<CanvasScaler>();
-            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-            scaler.referenceResolution = new Vector2(1920, 1080);
-            scaler.matchWidthOrHeight = 0.5f;
+            UIHelper.AddOverlayCanvas(go, SortOrder, 0.5f);
             Instance = go.AddComponent<TutorialMoveArrows>();
             Instance.Build();
             go.SetActive(false);
@@ -58,7 +52,7 @@ public class TutorialMoveArrows : MonoBehaviour
 
     private void Build()
     {
-        Sprite sprite = MakeArrowSprite();
+        Sprite sprite = UIHelper.MakeArrowSprite(36, 48, 20, 0.2f, new Vector2(0.5f, 0f));
 
         GameObject a = new GameObject("MoveArrow", typeof(RectTransform), typeof(Image));
         a.transform.SetParent(transform, false);
@@ -87,28 +81,6 @@ public class TutorialMoveArrows : MonoBehaviour
         fill.fillMethod = Image.FillMethod.Vertical;
         fill.fillOrigin = (int)Image.OriginVertical.Bottom;
         fill.fillAmount = 0f;
-    }
-
-    private static Sprite MakeArrowSprite()
-    {
-        const int w = 36, h = 48, head = 20;
-        Texture2D tex = new Texture2D(w, h, TextureFormat.RGBA32, false);
-        tex.wrapMode = TextureWrapMode.Clamp;
-        Color32[] px = new Color32[w * h];
-        for (int y = 0; y < h; y++)
-        {
-            for (int x = 0; x < w; x++)
-            {
-                float cx = Mathf.Abs(x + 0.5f - w * 0.5f);
-                float d;
-                if (y >= h - head) d = (h - (y + 0.5f)) / head * w * 0.5f - cx;   // head
-                else d = w * 0.2f - cx;                                            // shaft
-                px[y * w + x] = new Color32(255, 255, 255, (byte)(Mathf.Clamp01(d + 0.5f) * 255f));
-            }
-        }
-        tex.SetPixels32(px);
-        tex.Apply();
-        return Sprite.Create(tex, new Rect(0, 0, w, h), new Vector2(0.5f, 0f));
     }
 
     /// <summary>Shows an empty arrow pointing <paramref name="d"/>.</summary>

@@ -26,13 +26,7 @@ public class TutorialObjectiveArrow : MonoBehaviour
         if (Instance == null)
         {
             GameObject go = new GameObject("TutorialObjectiveArrowCanvas");
-            Canvas canvas = go.AddComponent<Canvas>();
-            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
-            canvas.sortingOrder = SortOrder;
-            CanvasScaler scaler = go.AddComponent<CanvasScaler>();
-            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-            scaler.referenceResolution = new Vector2(1920, 1080);
-            scaler.matchWidthOrHeight = 0.5f;
+            UIHelper.AddOverlayCanvas(go, SortOrder, 0.5f);
             Instance = go.AddComponent<TutorialObjectiveArrow>();
             Instance.Build();
             go.SetActive(false);
@@ -54,34 +48,10 @@ public class TutorialObjectiveArrow : MonoBehaviour
         arrow.pivot = new Vector2(0.5f, 1f);
         arrow.sizeDelta = new Vector2(ArrowWidth, ArrowLength);
         Image img = go.GetComponent<Image>();
-        img.sprite = MakeArrowSprite();
+        img.sprite = UIHelper.MakeArrowSprite(32, 40, 18, 0.18f, new Vector2(0.5f, 1f));
         img.color = ArrowColor;
         // It only points; a press on the target must reach the target.
         img.raycastTarget = false;
-    }
-
-    // A white arrow pointing up the texture: a shaft under a triangular head. Drawn with the tip at the top,
-    // it is rotated so "up" faces the target.
-    private static Sprite MakeArrowSprite()
-    {
-        const int w = 32, h = 40, head = 18;
-        Texture2D tex = new Texture2D(w, h, TextureFormat.RGBA32, false);
-        tex.wrapMode = TextureWrapMode.Clamp;
-        Color32[] px = new Color32[w * h];
-        for (int y = 0; y < h; y++)
-        {
-            for (int x = 0; x < w; x++)
-            {
-                float cx = Mathf.Abs(x + 0.5f - w * 0.5f);
-                float d;
-                if (y >= h - head) d = (h - (y + 0.5f)) / head * w * 0.5f - cx;   // head
-                else d = w * 0.18f - cx;                                           // shaft
-                px[y * w + x] = new Color32(255, 255, 255, (byte)(Mathf.Clamp01(d + 0.5f) * 255f));
-            }
-        }
-        tex.SetPixels32(px);
-        tex.Apply();
-        return Sprite.Create(tex, new Rect(0, 0, w, h), new Vector2(0.5f, 1f));
     }
 
     public void Hide()

@@ -35,13 +35,7 @@ public class TutorialOverlay : MonoBehaviour
         if (instance == null)
         {
             GameObject go = new GameObject("TutorialOverlayCanvas");
-            Canvas canvas = go.AddComponent<Canvas>();
-            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
-            canvas.sortingOrder = SortOrder;
-            CanvasScaler scaler = go.AddComponent<CanvasScaler>();
-            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-            scaler.referenceResolution = new Vector2(1920, 1080);
-            scaler.matchWidthOrHeight = 0.5f;
+            UIHelper.AddOverlayCanvas(go, SortOrder, 0.5f);
             go.AddComponent<GraphicRaycaster>();
             instance = go.AddComponent<TutorialOverlay>();
             instance.Build();

@@ -34,13 +34,7 @@ public class TutorialSwipeHint : MonoBehaviour
         if (Instance == null)
         {
             GameObject go = new GameObject("TutorialSwipeHintCanvas");
-            Canvas canvas = go.AddComponent<Canvas>();
-            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
-            canvas.sortingOrder = SortOrder;
-            CanvasScaler scaler = go.AddComponent<CanvasScaler>();
-            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-            scaler.referenceResolution = new Vector2(1920, 1080);
-            scaler.matchWidthOrHeight = 0.5f;
+            UIHelper.AddOverlayCanvas(go, SortOrder, 0.5f);
             Instance = go.AddComponent<TutorialSwipeHint>();
             Instance.Build();
             go.SetActive(false);
@@ -55,7 +49,7 @@ public class TutorialSwipeHint : MonoBehaviour
 
     private void Build()
     {
-        Sprite circle = MakeCircleSprite();
+        Sprite circle = UIHelper.MakeCircleSprite();
 
         GameObject s = new GameObject("SwipeHint", typeof(RectTransform));
         s.transform.SetParent(transform, false);
@@ -81,27 +75,6 @@ public class TutorialSwipeHint : MonoBehaviour
         tipImage.sprite = circle;
         // A hint over the play area must never take the touch that steers.
         tipImage.raycastTarget = false;
-    }
-
-    private static Sprite MakeCircleSprite()
-    {
-        const int n = 64;
-        Texture2D tex = new Texture2D(n, n, TextureFormat.RGBA32, false);
-        tex.wrapMode = TextureWrapMode.Clamp;
-        Color32[] px = new Color32[n * n];
-        float r = n * 0.5f;
-        for (int y = 0; y < n; y++)
-        {
-            for (int x = 0; x < n; x++)
-            {
-                float dx = x + 0.5f - r, dy = y + 0.5f - r;
-                float edge = r - Mathf.Sqrt(dx * dx + dy * dy);
-                px[y * n + x] = new Color32(255, 255, 255, (byte)(Mathf.Clamp01(edge) * 255f));
-            }
-        }
-        tex.SetPixels32(px);
-        tex.Apply();
-        return Sprite.Create(tex, new Rect(0, 0, n, n), new Vector2(0.5f, 0.5f));
     }
 
     /// <summary>Loops a drag the given way (a screen direction).</summary>

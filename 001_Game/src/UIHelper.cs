@@ -1,5 +1,7 @@
 using UnityEngine;
 using UnityEngine.Events;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem.UI;
 using UnityEngine.UI;
 
 /// <summary>
@@ -21,6 +23,70 @@ public static class UIHelper
     }
 
     /// <summary>
+    /// A lit sphere under parent with no collider, for the pets and guides that must never block movement or
+    /// catch a shot or tap meant for something else.
+    /// </summary>
+    internal static GameObject CreateGlowSphere(string name, Transform parent, float scale, Color baseColor, Color emission)
+    {
+        GameObject sphere = CreatePrimitive(PrimitiveType.Sphere);
+        sphere.name = name;
+        sphere.transform.SetParent(parent, false);
+        sphere.transform.localScale = Vector3.one * scale;
+        Collider c = sphere.GetComponent<Collider>();
+        if (c != null) Object.Destroy(c);
+        Renderer r = sphere.GetComponent<Renderer>();
+        if (r != null) MaterialHelper.SetBaseAndEmission(r, baseColor, emission);
+        return sphere;
+    }
+
+    /// <summary>A white disc with a one-pixel soft edge, centred.</summary>
+    internal static Sprite MakeCircleSprite()
+    {
+        const int n = 64;
+        Texture2D tex = new Texture2D(n, n, TextureFormat.RGBA32, false);
+        tex.wrapMode = TextureWrapMode.Clamp;
+        Color32[] px = new Color32[n * n];
+        float r = n * 0.5f;
+        for (int y = 0; y < n; y++)
+        {
+            for (int x = 0; x < n; x++)
+            {
+                float dx = x + 0.5f - r, dy = y + 0.5f - r;
+                float edge = r - Mathf.Sqrt(dx * dx + dy * dy);
+                px[y * n + x] = new Color32(255, 255, 255, (byte)(Mathf.Clamp01(edge) * 255f));
+            }
+        }
+        tex.SetPixels32(px);
+        tex.Apply();
+        return Sprite.Create(tex, new Rect(0, 0, n, n), new Vector2(0.5f, 0.5f));
+    }
+
+    /// <summary>
+    /// A white arrow pointing up the texture: a shaft (shaft times the width, each side of the middle) under a
+    /// triangular head head pixels tall. Callers rotate it so "up" faces where it points.
+    /// </summary>
+    internal static Sprite MakeArrowSprite(int w, int h, int head, float shaft, Vector2 pivot)
+    {
+        Texture2D tex = new Texture2D(w, h, TextureFormat.RGBA32, false);
+        tex.wrapMode = TextureWrapMode.Clamp;
+        Color32[] px = new Color32[w * h];
+        for (int y = 0; y < h; y++)
+        {
+            for (int x = 0; x < w; x++)
+            {
+                float cx = Mathf.Abs(x + 0.5f - w * 0.5f);
+                float d;
+                if (y >= h - head) d = (h - (y + 0.5f)) / head * w * 0.5f - cx;   // head
+                else d = w * shaft - cx;                                           // shaft
+                px[y * w + x] = new Color32(255, 255, 255, (byte)(Mathf.Clamp01(d + 0.5f) * 255f));
+            }
+        }
+        tex.SetPixels32(px);
+        tex.Apply();
+        return Sprite.Create(tex, new Rect(0, 0, w, h), pivot);
+    }
+
+    /// <summary>
     /// The HUD canvas the scene holds. It is cached, so a HUD that is hidden later is still found.
     /// </summary>
     public static Canvas FindUICanvas(string requester)
@@ -31,6 +97,44 @@ public static class UIHelper
         if (hudCanvas == null)
             Debug.LogWarning($"[UIHelper] {requester}: no '{HudCanvasName}' canvas in the scene");
         return hudCanvas;
+    }
+
+    /// <summary>
+    /// Makes go a screen-space overlay canvas scaled from the 1920x1080 reference. Callers that take clicks
+    /// add their own GraphicRaycaster.
+    /// </summary>
+    internal static Canvas AddOverlayCanvas(GameObject go, int sortingOrder, float matchWidthOrHeight)
+    {
+        Canvas canvas = go.AddComponent<Canvas>();
+        canvas.renderMode = RenderMode.ScreenSpaceOverlay;
+        canvas.sortingOrder = sortingOrder;
+        CanvasScaler scaler = go.AddComponent<CanvasScaler>();
+        scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
+        scaler.referenceResolution = new Vector2(1920, 1080);
+        scaler.matchWidthOrHeight = matchWidthOrHeight;
+        return canvas;
+    }
+
+    /// <summary>
+    /// Clicks need an EventSystem; one is made only when the scene has none, as a second would fight over input.
+    /// </summary>
+    internal static void EnsureEventSystem()
+    {
+        if (Object.FindFirstObjectByType<EventSystem>() == null)
+        {
+            GameObject esGo = new GameObject("EventSystem");
+            esGo.AddComponent<EventSystem>();
+            esGo.AddComponent<InputSystemUIInputModule>();
+        }
+    }
+
+    /// <summary>Stretches rt over the whole of its parent.</summary>
+    internal static void StretchFull(RectTransform rt)
+    {
+        rt.anchorMin = Vector2.zero;
+        rt.anchorMax = Vector2.one;
+        rt.offsetMin = Vector2.zero;
+        rt.offsetMax = Vector2.zero;
     }
 
     public static void SetLayerRecursive(GameObject go, int layer)
@@ -95,11 +199,12 @@ public static class UIHelper
         return slider;
     }
 
-    private static RectTransform MakeRect(string name, Transform parent, Vector2 anchorMin, Vector2 anchorMax)
+    /// <summary>An empty rect filling the anchor box inside parent.</summary>
+    internal static RectTransform MakeRect(string name, Transform parent, Vector2 anchorMin, Vector2 anchorMax)
     {
-        GameObject go = new GameObject(name);
+        GameObject go = new GameObject(name, typeof(RectTransform));
         go.transform.SetParent(parent, false);
-        RectTransform rt = go.AddComponent<RectTransform>();
+        RectTransform rt = go.GetComponent<RectTransform>();
         rt.anchorMin = anchorMin;
         rt.anchorMax = anchorMax;
         rt.offsetMin = Vector2.zero;
@@ -107,7 +212,8 @@ public static class UIHelper
         return rt;
     }
 
-    private static Image MakeImage(string name, Transform parent, Vector2 anchorMin, Vector2 anchorMax, Color color)
+    /// <summary>An image filling the anchor box inside parent.</summary>
+    internal static Image MakeImage(string name, Transform parent, Vector2 anchorMin, Vector2 anchorMax, Color color)
     {
         RectTransform rt = MakeRect(name, parent, anchorMin, anchorMax);
         Image img = rt.gameObject.AddComponent<Image>();
