@@ -148,6 +148,8 @@ public static class Program
         World<TreeHealth>("tree");
         World<BaseEnemyAI>("enemy");
         World<WaveSpawnPortal>("portal");
+        World<DestructibleObject>("crate");
+        World<TrainingChest>("chest");
         World<XPOrb>("xp orb");
         World<MonsterCore>("core");
         World<PotionPickup>("potion");
