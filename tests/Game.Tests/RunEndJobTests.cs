@@ -156,6 +156,71 @@ public class RunEndJobTests
         }
     }
 
+    // J23: a fresh player trains on the chest for cards, its attacks kill wave 1, the cores they drop merge on the
+    // ground with the XP orbs (DropCombiner) and are picked up into the run's cores.
+    [Fact]
+    public void KillsDropCoresThatMergeOnTheGroundAndAreCollected()
+    {
+        using var world = new World();
+        world.FreshRun();
+        bool merged = false;
+        Defend(world, () =>
+        {
+            merged |= MonsterCore.ActiveCoins.Any(c => c != null && c.isActiveAndEnabled && c.GetConcentrationLevel() > 0)
+                || XPOrb.ActiveOrbs.Any(o => o != null && o.isActiveAndEnabled && o.MergeCount > 0);
+            return merged && GameManager.Instance.GetEnemiesKilled() >= 3;
+        }, 300f);
+        Defend(world, () => ResourceManager.Instance.CurrentCores > 0 && !MonsterCore.ActiveCoins.Any(c => c != null && c.isActiveAndEnabled), 60f, gather: true);
+        int cores = ResourceManager.Instance.CurrentCores;
+        Assert.True(world.Shows(cores + " CORES"));
+        Assert.True(cores >= GameManager.Instance.GetEnemiesKilled() * GameBalanceConfig.Instance.coreDropMin);
+    }
+
+    // J24: a level-up card takes the Surge Stone perk (runs from the boss checkpoint are replayed until one is
+    // offered); holding attack then charges the omni burst and the release fires every equipped slot at once.
+    [Fact]
+    public void SurgeStoneCardEnablesTheOmniBurstThatFiresEverySlot()
+    {
+        using var world = new World();
+        world.ToHub();
+        for (int attempt = 0; attempt < 25 && PerkManager.Instance.GetStacks(PerkType.SurgeStone) == 0; attempt++)
+        {
+            GameManager.Instance.StartRun(10, false, true);
+            world.Until(() => world.Button("AUTO PICK") != null, 10f, "a level-up");
+            while (world.Button("AUTO PICK") != null)
+            {
+                var surge = UiQuery.VisibleTexts().FirstOrDefault(t => t.text == "Surge Stone");
+                Transform card = surge != null ? surge.transform : null;
+                while (card != null && !card.name.StartsWith("Card_")) card = card.parent;
+                // AUTO PICK would stay on for the session, so each card is taken by its key.
+                world.Hold(card != null ? Key.Digit1 + int.Parse(card.name.Substring(5)) : Key.Digit1, 2f);
+                world.Seconds(0.3f);
+            }
+        }
+        Assert.True(PerkManager.Instance.GetStacks(PerkType.SurgeStone) > 0, "a Surge Stone card was taken");
+        world.Until(() => !PauseManager.Instance.IsPaused, 5f, "the run");
+
+        var slots = AttackSlotManager.Instance;
+        var equipped = Enumerable.Range(0, slots.GetActiveAttackSlots()).Select(slots.GetAttackInSlot).Where(a => a != null).ToList();
+        Assert.True(equipped.Count >= 2, "the cards equipped attacks beside the punch");
+        var fired = new System.Collections.Generic.HashSet<BaseAttack>();
+        foreach (var attack in equipped) attack.OnAttackFired += a => fired.Add(a);
+
+        var omni = GameBalanceConfig.Instance;
+        InputState.Press(Key.Space);
+        world.Seconds(omni.omniMinHold + 0.1f);
+        Assert.True(BaseAttack.OmniCharging, "holding attack charges");
+        world.Seconds(omni.omniChargeTime);
+        fired.Clear();
+        InputState.Release(Key.Space);
+        world.Seconds(2f / 60f);
+        Assert.False(BaseAttack.OmniCharging);
+        Assert.Equal(equipped.Count, fired.Count);
+        Assert.Equal(omni.omniMaxMultiplier, BaseEnemyAI.OmniDamageMultiplier);
+        world.Seconds(omni.omniWindowSeconds + 0.2f);
+        Assert.Equal(1f, BaseEnemyAI.OmniDamageMultiplier);
+    }
+
     // ---- the player's hands ----
 
     static readonly Key[] moveKeys = { Key.W, Key.A, Key.S, Key.D };
@@ -182,6 +247,45 @@ public class RunEndJobTests
             return d.magnitude < 0.4f;
         }, 20f, "walk");
         Steer(Vector3.zero);
+    }
+
+    // A careful fresh player: punches the training chest for XP, takes each card with AUTO PICK, steps back from
+    // any enemy close enough to bite and lets the attacks fire; with gather, walks over the loot when it is safe.
+    static void Defend(World world, Func<bool> done, float maxSeconds, bool gather = false)
+    {
+        var chest = UnityEngine.Object.FindFirstObjectByType<TrainingChest>().transform;
+        float end = Time.unscaledTime + maxSeconds;
+        while (!done() && Time.unscaledTime < end && PlayerHealth.Local.IsAlive())
+        {
+            if (world.Button("AUTO PICK") != null) { world.Click("AUTO PICK"); continue; }
+            var me = PlayerController3D.Instance.transform.position;
+            var enemy = BaseEnemyAI.ActiveEnemies.Where(e => e != null && e.IsAlive() && !(e is WaveSpawnPortal))
+                .OrderBy(e => Vector3.Distance(e.transform.position, me)).FirstOrDefault();
+            float enemyDistance = enemy != null ? Vector3.Distance(enemy.transform.position, me) : float.MaxValue;
+            var loot = MonsterCore.ActiveCoins.Where(c => c != null && c.isActiveAndEnabled)
+                .OrderBy(c => Vector3.Distance(c.transform.position, me)).FirstOrDefault();
+            if (enemyDistance < 2.8f)
+            {
+                Steer(me - enemy.transform.position);
+                world.Seconds(0.05f);
+                continue;
+            }
+            var spot = gather && loot != null && enemyDistance > 8f ? loot.transform.position : chest.position + new Vector3(0f, 0f, 1.2f);
+            var d = spot - me;
+            d.y = 0f;
+            Steer(d);
+            if (d.magnitude < 1.3f)
+            {
+                InputState.Press(Key.Space);
+                world.Seconds(1f / 60f);
+                InputState.Release(Key.Space);
+                Steer(Vector3.zero);
+                world.Seconds(0.1f);
+            }
+            else world.Seconds(0.05f);
+        }
+        Steer(Vector3.zero);
+        Assert.True(done(), $"defending reached its goal: kills={GameManager.Instance.GetEnemiesKilled()} alive={PlayerHealth.Local.IsAlive()} t={Time.unscaledTime} lv={PlayerStats.Instance.runLevel} cores={ResourceManager.Instance.CurrentCores} ground={string.Join(",", MonsterCore.ActiveCoins.Where(c => c != null && c.isActiveAndEnabled).Select(c => c.GetCoreValue() + "/" + c.GetConcentrationLevel()))} attacks={string.Join(",", UnityEngine.Object.FindObjectsByType<BaseAttack>(FindObjectsSortMode.None).Select(a => a.GetType().Name))}");
     }
 
     // Walks to a spot and punches from it (Space) until done.
