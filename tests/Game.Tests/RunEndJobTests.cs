@@ -221,6 +221,36 @@ public class RunEndJobTests
         Assert.Equal(1f, BaseEnemyAI.OmniDamageMultiplier);
     }
 
+    // J25: an owned Orby (a store purchase, restored at one kill short of level 2 as the sign-in sync restores
+    // it) is equipped on the pets screen, spawns with the player, shoots wave 1 and levels up with a popup.
+    [Fact]
+    public void EquippedOrbySpawnsWithThePlayerFightsAndLevelsUpWithAPopup()
+    {
+        using var world = new World();
+        world.ToHub();
+        var pets = PetSystem.Instance;
+        InventoryManager.Instance.AddToInventory(ShopItemType.Orby, 1);
+        pets.RestoreFromServer("orby", 1, pets.GetXPRequiredForNextLevel(ShopItemType.Orby) - 1);
+        world.Click("LOADOUT");
+        world.Click("PETS");
+        world.Click("EQUIP");
+        Assert.True(pets.IsOrbyEquipped);
+        Assert.True(world.Shows("Lv 1 · EQUIPPED"));
+        world.Click("BACK");
+        world.Click("BACK");
+        world.Click("FRESH RUN");
+        world.Until(() => pets.IsOrbyAlive, 10f, "Orby beside the player");
+        var orby = UnityEngine.Object.FindFirstObjectByType<OrbyAI>().transform;
+        Assert.True(Vector3.Distance(orby.position, PlayerController3D.Instance.transform.position) < 4f);
+        world.Until(() => world.Shows("Orby reached Level 2!"), 90f, "Orby's level-up");
+        Assert.True(GameManager.Instance.GetEnemiesKilled() > 0);
+        Assert.True(PauseManager.Instance.IsPaused);
+        Assert.Equal(2, pets.OrbyLevel);
+        world.Click("ACCEPT");
+        Assert.False(world.Shows("Orby reached Level 2!"));
+        Assert.False(PauseManager.Instance.IsPaused);
+    }
+
     // ---- the player's hands ----
 
     static readonly Key[] moveKeys = { Key.W, Key.A, Key.S, Key.D };
