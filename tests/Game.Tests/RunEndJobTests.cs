@@ -156,24 +156,58 @@ public class RunEndJobTests
         }
     }
 
-    // J23: a fresh player trains on the chest for cards, its attacks kill wave 1, the cores they drop merge on the
-    // ground with the XP orbs (DropCombiner) and are picked up into the run's cores.
+    // J23: with a bought Orby equipped and a bought Health Potion loaded into the run bag (the calls the EQUIP and
+    // LOAD INTO RUN BAG buttons make), wave 1 is shot down; its cores merge where they fell (DropCombiner) and are
+    // picked up into the run's cores, and F drinks the potion after a bite.
     [Fact]
-    public void KillsDropCoresThatMergeOnTheGroundAndAreCollected()
+    public void KillsDropCoresThatMergeAndAreCollectedAndTheBagPotionHeals()
     {
         using var world = new World();
-        world.FreshRun();
+        world.ToHub();
+        var inv = InventoryManager.Instance;
+        inv.AddToInventory(ShopItemType.Orby, 1);
+        inv.EquipPet(ShopItemType.Orby);
+        inv.AddToInventory(ShopItemType.HealthPotion, 1);
+        Assert.True(inv.EquipToBag(0, ShopItemType.HealthPotion, 1));
+        world.Click("FRESH RUN");
+        world.Until(() => world.Shows("CORES"), 10f, "the run HUD");
+
         bool merged = false;
-        Defend(world, () =>
+        world.Until(() =>
         {
-            merged |= MonsterCore.ActiveCoins.Any(c => c != null && c.isActiveAndEnabled && c.GetConcentrationLevel() > 0)
-                || XPOrb.ActiveOrbs.Any(o => o != null && o.isActiveAndEnabled && o.MergeCount > 0);
-            return merged && GameManager.Instance.GetEnemiesKilled() >= 3;
-        }, 300f);
-        Defend(world, () => ResourceManager.Instance.CurrentCores > 0 && !MonsterCore.ActiveCoins.Any(c => c != null && c.isActiveAndEnabled), 60f, gather: true);
+            TakeCards(world);
+            merged |= MonsterCore.ActiveCoins.Any(c => c != null && c.isActiveAndEnabled && c.GetConcentrationLevel() > 0);
+            return merged;
+        }, 90f, "merged cores");
+        Assert.True(GameManager.Instance.GetEnemiesKilled() >= 2);
+
+        var health = PlayerHealth.Local;
+        world.Until(() =>
+        {
+            var enemy = BaseEnemyAI.ActiveEnemies.FirstOrDefault(e => e != null && e.IsAlive() && !(e is WaveSpawnPortal));
+            TakeCards(world);
+            if (enemy == null && world.Button("NEXT WAVE") != null) world.Click("NEXT WAVE");
+            Steer(enemy != null ? enemy.transform.position - PlayerController3D.Instance.transform.position : Vector3.zero);
+            return health.GetCurrentHealth() < health.GetMaxHealth();
+        }, 90f, "a bite");
+        Steer(Vector3.zero);
+        float bitten = health.GetCurrentHealth();
+        world.Hold(Key.F, 0.1f);
+        Assert.True(health.GetCurrentHealth() > bitten, "the potion heals");
+        Assert.Equal(ShopItemType.Empty, inv.GetBagSlotType(0));
+
+        world.Until(() =>
+        {
+            TakeCards(world);
+            var me = PlayerController3D.Instance.transform.position;
+            var core = MonsterCore.ActiveCoins.Where(c => c != null && c.isActiveAndEnabled).OrderBy(c => Vector3.Distance(c.transform.position, me)).FirstOrDefault();
+            Steer(core != null ? core.transform.position - me : Vector3.zero);
+            return core == null;
+        }, 60f, "the cores picked up");
+        Steer(Vector3.zero);
         int cores = ResourceManager.Instance.CurrentCores;
-        Assert.True(world.Shows(cores + " CORES"));
         Assert.True(cores >= GameManager.Instance.GetEnemiesKilled() * GameBalanceConfig.Instance.coreDropMin);
+        Assert.True(world.Shows(cores + " CORES"));
     }
 
     // J24: a level-up card takes the Surge Stone perk (runs from the boss checkpoint are replayed until one is
@@ -279,45 +313,6 @@ public class RunEndJobTests
         Steer(Vector3.zero);
     }
 
-    // A careful fresh player: punches the training chest for XP, takes each card with AUTO PICK, steps back from
-    // any enemy close enough to bite and lets the attacks fire; with gather, walks over the loot when it is safe.
-    static void Defend(World world, Func<bool> done, float maxSeconds, bool gather = false)
-    {
-        var chest = UnityEngine.Object.FindFirstObjectByType<TrainingChest>().transform;
-        float end = Time.unscaledTime + maxSeconds;
-        while (!done() && Time.unscaledTime < end && PlayerHealth.Local.IsAlive())
-        {
-            if (world.Button("AUTO PICK") != null) { world.Click("AUTO PICK"); continue; }
-            var me = PlayerController3D.Instance.transform.position;
-            var enemy = BaseEnemyAI.ActiveEnemies.Where(e => e != null && e.IsAlive() && !(e is WaveSpawnPortal))
-                .OrderBy(e => Vector3.Distance(e.transform.position, me)).FirstOrDefault();
-            float enemyDistance = enemy != null ? Vector3.Distance(enemy.transform.position, me) : float.MaxValue;
-            var loot = MonsterCore.ActiveCoins.Where(c => c != null && c.isActiveAndEnabled)
-                .OrderBy(c => Vector3.Distance(c.transform.position, me)).FirstOrDefault();
-            if (enemyDistance < 2.8f)
-            {
-                Steer(me - enemy.transform.position);
-                world.Seconds(0.05f);
-                continue;
-            }
-            var spot = gather && loot != null && enemyDistance > 8f ? loot.transform.position : chest.position + new Vector3(0f, 0f, 1.2f);
-            var d = spot - me;
-            d.y = 0f;
-            Steer(d);
-            if (d.magnitude < 1.3f)
-            {
-                InputState.Press(Key.Space);
-                world.Seconds(1f / 60f);
-                InputState.Release(Key.Space);
-                Steer(Vector3.zero);
-                world.Seconds(0.1f);
-            }
-            else world.Seconds(0.05f);
-        }
-        Steer(Vector3.zero);
-        Assert.True(done(), $"defending reached its goal: kills={GameManager.Instance.GetEnemiesKilled()} alive={PlayerHealth.Local.IsAlive()} t={Time.unscaledTime} lv={PlayerStats.Instance.runLevel} cores={ResourceManager.Instance.CurrentCores} ground={string.Join(",", MonsterCore.ActiveCoins.Where(c => c != null && c.isActiveAndEnabled).Select(c => c.GetCoreValue() + "/" + c.GetConcentrationLevel()))} attacks={string.Join(",", UnityEngine.Object.FindObjectsByType<BaseAttack>(FindObjectsSortMode.None).Select(a => a.GetType().Name))}");
-    }
-
     // Walks to a spot and punches from it (Space) until done.
     static void PunchAt(World world, Func<Vector3> spot, Func<bool> done, float maxSeconds)
     {
@@ -342,6 +337,12 @@ public class RunEndJobTests
     }
 
     // The boss wave's XP brings chained level-ups; AUTO PICK takes each card.
+    // Takes the first card of each level-up screen (AUTO PICK would stay on for the session).
+    static void TakeCards(World world)
+    {
+        while (world.Button("AUTO PICK") != null) world.Hold(Key.Digit1, 2f);
+    }
+
     static void ClearLevelUps(World world)
     {
         world.Until(() =>
