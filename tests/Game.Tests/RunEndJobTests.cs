@@ -78,9 +78,11 @@ public class RunEndJobTests
         Assert.True(world.Shows("YOU FELL"));
     }
 
-    // CONTINUE's boss prompt SKIP starts the run at the boss wave as cleared, so both portals open.
+    // J28 and J30: CONTINUE's boss prompt SKIP starts the run at the boss wave as cleared, so both portals open;
+    // holding the EXTRACT portal saves the checkpoint and ends the run with full credit, the run's end writes its
+    // save, and the snapshot taken at the wave start is parked by the next build before its wipe.
     [Fact]
-    public void BossWaveExtractPortalSavesTheCheckpointAndEndsTheRunWithFullCredit()
+    public void BossWaveExtractSavesTheCheckpointAndTheRunAndAnUpdateParksTheSnapshot()
     {
         using var world = new World();
         world.ToHub();
@@ -96,30 +98,33 @@ public class RunEndJobTests
         Assert.True(result.wasExtraction);
         Assert.Equal(result.newLevelsReached, result.levelsCredited);
         Assert.False(RunLedger.HasPending);
-    }
-
-    // J30: the run's end writes its save, and a snapshot taken at a wave start is parked by the next build.
-    [Fact]
-    public void RunEndSavesStateAndAnUpdateParksTheRunSnapshot()
-    {
-        using var world = new World();
-        world.ToHub();
-        GameManager.Instance.StartRun(10, false, true);
-        ClearLevelUps(world);
-        WalkTo(world, TreeHealth.Instance.transform.position + BossPortal.ExtractOffsetFromTree);
-        world.Until(() => world.Shows("EXTRACTED"), 8f, "extraction");
         Assert.Contains("\"wave_reached\":10", PlayerPrefs.GetString("EdgeSaveState", ""));
         Assert.Contains("\"wave\":10", PlayerPrefs.GetString("EdgeRunSnapshot", ""));
 
-        // An older build's data folder: the next boot parks the snapshot before its wipe.
+        // The data folder as an older build left it.
         PlayerPrefs.SetString("edge_local_data_version", "0.9.0");
         PlayerPrefs.Save();
         Engine.Reset();
         world.Boot();
         string parked = Path.Combine(world.DataDir, "parked_run_snapshot.json");
-        Assert.True(File.Exists(parked));
         Assert.Contains("\"wave\":10", File.ReadAllText(parked));
         Assert.Equal("", PlayerPrefs.GetString("EdgeSaveState", ""));
+    }
+
+    // J28: holding the CONTINUE portal saves the checkpoint too and the run goes on to wave 11.
+    [Fact]
+    public void BossWaveContinuePortalSavesTheCheckpointAndTheWavesGoOn()
+    {
+        using var world = new World();
+        world.ToHub();
+        GameManager.Instance.StartRun(10, false, true);
+        ClearLevelUps(world);
+        WalkTo(world, TreeHealth.Instance.transform.position + BossPortal.ContinueOffsetFromTree);
+        world.Until(() => !BossPortal.Instance.IsActive(), 8f, "the continue portal");
+        Assert.Equal(10, MetaProgression.Instance.highestCheckpointWave);
+        Assert.False(world.Shows("EXTRACTED"));
+        world.Click("NEXT WAVE");
+        world.Until(() => WaveManager.Instance.CurrentWave == 11 && world.Shows("WAVE 11"), 10f, "wave 11");
     }
 
     // J28 offline: signed in, the server gone at extraction: the submission stays parked on disk, survives a
@@ -336,13 +341,13 @@ public class RunEndJobTests
         Assert.True(done(), "punching reached its goal");
     }
 
-    // The boss wave's XP brings chained level-ups; AUTO PICK takes each card.
     // Takes the first card of each level-up screen (AUTO PICK would stay on for the session).
     static void TakeCards(World world)
     {
         while (world.Button("AUTO PICK") != null) world.Hold(Key.Digit1, 2f);
     }
 
+    // The boss wave's XP brings chained level-ups; AUTO PICK takes each card until the portals wait.
     static void ClearLevelUps(World world)
     {
         world.Until(() =>
