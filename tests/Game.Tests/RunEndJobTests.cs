@@ -60,7 +60,9 @@ public class RunEndJobTests
         world.Hold(Key.Digit1, 2f);
         world.Until(() =>
         {
+            TakeCards(world);
             var enemy = BaseEnemyAI.ActiveEnemies.FirstOrDefault(e => e != null && e.IsAlive() && !(e is WaveSpawnPortal));
+            if (enemy == null && world.Button("NEXT WAVE") != null) world.Click("NEXT WAVE");
             Steer(enemy != null ? enemy.transform.position - PlayerController3D.Instance.transform.position : Vector3.zero);
             return world.Shows("YOU HAVE FALLEN");
         }, 120f, "the results screen");
