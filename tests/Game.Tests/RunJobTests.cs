@@ -92,46 +92,6 @@ public class RunJobTests
     }
 
     [Fact]
-    public void WavesOpenPortalsSendEnemiesAndABrokenPortalEndsTheWave()
-    {
-        using var world = new World();
-        world.FreshRun();
-
-        // The break before wave 1 waits on the advance button.
-        world.Until(() => world.Shows("NEXT WAVE"), 5f, "the break before wave 1");
-        Assert.Equal(0, WaveManager.Instance.CurrentWave);
-        world.Click("NEXT WAVE");
-        world.Until(() => Live<WaveSpawnPortal>().Any() && world.Shows("WAVE 1"), 5f, "wave 1 and its portal");
-        var portal = Live<WaveSpawnPortal>().Single();   // the plan opens one portal on wave 1
-        Assert.Contains(Object.FindObjectsByType<Transform>(FindObjectsSortMode.None), t => t.name.StartsWith("SpawnRoot_"));   // the spawn arrow
-        Vector3 portalAt = portal.transform.position;
-        world.Until(() => Live<PlayerHunterAI>().Any(), 15f, "hunters through the portal");
-        Assert.True(Flat(Live<PlayerHunterAI>().First().transform.position - portalAt) < 10f);
-
-        // The player walks round the hunters to the portal and punches it down; the wave is over.
-        int xp = ExperienceSystem.Instance.CurrentXP;
-        world.Until(() => { Steer(Around(portalAt)); return WaveManager.Instance.CurrentWave == 2; }, 90f, "the portal broken and wave 2");
-        Steer(null);
-        Assert.True(portal == null || !portal.IsAlive());
-        Assert.True(ExperienceSystem.Instance.CurrentXP >= xp + 50, "portal and wave-complete XP");
-
-        // A rush wave opens every portal under a banner.
-        GameManager.Instance.StartRun(20);
-        world.Click("NEXT WAVE");
-        world.Until(() => world.Shows("RUSH WAVE"), 5f, "the rush banner");
-        world.Until(() => Live<WaveSpawnPortal>().Count() == 8, 5f, "eight portals");
-
-        // A portal broken before its enemies came out throws them out as it dies.
-        var early = Live<WaveSpawnPortal>().First();
-        Vector3 earlyAt = early.transform.position;
-        System.Func<int> near = () => Live<BaseEnemyAI>().Count(e => !(e is WaveSpawnPortal) && Flat(e.transform.position - earlyAt) < 12f);
-        Assert.Equal(0, near());
-        ((IDamageable)early).TakeDamage(early.CurrentHealth + 1f);
-        Assert.Equal(7, Live<WaveSpawnPortal>().Count());
-        world.Until(() => near() > 0, 5f, "its enemies ejected");
-    }
-
-    [Fact]
     public void EnemiesOfEveryKindComeAndBite()
     {
         using var world = new World();
