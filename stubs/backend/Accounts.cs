@@ -241,7 +241,7 @@ namespace Backend
         public static readonly ContractDef[] Board =
         {
             new ContractDef("slime_culling_tutorial", "Slime Culling", "SlimeContract", 1, "g", "kill_count", "slime",
-                5, "mc", 0, 250, 0f, 1, false, true, "Five slimes are creeping on the grove. Cull them, and the Guild pays in cores."),
+                5, "mc", 0, 25000, 0f, 1, false, true, "Five slimes are creeping on the grove. Cull them, and the Guild pays in cores."),
             new ContractDef("slime_sample_run", "Slime Samples", "SlimeContract", 1, "g", "sample", "slime_sample",
                 5, "cc", Dust / 2, 3 * Dust, 0.25f, 10, false, false, "The alchemists want fresh slime gel, five jars of it."),
             new ContractDef("splitter_cull", "Splitter Cull", "SplitterContract", 2, "g", "kill_count", "splitter",

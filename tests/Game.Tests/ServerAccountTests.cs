@@ -17,7 +17,7 @@ public class ServerAccountTests
 {
     // Another device with the same wallet: the desktop wallet's key in the world's data folder signs a fresh
     // login message, which auth-verify turns into a token (and so supersedes any older session of the wallet).
-    sealed class Device
+    internal sealed class Device
     {
         readonly Server server;
         readonly string token;
@@ -47,7 +47,7 @@ public class ServerAccountTests
     }
 
     // The account as the server keeps it, read by a fresh sign-in (which ends the game's session: read it last).
-    static JsonElement Account(Server server) => new Device(server).Call("get-progression");
+    internal static JsonElement Account(Server server) => new Device(server).Call("get-progression");
 
     static int Count(JsonElement account, string item) => account.GetProperty("inventory").EnumerateArray()
         .Where(r => r.GetProperty("item").GetString() == item && r.GetProperty("location").GetString() == "hub")

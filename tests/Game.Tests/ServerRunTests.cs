@@ -191,6 +191,6 @@ public class ServerRunTests
         long mc = MetaProgression.Instance.permanentCores;
         world.Click("TURN IN");
         world.Until(() => world.Shows("ACTIVE CONTRACTS   0/5"), 20f, "the turn-in");
-        Assert.Equal(mc + 250, MetaProgression.Instance.permanentCores);
+        Assert.Equal(mc + 25000, MetaProgression.Instance.permanentCores);
     }
 }

@@ -189,7 +189,7 @@ public class TutorialJobTests
     }
 
     [Fact]
-    public void TheTourPlaysTheTutorialRunThroughToTheExtract()
+    public void TheTourPlaysTheTutorialRunToTheExtractAndTheTownBeatsToItsEnd()
     {
         using var server = new Server();
         using var world = new World();
@@ -253,5 +253,18 @@ public class TutorialJobTests
         world.Until(() => world.Shows("EXTRACTED"), 10f, "the extract");
         Assert.False(TutorialRunController.IsActive);
         world.Until(() => Step == "act3_home_a", 10f, "the tour back at the results");
+
+        // Acts 3 and 4 in town (the cull paid, a stat point, the free potion into the bag, the proving quest), then
+        // the tour's end, which the server records. Some beats pass at once when already done, so confirm to the end.
+        ConfirmTo(world, "act3_home");
+        world.Hold(Key.Enter, 2.5f);
+        ConfirmTo(world, "", 200);
+        Assert.True(TutorialState.IsComplete);
+        Assert.False(QuestSystem.Instance.ProvingNotAccepted);
+        Assert.Equal(ShopItemType.HealthPotion, InventoryManager.Instance.GetBagSlotType(0));
+        world.Seconds(1f);
+        var account = ServerAccountTests.Account(server);
+        Assert.True(account.GetProperty("tutorial_done").GetBoolean());
+        Assert.True(account.GetProperty("total_mc_balance").GetInt64() > 5000 + 25000, "the cull's pay");
     }
 }
