@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
 
-// Guild and run jobs against the server stand-in: J11 quests, J12 history and bank, J17 run seed, J27 forfeit on
+// Guild and run jobs against the server stand-in: J11 quests and the G license sign-up, J12 history and bank, J17 run seed, J27 forfeit on
 // death, J28 boss-wave extraction and its parked retry, J30 parked run snapshot.
 [Collection("Engine")]
 public class ServerRunTests
@@ -192,5 +192,30 @@ public class ServerRunTests
         world.Click("TURN IN");
         world.Until(() => world.Shows("ACTIVE CONTRACTS   0/5"), 20f, "the turn-in");
         Assert.Equal(mc + 25000, MetaProgression.Instance.permanentCores);
+    }
+
+    [Fact]
+    public void AProvingRunOnRecordOpensTheSignUpThatClaimsTheGLicense()
+    {
+        using var server = new Server();
+        using var world = new World(boot: false);
+        // An earlier session of this wallet submitted a run that cleared the proving trials the server counts:
+        // level 10, two bosses, a card upgraded.
+        var device = new ServerAccountTests.Device(server);
+        device.Call("run-start", "{\"run_id\":\"proving\"}");
+        device.Call("submit-extract", "{\"run_id\":\"proving\",\"extracted\":true,\"alive\":true,\"wave_reached\":10,"
+            + "\"run_level\":10,\"cards_upgraded\":1,\"kills\":[{\"type\":\"Boss\"},{\"type\":\"Boss\"}]}");
+        world.Boot();
+        SignIn(world);
+        world.Click("SKIP FOR NOW");
+        OpenQuests(world);
+        world.Until(() => world.Shows("Proving Quest cleared"), 10f, "the cleared proving quest");
+        world.Click("SIGN UP AS ADVENTURER");
+        world.Until(() => world.Shows("Welcome, Adventurer"), 20f, "the sign-up");
+        Assert.True(QuestSystem.Instance.HasGLicense);
+        world.Until(() => world.Shows("Slime Samples"), 20f, "the quest board");
+        Assert.False(world.Shows("REQUIRES G LICENSE"));
+        var account = ServerAccountTests.Account(server);
+        Assert.True(account.GetProperty("has_g_license").GetBoolean());
     }
 }
