@@ -187,6 +187,7 @@ public class RunEndJobTests
             return merged;
         }, 90f, "merged cores");
         Assert.True(GameManager.Instance.GetEnemiesKilled() >= 2);
+        Assert.Empty(UnityEngine.Object.FindObjectsByType<EnemySamplePickup>(FindObjectsSortMode.None));   // no sample contract taken
 
         var health = PlayerHealth.Local;
         world.Until(() =>

@@ -5,7 +5,7 @@ using UnityEngine.InputSystem;
 using Xunit;
 
 // Guild and run jobs against the server stand-in: J11 quests and the G license sign-up, J12 history and bank, J17 run seed, J27 forfeit on
-// death, J28 boss-wave extraction and its parked retry, J30 parked run snapshot.
+// death, J23 quest samples, J28 boss-wave extraction and its parked retry, J30 parked run snapshot.
 [Collection("Engine")]
 public class ServerRunTests
 {
@@ -137,6 +137,17 @@ public class ServerRunTests
     // J11 and J27: the tour opens the quest board to a new player; a contract above the player's rank is refused, an MC
     // contract is taken and abandoned (double click), taken again with the tutorial cull, and after a run lost to
     // death the server has forfeited it while the cull stands complete, to be turned in.
+    // An earlier session of this wallet (the world's data folder holds its key) submitted a run that cleared the
+    // proving trials the server counts: level 10, two bosses, a card upgraded.
+    static ServerAccountTests.Device ProvingRunOnRecord(Server server)
+    {
+        var device = new ServerAccountTests.Device(server);
+        device.Call("run-start", "{\"run_id\":\"proving\"}");
+        device.Call("submit-extract", "{\"run_id\":\"proving\",\"extracted\":true,\"alive\":true,\"wave_reached\":10,"
+            + "\"run_level\":10,\"cards_upgraded\":1,\"kills\":[{\"type\":\"Boss\"},{\"type\":\"Boss\"}]}");
+        return device;
+    }
+
     [Fact]
     public void GuildQuestsAreTakenAbandonedForfeitedOnDeathAndTurnedIn()
     {
@@ -199,12 +210,7 @@ public class ServerRunTests
     {
         using var server = new Server();
         using var world = new World(boot: false);
-        // An earlier session of this wallet submitted a run that cleared the proving trials the server counts:
-        // level 10, two bosses, a card upgraded.
-        var device = new ServerAccountTests.Device(server);
-        device.Call("run-start", "{\"run_id\":\"proving\"}");
-        device.Call("submit-extract", "{\"run_id\":\"proving\",\"extracted\":true,\"alive\":true,\"wave_reached\":10,"
-            + "\"run_level\":10,\"cards_upgraded\":1,\"kills\":[{\"type\":\"Boss\"},{\"type\":\"Boss\"}]}");
+        ProvingRunOnRecord(server);
         world.Boot();
         SignIn(world);
         world.Click("SKIP FOR NOW");
@@ -217,5 +223,40 @@ public class ServerRunTests
         Assert.False(world.Shows("REQUIRES G LICENSE"));
         var account = ServerAccountTests.Account(server);
         Assert.True(account.GetProperty("has_g_license").GetBoolean());
+    }
+
+    // J23: with a sample contract taken, slimes drop its samples, and the ones picked up count toward it.
+    [Fact]
+    public void ASampleContractMakesSlimesDropSamplesThatCount()
+    {
+        using var server = new Server();
+        using var world = new World(boot: false);
+        ProvingRunOnRecord(server).Call("claim-g-license");
+        world.Boot();
+        SignIn(world);
+        world.Click("SKIP FOR NOW");
+        OpenQuests(world);
+        world.Click("Slime Samples");
+        world.Click("ACCEPT");
+        world.Until(() => world.Shows("ACTIVE CONTRACTS   1/5"), 20f, "the sample contract");
+        world.Click("BACK");
+        world.Click("BACK");
+        InventoryManager.Instance.AddToInventory(ShopItemType.Orby, 1);
+        InventoryManager.Instance.EquipPet(ShopItemType.Orby);
+        world.Click("FRESH RUN");
+        world.Until(() => world.Shows("CORES"), 10f, "the run HUD");
+
+        // Orby (given as the offline loot test gives it) shoots the slimes down; the player walks to the samples.
+        Transform player = PlayerController3D.Instance.transform;
+        world.Until(() =>
+        {
+            if (world.Button("AUTO PICK") != null) world.Click("AUTO PICK");
+            if (world.Button("NEXT WAVE") != null && !BaseEnemyAI.ActiveEnemies.Any(e => e != null && e.IsAlive() && !(e is WaveSpawnPortal))) world.Click("NEXT WAVE");
+            var target = Object.FindObjectsByType<EnemySamplePickup>(FindObjectsSortMode.None).FirstOrDefault(p => p.isActiveAndEnabled);
+            Vector3 d = target != null ? target.transform.position - player.position : Vector3.zero;
+            if (new Vector2(d.x, d.z).magnitude > 0.8f)
+                world.Hold(Mathf.Abs(d.x) > Mathf.Abs(d.z) ? (d.x > 0 ? Key.D : Key.A) : (d.z > 0 ? Key.W : Key.S), 0.1f);
+            return QuestSystem.Instance.GetTotalSampleCount(QuestSampleType.SlimeSample) > 0;
+        }, 120f, "a slime sample picked up");
     }
 }
