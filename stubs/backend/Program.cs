@@ -64,6 +64,7 @@ namespace Backend
             using (var reader = new StreamReader(req.Body, Encoding.UTF8)) raw = await reader.ReadToEndAsync();
 
             if (name == "report-crash") return ReportCrash(raw);
+            Console.WriteLine("[backend] " + name);
 
             string gate = VersionGate(req.Headers["x-client-version"].ToString());
             if (gate != null) return Json(426, gate);

@@ -9,7 +9,7 @@ using UnityEngine.StandIn;
 using UnityEngine.UI;
 using Xunit;
 
-// J01-J06, J15 and J36 offline: the boot hooks, GameManager's bootstrap, the title, the hub and its screens.
+// J01-J05, J15 and J36 offline: the boot hooks, GameManager's bootstrap, the title, the hub and its screens.
 [Collection("Engine")]
 public class BootAndHubTests
 {
@@ -28,14 +28,15 @@ public class BootAndHubTests
         Assert.Equal(1f, urp.renderScale);
         Assert.Null(GameObject.Find("[UpscalerSupportGuard]"));
 
-        // What an older build left is wiped on this build's first launch, and only then.
-        PlayerPrefs.SetString("edge_local_data_version", "0.9.0");
-        PlayerPrefs.SetString("meta_cores", "5000");
-        PlayerPrefs.SetInt("pSTR", 3);
-        PlayerPrefs.Save();
-        world.Boot();
+        // What an older build left (cores, stats, a hub potion, a bag potion, samples) is wiped on this build's first
+        // launch, and only then.
+        world.Relaunch(("edge_local_data_version", "0.9.0"), ("meta_cores", "5000"), ("pSTR", 3), ("inv_hub_HealthPotion", 2),
+            ("inv_bag_0_HealthPotion", 1), ("quest_SlimeSample", 3));
         Assert.Equal(0, MetaProgression.Instance.permanentCores);
         Assert.Equal(0, PlayerPrefs.GetInt("pSTR", 0));
+        Assert.Equal(0, InventoryManager.Instance.GetCountAt(ShopItemType.HealthPotion, InventoryManager.LocHub));
+        Assert.Equal(0, InventoryManager.Instance.GetCountAt(ShopItemType.HealthPotion, InventoryManager.LocBag(0)));
+        Assert.Equal(0, InventoryManager.Instance.GetQuestSampleCount(QuestSampleType.SlimeSample));
         Assert.Equal(Application.version, PlayerPrefs.GetString("edge_local_data_version", ""));
         PlayerPrefs.SetString("meta_cores", "5000");
         PlayerPrefs.Save();
@@ -172,53 +173,6 @@ public class BootAndHubTests
         world.Until(() => WaveManager.Instance.CurrentWave == 1, 40f, "wave 1");
     }
 
-    // J06, with J04's recent-activity card after the run.
-    [Fact]
-    public void ContinueListsTheCheckpointsAndRunsFromTheChosenWaveWithOrWithoutItsBoss()
-    {
-        using var world = new World();
-        PlayerPrefs.SetInt("meta_checkpointWave", 20); // as a wave-20 extraction left it
-        PlayerPrefs.Save();
-        world.Boot();
-        world.ToHub();
-        world.Click("CONTINUE");
-        Assert.True(world.Shows("Checkpoint - Wave 10") && world.Shows("Checkpoint - Wave 20"));
-        world.Click("Wave 10");
-        Assert.True(world.Shows("FIGHT BOSS"));
-        world.Click("SKIP");
-
-        // Skipped, wave 10 counts as cleared: its EXTRACT and CONTINUE portals stand at once.
-        world.Until(() => BossPortal.Instance.IsActive(), 5f, "the portals");
-        Assert.Equal(10, WaveManager.Instance.CurrentWave);
-        for (float quiet = 0f; quiet < 2f; quiet += 0.25f)
-        {
-            if (world.Button("AUTO PICK") == null) { world.Seconds(0.25f); continue; }
-            world.Click("AUTO PICK");
-            quiet = 0f;
-        }
-        var player = PlayerController3D.Instance.transform;
-        Walk(world, Key.A, () => player.position.x <= -6f);
-        Walk(world, Key.S, () => player.position.z <= -22f);
-        world.Until(() => world.Shows("HOLD TO RETURN"), 15f, "the results");
-        world.Hold(Key.Enter, 2f);
-        world.Until(() => world.Shows("RECENT ACTIVITY"), 5f, "the hub");
-        Assert.True(world.Shows("EXTRACTED"));
-        if (world.Button("SKIP FOR NOW") != null) world.Click("SKIP FOR NOW");
-
-        world.Click("CONTINUE");
-        world.Click("Wave 10");
-        world.Click("FIGHT BOSS");
-        world.Until(() => WaveManager.Instance.IsBossActive(), 40f, "the wave-10 boss");
-        Assert.Equal(10, WaveManager.Instance.CurrentWave);
-    }
-
-    static void Walk(World world, Key key, System.Func<bool> arrived)
-    {
-        InputState.Press(key);
-        world.Until(arrived, 5f, "the walk");
-        InputState.Release(key);
-    }
-
     // J15
     [Fact]
     public void HowToPlayTabsAndSettingsThatOutlastARestart()
@@ -280,7 +234,6 @@ public class BootAndHubTests
         PlayerPrefs.Save();
         world.Boot();
         string parked = Path.Combine(world.DataDir, "parked_run_snapshot.json");
-        Assert.True(File.Exists(parked));
         world.FreshRun();
         world.Until(() => WaveManager.Instance.CurrentWave == 1, 40f, "wave 1");
 

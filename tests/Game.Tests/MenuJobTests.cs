@@ -179,14 +179,13 @@ public class MenuJobTests
 
         // Enter on a selected button fires it even while it is locked, as the menu's keyboard selection does.
         ShopBuyMc(5).onClick.Invoke();
-        bool answered = false;
         var clock = Stopwatch.StartNew();
-        world.Until(() =>
+        world.Until(() => clock.ElapsedMilliseconds > 1500, 600f, "1.5 s of real time");
+        lock (server.Output)
         {
-            answered |= world.Shows("Failed") || world.Shows("server unavailable") || world.Shows("Purchase");
-            return clock.ElapsedMilliseconds > 1500;
-        }, 600f, "1.5 s of real time");
-        Assert.False(answered, "a server answer to the refused buy");
+            Assert.Contains(server.Output, l => l == "[backend] get-progression");
+            Assert.DoesNotContain(server.Output, l => l == "[backend] spend-mc");
+        }
         Assert.True(world.Shows("MC: 5,000"));
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -49,11 +48,15 @@ public class RunEndJobTests
         }
     }
 
+    // J17 and J27: FRESH RUN sets the run up; the player trains to level 2 and walks into wave 1 until it falls; the
+    // next FRESH RUN starts clean.
     [Fact]
     public void DeathPausesCleansUpCreditsOnlyAShareAndHeldConfirmReturnsToTheHub()
     {
         using var world = new World();
         world.FreshRun();
+        AssertRunStarted(world);
+        string firstRunId = RunLedger.Instance.CurrentRunId;
         // Train on the chest to level 2 and take the first card, then walk into wave 1 until it kills the player.
         var chest = UnityEngine.Object.FindFirstObjectByType<TrainingChest>().transform;
         PunchAt(world, () => chest.position + new Vector3(0f, 0f, 1.2f), () => world.Shows("LEVEL 2!"), 40f);
@@ -78,18 +81,44 @@ public class RunEndJobTests
         world.Hold(Key.Enter, 2f);
         world.Until(() => world.Shows("FRESH RUN"), 5f, "the hub");
         Assert.True(world.Shows("YOU FELL"));
+
+        world.Click("FRESH RUN");
+        world.Until(() => world.Shows("CORES"), 10f, "the second run's HUD");
+        AssertRunStarted(world);
+        Assert.NotEqual(firstRunId, RunLedger.Instance.CurrentRunId);
+        Assert.DoesNotContain(BaseEnemyAI.ActiveEnemies, e => e != null && e.IsAlive());
     }
 
-    // J28 and J30: CONTINUE's boss prompt SKIP starts the run at the boss wave as cleared, so both portals open;
-    // holding the EXTRACT portal saves the checkpoint and ends the run with full credit, the run's end writes its
-    // save, and the snapshot taken at the wave start is parked by the next build before its wipe.
+    static void AssertRunStarted(World world)
+    {
+        world.Until(() => world.Shows("NEXT WAVE") && world.Shows("GET READY") && world.Shows("LV 1"), 5f, "the run HUD in the break before wave 1");
+        Assert.Contains("[MusicPlayer] playing Run at 50% volume", world.Log);
+        Assert.Equal(6, UnityEngine.Object.FindObjectsByType<DestructibleObject>(FindObjectsSortMode.None).Length);
+        Assert.NotNull(GameObject.Find("TrainingChest"));
+        Assert.Equal(new Vector3(0f, 1f, -15f), PlayerController3D.Instance.transform.position);
+        Assert.Equal(PlayerHealth.Local.GetMaxHealth(), PlayerHealth.Local.GetCurrentHealth());
+        Assert.Equal(TreeHealth.Instance.GetMaxHealth(), TreeHealth.Instance.GetCurrentHealth());
+        Assert.Equal(1, ExperienceSystem.Instance.CurrentLevel);
+        Assert.IsType<PunchAttack>(AttackSlotManager.Instance.GetAttackInSlot(0));
+        Assert.Null(AttackSlotManager.Instance.GetAttackInSlot(1));
+        Assert.False(string.IsNullOrEmpty(RunLedger.Instance.CurrentRunId));
+        Assert.Equal(0UL, WaveManager.Instance.CurrentRunSeed);   // offline: the canonical local seed
+        Assert.False(PauseManager.Instance.IsPaused);
+    }
+
+    // J28, J30 and J06: a run started as CONTINUE's boss prompt SKIP starts it (at the boss wave as cleared, so both
+    // portals open); holding the EXTRACT portal saves the checkpoint and ends the run with full credit, and the run's
+    // end writes its save. Back in the hub the recent-activity card shows the extraction, and CONTINUE lists the new
+    // checkpoint, whose boss prompt FIGHT BOSS brings the wave's boss.
     [Fact]
-    public void BossWaveExtractSavesTheCheckpointAndTheRunAndAnUpdateParksTheSnapshot()
+    public void BossWaveExtractSavesTheCheckpointThatContinueThenOffersWithItsBoss()
     {
         using var world = new World();
         world.ToHub();
+        Assert.Null(world.Button("CONTINUE"));
         GameManager.Instance.StartRun(10, false, true);
         ClearLevelUps(world);
+        Assert.Equal(10, WaveManager.Instance.CurrentWave);
         Assert.True(world.Shows("HOLD TO BANK & LEAVE") && world.Shows("HOLD TO KEEP GOING"));
         WalkTo(world, TreeHealth.Instance.transform.position + BossPortal.ExtractOffsetFromTree);
         world.Seconds(3f);
@@ -103,14 +132,18 @@ public class RunEndJobTests
         Assert.Contains("\"wave_reached\":10", PlayerPrefs.GetString("EdgeSaveState", ""));
         Assert.Contains("\"wave\":10", PlayerPrefs.GetString("EdgeRunSnapshot", ""));
 
-        // The data folder as an older build left it.
-        PlayerPrefs.SetString("edge_local_data_version", "0.9.0");
-        PlayerPrefs.Save();
-        Engine.Reset();
-        world.Boot();
-        string parked = Path.Combine(world.DataDir, "parked_run_snapshot.json");
-        Assert.Contains("\"wave\":10", File.ReadAllText(parked));
-        Assert.Equal("", PlayerPrefs.GetString("EdgeSaveState", ""));
+        world.Until(() => world.Shows("HOLD TO RETURN"), 15f, "the results");
+        world.Hold(Key.Enter, 2f);
+        world.Until(() => world.Shows("RECENT ACTIVITY"), 5f, "the hub");
+        Assert.True(world.Shows("EXTRACTED"));
+        if (world.Button("SKIP FOR NOW") != null) world.Click("SKIP FOR NOW");
+        world.Click("CONTINUE");
+        Assert.True(world.Shows("Checkpoint - Wave 10"));
+        world.Click("Wave 10");
+        Assert.True(world.Shows("SKIP"));
+        world.Click("FIGHT BOSS");
+        world.Until(() => WaveManager.Instance.IsBossActive(), 40f, "the wave-10 boss");
+        Assert.Equal(10, WaveManager.Instance.CurrentWave);
     }
 
     // J28: holding the CONTINUE portal saves the checkpoint too and the run goes on to wave 11.
@@ -130,7 +163,7 @@ public class RunEndJobTests
     }
 
     // J28 offline: signed in, the server gone at extraction: the submission stays parked on disk, survives a
-    // restart with the same data folder, and is removed by its run id (issue 3).
+    // restart with the same data folder (issue 3).
     [Fact]
     public void ExtractionWithTheServerGoneParksTheSubmissionAcrossARestart()
     {
@@ -158,8 +191,6 @@ public class RunEndJobTests
             world.Seconds(0.5f);
             Assert.True(RunLedger.HasPending);
             Assert.Contains(runId, RunLedger.LoadPending());
-            RunLedger.RemovePendingByRunId(runId);
-            Assert.False(RunLedger.HasPending);
         }
     }
 

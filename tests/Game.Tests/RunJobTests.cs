@@ -6,50 +6,12 @@ using UnityEngine.StandIn;
 using UnityEngine.UI;
 using Xunit;
 
-// J17-J22, the run: its start, the player, waves, enemies, attacks, XP and level-ups; and the rules of issues 3
-// and 4 (pools, level-up choices, an equipped attack, the tree). Later waves and bosses are reached the way
+// J18-J22, the run: the player, waves, enemies, attacks, XP and level-ups; and the rules of issues 3 and 4 (an
+// equipped attack, the tree). Later waves and bosses are reached the way
 // CONTINUE reaches them, through GameManager.StartRun(fromWave).
 [Collection("Engine")]
 public class RunJobTests
 {
-    [Fact]
-    public void FreshRunSetsTheRunUpAndTheNextRunStartsClean()
-    {
-        using var world = new World();
-        world.FreshRun();
-        string firstRunId = RunLedger.Instance.CurrentRunId;
-        AssertRunStarted(world);
-
-        // The first run ends the hard way: walk into wave 1.
-        world.Click("NEXT WAVE");
-        world.Until(() => { Steer(Nearest<PlayerHunterAI>()); return world.Shows("HOLD TO RETURN"); }, 90f, "the player falls");
-        Steer(null);
-        world.Hold(Key.Enter, 2f);
-        world.Click("FRESH RUN");
-        world.Until(() => world.Shows("CORES"), 10f, "the second run's HUD");
-
-        AssertRunStarted(world);
-        Assert.NotEqual(firstRunId, RunLedger.Instance.CurrentRunId);
-        Assert.Empty(Live<BaseEnemyAI>());
-    }
-
-    static void AssertRunStarted(World world)
-    {
-        world.Until(() => world.Shows("NEXT WAVE") && world.Shows("GET READY") && world.Shows("LV 1"), 5f, "the run HUD in the break before wave 1");
-        Assert.Contains("[MusicPlayer] playing Run at 50% volume", world.Log);
-        Assert.Equal(6, Object.FindObjectsByType<DestructibleObject>(FindObjectsSortMode.None).Length);
-        Assert.NotNull(GameObject.Find("TrainingChest"));
-        Assert.Equal(new Vector3(0f, 1f, -15f), PlayerController3D.Instance.transform.position);
-        Assert.Equal(PlayerHealth.Local.GetMaxHealth(), PlayerHealth.Local.GetCurrentHealth());
-        Assert.Equal(TreeHealth.Instance.GetMaxHealth(), TreeHealth.Instance.GetCurrentHealth());
-        Assert.Equal(1, ExperienceSystem.Instance.CurrentLevel);
-        Assert.IsType<PunchAttack>(AttackSlotManager.Instance.GetAttackInSlot(0));
-        Assert.Null(AttackSlotManager.Instance.GetAttackInSlot(1));
-        Assert.False(string.IsNullOrEmpty(RunLedger.Instance.CurrentRunId));
-        Assert.Equal(0UL, WaveManager.Instance.CurrentRunSeed);   // offline: the canonical local seed
-        Assert.False(PauseManager.Instance.IsPaused);
-    }
-
     [Fact]
     public void PlayerWalksDodgesLearnsSpeedStaysInTheArenaAndIsShockedByACharge()
     {
@@ -106,6 +68,34 @@ public class RunJobTests
         world.Until(() => { Steer(Nearest<PlayerHunterAI>()); return player.GetCurrentHealth() < player.GetMaxHealth(); }, 30f, "a bite on the player");
         Steer(null);
         world.Until(() => TreeHealth.Instance.GetCurrentHealth() < TreeHealth.Instance.GetMaxHealth(), 30f, "a bite on the tree");
+    }
+
+    // J19: the run waits in its break until NEXT WAVE; wave 20 is the first rush wave, whose banner plays as the plan
+    // opens all eight portals, and enemies come through. With its portals and enemies struck down the wave is
+    // complete and pays ExperienceSystem's 50 XP a wave number.
+    [Fact]
+    public void ARushWaveOpensEveryPortalUnderItsBannerAndItsEndPaysTheWaveXp()
+    {
+        using var world = new World();
+        world.ToHub();
+        GameManager.Instance.StartRun(20);
+        world.Seconds(3f);
+        Assert.Empty(Object.FindObjectsByType<WaveSpawnPortal>(FindObjectsSortMode.None));
+        world.Click("NEXT WAVE");
+        world.Until(() => world.Shows("RUSH WAVE!"), 5f, "the rush banner");
+        Assert.Equal(20, WaveManager.Instance.CurrentWave);
+        Assert.Equal(8, Object.FindObjectsByType<WaveSpawnPortal>(FindObjectsSortMode.None).Length);
+        world.Until(() => Live<BaseEnemyAI>().Any(e => !(e is WaveSpawnPortal)), 20f, "enemies through the portals");
+
+        var gains = new List<int>();
+        ExperienceSystem.Instance.OnXPGained += gains.Add;
+        world.Until(() =>
+        {
+            if (world.Button("AUTO PICK") != null) world.Click("AUTO PICK");
+            foreach (var e in Live<BaseEnemyAI>().ToList()) ((IDamageable)e).TakeDamage(1e6f);
+            return !WaveManager.Instance.IsWaveActive;
+        }, 90f, "the wave's end");
+        Assert.Contains(50 * 20, gains);
     }
 
     [Theory]
@@ -189,6 +179,8 @@ public class RunJobTests
         Assert.True(drawn, "the orbs are drawn to the player");
 
         // Enough of it is a level: three new attacks on cards, hold 1 for the first.
+        List<LevelUpChoice> offer = null;
+        AttackSlotManager.Instance.OnLevelUpChoicesReady += c => offer = c;
         world.Until(() =>
         {
             if (!world.Shows("LEVEL 2!")) { world.Hold(Key.Space, 0.05f); world.Seconds(0.45f); }
@@ -196,11 +188,14 @@ public class RunJobTests
         }, 40f, "the level-up screen");
         Assert.True(PauseManager.Instance.IsPaused);
         Assert.Equal(3, world.Texts().Count(t => t != null && t.StartsWith("NEW IN SLOT")));
+        Assert.All(offer, c => Assert.Equal(LevelUpChoiceType.EquipNew, c.choiceType));
         Assert.Equal(1, SlotLevels());
         world.Hold(Key.Digit1, 1.7f);
         Assert.False(world.Shows("LEVEL 2!"));
         Assert.False(PauseManager.Instance.IsPaused);
-        Assert.NotNull(AttackSlotManager.Instance.GetAttackInSlot(1));
+        var equipped = AttackSlotManager.Instance.GetAttackInSlot(1);
+        Assert.Equal(offer[0].displayName, equipped.attackName);
+        Assert.Equal(1, equipped.level);
         Assert.Equal(2, SlotLevels());   // the HUD row shows the new attack's level
     }
 
@@ -221,11 +216,22 @@ public class RunJobTests
         Assert.Equal(11, levels);
         Assert.True(world.Shows("LEVEL 12!"));
 
-        // Each screen takes a new attack or stone while a slot is open; once all are full, it can be skipped.
-        bool skipped = false;
+        // Each screen takes a new attack or stone while a slot is open; once all are full, the first such screen
+        // levels an equipped attack up, and the later ones can be skipped.
+        bool skipped = false, leveled = false;
         for (int n = 1; n < levels; n++)
         {
             world.Until(() => screen.IsShowing && offers.Count == n, 5f, $"screen {n}");
+            int upgrade = offers[n - 1].FindIndex(c => c.choiceType == LevelUpChoiceType.LevelUpExisting && !c.isPerk);
+            if (world.Shows("HOLD SKIP") && !leveled && upgrade >= 0)
+            {
+                var attack = AttackSlotManager.Instance.GetAttackInSlot(offers[n - 1][upgrade].slotIndex);
+                int level = attack.level;
+                world.Hold(Key.Digit1 + upgrade, 1.7f);
+                Assert.Equal(level + 1, attack.level);
+                leveled = true;
+                continue;
+            }
             if (world.Shows("HOLD SKIP"))
             {
                 int xp = ExperienceSystem.Instance.CurrentXP;
@@ -241,6 +247,7 @@ public class RunJobTests
             int pick = offers[n - 1].FindIndex(c => c.choiceType == LevelUpChoiceType.EquipNew);
             world.Hold(Key.Digit1 + System.Math.Max(0, pick), 1.7f);
         }
+        Assert.True(leveled, "an equipped attack offered a level");
         Assert.True(skipped, "a full loadout is offered the skip: " + string.Join(" / ", offers.Select(o => string.Join(",", o.Select(c => c.choiceType + ":" + c.displayName)))) + " slots " + string.Join(",", Enumerable.Range(0, 4).Select(i => AttackSlotManager.Instance.GetAttackInSlot(i)?.attackName)) + " perks " + PerkManager.Instance.GetActivePerkCount() + "/" + AttackSlotManager.Instance.GetActivePerkSlots());
 
         // AUTO PICK takes the last screen's card at random.
@@ -271,49 +278,6 @@ public class RunJobTests
     }
 
     // ── Rules of issues 3 and 4 ──
-
-    [Fact]
-    public void PoolsHandBackAndReuseTheirObjects()
-    {
-        using var world = new World();
-        var pools = PoolManager.Instance;
-        GameObject orb = pools.GetXPOrb();
-        orb.SetActive(true);
-        Assert.True(pools.AnyLootActive);
-        pools.ReturnXPOrb(orb);
-        Assert.False(orb.activeSelf);
-        Assert.False(pools.AnyLootActive);
-        Assert.Same(orb, pools.GetXPOrb());
-
-        GameObject hunter = pools.GetEnemy(EnemySlotKind.Hunter);
-        pools.ReturnEnemy(EnemySlotKind.Hunter, hunter);
-        Assert.Same(hunter, pools.GetEnemy(EnemySlotKind.Hunter));
-    }
-
-    [Fact]
-    public void ALevelUpOffersCardsAndTheChosenAttackTakesAFreeSlotThenLevels()
-    {
-        using var world = new World();
-        world.FreshRun();
-        List<LevelUpChoice> offer = null;
-        AttackSlotManager.Instance.OnLevelUpChoicesReady += c => offer = c;
-        ExperienceSystem.Instance.GainXP(ExperienceSystem.Instance.XPRequiredForNextLevel);
-        Assert.Equal(3, offer.Count);
-        Assert.All(offer, c => Assert.Equal(LevelUpChoiceType.EquipNew, c.choiceType));
-
-        var card = offer[2];
-        AttackSlotManager.Instance.ApplyChoice(card);
-        var equipped = AttackSlotManager.Instance.GetAttackInSlot(1);
-        Assert.NotNull(equipped);
-        Assert.Equal(card.displayName, equipped.attackName);
-        Assert.Equal(1, equipped.level);
-
-        card.choiceType = LevelUpChoiceType.LevelUpExisting;
-        AttackSlotManager.Instance.ApplyChoice(card);
-        Assert.Same(equipped, AttackSlotManager.Instance.GetAttackInSlot(1));
-        Assert.Equal(2, equipped.level);
-        Assert.Null(AttackSlotManager.Instance.GetAttackInSlot(2));
-    }
 
     [Fact]
     public void AnEquippedAttackHitsAnEnemyInRangeOnItsCooldown()

@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 
 // The server stand-in (stubs/backend) on a free port of this machine, with GAME_URL_MAP pointing the game's fixed
@@ -11,6 +13,8 @@ using System.Threading;
 public sealed class Server : IDisposable
 {
     public readonly string Url;
+    // What the stand-in printed: a line for each function called.
+    public readonly List<string> Output = new List<string>();
     readonly Process process;
 
     public Server()
@@ -20,9 +24,9 @@ public sealed class Server : IDisposable
         int port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         Url = "http://127.0.0.1:" + port;
-        string dll = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/backend/bin/Debug/net10.0/Backend.dll"));
+        string dll = typeof(Server).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "BackendDll").Value;
         process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {Url}") { RedirectStandardOutput = true, UseShellExecute = false });
-        process.OutputDataReceived += (_, e) => { };
+        process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (Output) Output.Add(e.Data); };
         process.BeginOutputReadLine();
         using var http = new HttpClient();
         for (int i = 0; i < 100; i++)

@@ -39,16 +39,4 @@ public class SlipTests
         Assert.Equal(1, PlayerStats.Instance.permanentSTR);
         Assert.Equal(0, PlayerStats.Instance.unspentStatPoints);
     }
-
-    [Fact]
-    public void TheUpdateWipeClearsTheInventoryAndSamples()
-    {
-        using var world = new World();
-        // The next launch is of another build, over a hub potion, a bag potion and samples an earlier one left.
-        world.Relaunch(("edge_local_data_version", "0.9.0"), ("inv_hub_HealthPotion", 2), ("inv_bag_0_HealthPotion", 1),
-            ("quest_SlimeSample", 3));
-        Assert.Equal(0, InventoryManager.Instance.GetCountAt(ShopItemType.HealthPotion, InventoryManager.LocHub));
-        Assert.Equal(0, InventoryManager.Instance.GetCountAt(ShopItemType.HealthPotion, InventoryManager.LocBag(0)));
-        Assert.Equal(0, InventoryManager.Instance.GetQuestSampleCount(QuestSampleType.SlimeSample));
-    }
 }
