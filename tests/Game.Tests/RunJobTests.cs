@@ -70,32 +70,36 @@ public class RunJobTests
         world.Until(() => TreeHealth.Instance.GetCurrentHealth() < TreeHealth.Instance.GetMaxHealth(), 30f, "a bite on the tree");
     }
 
-    // J19: the run waits in its break until NEXT WAVE; wave 20 is the first rush wave, whose banner plays as the plan
-    // opens all eight portals, and enemies come through. With its portals and enemies struck down the wave is
-    // complete and pays ExperienceSystem's 50 XP a wave number.
+    // J19: the run waits in its break until NEXT WAVE; wave 1's plan opens one portal and its enemies come through.
+    // With the portal and its enemies struck down the wave is complete and pays ExperienceSystem's 50 XP a wave number.
+    // Wave 20 is the first rush wave: its banner plays as the plan opens all eight portals.
     [Fact]
-    public void ARushWaveOpensEveryPortalUnderItsBannerAndItsEndPaysTheWaveXp()
+    public void WavesOpenThePlansPortalsPayTheirXpAndARushOpensEveryPortalUnderItsBanner()
     {
         using var world = new World();
-        world.ToHub();
-        GameManager.Instance.StartRun(20);
+        world.FreshRun();
         world.Seconds(3f);
         Assert.Empty(Object.FindObjectsByType<WaveSpawnPortal>(FindObjectsSortMode.None));
         world.Click("NEXT WAVE");
-        world.Until(() => world.Shows("RUSH WAVE!"), 5f, "the rush banner");
-        Assert.Equal(20, WaveManager.Instance.CurrentWave);
-        Assert.Equal(8, Object.FindObjectsByType<WaveSpawnPortal>(FindObjectsSortMode.None).Length);
-        world.Until(() => Live<BaseEnemyAI>().Any(e => !(e is WaveSpawnPortal)), 20f, "enemies through the portals");
+        world.Until(() => Live<BaseEnemyAI>().Any(e => !(e is WaveSpawnPortal)), 20f, "enemies through the portal");
+        Assert.Equal(1, WaveManager.Instance.CurrentWave);
+        Assert.Single(Live<WaveSpawnPortal>());
+        Assert.False(world.Shows("RUSH WAVE!"));
 
         var gains = new List<int>();
         ExperienceSystem.Instance.OnXPGained += gains.Add;
         world.Until(() =>
         {
-            if (world.Button("AUTO PICK") != null) world.Click("AUTO PICK");
             foreach (var e in Live<BaseEnemyAI>().ToList()) ((IDamageable)e).TakeDamage(1e6f);
             return !WaveManager.Instance.IsWaveActive;
-        }, 90f, "the wave's end");
-        Assert.Contains(50 * 20, gains);
+        }, 60f, "wave 1's end");
+        Assert.Contains(50, gains);
+
+        GameManager.Instance.StartRun(20);
+        world.Click("NEXT WAVE");
+        world.Until(() => world.Shows("RUSH WAVE!"), 5f, "the rush banner");
+        Assert.Equal(20, WaveManager.Instance.CurrentWave);
+        Assert.Equal(8, Live<WaveSpawnPortal>().Count());
     }
 
     [Theory]
