@@ -46,6 +46,8 @@ public static class GameScene
         Root("RunHUD").AddComponent<RunHUD>();
         Root("MusicPlayer").AddComponent<Game.View.Audio.MusicPlayer>();
         Root("DamageNumbers").AddComponent<DamageNumbers>();
+        // The slime prefab that hunters and splitters are made from, a Unity asset the first commit does not hold.
+        Resources.RegisterPlaceholder("Enemies/GreenSlime", WaveManager.CreateHunterPrefab);
 
         // Unity wakes a loaded scene's objects together, GameManager first by its execution order; here the
         // roots were built inactive and wake in that order.

@@ -1496,22 +1496,7 @@ public class WaveManager : MonoBehaviour, IWaveContributor
             }
             else
             {
-                hunterPrefab = new GameObject("HunterPrefab");
-                GameObject mesh = UIHelper.CreatePrimitive(PrimitiveType.Capsule);
-                mesh.transform.SetParent(hunterPrefab.transform);
-                mesh.name = "Visual";
-                Collider c = mesh.GetComponent<Collider>();
-                if (c) Destroy(c);
-                Renderer rend = mesh.GetComponent<Renderer>();
-                if (rend) { UIHelper.MakeMaterialOpaque(rend); MaterialHelper.SetBaseColor(rend, new Color(0.2f, 0.8f, 0.2f)); }
-                Rigidbody rb = hunterPrefab.AddComponent<Rigidbody>();
-                rb.isKinematic = true;
-                rb.useGravity = false;
-                CapsuleCollider col = hunterPrefab.AddComponent<CapsuleCollider>();
-                col.radius = 0.5f;
-                col.height = 2f;
-                hunterPrefab.AddComponent<PlayerHunterAI>();
-                hunterPrefab.SetActive(false);
+                hunterPrefab = CreateHunterPrefab();
             }
         }
 
@@ -1549,6 +1534,28 @@ public class WaveManager : MonoBehaviour, IWaveContributor
                 attackerPrefab.SetActive(false);
             }
         }
+    }
+
+    // The hunter built in code when no GreenSlime prefab loads; the start (host/) also serves it as that prefab.
+    public static GameObject CreateHunterPrefab()
+    {
+        GameObject hunterPrefab = new GameObject("HunterPrefab");
+        GameObject mesh = UIHelper.CreatePrimitive(PrimitiveType.Capsule);
+        mesh.transform.SetParent(hunterPrefab.transform);
+        mesh.name = "Visual";
+        Collider c = mesh.GetComponent<Collider>();
+        if (c) Destroy(c);
+        Renderer rend = mesh.GetComponent<Renderer>();
+        if (rend) { UIHelper.MakeMaterialOpaque(rend); MaterialHelper.SetBaseColor(rend, new Color(0.2f, 0.8f, 0.2f)); }
+        Rigidbody rb = hunterPrefab.AddComponent<Rigidbody>();
+        rb.isKinematic = true;
+        rb.useGravity = false;
+        CapsuleCollider col = hunterPrefab.AddComponent<CapsuleCollider>();
+        col.radius = 0.5f;
+        col.height = 2f;
+        hunterPrefab.AddComponent<PlayerHunterAI>();
+        hunterPrefab.SetActive(false);
+        return hunterPrefab;
     }
 
     private GameObject CreateSporekinPrefab()

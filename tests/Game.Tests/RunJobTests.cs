@@ -100,6 +100,10 @@ public class RunJobTests
         world.Click("NEXT WAVE");
         world.Until(() => Live<PlayerHunterAI>().Any() && Live<TreeAttackerAI>().Any() && Live<SporekinAI>().Any()
             && Live<SplitterAI>().Any() && Live<BlockerAI>().Any(), 30f, "hunters, attackers, sporekin, splitters and blockers");
+        // A king splitter killed splits into two mediums.
+        var king = Live<SplitterAI>().First();
+        king.TakeDamage(king.MaxHealth);
+        world.Until(() => Live<SplitterAI>().Count(e => e.name.StartsWith("Splitter_Medium")) == 2, 5f, "the split");
 
         // The attackers bite the tree; the hunters bite the player who meets them.
         var player = PlayerHealth.Local;

@@ -1,6 +1,6 @@
 // Stand-in for Unity's Resources: reads the game's Resources folder beside the program. A ScriptableObject is
-// `<path>.json` (JsonUtility over a new instance); a texture or sprite is a blank placeholder for `<path>.png`;
-// anything else, or an absent file, is null.
+// `<path>.json` (JsonUtility over a new instance); a texture or sprite is a blank placeholder for `<path>.png`; an
+// asset the first commit does not hold is the placeholder registered for its path, if any; anything else is null.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -14,8 +14,14 @@ namespace UnityEngine
         public static Object Load(string path) => Load(path, typeof(Object));
         public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
 
+        static readonly Dictionary<string, Lazy<Object>> placeholders = new Dictionary<string, Lazy<Object>>();
+
+        // Made by `make` on its first load, then that same object, as a loaded asset is.
+        public static void RegisterPlaceholder(string path, Func<Object> make) => placeholders[path] = new Lazy<Object>(make);
+
         public static Object Load(string path, Type type)
         {
+            if (placeholders.TryGetValue(path, out var placeholder) && type.IsInstanceOfType(placeholder.Value)) return placeholder.Value;
             string basePath = Path.Combine(Root, path);
             if (typeof(ScriptableObject).IsAssignableFrom(type) && File.Exists(basePath + ".json"))
             {
