@@ -26,6 +26,12 @@ public class RunEndJobTests
         world.Hold(Key.Escape, 0.1f);
         Assert.False(world.Shows("PAUSED"));
         Assert.False(PauseManager.Instance.IsPaused);
+
+        // Leaving the run from the menu ends it as abandoned.
+        world.Hold(Key.Escape, 0.1f);
+        world.Click("ABANDON RUN");
+        world.Until(() => world.Shows("RUN ABORTED"), 5f, "the results");
+        Assert.True(GameManager.Instance.GetLastRunResult().wasAbandoned);
     }
 
     // Issue 3: the pause menu and the level-up screen ("levelUp", as LevelUpUI pushes it) hold their own keys.
