@@ -6,7 +6,8 @@ using UnityEngine.UI;
 /// The guide's speech bubble. Lines type out on unscaled time (so paused beats still read), and a confirm
 /// press (the bubble itself, or the menu confirm) finishes the line being typed, then moves to the next. With
 /// holdLast the final line stays up until the caller closes it. The body rests at a preferred viewport point
-/// clamped to the rest band, and a tail points at a world object or a screen rect.
+/// clamped to the rest band, and a tail points at a world object or a screen rect. While the tour allows
+/// skipping, a SKIP TOUR button sits on the body's top edge.
 /// </summary>
 public class TreeSpeechBubble : MonoBehaviour
 {
@@ -45,6 +46,8 @@ public class TreeSpeechBubble : MonoBehaviour
     private Text lineText;
     private Text nextHint;
     private RectTransform tail;
+    private GameObject skipButton;
+    private Action onSkip;
 
     private string[] lines;
     private int lineIndex;
@@ -155,6 +158,13 @@ public class TreeSpeechBubble : MonoBehaviour
         nextHint.text = "\u25BC";
         nextHint.gameObject.SetActive(false);
 
+        skipButton = UITheme.MakeButton("SkipTourButton", body, new Vector2(0.74f, 1f), new Vector2(1f, 1f), "SKIP TOUR",
+            NameColor, () => onSkip?.Invoke(), font, 18);
+        RectTransform sr = skipButton.GetComponent<RectTransform>();
+        sr.offsetMin = new Vector2(0f, 6f);
+        sr.offsetMax = new Vector2(0f, 42f);
+        skipButton.SetActive(false);
+
         LayoutLineRect();
         ApplyBodyRect();
     }
@@ -193,6 +203,13 @@ public class TreeSpeechBubble : MonoBehaviour
         tex.SetPixels32(px);
         tex.Apply();
         return Sprite.Create(tex, new Rect(0, 0, w, h), new Vector2(0.5f, 0f));
+    }
+
+    /// <summary>Shows the skip button, which calls skip; null hides it.</summary>
+    public void SetSkip(Action skip)
+    {
+        onSkip = skip;
+        skipButton.SetActive(skip != null);
     }
 
     public void SetCanvasSortingOrder(int order)

@@ -136,6 +136,7 @@ public class TutorialManager : MonoBehaviour
         overlay     = TutorialOverlay.Get();
         bubble      = TreeSpeechBubble.Get();
         bubble.SetCanvasSortingOrder(BubbleTourSortOrder);
+        bubble.SetSkip(canSkip ? RequestSkip : null);
         guidePet    = TutorialGuidePet.Get();
         guidePet.Show();
         guideOrb = TutorialGuideOrb.Get();

@@ -255,6 +255,10 @@ public class BootAndHubTests
         world.Click("YES");
         Assert.True(world.Shows("RECENT ACTIVITY"));
         Assert.True(TutorialManager.Instance.IsRunning);
+        // The replay can be skipped, which counts as done.
+        world.Click("SKIP TOUR");
+        Assert.False(TutorialManager.Instance.IsRunning);
+        Assert.True(TutorialState.IsComplete);
     }
 
     static Slider Slider(string name) =>

@@ -110,6 +110,7 @@ public class TutorialJobTests
 
         world.Click("TAKE THE TOUR");
         world.Until(() => world.Shows("Hi there! I'm Sprout"), 10f, "the guide's first line");
+        Assert.False(world.Shows("SKIP TOUR"), "only a replay can be skipped");
         Assert.NotNull(GameObject.Find("TutorialOverlayCanvas"));
         Assert.NotNull(GameObject.Find("TutorialGuidePetCanvas"));
         Assert.Equal("act1_open_guild", Step);
