@@ -120,7 +120,7 @@ public static class LocalAccountReset
 
         // Companions.
         Del("pet_orby_level"); Del("pet_orby_xp"); Del("pet_sprout_level"); Del("pet_sprout_xp");
-        Del("edgesurvive_equipped_skin");
+        Del("edgesurvive_equipped_skin"); Del("ybot_owned_local");
 
         // In-progress run + on-disk save. Cleared on EVERY wipe, deliberately, so the old
         // player's open run isn't handed to whoever plays on this device next.

@@ -288,7 +288,8 @@ public class BootAndHubTests
         world.FreshRun();
         world.Until(() => WaveManager.Instance.CurrentWave == 1, 40f, "wave 1");
 
-        var keys = new[] { "EdgeRunSnapshot", "EdgeRunSnapshotSig", "tutorial_offer_count", "pSTR", "pAtkSlots" };
+        PlayerPrefs.SetInt("ybot_owned_local", 1); // as a YBOT purchase leaves it
+        var keys = new[] { "EdgeRunSnapshot", "EdgeRunSnapshotSig", "tutorial_offer_count", "pSTR", "pAtkSlots", "ybot_owned_local" };
         Assert.All(keys, key => Assert.True(PlayerPrefs.HasKey(key), key));
         Assert.True(LocalAccountReset.ResetAll() >= keys.Length);
         Assert.False(File.Exists(parked));
