@@ -250,7 +250,7 @@ public partial class MainMenuUI : MonoBehaviour
                 // The added buttons.Count keeps the index from going negative when wrapping
                 // upward. With 4 buttons, moving up from 0 gives (0 - 1 + 4) % 4 = 3.
                 // A button whose row is hidden (CONTINUE with no checkpoint, DISCONNECT offline) is
-                // stepped over, as SelectButton skips it.
+                // stepped over; the button itself stays active, so its activeSelf would not tell.
                 for (int n = 0; n < buttons.Count; n++)
                 {
                     currentButtonIndex = (navY > 0) ? (currentButtonIndex - 1 + buttons.Count) % buttons.Count : (currentButtonIndex + 1) % buttons.Count;

@@ -440,8 +440,8 @@ public partial class MainMenuUI : MonoBehaviour
     /// </summary>
     public void LaunchTutorialTour(bool replay)
     {
-        // A replay resets the tutorial state before going home. The tour then starts with starter
-        // set to false, so a replay is never treated as the first-run tour.
+        // A replay resets the tutorial state before going home. The tour then starts from its first
+        // step rather than a saved one, and only a replay may be skipped.
         if (replay)
             TutorialState.ResetForReplay();
 
