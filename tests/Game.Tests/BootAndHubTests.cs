@@ -209,6 +209,10 @@ public class BootAndHubTests
         world.Click("YES");
         Assert.True(world.Shows("RECENT ACTIVITY"));
         Assert.True(TutorialManager.Instance.IsRunning);
+        // The replay can be skipped, which counts as done.
+        world.Click("SKIP TOUR");
+        Assert.False(TutorialManager.Instance.IsRunning);
+        Assert.True(TutorialState.IsComplete);
     }
 
     static Slider Slider(string name) =>
@@ -237,7 +241,8 @@ public class BootAndHubTests
         world.FreshRun();
         world.Until(() => WaveManager.Instance.CurrentWave == 1, 40f, "wave 1");
 
-        var keys = new[] { "EdgeRunSnapshot", "EdgeRunSnapshotSig", "tutorial_offer_count", "pSTR", "pAtkSlots" };
+        PlayerPrefs.SetInt("ybot_owned_local", 1); // as a YBOT purchase leaves it
+        var keys = new[] { "EdgeRunSnapshot", "EdgeRunSnapshotSig", "tutorial_offer_count", "pSTR", "pAtkSlots", "ybot_owned_local" };
         Assert.All(keys, key => Assert.True(PlayerPrefs.HasKey(key), key));
         Assert.True(LocalAccountReset.ResetAll() >= keys.Length);
         Assert.False(File.Exists(parked));
