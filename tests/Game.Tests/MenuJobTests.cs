@@ -52,6 +52,11 @@ public class MenuJobTests
         Assert.True(world.Shows("COMBAT STATS"));
         world.Click("INVENTORY");
         Assert.True(world.Shows("Run Bag"));
+
+        // The applied point outlives a relaunch.
+        world.Relaunch();
+        Assert.Equal(1, PlayerStats.Instance.permanentSTR);
+        Assert.Equal(2, PlayerStats.Instance.unspentStatPoints);
     }
 
     [Fact]

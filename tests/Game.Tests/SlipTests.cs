@@ -25,18 +25,4 @@ public class SlipTests
         Assert.Equal(0f, PlayerStats.Instance.statXP[2]);
         Assert.Equal(0, PlayerStats.Instance.statXPLevel[2]);
     }
-
-    [Fact]
-    public void AnAppliedStatPointOutlivesARelaunch()
-    {
-        using var world = new World();
-        world.Relaunch(("pUnspent", 1));
-        world.ToHub();
-        world.Click("CHARACTER");
-        world.Click("CPlus_STR");
-        world.Click("APPLY");
-        world.Relaunch();
-        Assert.Equal(1, PlayerStats.Instance.permanentSTR);
-        Assert.Equal(0, PlayerStats.Instance.unspentStatPoints);
-    }
 }
