@@ -408,7 +408,7 @@ public class GameManager : MonoBehaviour
             isSubmitting = true;
             ownsSubmit = true;
             var submitResult = await SupabaseClient.SubmitExtractAsync(pending);
-            HandleSubmitResult(submitResult);
+            HandleSubmitResult(submitResult, pending);
         }
         catch (System.Exception)
         {
@@ -477,7 +477,7 @@ public class GameManager : MonoBehaviour
             // clears the flag in finally whoever had set it.
             isSubmitting = true;
             var r = await SupabaseClient.SubmitExtractAsync(pendingJson);
-            HandleSubmitResult(r);
+            HandleSubmitResult(r, pendingJson);
         }
         catch (System.Exception)
         {
@@ -532,7 +532,7 @@ public class GameManager : MonoBehaviour
             var result = await SupabaseClient.SubmitExtractAsync(submitJson);
             // Any status other than valid, flagged or rejected leaves the parked payload on disk
             // for a later retry.
-            HandleSubmitResult(result);
+            HandleSubmitResult(result, submitJson);
         }
         catch (System.Exception)
         {
@@ -646,7 +646,7 @@ public class GameManager : MonoBehaviour
         TutorialState.ApplyServerFlags(p.tutorial_done, p.tut_potion_claimed);
     }
 
-    private void HandleSubmitResult(SupabaseClient.SubmitExtractResult result)
+    private void HandleSubmitResult(SupabaseClient.SubmitExtractResult result, string submitJson)
     {
         // Null means no server answer, so the pending payload is deliberately left on disk for the
         // retry paths.
@@ -671,9 +671,10 @@ public class GameManager : MonoBehaviour
                 RunLedger.ClearPending();
 
             // Boss reward claim — runs after the extract has been accepted,
-            // for every fifth wave up to the wave reached.
-            if (!string.IsNullOrEmpty(result.run_id) && waveReached >= 5)
-                FireClaimBossRewards(result.run_id, waveReached);
+            // for every fifth wave up to the wave the submitted run reached.
+            int submittedWave = RunLedger.WaveOf(submitJson);
+            if (!string.IsNullOrEmpty(result.run_id) && submittedWave >= 5)
+                FireClaimBossRewards(result.run_id, submittedWave);
 
             long directed = result.mc_total_kept;
             long pending = result.mc_pending;

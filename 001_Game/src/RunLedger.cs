@@ -102,6 +102,7 @@ public class RunLedger : MonoBehaviour
         public List<XpDropEntry> xp_drops;
         public List<ItemTotal> inventory_before;
         public List<ItemRow> inventory_after;
+        public List<ItemTotal> samples;
     }
 
     [Serializable]
@@ -194,6 +195,10 @@ public class RunLedger : MonoBehaviour
     public void SetPostRunRows(List<(ShopItemType type, string location, int count)> rows)
     {
         postRunRows = new List<ItemRow>();
+        // The equipped pet left the hub rows when it went into the pet slot, but it is still owned.
+        ShopItemType pet = InventoryManager.Instance != null ? InventoryManager.Instance.GetPetSlot() : ShopItemType.Empty;
+        if (pet != ShopItemType.Empty)
+            postRunRows.Add(new ItemRow { item = InventoryKeys.ToServerKey(pet), location = "pet", count = 1 });
         if (rows == null) return;
         foreach (var row in rows)
         {
@@ -237,7 +242,21 @@ public class RunLedger : MonoBehaviour
             token_drops = new List<TokenDropEntry>(tokenDropLog),
             xp_drops = new List<XpDropEntry>(xpDropLog),
             inventory_before = before,
+            samples = RunSamples(),
         };
+    }
+
+    // The quest samples picked up this run, which QuestSystem holds until the server counts them.
+    private static List<ItemTotal> RunSamples()
+    {
+        List<ItemTotal> rows = new List<ItemTotal>();
+        if (QuestSystem.Instance == null) return rows;
+        foreach (QuestSampleType type in Enum.GetValues(typeof(QuestSampleType)))
+        {
+            int count = QuestSystem.Instance.GetPendingRunSampleCount(type);
+            if (count > 0) rows.Add(new ItemTotal { item = InventoryKeys.ToServerKey(type), count = count });
+        }
+        return rows;
     }
 
     /// <summary>
@@ -360,10 +379,21 @@ public class RunLedger : MonoBehaviour
 
     private static string RunIdOf(string submitJson)
     {
-        if (string.IsNullOrEmpty(submitJson)) return "";
-        SubmitBody parsed = JsonUtility.FromJson<SubmitBody>(submitJson);
+        SubmitBody parsed = Parse(submitJson);
         return parsed != null && parsed.run_id != null ? parsed.run_id : "";
     }
+
+    /// <summary>
+    /// The wave a submit-extract body reports, 0 for an empty body.
+    /// </summary>
+    public static int WaveOf(string submitJson)
+    {
+        SubmitBody parsed = Parse(submitJson);
+        return parsed != null ? parsed.wave_reached : 0;
+    }
+
+    private static SubmitBody Parse(string submitJson) =>
+        string.IsNullOrEmpty(submitJson) ? null : JsonUtility.FromJson<SubmitBody>(submitJson);
 
     private static string IsoUtc(DateTime utc)
     {

@@ -71,8 +71,14 @@ namespace Backend
         public int Wave;
         public long Dust;
         public string PaidAt;
-        public string Tx;
+        public string Tx;             // null while the payout transfer has failed
         public string RunId;
+    }
+
+    class Pet
+    {
+        public int Level = 1;
+        public long Xp;
     }
 
     class Tx
@@ -115,8 +121,8 @@ namespace Backend
         public string RunSave;
         public int StatResets;
         public DateTime LastStatReset = DateTime.MinValue;
-        public int PetLevel = 1;
-        public long PetXp;
+        // Each pet's progress by its item key; the equipped pet is the one a submitted run left in the "pet" slot.
+        public Dictionary<string, Pet> Pets = new Dictionary<string, Pet>();
         public Dictionary<string, int> Stock = new Dictionary<string, int>();
         public long StockPeriod = -1;
         public string McDay = "", CcDay = "";
@@ -191,6 +197,14 @@ namespace Backend
         }
 
         public int SampleCount(string key) => Samples.TryGetValue(key, out int n) ? n : 0;
+
+        public string EquippedPet => Inventory.FirstOrDefault(r => r.Location == "pet")?.Item;
+
+        public Pet PetOf(string key)
+        {
+            if (!Pets.TryGetValue(key, out var pet)) Pets[key] = pet = new Pet();
+            return pet;
+        }
     }
 
     static class Tables
@@ -209,6 +223,14 @@ namespace Backend
         public const int MaxActiveContracts = 5;
         public const int MoveSlotCap = 200;
         public const float SellBackShare = 0.6f;
+        // The game's pet rule (PetSystem with GameBalanceConfig's values): 1 XP a kill, and
+        // petOrbyBaseXP × level^petOrbyXPPower to the next level, up to petOrbyMaxLevel.
+        public const int PetXpPerKill = 1;
+        public const int PetBaseXp = 50;
+        public const float PetXpPower = 1.4f;
+        public const int PetMaxLevel = 200;
+
+        public static long PetXpToNext(int level) => (long)MathF.Round(PetBaseXp * MathF.Pow(level, PetXpPower));
 
         // The CC price is the MC price at the shop's rate of 0.0008 CC per MC.
         public static readonly Dictionary<string, Price> Prices = new Dictionary<string, Price>
@@ -233,7 +255,7 @@ namespace Backend
         // Skins sold for CC; "pipi" every wallet owns from the start.
         public static readonly Dictionary<string, long> SkinPricesDust = new Dictionary<string, long>
         {
-            ["ybot"] = 5 * Dust,
+            ["ybot"] = 100 * Dust,
         };
 
         public static readonly string[] Ranks = { "g", "f", "e", "d", "c", "b", "a", "s", "ss" };
@@ -243,7 +265,7 @@ namespace Backend
             new ContractDef("slime_culling_tutorial", "Slime Culling", "SlimeContract", 1, "g", "kill_count", "slime",
                 5, "mc", 0, 25000, 0f, 1, false, true, "Five slimes are creeping on the grove. Cull them, and the Guild pays in cores."),
             new ContractDef("slime_sample_run", "Slime Samples", "SlimeContract", 1, "g", "sample", "slime_sample",
-                5, "cc", Dust / 2, 3 * Dust, 0.25f, 10, false, false, "The alchemists want fresh slime gel, five jars of it."),
+                5, "cc", 1 * Dust, 3 * Dust, 0.25f, 10, false, false, "The alchemists want fresh slime gel, five jars of it."),
             new ContractDef("splitter_cull", "Splitter Cull", "SplitterContract", 2, "g", "kill_count", "splitter",
                 20, "mc", 200, 2000, 0f, 10, false, false, "Splitters keep dividing faster than the Guild can count. Thin them out."),
             new ContractDef("sporekin_caps", "Sporekin Caps", "SporekinContract", 3, "f", "sample", "sporekin_sample",
@@ -264,9 +286,9 @@ namespace Backend
             return loc != null && loc.StartsWith("bag_") && int.TryParse(loc.Substring(4), out int i) && i >= 0 && i < 4;
         }
 
-        // The guild's tax on a net payout, rounded up (the client's ComputeGuildTaxCC in dust).
+        // The guild's tax on a net payout, rounded up to whole CC (the client's ComputeGuildTaxCC, in dust).
         public static long TaxOn(long payoutDust) =>
-            (payoutDust * PayoutTaxBps + (10000 - PayoutTaxBps) - 1) / (10000 - PayoutTaxBps);
+            (payoutDust / Dust * PayoutTaxBps + (10000 - PayoutTaxBps) - 1) / (10000 - PayoutTaxBps) * Dust;
 
         // Enemy types as RunLedger names them, to the contract families.
         public static string FamilyOf(string enemyType)
@@ -295,6 +317,8 @@ namespace Backend
         public static readonly Dictionary<string, RunRecord> Runs = new Dictionary<string, RunRecord>();
         public static readonly List<string> CrashReports = new List<string>();
         public static long NextContractId = 1;
+        // The setting FAIL_BOSS_PAYOUTS=N: the first N boss-reward transfers fail (and can be claimed again).
+        public static int PayoutsToFail = int.TryParse(Environment.GetEnvironmentVariable("FAIL_BOSS_PAYOUTS"), out int n) ? n : 0;
         public static long Slot = 1;
 
         public static Account Get(string wallet)

@@ -44,15 +44,18 @@ namespace Backend
 
         // ---- game-config (no session): string settings only, the way the client scans them ----
 
-        public static Reply GameConfig() => new Reply(200, new
+        public static Reply GameConfig()
         {
-            values = new Dictionary<string, string>
+            var values = new Dictionary<string, string>
             {
                 ["core_to_ccore_rate"] = Tables.ConvertRate.ToString(CultureInfo.InvariantCulture),
                 ["cc_discount_vs_mc_pct"] = "20",
                 ["payout_tax_bps"] = Tables.PayoutTaxBps.ToString(CultureInfo.InvariantCulture),
-            },
-        });
+            };
+            // The most of each item a wallet may hold, as the price table caps it.
+            foreach (var kv in Tables.Prices) values["item_max_count_" + kv.Key] = kv.Value.Cap.ToString(CultureInfo.InvariantCulture);
+            return new Reply(200, new { values });
+        }
 
         // ---- reads ----
 
@@ -89,7 +92,8 @@ namespace Backend
             // Stat XP is earned and kept by the client; no call reports it, so the server has only zeros.
             foreach (string s in Account.StatNames) p["stat_xp_" + s] = 0L;
             foreach (string s in Account.StatNames) p["stat_xp_level_" + s] = 0;
-            p["pet_slot_item"] = null;
+            string pet = a.EquippedPet;
+            p["pet_slot_item"] = pet;
             p["owned_skins"] = a.OwnedSkins.ToArray();
             p["proving_quest_complete"] = a.ProvingComplete;
             p["has_g_license"] = a.HasGLicense;
@@ -97,8 +101,9 @@ namespace Backend
             p["equipped_skin"] = a.EquippedSkin;
             p["run_save"] = a.RunSave;
             p["reset_generation"] = a.ResetGeneration;
-            p["equipped_pet_level"] = a.PetLevel;
-            p["equipped_pet_xp"] = a.PetXp;
+            // With no pet in the slot the game reads Orby's progress.
+            p["equipped_pet_level"] = a.PetOf(pet ?? "orby").Level;
+            p["equipped_pet_xp"] = a.PetOf(pet ?? "orby").Xp;
             p["tutorial_done"] = a.TutorialDone;
             p["tut_potion_claimed"] = a.TutPotionClaimed;
             return new Reply(200, p);
@@ -133,7 +138,7 @@ namespace Backend
             return new Reply(200, new { wallet_address = a.Wallet, runs, conversions });
         }
 
-        // The CC the chain paid this wallet for boss waves.
+        // The CC the chain paid this wallet for boss waves, and the transfers that failed.
         static Reply GetPayouts(Account a, JsonObject b)
         {
             var payouts = a.BossRewards.AsEnumerable().Reverse().Select(r => new
@@ -142,12 +147,12 @@ namespace Backend
                 run_id = r.RunId,
                 wave_reached = r.Wave,
                 ccore_amount = Cc(r.Dust),
-                status = "confirmed",
+                status = r.Tx != null ? "confirmed" : "failed",
                 security_mode = "standard",
                 tx_signature = r.Tx,
                 created_at = r.PaidAt,
                 processed_at = r.PaidAt,
-                failure_reason = (string)null,
+                failure_reason = r.Tx != null ? null : "transfer_failed",
                 explorer_url = Ids.Explorer(r.Tx),
             }).ToArray();
             return new Reply(200, new { wallet_address = a.Wallet, payouts });
@@ -175,7 +180,8 @@ namespace Backend
 
         // Credits the run's cores as MC (1 MC a core; half of them, rounded up, after a death), its stat points
         // and credited levels the way MetaProgression counts them, replaces the inventory with the run's
-        // inventory_after rows, adds reported samples and counts kills toward the wallet's kill contracts.
+        // inventory_after rows (the equipped pet at "pet"), gives that pet the run's kills as XP, adds reported
+        // samples and counts kills toward the wallet's kill contracts.
         static Reply SubmitExtract(Account a, JsonObject b)
         {
             string runId = Str(b, "run_id");
@@ -242,7 +248,7 @@ namespace Backend
                     string item = Str(row, "item");
                     string loc = Str(row, "location");
                     int count = Int(row, "count", 0);
-                    if (item != null && Tables.Prices.ContainsKey(item) && Tables.IsLocation(loc) && count > 0) a.Add(item, loc, count);
+                    if (item != null && Tables.Prices.ContainsKey(item) && (Tables.IsLocation(loc) || loc == "pet") && count > 0) a.Add(item, loc, count);
                 }
             }
             if (b["samples"] is JsonArray samples)
@@ -254,8 +260,16 @@ namespace Backend
                     if (key != null && Tables.SampleKeys.Contains(key) && count > 0) a.Samples[key] = a.SampleCount(key) + count;
                 }
             }
-            if (b["pet_level"] != null) a.PetLevel = Math.Max(1, Int(b, "pet_level", 1));
-            if (b["pet_xp"] != null) a.PetXp = Math.Max(0, Long(b, "pet_xp", 0));
+            if (a.EquippedPet != null)
+            {
+                Pet pet = a.PetOf(a.EquippedPet);
+                pet.Xp += (long)kills * Tables.PetXpPerKill;
+                while (pet.Level < Tables.PetMaxLevel && pet.Xp >= Tables.PetXpToNext(pet.Level))
+                {
+                    pet.Xp -= Tables.PetXpToNext(pet.Level);
+                    pet.Level++;
+                }
+            }
 
             var familyKills = new Dictionary<string, int>();
             if (killList != null)
@@ -269,8 +283,7 @@ namespace Backend
             foreach (var pc in a.Contracts.Where(c => c.State == "active"))
             {
                 bool met;
-                if (pc.Def.Tutorial) met = true;   // the tutorial run itself is the cull
-                else if (pc.Def.Kind == "kill_count")
+                if (pc.Def.Kind == "kill_count")
                 {
                     pc.Progress += familyKills.TryGetValue(pc.Def.Target, out int n) ? n : 0;
                     met = pc.Progress >= pc.Def.Count;
@@ -321,7 +334,8 @@ namespace Backend
             run_id = runId,
         });
 
-        // One claim per boss wave (every fifth) per wallet, for waves the submitted run reached.
+        // One claim per boss wave (every fifth) per wallet, for waves the submitted run reached. A failed transfer
+        // (FAIL_BOSS_PAYOUTS) is recorded with the run id and paid when claimed again.
         static Reply ClaimBossRewards(Account a, JsonObject b)
         {
             string runId = Str(b, "run_id");
@@ -333,21 +347,31 @@ namespace Backend
 
             var paid = new List<object>();
             var skipped = new List<object>();
+            var failed = new List<object>();
             long total = 0;
             foreach (int wave in waves.Distinct())
             {
+                var reward = a.BossRewards.FirstOrDefault(r => r.Wave == wave);
                 string skip = null;
                 if (wave <= 0 || wave % 5 != 0) skip = "not_boss_wave";
                 else if (wave > run.Wave) skip = "wave_not_reached";
-                else if (a.BossRewards.Any(r => r.Wave == wave)) skip = "already_paid";
+                else if (reward != null && reward.Tx != null) skip = "already_paid";
                 if (skip != null)
                 {
                     skipped.Add(new { wave, reason_code = skip });
                     continue;
                 }
                 long dust = Tables.BossRewardDustPerTier * (wave / 5);
+                if (reward == null) a.BossRewards.Add(reward = new BossReward { Wave = wave, Dust = dust, RunId = runId });
+                if (Store.PayoutsToFail > 0)
+                {
+                    Store.PayoutsToFail--;
+                    failed.Add(new { wave, error = "transfer_failed", payout_dust = dust });
+                    continue;
+                }
                 a.CreditCc("boss_reward", dust, out string sig);
-                a.BossRewards.Add(new BossReward { Wave = wave, Dust = dust, PaidAt = Ids.NowIso(), Tx = sig, RunId = runId });
+                reward.PaidAt = Ids.NowIso();
+                reward.Tx = sig;
                 paid.Add(new { wave, amount_dust = dust, tx_signature = sig });
                 total += dust;
             }
@@ -359,8 +383,8 @@ namespace Backend
                 run_id = runId,
                 paid,
                 skipped,
-                failed = Array.Empty<object>(),
-                summary = new { paid_count = paid.Count, skipped_count = skipped.Count, failed_count = 0, total_paid_dust = total },
+                failed,
+                summary = new { paid_count = paid.Count, skipped_count = skipped.Count, failed_count = failed.Count, total_paid_dust = total },
             });
         }
 
@@ -746,7 +770,7 @@ namespace Backend
                 {
                     wave = r.Wave,
                     ccore_amount_dust = r.Dust,
-                    status = "completed",   // the client counts a boss wave as cleared on "completed"
+                    status = r.Tx != null ? "completed" : "failed",   // the client counts a boss wave as cleared on "completed"
                     paid_at = r.PaidAt,
                     tx_signature = r.Tx,
                     run_id = r.RunId,
@@ -886,7 +910,7 @@ namespace Backend
             if (pc == null || (pc.State != "active" && pc.State != "completed"))
                 return new Reply(422, new { ok = false, reason_code = "contract_not_found", contract_id = id });
             ContractDef d = pc.Def;
-            bool met = pc.State == "completed" || d.Tutorial
+            bool met = pc.State == "completed"
                 || (d.Kind == "kill_count" ? pc.Progress >= d.Count : a.SampleCount(d.Target) >= d.Count);
             if (!met) return new Reply(422, new { ok = false, reason_code = "not_completed", contract_id = id, contract_key = d.Key });
 

@@ -3,7 +3,8 @@
 //   POST /functions/v1/{name}   the edge functions (Functions.cs) and report-crash
 //   GET  /functions/v1/report-crash   the crash reports kept so far, as a JSON array
 //   POST /rpc                   JSON-RPC getTokenAccountsByOwner: the wallet's CC balance in dust
-// Settings: MIN_CLIENT_VERSION (unset = no gate), CLIENT_DOWNLOAD_URL.
+// Settings: MIN_CLIENT_VERSION (unset = no gate), CLIENT_DOWNLOAD_URL, FAIL_BOSS_PAYOUTS (the first N boss-reward
+// transfers fail; unset = none).
 using System;
 using System.Collections.Generic;
 using System.IO;

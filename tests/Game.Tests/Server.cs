@@ -13,7 +13,8 @@ public sealed class Server : IDisposable
     public readonly string Url;
     readonly Process process;
 
-    public Server()
+    // failPayouts: the stand-in's FAIL_BOSS_PAYOUTS setting, the first boss-reward transfers that fail.
+    public Server(int failPayouts = 0)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -21,7 +22,10 @@ public sealed class Server : IDisposable
         listener.Stop();
         Url = "http://127.0.0.1:" + port;
         string dll = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/backend/bin/Debug/net10.0/Backend.dll"));
-        process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {Url}") { RedirectStandardOutput = true, UseShellExecute = false });
+        process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {Url}")
+        {
+            RedirectStandardOutput = true, UseShellExecute = false, Environment = { ["FAIL_BOSS_PAYOUTS"] = failPayouts.ToString() },
+        });
         process.OutputDataReceived += (_, e) => { };
         process.BeginOutputReadLine();
         using var http = new HttpClient();

@@ -173,10 +173,10 @@ public class ServerAccountTests
 
         ClickIn(world, "ShopBuyMc_1");
         world.Until(() => world.Shows("MC: 2,250"), 30f, "a Hi-Potion bought for MC");
+        // The server's cap (game-config's item_max_count_hi_potion, 99) lets a second one through.
         ClickIn(world, "ShopBuyMc_1");
-        world.Seconds(1f);
-        Assert.Equal(1, InventoryManager.Instance.GetInventoryCount(ShopItemType.HiPotion));
-        Assert.Equal(2250, MetaProgression.Instance.permanentCores);
+        world.Until(() => world.Shows("MC: 750"), 30f, "a second Hi-Potion");
+        Assert.Equal(2, InventoryManager.Instance.GetInventoryCount(ShopItemType.HiPotion));
         Assert.False(GameObject.Find("ShopBuyMc_2").GetComponentInChildren<Button>().IsInteractable(), "Super Potion is out of MC reach");
 
         ClickIn(world, "ShopBuyCc_6");
@@ -190,10 +190,10 @@ public class ServerAccountTests
         world.Until(() => world.Shows("insufficient_cc"), 30f, "the refused CC buy on its chip");
 
         var account = Account(server);
-        Assert.Equal(1, Count(account, "hi_potion"));
+        Assert.Equal(2, Count(account, "hi_potion"));
         Assert.Equal(1, Count(account, "pickaxe"));
         Assert.Equal(0, Count(account, "super_potion"));
-        Assert.Equal(2250, account.GetProperty("total_mc_balance").GetInt64());
+        Assert.Equal(750, account.GetProperty("total_mc_balance").GetInt64());
         Assert.Equal(0.2f, account.GetProperty("total_ccore_paid").GetSingle() - account.GetProperty("total_ccore_spent").GetSingle(), 3);
     }
 
@@ -229,7 +229,7 @@ public class ServerAccountTests
     {
         using var server = new Server();
         using var world = new World();
-        new Device(server).Call("submit-extract", "{\"run_id\":\"r1\",\"wave_reached\":3,\"cores_claimed\":3000,\"extracted\":true}");
+        new Device(server).Call("submit-extract", "{\"run_id\":\"r1\",\"wave_reached\":3,\"cores_claimed\":120000,\"extracted\":true}");
         SignIn(world);
         world.Click("STORE");
         ClickIn(world, "StorePanel", "LOCK IN $5");
@@ -245,7 +245,7 @@ public class ServerAccountTests
         world.Click("GUILD BANK");
         world.Click("MAX");
         world.Click("CONVERT");
-        world.Until(() => world.Shows("CC Balance: 6"), 30f, "6 CC after converting 7,500 MC");
+        world.Until(() => world.Shows("CC Balance: 100"), 30f, "100 CC after converting 125,000 MC");
         world.Click("BACK");
         world.Click("BACK");
         world.Click("STORE");
@@ -254,7 +254,7 @@ public class ServerAccountTests
         Assert.True(ShowsSpaced(world, "✓ OWNED"));
         var account = Account(server);
         Assert.Contains("ybot", account.GetProperty("owned_skins").EnumerateArray().Select(e => e.GetString()));
-        Assert.Equal(1f, account.GetProperty("total_ccore_paid").GetSingle() - account.GetProperty("total_ccore_spent").GetSingle(), 3);
+        Assert.Equal(100f, account.GetProperty("total_ccore_spent").GetSingle(), 3);   // the 100 CC the card names
     }
 
     [Fact]
@@ -268,8 +268,8 @@ public class ServerAccountTests
 
         // The same wallet signs in on another device and buys YBOT there.
         var device = new Device(server);
-        device.Call("submit-extract", "{\"run_id\":\"r1\",\"wave_reached\":3,\"cores_claimed\":3000,\"extracted\":true}");
-        device.Call("convert-mc-to-cc", "{\"mc_amount\":7500}");
+        device.Call("submit-extract", "{\"run_id\":\"r1\",\"wave_reached\":3,\"cores_claimed\":120000,\"extracted\":true}");
+        device.Call("convert-mc-to-cc", "{\"mc_amount\":125000}");
         device.Call("purchase-skin", "{\"skin_id\":\"ybot\"}");
 
         ClickIn(world, "Section_PetsSkins", "BUY");
@@ -295,9 +295,10 @@ public class ServerAccountTests
         using var server = new Server();
         using var world = new World();
         var device = new Device(server);
+        // A run with Sprout in the pet slot: its 60 kills are 60 pet XP, level 2 (50 XP) and 10 over.
         device.Call("submit-extract", "{\"run_id\":\"r1\",\"wave_reached\":10,\"cores_claimed\":3000,\"extracted\":true,\"run_level\":10,"
-            + "\"pet_level\":4,\"pet_xp\":30,\"inventory_after\":[{\"item\":\"hi_potion\",\"location\":\"hub\",\"count\":2},"
-            + "{\"item\":\"pickaxe\",\"location\":\"hub\",\"count\":1}]}");
+            + "\"total_kills\":60,\"inventory_after\":[{\"item\":\"hi_potion\",\"location\":\"hub\",\"count\":2},"
+            + "{\"item\":\"pickaxe\",\"location\":\"hub\",\"count\":1},{\"item\":\"sprout\",\"location\":\"pet\",\"count\":1}]}");
         device.Call("spend-stat-points", "{\"permanent_stats\":{\"vit\":4}}");
         device.Call("set-tutorial-done");
         string runSave = "{\"run_id\":\"r2\",\"wave\":7,\"cores\":120,\"kills\":30,\"run_level\":5,\"time_alive\":300.0,\"saved_at_utc\":\"2026-01-01T00:00:00Z\"}";
@@ -312,7 +313,7 @@ public class ServerAccountTests
         Assert.Equal(1, InventoryManager.Instance.GetInventoryCount(ShopItemType.Pickaxe));
         Assert.Equal(4, PlayerStats.Instance.permanentVIT);
         Assert.Equal(7, PlayerStats.Instance.unspentStatPoints);
-        Assert.Equal(4, PetSystem.Instance.OrbyLevel);
+        Assert.Equal((2, 10), (PetSystem.Instance.SproutLevel, PetSystem.Instance.SproutXP));
         Assert.True(TutorialState.IsComplete);
         Assert.Equal(runSave, PlayerPrefs.GetString("EdgeRunSnapshot", ""));
         world.Until(() => WalletManager.Instance.CachedCcoreDust == 1_000_000, 30f, "1 CC read from the chain");

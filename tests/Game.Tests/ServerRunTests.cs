@@ -5,7 +5,8 @@ using UnityEngine.InputSystem;
 using Xunit;
 
 // Guild and run jobs against the server stand-in: J11 quests and the G license sign-up, J12 history and bank, J17 run seed, J27 forfeit on
-// death, J23 quest samples, J28 boss-wave extraction and its parked retry, J30 parked run snapshot.
+// death, J23 quest samples, J25 the pet's server-kept XP, J28 boss-wave extraction and its parked retry with J10's boss-reward RETRY,
+// J30 parked run snapshot.
 [Collection("Engine")]
 public class ServerRunTests
 {
@@ -96,12 +97,15 @@ public class ServerRunTests
         world.Until(() => PlayerPrefs.GetString("EdgeRunSnapshot", "") == snapshot, 20f, "the server's run save");
     }
 
+    // J28 and J10: the wave-10 extraction is submitted and its boss rewards claimed; the server's first transfer fails
+    // and the Guild's RETRY pays it. The next extraction, with the server down, is parked, and after a restart the
+    // sign-in sends it and claims its boss rewards by the wave it carries.
     [Fact]
-    public void ABossWaveExtractionIsSubmittedAndPaidAndParkedWhileTheServerIsDown()
+    public void ABossWaveExtractionIsPaidWithAFailedRewardRetriedAndParkedWhileTheServerIsDown()
     {
         using var world = new World();
         string addresses;
-        using (var server = new Server())
+        using (var server = new Server(failPayouts: 1))
         {
             addresses = System.Environment.GetEnvironmentVariable("GAME_URL_MAP");
             SignIn(world);
@@ -111,11 +115,17 @@ public class ServerRunTests
             world.Until(() => BossPortal.Instance.IsActive(), 30f, "the boss-wave portals");
             WalkTo(world, BossPortal.Instance.ExtractPortalTransform.position);
             world.Until(() => world.Shows("MC banked"), 30f, "the accepted submission");
-            world.Until(() => world.Log.Any(l => l.Contains("ClaimBossRewards OK paid=2")), 20f, "the boss rewards for waves 5 and 10");
+            world.Until(() => world.Log.Any(l => l.Contains("ClaimBossRewards OK paid=1 skipped=0 failed=1")), 20f, "wave 10 paid, wave 5 failed");
             world.Until(() => world.Shows("HOLD TO RETURN"), 10f, "the results' return");
             world.Hold(Key.Enter, 2f);
             world.Until(() => world.Shows("FRESH RUN"), 10f, "the hub");
-            // After the extract the refreshed progression holds the paid boss waves: CHARACTER → UNLOCKS.
+            world.Click("ADVENTURER'S GUILD");
+            world.Until(() => world.Shows("1 pending boss rewards from 1 run"), 20f, "the retry banner");
+            world.Click("RETRY");
+            world.Until(() => world.Shows("Claimed 1 reward group"), 20f, "the retried reward");
+            Assert.False(world.Shows("pending boss rewards"));
+            world.Click("BACK");
+            // The refreshed progression holds the paid boss waves: CHARACTER → UNLOCKS.
             world.Click("CHARACTER");
             world.Click("UNLOCKS");
             world.Until(() => world.Shows("2 / 40 cleared"), 20f, "the paid boss waves");
@@ -128,15 +138,18 @@ public class ServerRunTests
         WalkTo(world, BossPortal.Instance.ExtractPortalTransform.position);
         world.Until(() => world.Shows("retrying in background"), 40f, "the parked submission");
         Assert.True(RunLedger.HasPending);
-        // A server is back: the background loop signs in again and sends the parked submission.
+        // The game starts again and a server is back: the sign-in sends the parked submission and claims waves 5 and 10.
+        world.Boot();
         using var back = new Server();
-        world.Until(() => !RunLedger.HasPending, 90f, "the parked submission sent");
-        Assert.True(world.Shows("MC banked"));
+        world.Click("CONNECT WALLET");
+        world.Click("ACCEPT");
+        world.Until(() => !RunLedger.HasPending, 30f, "the parked submission sent");
+        world.Until(() => world.Log.Any(l => l.Contains("ClaimBossRewards OK paid=2")), 20f, "the boss rewards for waves 5 and 10");
     }
 
     // J11 and J27: the tour opens the quest board to a new player; a contract above the player's rank is refused, an MC
     // contract is taken and abandoned (double click), taken again with the tutorial cull, and after a run lost to
-    // death the server has forfeited it while the cull stands complete, to be turned in.
+    // death the server has forfeited it while the cull stands, not met by a run that killed no slime.
     // An earlier session of this wallet (the world's data folder holds its key) submitted a run that cleared the
     // proving trials the server counts: level 10, two bosses, a card upgraded.
     static ServerAccountTests.Device ProvingRunOnRecord(Server server)
@@ -149,7 +162,7 @@ public class ServerRunTests
     }
 
     [Fact]
-    public void GuildQuestsAreTakenAbandonedForfeitedOnDeathAndTurnedIn()
+    public void GuildQuestsAreTakenAbandonedAndForfeitedOnDeathAndTheCullWantsKills()
     {
         using var server = new Server();
         using var world = new World();
@@ -191,18 +204,15 @@ public class ServerRunTests
         world.Click("ACCEPT PROVING QUEST");
         world.Until(() => world.Shows("QUEST IN PROGRESS"), 5f, "the proving quest");
 
-        // Back in the tour, the submitted run finished the cull: TURN IN pays it.
+        // Back in the tour, the cull stands but is not met: the submitted run killed no slime.
         world.Click("BACK");
         world.Click("BACK");
         world.Click("RESUME TUTORIAL");
         world.Until(() => TutorialManager.IsTourActive, 20f, "the resumed tour");
         world.Seconds(1);   // the resumed step sends the player home first
         OpenQuests(world);
-        Assert.True(world.Shows("5 / 5  COMPLETE"));
-        long mc = MetaProgression.Instance.permanentCores;
-        world.Click("TURN IN");
-        world.Until(() => world.Shows("ACTIVE CONTRACTS   0/5"), 20f, "the turn-in");
-        Assert.Equal(mc + 25000, MetaProgression.Instance.permanentCores);
+        Assert.True(world.Shows("0 / 5") && world.Shows("IN PROGRESS"));
+        Assert.Null(world.Button("TURN IN"));
     }
 
     [Fact]
@@ -225,20 +235,27 @@ public class ServerRunTests
         Assert.True(account.GetProperty("has_g_license").GetBoolean());
     }
 
-    // J23: with a sample contract taken, slimes drop its samples, and the ones picked up count toward it.
+    // J23, J11 and J25: a sample contract (its tax whole CC) taken with four samples banked by an earlier run, and a
+    // bought Orby equipped: slimes drop the samples, and the run that picked one up and then lost the tree carries it
+    // to the server, which completes the contract for TURN IN, keeps the Orby in the pet slot and gives it the run's
+    // kills as XP.
     [Fact]
-    public void ASampleContractMakesSlimesDropSamplesThatCount()
+    public void ASampleContractCountsTheRunsSamplesForTurnInAndTheEquippedPetKeepsTheRunsXp()
     {
         using var server = new Server();
         using var world = new World(boot: false);
-        ProvingRunOnRecord(server).Call("claim-g-license");
+        var device = ProvingRunOnRecord(server);
+        device.Call("claim-g-license");
+        device.Call("submit-extract", "{\"run_id\":\"gel\",\"samples\":[{\"item_id\":\"slime_sample\",\"count\":4}]}");
         world.Boot();
         SignIn(world);
         world.Click("SKIP FOR NOW");
         OpenQuests(world);
         world.Click("Slime Samples");
-        world.Click("ACCEPT");
+        Assert.True(world.Shows("Guild tax: 1 CC"));
+        world.Click("PAY 1 CC TAX");
         world.Until(() => world.Shows("ACTIVE CONTRACTS   1/5"), 20f, "the sample contract");
+        Assert.True(world.Shows("4 / 5"));
         world.Click("BACK");
         world.Click("BACK");
         InventoryManager.Instance.AddToInventory(ShopItemType.Orby, 1);
@@ -246,7 +263,8 @@ public class ServerRunTests
         world.Click("FRESH RUN");
         world.Until(() => world.Shows("CORES"), 10f, "the run HUD");
 
-        // Orby (given as the offline loot test gives it) shoots the slimes down; the player walks to the samples.
+        // Orby (given as the offline loot test gives it) shoots the slimes down; the player walks to a sample, then
+        // waits while the slimes eat the tree.
         Transform player = PlayerController3D.Instance.transform;
         world.Until(() =>
         {
@@ -254,9 +272,27 @@ public class ServerRunTests
             if (world.Button("NEXT WAVE") != null && !BaseEnemyAI.ActiveEnemies.Any(e => e != null && e.IsAlive() && !(e is WaveSpawnPortal))) world.Click("NEXT WAVE");
             var target = Object.FindObjectsByType<EnemySamplePickup>(FindObjectsSortMode.None).FirstOrDefault(p => p.isActiveAndEnabled);
             Vector3 d = target != null ? target.transform.position - player.position : Vector3.zero;
-            if (new Vector2(d.x, d.z).magnitude > 0.8f)
+            if (QuestSystem.Instance.GetPendingRunSampleCount(QuestSampleType.SlimeSample) == 0 && new Vector2(d.x, d.z).magnitude > 0.8f)
                 world.Hold(Mathf.Abs(d.x) > Mathf.Abs(d.z) ? (d.x > 0 ? Key.D : Key.A) : (d.z > 0 ? Key.W : Key.S), 0.1f);
-            return QuestSystem.Instance.GetTotalSampleCount(QuestSampleType.SlimeSample) > 0;
-        }, 120f, "a slime sample picked up");
+            return world.Shows("THE GREAT TREE HAS FALLEN");
+        }, 400f, "the tree's fall");
+        world.Until(() => world.Shows("MC banked"), 20f, "the accepted submission");
+        world.Until(() => world.Shows("HOLD TO RETURN"), 10f, "the results' return");
+        world.Hold(Key.Enter, 2f);
+        world.Until(() => world.Shows("FRESH RUN"), 10f, "the hub");
+        OpenQuests(world);
+        world.Until(() => world.Shows("5 / 5  COMPLETE"), 20f, "the contract complete");
+        world.Click("TURN IN");
+        world.Until(() => world.Shows("Reward claimed: 3 CC"), 20f, "the turn-in");
+        Assert.True(world.Shows("ACTIVE CONTRACTS   0/5"));
+
+        // The pet as the server keeps it is the one the refresh after the run restored.
+        int level = PetSystem.Instance.OrbyLevel, xp = PetSystem.Instance.OrbyXP;
+        var account = ServerAccountTests.Account(server);
+        Assert.Equal("orby", account.GetProperty("pet_slot_item").GetString());
+        Assert.Equal(level, account.GetProperty("equipped_pet_level").GetInt32());
+        Assert.Equal(xp, account.GetProperty("equipped_pet_xp").GetInt64());
+        Assert.True(level > 1 || xp > 0, "the run's kills as XP");
+        Assert.Equal(1f, account.GetProperty("total_ccore_spent").GetSingle(), 3);   // the tax the board named
     }
 }
