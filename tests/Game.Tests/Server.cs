@@ -17,7 +17,8 @@ public sealed class Server : IDisposable
     public readonly List<string> Output = new List<string>();
     readonly Process process;
 
-    public Server()
+    // failPayouts: the stand-in's FAIL_BOSS_PAYOUTS setting, the first boss-reward transfers that fail.
+    public Server(int failPayouts = 0)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -25,7 +26,10 @@ public sealed class Server : IDisposable
         listener.Stop();
         Url = "http://127.0.0.1:" + port;
         string dll = typeof(Server).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "BackendDll").Value;
-        process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {Url}") { RedirectStandardOutput = true, UseShellExecute = false });
+        process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --urls {Url}")
+        {
+            RedirectStandardOutput = true, UseShellExecute = false, Environment = { ["FAIL_BOSS_PAYOUTS"] = failPayouts.ToString() },
+        });
         process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (Output) Output.Add(e.Data); };
         process.BeginOutputReadLine();
         using var http = new HttpClient();
