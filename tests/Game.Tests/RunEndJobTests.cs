@@ -168,36 +168,32 @@ public class RunEndJobTests
         world.Until(() => WaveManager.Instance.CurrentWave == 11 && world.Shows("WAVE 11"), 10f, "wave 11");
     }
 
-    // J28 offline: signed in, the server gone at extraction: the submission stays parked on disk, survives a
-    // restart with the same data folder (issue 3).
+    // J28 offline: signed in, the server gone at extraction: the submission is parked on disk, and once a server is
+    // back the background loop signs in again and sends it. (A restart's sign-in sending it: ServerRunTests.)
     [Fact]
-    public void ExtractionWithTheServerGoneParksTheSubmissionAcrossARestart()
+    public void ExtractionWithTheServerGoneIsParkedAndSentByTheBackgroundLoopOnceItIsBack()
     {
+        using var world = new World(boot: false);
         string runId;
-        using (var world = new World(boot: false))
+        using (var server = new Server())
         {
-            using (var server = new Server())
-            {
-                world.Boot();
-                world.Click("ACCEPT");
-                world.Click("CONNECT WALLET");
-                world.Until(() => world.Shows("FRESH RUN"), 20f, "hub");
-                if (world.Button("SKIP FOR NOW") != null) world.Click("SKIP FOR NOW");
-                GameManager.Instance.StartRun(10, false, true);
-                ClearLevelUps(world);
-                runId = RunLedger.Instance.CurrentRunId;
-            }
-            WalkTo(world, TreeHealth.Instance.transform.position + BossPortal.ExtractOffsetFromTree);
-            world.Until(() => world.Shows("EXTRACTED"), 8f, "extraction");
-            world.Until(() => world.Shows("retrying in background"), 30f, "the payout status");
-            Assert.Contains(runId, RunLedger.LoadPending());
-
-            Engine.Reset();
             world.Boot();
-            world.Seconds(0.5f);
-            Assert.True(RunLedger.HasPending);
-            Assert.Contains(runId, RunLedger.LoadPending());
+            world.Click("ACCEPT");
+            world.Click("CONNECT WALLET");
+            world.Until(() => world.Shows("FRESH RUN"), 20f, "hub");
+            if (world.Button("SKIP FOR NOW") != null) world.Click("SKIP FOR NOW");
+            GameManager.Instance.StartRun(10, false, true);
+            ClearLevelUps(world);
+            runId = RunLedger.Instance.CurrentRunId;
         }
+        WalkTo(world, TreeHealth.Instance.transform.position + BossPortal.ExtractOffsetFromTree);
+        world.Until(() => world.Shows("EXTRACTED"), 8f, "extraction");
+        world.Until(() => world.Shows("retrying in background"), 30f, "the payout status");
+        Assert.Contains(runId, RunLedger.LoadPending());
+
+        using var back = new Server();
+        world.Until(() => !RunLedger.HasPending, 90f, "the parked submission sent");
+        Assert.True(world.Shows("MC banked"));
     }
 
     // J23: with a bought Orby equipped and a bought Health Potion loaded into the run bag (the calls the EQUIP and
