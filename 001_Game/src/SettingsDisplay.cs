@@ -1,8 +1,9 @@
 using UnityEngine;
 
 /// <summary>
-/// Display options kept in PlayerPrefs: the frame-rate readout and the frame-rate cap. A Set
-/// changes the value at once; Commit writes it to disk.
+/// Display options kept in PlayerPrefs: the frame-rate readout (FrameRateReadout) and the
+/// frame-rate cap (Application.targetFrameRate). A Set changes the value at once; Commit writes it
+/// to disk.
 /// </summary>
 public static class SettingsDisplay
 {
@@ -26,7 +27,12 @@ public static class SettingsDisplay
     public static void SetTargetFps(int fps)
     {
         PlayerPrefs.SetInt(TargetFpsKey, fps);
+        Application.targetFrameRate = fps;
     }
+
+    /// <summary>The saved cap holds from the first frame.</summary>
+    [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
+    private static void ApplyAtBoot() => Application.targetFrameRate = TargetFps;
 
     public static void Commit()
     {

@@ -235,12 +235,18 @@ public class BootAndHubTests
         Slider("SfxSlider").value = 0.3f; // dragged
         Slider("MusicSlider").value = 0.8f;
         Assert.True(world.Shows("30%") && world.Shows("80%"));
+        Assert.False(world.Shows("FPS"));
         ClickNamed(world, "FpsToggleBox");
         ClickNamed(world, "AutoLevelToggleBox");
         world.Click("NEXT");
+        // The cap paces the frame loop, and the readout in the corner shows it.
+        Assert.Equal(120, Application.targetFrameRate);
+        world.Seconds(1f);
+        Assert.True(world.Shows("120 FPS"), "the frame-rate readout");
         world.Click("BACK");
 
         world.Boot();
+        Assert.Equal(120, Application.targetFrameRate);
         world.ToHub();
         world.Click("SETTINGS");
         Assert.Equal(0.3f, Slider("SfxSlider").value, 3);

@@ -13,6 +13,8 @@ public class LibraryPartsTests
 {
     struct CountingStep { }
 
+    struct TopLevelStep { }
+
     struct Sample
     {
         public int A;
@@ -23,10 +25,13 @@ public class LibraryPartsTests
     public void InsertedPlayerLoopStepRunsEachFrameAndAReinsertMovesIt()
     {
         Engine.Boot(typeof(LibraryPartsTests).Assembly, null);
-        int before = 0, after = 0;
+        int before = 0, after = 0, beside = 0;
         PlayerLoopHelper.InsertPlayerLoopSystem<CountingStep, PlayerLoop.Update.ScriptRunBehaviourUpdate>(() => before++, before: true);
+        // A step anchored on a top-level phase stands beside it in the top-level list.
+        PlayerLoopHelper.InsertPlayerLoopSystem<TopLevelStep, PlayerLoop.PreUpdate>(() => beside++);
         Engine.Step(3);
         Assert.Equal(3, before);
+        Assert.Equal(3, beside);
 
         // The same step type inserted again replaces the earlier copy instead of adding a second one.
         PlayerLoopHelper.InsertPlayerLoopSystem<CountingStep, PlayerLoop.Update.ScriptRunBehaviourUpdate>(() => after++);
@@ -53,7 +58,10 @@ public class LibraryPartsTests
         Assert.Equal(9, Marshal.PtrToStructure<Sample>(structs.GetPointer()).A);
         Assert.Equal(7, Marshal.PtrToStructure<Sample>(firstPointer).A);
 
+        // Dispose frees both buffers, so neither parity hands out a pointer any more.
         structs.Dispose();
-        structs.Dispose();
+        Assert.Equal(0, structs.GetPointer());
+        Engine.Step(1);
+        Assert.Equal(0, structs.GetPointer());
     }
 }

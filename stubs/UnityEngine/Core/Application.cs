@@ -1,4 +1,4 @@
-// Stand-in for Unity's Application: version, data path (GAME_DATA_DIR), platform, Quit and the log event.
+// Stand-in for Unity's Application: version, data path (GAME_DATA_DIR), platform, frame rate, Quit and the log event.
 using System;
 using System.IO;
 using System.Reflection;
@@ -41,6 +41,8 @@ namespace UnityEngine
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
         public static bool isMobilePlatform => false;
         public static bool isPlaying => true;
+        /// <summary>The frame loop's rate (Time's frame length and the host's pacing follow it); -1 or 0 is the default 60.</summary>
+        public static int targetFrameRate { get; set; } = -1;
 
         public static void Quit() => Quit(0);
         public static void Quit(int exitCode)

@@ -48,13 +48,17 @@ namespace UnityEngine.LowLevel
 
         internal static void Reset() => current = GetDefaultPlayerLoop();
 
-        // Runs one phase of the current loop: its steps in order, where a script step calls the behaviours.
-        internal static void RunPhase(Type phase, Action scripts)
+        // Runs a frame: walks the current loop's top-level list in order and runs what stands there, each system with
+        // its steps, where a script step calls what scriptsOf gives for its phase; the fixed-update phase goes through
+        // fixedSteps, which runs it once a due fixed step.
+        internal static void RunFrame(Func<Type, Action> scriptsOf, Action<Action> fixedSteps)
         {
             if (current.subSystemList == null) return;
             foreach (var p in current.subSystemList)
             {
-                if (p.type == phase) Run(p, scripts);
+                var system = p;
+                if (system.type == typeof(FixedUpdate)) fixedSteps(() => Run(system, scriptsOf(system.type)));
+                else Run(system, scriptsOf(system.type));
             }
         }
 

@@ -1,9 +1,9 @@
-// Stand-in for Unity's Time: 60 frames a second of simulated time, scaled by timeScale.
+// Stand-in for Unity's Time: simulated time at Application.targetFrameRate frames a second (60 unless set), scaled by timeScale.
 namespace UnityEngine
 {
     public static class Time
     {
-        internal const float FrameSeconds = 1f / 60f;
+        internal static float FrameSeconds => Application.targetFrameRate > 0 ? 1f / Application.targetFrameRate : 1f / 60f;
         internal static bool inFixedStep;
         internal static float scaledTime, unscaledTimeValue, fixedTimeValue, lastDelta;
         internal static int frames;

@@ -85,6 +85,7 @@ namespace UnityEngine.StandIn
             QuitRequested = false;
             ExitCode = 0;
             Time.Reset();
+            Application.targetFrameRate = -1;
             PlayerLoop.Reset();
             PlayerPrefs.Reload();
             Application.ClearHandlers();
@@ -126,8 +127,31 @@ namespace UnityEngine.StandIn
             Time.scaledTime += Time.lastDelta;
             Time.unscaledTimeValue += Time.FrameSeconds;
             FrameStarted?.Invoke();
-            PlayerLoop.RunPhase(typeof(PlayerLoop.Initialization), null);
-            PlayerLoop.RunPhase(typeof(PlayerLoop.EarlyUpdate), null);
+            PlayerLoop.RunFrame(ScriptsOf, RunFixedSteps);
+            ResumeWaiting(c => c.waitingOn is WaitForEndOfFrame);
+            ProcessDestroys();
+            if (sceneLoadRequested) LoadScene();
+        }
+
+        // What a phase's script step calls: the behaviours' FixedUpdate, Update (with starts, coroutines and posted
+        // continuations) or LateUpdate.
+        static Action ScriptsOf(Type phase)
+        {
+            if (phase == typeof(PlayerLoop.FixedUpdate)) return () => RunBehaviours(c => c.fixedUpdate);
+            if (phase == typeof(PlayerLoop.PreLateUpdate)) return () => RunBehaviours(c => c.lateUpdate);
+            if (phase != typeof(PlayerLoop.Update)) return null;
+            return () =>
+            {
+                RunStarts();
+                RunBehaviours(c => c.update);
+                ResumeWaiting(IsReady);
+                context.Drain();
+            };
+        }
+
+        // Runs the fixed-update phase once for every fixed step due by now.
+        static void RunFixedSteps(Action phase)
+        {
             RunStarts();
             while (Time.fixedTimeValue + Time.fixedDeltaTime <= Time.scaledTime)
             {
@@ -135,7 +159,7 @@ namespace UnityEngine.StandIn
                 Time.inFixedStep = true;
                 try
                 {
-                    PlayerLoop.RunPhase(typeof(PlayerLoop.FixedUpdate), () => RunBehaviours(c => c.fixedUpdate));
+                    phase();
                     Call(() => FixedStep?.Invoke());
                     ResumeWaiting(c => c.waitingOn is WaitForFixedUpdate);
                 }
@@ -144,19 +168,6 @@ namespace UnityEngine.StandIn
                     Time.inFixedStep = false;
                 }
             }
-            PlayerLoop.RunPhase(typeof(PlayerLoop.PreUpdate), null);
-            PlayerLoop.RunPhase(typeof(PlayerLoop.Update), () =>
-            {
-                RunStarts();
-                RunBehaviours(c => c.update);
-                ResumeWaiting(IsReady);
-                context.Drain();
-            });
-            PlayerLoop.RunPhase(typeof(PlayerLoop.PreLateUpdate), () => RunBehaviours(c => c.lateUpdate));
-            PlayerLoop.RunPhase(typeof(PlayerLoop.PostLateUpdate), null);
-            ResumeWaiting(c => c.waitingOn is WaitForEndOfFrame);
-            ProcessDestroys();
-            if (sceneLoadRequested) LoadScene();
         }
 
         static void RunStarts()
