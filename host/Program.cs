@@ -1,6 +1,7 @@
 // The start: boots the engine stand-in, builds the scene and plays the game from typed commands, one a line, read
 // from standard input or from the file named as the argument. `--fast` drops the real-time pacing.
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -15,7 +16,7 @@ public static class Program
 {
     static bool fast;
     static readonly Stopwatch clock = new Stopwatch();
-    static long framesRun;
+    static double secondsRun;
 
     public static int Main(string[] args)
     {
@@ -44,21 +45,29 @@ public static class Program
                 Run(Seconds(w, 1));
                 return true;
             case "key":
-                if (!TryKey(w.Length > 1 ? w[1] : "", out var key))
+                // A chord (shift+s) holds its keys together.
+                var keys = (w.Length > 1 ? w[1] : "").Split('+').Select(n => TryKey(n, out var k) ? k : Key.None).ToArray();
+                if (keys.Contains(Key.None))
                 {
                     Console.WriteLine("no key '" + (w.Length > 1 ? w[1] : "") + "'");
                     return true;
                 }
-                InputState.Press(key);
+                foreach (var key in keys) InputState.Press(key);
                 Run(Math.Max(Seconds(w, 2), Time.unscaledDeltaTime));
-                InputState.Release(key);
+                foreach (var key in keys) InputState.Release(key);
                 Run(Time.unscaledDeltaTime);
                 return true;
             case "click":
                 Click(string.Join(' ', w.Skip(1)));
                 return true;
+            case "tap":
+                Tap(w);
+                return true;
             case "drag":
                 Drag(w.Length > 1 ? w[1] : "", Seconds(w, 2), Seconds(w, 3));
+                return true;
+            case "slider":
+                SetSlider(w.Length > 1 ? w[1] : "", Seconds(w, 2));
                 return true;
             case "screen":
                 Screen();
@@ -67,7 +76,7 @@ public static class Program
                 Application.Quit();
                 return false;
             default:
-                Console.WriteLine("commands: wait S | key NAME S | click TEXT | drag NAME DX DY | screen | quit");
+                Console.WriteLine("commands: wait S | key NAME[+NAME] S | click TEXT | tap NAME | tap X Y | drag NAME DX DY | slider NAME VALUE | screen | quit");
                 return true;
         }
     }
@@ -75,16 +84,17 @@ public static class Program
     static float Seconds(string[] w, int i) =>
         w.Length > i && float.TryParse(w[i], NumberStyles.Float, CultureInfo.InvariantCulture, out var s) ? s : 0f;
 
-    // Runs the frame loop for some seconds, paced to real time unless --fast, so server answers arrive as they would.
+    // Runs the frame loop for some seconds at the frame rate (Application.targetFrameRate), paced to real time unless
+    // --fast, so server answers arrive as they would.
     static void Run(float seconds)
     {
-        int frames = Mathf.Max(1, Mathf.RoundToInt(seconds * 60f));
+        int frames = Mathf.Max(1, Mathf.RoundToInt(seconds / Time.unscaledDeltaTime));
         for (int i = 0; i < frames && !Engine.QuitRequested; i++)
         {
             Engine.Step();
-            framesRun++;
+            secondsRun += Time.unscaledDeltaTime;
             if (fast) continue;
-            long ahead = framesRun * 1000 / 60 - clock.ElapsedMilliseconds;
+            long ahead = (long)(secondsRun * 1000) - clock.ElapsedMilliseconds;
             if (ahead > 0) System.Threading.Thread.Sleep((int)ahead);
         }
     }
@@ -96,16 +106,55 @@ public static class Program
         return Enum.TryParse(name, true, out key) && key != Key.None;
     }
 
+    // A button whose label (any text in it) or name is the whole TEXT comes before one that only contains it.
     static void Click(string text)
     {
-        var buttons = UiQuery.VisibleButtons().ToList();
-        var button = buttons.FirstOrDefault(b => b.IsInteractable() && Matches(UiQuery.LabelOf(b), text))
-            ?? buttons.FirstOrDefault(b => b.IsInteractable() && Matches(b.name, text));
+        var buttons = UiQuery.VisibleButtons().Where(b => b.IsInteractable()).ToList();
+        var button = buttons.FirstOrDefault(b => Texts(b).Append(b.name).Any(s => Squeeze(s).Equals(Squeeze(text), StringComparison.OrdinalIgnoreCase)))
+            ?? buttons.FirstOrDefault(b => Texts(b).Any(s => Matches(s, text)))
+            ?? buttons.FirstOrDefault(b => Matches(b.name, text));
         if (button == null || !UiQuery.Click(button))
         {
             Console.WriteLine($"no clickable button '{text}'");
             return;
         }
+        Run(Time.unscaledDeltaTime);
+    }
+
+    // Presses and releases the left mouse button for a frame on a screen point, or where the main camera shows the
+    // world object named NAME (the first whose name is it, else contains it).
+    static void Tap(string[] w)
+    {
+        Vector2 point;
+        if (w.Length > 2) point = new Vector2(Seconds(w, 1), Seconds(w, 2));
+        else
+        {
+            var objects = UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.InstanceID).Where(t => !(t is RectTransform)).ToList();
+            string name = w.Length > 1 ? w[1] : "";
+            var target = objects.FirstOrDefault(t => t.name.Equals(name, StringComparison.OrdinalIgnoreCase)) ?? objects.FirstOrDefault(t => Matches(t.name, name));
+            if (target == null || Camera.main == null)
+            {
+                Console.WriteLine($"nothing to tap named '{name}'");
+                return;
+            }
+            point = Camera.main.WorldToScreenPoint(target.position);
+        }
+        InputState.SetMousePosition(point);
+        InputState.PressMouse(0);
+        Run(Time.unscaledDeltaTime);
+        InputState.ReleaseMouse(0);
+        Run(Time.unscaledDeltaTime);
+    }
+
+    static void SetSlider(string name, float value)
+    {
+        var slider = UnityEngine.Object.FindObjectsByType<Slider>(FindObjectsSortMode.None).FirstOrDefault(s => UiQuery.IsVisible(s) && s.IsInteractable() && Matches(s.name, name));
+        if (slider == null)
+        {
+            Console.WriteLine($"no slider '{name}'");
+            return;
+        }
+        slider.value = value;
         Run(Time.unscaledDeltaTime);
     }
 
@@ -136,18 +185,23 @@ public static class Program
             if (string.IsNullOrWhiteSpace(t.text) || t.GetComponentInParent<Button>() != null) continue;
             Console.WriteLine("  text    " + Flat(t.text));
         }
+        // A button's texts, and its name where they say too little to tell it (an empty box, a tick, a + or -).
         foreach (var b in UiQuery.VisibleButtons())
         {
-            Console.WriteLine($"  button  [{Flat(UiQuery.LabelOf(b))}]{(b.IsInteractable() ? "" : " (locked)")}");
+            string label = string.Join(" | ", Texts(b).Select(Flat));
+            Console.WriteLine($"  button  [{label}]{(label.Length < 2 ? " " + b.name : "")}{(b.IsInteractable() ? "" : " (locked)")}");
         }
         foreach (var s in UnityEngine.Object.FindObjectsByType<Slider>(FindObjectsSortMode.None))
         {
             if (UiQuery.IsVisible(s)) Console.WriteLine($"  slider  {s.name} = {s.value:0.##}");
         }
         World<PlayerController3D>("player");
+        World<OrbyAI>("pet");
+        World<SproutPetAI>("pet");
         World<TreeHealth>("tree");
         World<BaseEnemyAI>("enemy");
         World<WaveSpawnPortal>("portal");
+        World<PortalTrigger>("portal");
         World<DestructibleObject>("crate");
         World<TrainingChest>("chest");
         World<XPOrb>("xp orb");
@@ -165,5 +219,8 @@ public static class Program
         }
     }
 
-    static string Flat(string s) => s.Replace("\n", " / ").Trim();
+    // Rich-text tags (<color=…>, <size=…>, <b>, <i>) are styling, not words a player reads.
+    static string Flat(string s) => System.Text.RegularExpressions.Regex.Replace(s, @"</?(b|i|size|color)(=[^>]*)?>", "").Replace("\n", " / ").Trim();
+
+    static IEnumerable<string> Texts(Button b) => b.GetComponentsInChildren<Text>().Where(t => UiQuery.IsVisible(t) && !string.IsNullOrWhiteSpace(t.text)).Select(t => t.text);
 }
