@@ -112,7 +112,7 @@ public static class Program
         var buttons = UiQuery.VisibleButtons().Where(b => b.IsInteractable()).ToList();
         var button = buttons.FirstOrDefault(b => Texts(b).Append(b.name).Any(s => Squeeze(s).Equals(Squeeze(text), StringComparison.OrdinalIgnoreCase)))
             ?? buttons.FirstOrDefault(b => Texts(b).Any(s => Matches(s, text)))
-            ?? buttons.FirstOrDefault(b => Matches(b.name, text));
+            ?? buttons.FirstOrDefault(b => Matches(NameOf(b), text));
         if (button == null || !UiQuery.Click(button))
         {
             Console.WriteLine($"no clickable button '{text}'");
@@ -185,11 +185,13 @@ public static class Program
             if (string.IsNullOrWhiteSpace(t.text) || t.GetComponentInParent<Button>() != null) continue;
             Console.WriteLine("  text    " + Flat(t.text));
         }
-        // A button's texts, and its name where they say too little to tell it (an empty box, a tick, a + or -).
-        foreach (var b in UiQuery.VisibleButtons())
+        // A button's texts, and its name where they say too little to tell it (an empty box, a tick, a + or -) or say
+        // what another's say (each shop card's BUY MC).
+        var buttons = UiQuery.VisibleButtons().Select(b => (b, label: string.Join(" | ", Texts(b).Select(Flat)))).ToList();
+        foreach (var (b, label) in buttons)
         {
-            string label = string.Join(" | ", Texts(b).Select(Flat));
-            Console.WriteLine($"  button  [{label}]{(label.Length < 2 ? " " + b.name : "")}{(b.IsInteractable() ? "" : " (locked)")}");
+            bool plain = label.Length < 2 || buttons.Count(o => o.label == label) > 1;
+            Console.WriteLine($"  button  [{label}]{(plain ? " " + NameOf(b) : "")}{(b.IsInteractable() ? "" : " (locked)")}");
         }
         foreach (var s in UnityEngine.Object.FindObjectsByType<Slider>(FindObjectsSortMode.None))
         {
@@ -221,6 +223,9 @@ public static class Program
 
     // Rich-text tags (<color=…>, <size=…>, <b>, <i>) are styling, not words a player reads.
     static string Flat(string s) => System.Text.RegularExpressions.Regex.Replace(s, @"</?(b|i|size|color)(=[^>]*)?>", "").Replace("\n", " / ").Trim();
+
+    // A button's name after its parent's, which names the control the button is part of (ShopBuyMc_3/Body).
+    static string NameOf(Button b) => b.transform.parent != null ? b.transform.parent.name + "/" + b.name : b.name;
 
     static IEnumerable<string> Texts(Button b) => b.GetComponentsInChildren<Text>().Where(t => UiQuery.IsVisible(t) && !string.IsNullOrWhiteSpace(t.text)).Select(t => t.text);
 }
