@@ -227,5 +227,7 @@ public static class Program
     // A button's name after its parent's, which names the control the button is part of (ShopBuyMc_3/Body).
     static string NameOf(Button b) => b.transform.parent != null ? b.transform.parent.name + "/" + b.name : b.name;
 
-    static IEnumerable<string> Texts(Button b) => b.GetComponentsInChildren<Text>().Where(t => UiQuery.IsVisible(t) && !string.IsNullOrWhiteSpace(t.text)).Select(t => t.text);
+    // A text belongs to the innermost button that holds it (SKIP TOUR in Sprout's speech bubble, itself a button).
+    static IEnumerable<string> Texts(Button b) => b.GetComponentsInChildren<Text>()
+        .Where(t => t.GetComponentInParent<Button>() == b && UiQuery.IsVisible(t) && !string.IsNullOrWhiteSpace(t.text)).Select(t => t.text);
 }

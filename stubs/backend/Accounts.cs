@@ -223,7 +223,8 @@ namespace Backend
         public const int MaxActiveContracts = 5;
         public const int MoveSlotCap = 200;
         public const float SellBackShare = 0.6f;
-        // The game's pet rule (PetSystem with GameBalanceConfig's values): 1 XP a kill, and
+        // The submission does not say whose kill a kill was, so every kill of the submitted run is
+        // 1 XP for the equipped pet, levelling by PetSystem's curve (GameBalanceConfig's values):
         // petOrbyBaseXP × level^petOrbyXPPower to the next level, up to petOrbyMaxLevel.
         public const int PetXpPerKill = 1;
         public const int PetBaseXp = 50;
