@@ -628,6 +628,11 @@ public class GameManager : MonoBehaviour
             PetSystem.Instance.RestoreFromServer(p.pet_slot_item, p.equipped_pet_level, p.equipped_pet_xp);
         }
 
+        if (InventoryManager.Instance != null)
+        {
+            InventoryManager.Instance.SetPetSlotFromServer(InventoryKeys.FromServerKey(p.pet_slot_item));
+        }
+
         if (CharacterSkinManager.Instance != null)
         {
             CharacterSkinManager.Instance.SetEquippedSkinFromServer(p.equipped_skin);

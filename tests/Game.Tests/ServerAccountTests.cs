@@ -295,7 +295,8 @@ public class ServerAccountTests
         using var server = new Server();
         using var world = new World();
         var device = new Device(server);
-        // A run with Sprout in the pet slot: its 60 kills are 60 pet XP, level 2 (50 XP) and 10 over.
+        // A run with Sprout in the pet slot: the stand-in counts each of its 60 kills as 1 XP for the equipped pet,
+        // level 2 (50 XP) and 10 over.
         device.Call("submit-extract", "{\"run_id\":\"r1\",\"wave_reached\":10,\"cores_claimed\":3000,\"extracted\":true,\"run_level\":10,"
             + "\"total_kills\":60,\"inventory_after\":[{\"item\":\"hi_potion\",\"location\":\"hub\",\"count\":2},"
             + "{\"item\":\"pickaxe\",\"location\":\"hub\",\"count\":1},{\"item\":\"sprout\",\"location\":\"pet\",\"count\":1}]}");
@@ -314,6 +315,7 @@ public class ServerAccountTests
         Assert.Equal(4, PlayerStats.Instance.permanentVIT);
         Assert.Equal(7, PlayerStats.Instance.unspentStatPoints);
         Assert.Equal((2, 10), (PetSystem.Instance.SproutLevel, PetSystem.Instance.SproutXP));
+        Assert.Equal(ShopItemType.Sprout, InventoryManager.Instance.GetPetSlot());
         Assert.True(TutorialState.IsComplete);
         Assert.Equal(runSave, PlayerPrefs.GetString("EdgeRunSnapshot", ""));
         world.Until(() => WalletManager.Instance.CachedCcoreDust == 1_000_000, 30f, "1 CC read from the chain");
