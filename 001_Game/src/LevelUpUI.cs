@@ -22,7 +22,8 @@ public class LevelUpUI : MonoBehaviour
     private GameObject skipButton;
     private GameObject autoPickButton;
     // True while AUTO PICK drove the current screen; keeps the next screens
-    // (e.g. chained level-ups) auto-picking instead of stopping at cards.
+    // (e.g. chained level-ups) auto-picking instead of stopping at cards,
+    // until the chain ends in Hide.
     private bool autoPicking;
 
     private Sprite coreSprite;
@@ -1631,7 +1632,7 @@ public class LevelUpUI : MonoBehaviour
     void OnAutoPickClicked()
     {
         // The flag is set before picking, so the chained level-ups that Hide triggers take the
-        // auto path in ShowChoices. Nothing in this class clears it afterwards.
+        // auto path in ShowChoices. Hide clears it once no level-up is pending.
         if (!isShowing || currentChoices == null || currentChoices.Count == 0) return;
         autoPicking = true;
         OnCardClicked(Random.Range(0, currentChoices.Count));
@@ -1736,11 +1737,16 @@ public class LevelUpUI : MonoBehaviour
         {
             ExperienceSystem.Instance.ProcessNextPendingLevelUp();
         }
-        else if (levelUpPauseActive && PauseManager.Instance != null)
+        else
         {
-            PauseManager.Instance.PopPause("levelUp");
-            // The flag is cleared so the next level-up pushes its own pause again.
-            levelUpPauseActive = false;
+            // The chain is over: the next level-up shows its cards again.
+            autoPicking = false;
+            if (levelUpPauseActive && PauseManager.Instance != null)
+            {
+                PauseManager.Instance.PopPause("levelUp");
+                // The flag is cleared so the next level-up pushes its own pause again.
+                levelUpPauseActive = false;
+            }
         }
     }
     #endregion

@@ -377,7 +377,7 @@ public class RunEndJobTests
         Assert.True(done(), "punching reached its goal");
     }
 
-    // Takes the first card of each level-up screen (AUTO PICK would stay on for the session).
+    // Takes the first card of each level-up screen.
     static void TakeCards(World world)
     {
         while (world.Button("AUTO PICK") != null) world.Hold(Key.Digit1, 2f);

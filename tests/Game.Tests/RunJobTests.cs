@@ -266,6 +266,10 @@ public class RunJobTests
         Assert.Equal(0, ExperienceSystem.Instance.PendingLevelUps);
         Assert.False(PauseManager.Instance.IsPaused);
         Assert.Equal(levels, offers.Count);
+
+        // The chain over, AUTO PICK is off: the next level-up shows its cards.
+        ExperienceSystem.Instance.AddXPDirect(ExperienceSystem.Instance.XPRequiredForNextLevel);
+        world.Until(() => screen.IsShowing, 5f, "the next level-up's cards");
     }
 
     [Fact]
