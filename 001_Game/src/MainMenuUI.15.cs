@@ -503,8 +503,9 @@ public partial class MainMenuUI : MonoBehaviour
                 SupabaseClient.SpendMcResult r;
                 try { r = await SupabaseClient.SpendMcAsync(itemKey, purchaseRefId); }
                 catch (System.Exception) { r = null; }
-                // Retired on any answer, as a CC buy's is; otherwise the next buy of this item replays this one.
-                if (r != null) SupabaseClient.ResolveReferenceId(purchaseOp);
+                // Kept for "in_flight" and when the call threw, as a CC buy's is, so a retry cannot be charged twice;
+                // any other answer retires it, otherwise the next buy of this item replays this one.
+                if (r != null && r.reason_code != "in_flight") SupabaseClient.ResolveReferenceId(purchaseOp);
                 if (r == null || !r.ok)
                 {
                     string why = r == null ? "server unavailable" : SpendMcReasonToText(r.reason_code);
