@@ -122,6 +122,46 @@ public class RunJobTests
         world.Until(() => Object.FindObjectsByType<WorldSpaceHealthBar>(FindObjectsSortMode.None).Length > 0, 10f, "the boss bar");
     }
 
+    // J20: the wave-5 boss circles the tree unhurt by any hit until the player stands on its orbit ahead of it; then it
+    // charges, slams and lies dizzy, and hits land. Its death ends the wave, and the boss wave's portals open.
+    [Fact]
+    public void TheWave5BossInterceptedOnItsOrbitIsHurtWhileDizzyAndItsDeathEndsTheWave()
+    {
+        using var world = new World();
+        world.ToHub();
+        GameManager.Instance.StartRun(5);
+        world.Click("NEXT WAVE");
+        world.Until(() => Live<BaseEnemyAI>().Any(e => e.GetComponent<BossBehavior>() != null), 30f, "the boss");
+        var boss = Live<BaseEnemyAI>().First(e => e.GetComponent<BossBehavior>() != null);
+        ((IDamageable)boss).TakeDamage(1e6f);
+        Assert.Equal(boss.MaxHealth, boss.CurrentHealth);
+
+        var player = PlayerController3D.Instance.transform;
+        Vector3 onOrbit = new Vector3(0f, 0f, -21.5f);
+        world.Until(() =>
+        {
+            Steer(Flat(onOrbit - player.position) > 0.5f ? onOrbit - player.position : Vector3.zero);
+            return boss.CurrentStatus == BaseEnemyAI.EnemyStatus.Vulnerable;
+        }, 60f, "the boss dizzy after its charge and slam");
+        Steer(Vector3.zero);
+        float health = boss.CurrentHealth;
+        InputState.Press(Key.Space);
+        world.Until(() => boss.CurrentHealth < health, 1f, "a punch landing");
+        InputState.Release(Key.Space);
+        ((IDamageable)boss).TakeDamage(boss.MaxHealth);
+        Assert.False(boss.IsAlive());
+
+        // The boss dead, the wave waits for its portal and thralls; with them struck down it ends.
+        Assert.True(WaveManager.Instance.IsWaveActive);
+        world.Until(() =>
+        {
+            if (world.Button("AUTO PICK") != null) world.Click("AUTO PICK");
+            foreach (var e in Live<BaseEnemyAI>().ToList()) ((IDamageable)e).TakeDamage(1e6f);
+            return !WaveManager.Instance.IsWaveActive && BossPortal.Instance.IsActive();
+        }, 30f, "the wave's end and its portals");
+        Assert.Equal(5, WaveManager.Instance.CurrentWave);
+    }
+
     [Fact]
     public void PunchIsOnTheAttackKeyAndAttacksFireOnEnemiesInRange()
     {
