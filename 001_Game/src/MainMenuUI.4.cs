@@ -122,6 +122,7 @@ public partial class MainMenuUI : MonoBehaviour
         // fetch quest state from the server if already authenticated.
         QuestSystem qs = QuestSystem.Ensure();
         qs.OnLocalCCChanged += OnQuestCcChanged;
+        qs.OnContractsChanged += OnQuestContractsChanged;
         // A quest refresh is fired without waiting only when already signed in; later sign-ins
         // refresh through OnAuthenticated.
         if (WalletManager.Instance != null && WalletManager.Instance.IsAuthenticated)
@@ -186,12 +187,22 @@ public partial class MainMenuUI : MonoBehaviour
         RefreshAllCcDisplays();
     }
 
+    // A server refresh or contract change redraws the guild's RETRY banner, and the open quest board from the
+    // catalogue the refresh brought, as the board's own sync does.
+    private void OnQuestContractsChanged()
+    {
+        RefreshBossRetryBanner();
+        if (guildQuestsPanel == null || !guildQuestsPanel.activeSelf) return;
+        RebuildQuestBoardCards();
+        RefreshQuestsPanel();
+    }
+
     private void KickServerRefreshIfAuthed()
     {
         if (WalletManager.Instance == null || !WalletManager.Instance.IsAuthenticated) return;
         if (QuestSystem.Instance == null) return;
-        // Fire-and-forget: the result reaches the UI through OnLocalCCChanged, not through this
-        // call.
+        // Fire-and-forget: the result reaches the UI through OnLocalCCChanged and
+        // OnContractsChanged, not through this call.
         _ = QuestSystem.Instance.RefreshFromServerAsync(false, false);
     }
 

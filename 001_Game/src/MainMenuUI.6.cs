@@ -422,7 +422,10 @@ public partial class MainMenuUI : MonoBehaviour
         if (CharacterSkinManager.Instance != null)
             CharacterSkinManager.Instance.OnSkinChanged -= HandlePreviewSkinChanged;
         if (QuestSystem.Instance != null)
+        {
             QuestSystem.Instance.OnLocalCCChanged -= OnQuestCcChanged;
+            QuestSystem.Instance.OnContractsChanged -= OnQuestContractsChanged;
+        }
         if (charPreviewRT != null)
         {
             // The render texture is released and then destroyed, because it is not freed

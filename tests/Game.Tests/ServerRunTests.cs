@@ -138,13 +138,18 @@ public class ServerRunTests
         WalkTo(world, BossPortal.Instance.ExtractPortalTransform.position);
         world.Until(() => world.Shows("retrying in background"), 40f, "the parked submission");
         Assert.True(RunLedger.HasPending);
-        // The game starts again and a server is back: the sign-in sends the parked submission and claims waves 5 and 10.
+        // The game starts again and a server is back: the sign-in sends the parked submission and claims waves 5 and 10,
+        // the first transfer failing again. The Guild, opened after the sign-in's refresh, shows RETRY once its own comes.
         world.Boot();
-        using var back = new Server();
+        using var back = new Server(failPayouts: 1);
         world.Click("CONNECT WALLET");
         world.Click("ACCEPT");
         world.Until(() => !RunLedger.HasPending, 30f, "the parked submission sent");
-        world.Until(() => world.Log.Any(l => l.Contains("ClaimBossRewards OK paid=2")), 20f, "the boss rewards for waves 5 and 10");
+        world.Until(() => world.Log.Count(l => l.Contains("ClaimBossRewards OK paid=1 skipped=0 failed=1")) == 2, 20f, "the boss rewards for waves 5 and 10");
+        world.Seconds(9f);
+        if (world.Button("SKIP FOR NOW") != null) world.Click("SKIP FOR NOW");
+        world.Click("ADVENTURER'S GUILD");
+        world.Until(() => world.Shows("1 pending boss rewards from 1 run"), 20f, "the retry banner on the first visit");
     }
 
     // J11 and J27: the tour opens the quest board to a new player; a contract above the player's rank is refused, an MC

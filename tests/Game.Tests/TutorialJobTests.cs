@@ -259,6 +259,11 @@ public class TutorialJobTests
         // the tour's end, which the server records. Some beats pass at once when already done, so confirm to the end.
         ConfirmTo(world, "act3_home");
         world.Hold(Key.Enter, 2.5f);
+        // The cull turned in, the board is redrawn from the refresh: its card no longer reads ACCEPTED.
+        ConfirmTo(world, "act3_turn_in", 200);
+        world.Click("TURN IN");
+        world.Until(() => world.Shows("Reward claimed: 25,000 MC"), 20f, "the cull's pay");
+        Assert.False(world.Shows("ACCEPTED"));
         ConfirmTo(world, "", 200);
         Assert.True(TutorialState.IsComplete);
         Assert.False(QuestSystem.Instance.ProvingNotAccepted);
