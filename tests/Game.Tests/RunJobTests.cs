@@ -308,7 +308,7 @@ public class RunJobTests
         Assert.Equal(levels, offers.Count);
 
         // The chain over, AUTO PICK is off: the next level-up shows its cards.
-        ExperienceSystem.Instance.AddXPDirect(ExperienceSystem.Instance.XPRequiredForNextLevel);
+        ExperienceSystem.Instance.GainXP(ExperienceSystem.Instance.XPRequiredForNextLevel);
         world.Until(() => screen.IsShowing, 5f, "the next level-up's cards");
     }
 
