@@ -269,7 +269,7 @@ public class ServerRunTests
         world.Until(() => world.Shows("CORES"), 10f, "the run HUD");
 
         // Orby (given as the offline loot test gives it) shoots the slimes down; the player walks to a sample, then
-        // waits while the slimes eat the tree.
+        // leaves the run from the pause menu, a lost run as the tree's fall would be.
         Transform player = PlayerController3D.Instance.transform;
         world.Until(() =>
         {
@@ -279,8 +279,10 @@ public class ServerRunTests
             Vector3 d = target != null ? target.transform.position - player.position : Vector3.zero;
             if (QuestSystem.Instance.GetPendingRunSampleCount(QuestSampleType.SlimeSample) == 0 && new Vector2(d.x, d.z).magnitude > 0.8f)
                 world.Hold(Mathf.Abs(d.x) > Mathf.Abs(d.z) ? (d.x > 0 ? Key.D : Key.A) : (d.z > 0 ? Key.W : Key.S), 0.1f);
-            return world.Shows("THE GREAT TREE HAS FALLEN");
-        }, 400f, "the tree's fall");
+            return QuestSystem.Instance.GetPendingRunSampleCount(QuestSampleType.SlimeSample) > 0 && world.Button("AUTO PICK") == null;
+        }, 400f, "a sample picked up");
+        world.Hold(Key.Escape, 0.1f);
+        world.Click("ABANDON RUN");
         world.Until(() => world.Shows("MC banked"), 20f, "the accepted submission");
         world.Until(() => world.Shows("HOLD TO RETURN"), 10f, "the results' return");
         world.Hold(Key.Enter, 2f);
