@@ -1315,7 +1315,7 @@ public partial class GameBalanceConfig : ScriptableObject
              "and its charge lane grows with it. 2.6 to 2.2 on 2026-08-15: a " +
              "bit too big in play.")]
     public float blockerKingScaleMultiplier = 2.2f;
-    [Tooltip("🔴 TESTING DIAL, ON RIGHT NOW AT 100. Multiplies the King's " +
+    [Tooltip("🔴 TESTING DIAL, 1 IN THE CONFIG ASSET. Multiplies the King's " +
              "health on top of the normal boss multiplier, so one King can " +
              "be watched through a long fight without dying. 1 is the real " +
              "value and it MUST go back to 1 before anything is built for " +
