@@ -281,8 +281,14 @@ public class ServerRunTests
                 world.Hold(Mathf.Abs(d.x) > Mathf.Abs(d.z) ? (d.x > 0 ? Key.D : Key.A) : (d.z > 0 ? Key.W : Key.S), 0.1f);
             return QuestSystem.Instance.GetPendingRunSampleCount(QuestSampleType.SlimeSample) > 0 && world.Button("AUTO PICK") == null;
         }, 400f, "a sample picked up");
-        world.Hold(Key.Escape, 0.1f);
-        world.Click("ABANDON RUN");
+        // A level-up landing as the pause menu opens holds the run: its card is taken and the menu asked again.
+        world.Until(() =>
+        {
+            if (world.Button("AUTO PICK") != null) world.Click("AUTO PICK");
+            else if (world.Button("ABANDON RUN") != null) world.Click("ABANDON RUN");
+            else if (!world.Shows("RUN ABORTED")) world.Hold(Key.Escape, 0.1f);
+            return world.Shows("RUN ABORTED");
+        }, 20f, "the run left");
         world.Until(() => world.Shows("MC banked"), 20f, "the accepted submission");
         world.Until(() => world.Shows("HOLD TO RETURN"), 10f, "the results' return");
         world.Hold(Key.Enter, 2f);
