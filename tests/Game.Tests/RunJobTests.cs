@@ -203,18 +203,10 @@ public class RunJobTests
         world.FreshRun();
         WalkToChest(world);
 
-        // Training at the chest pays out XP orbs, which fly to the player and are collected.
-        var orbs = new HashSet<XPOrb>();
-        world.Until(() =>
-        {
-            world.Hold(Key.Space, 0.05f);
-            world.Seconds(0.45f);
-            orbs.UnionWith(Object.FindObjectsByType<XPOrb>(FindObjectsSortMode.None));
-            return orbs.Count > 0;
-        }, 20f, "XP orbs");
+        // Training at the chest pays out XP orbs, which fly to the player (watched each frame) and are collected.
         var distance = new Dictionary<XPOrb, float>();
         bool drawn = false;
-        world.Until(() =>
+        bool Watch()
         {
             foreach (var o in Object.FindObjectsByType<XPOrb>(FindObjectsSortMode.None))
             {
@@ -222,8 +214,16 @@ public class RunJobTests
                 if (distance.TryGetValue(o, out float before) && d < before - 0.05f) drawn = true;
                 distance[o] = d;
             }
-            return ExperienceSystem.Instance.CurrentXP > 0 && Object.FindObjectsByType<XPOrb>(FindObjectsSortMode.None).Length == 0;
-        }, 5f, "the orbs taken up as XP");
+            return false;
+        }
+        world.Until(() =>
+        {
+            world.Hold(Key.Space, 0.05f);
+            Engine.RunUntil(Watch, 0.45f);
+            return distance.Count > 0;
+        }, 20f, "XP orbs");
+        world.Until(() => Watch() || ExperienceSystem.Instance.CurrentXP > 0 && Object.FindObjectsByType<XPOrb>(FindObjectsSortMode.None).Length == 0,
+            5f, "the orbs taken up as XP");
         Assert.True(drawn, "the orbs are drawn to the player");
 
         // Enough of it is a level: three new attacks on cards, hold 1 for the first.
