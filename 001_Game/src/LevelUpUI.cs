@@ -1739,7 +1739,7 @@ public class LevelUpUI : MonoBehaviour
         }
         else
         {
-            // The chain is over: the next level-up shows its cards again.
+            // The chain is over, and AUTO PICK with it: the next level-up shows its cards.
             autoPicking = false;
             if (levelUpPauseActive && PauseManager.Instance != null)
             {

@@ -139,7 +139,8 @@ public class ServerRunTests
         world.Until(() => world.Shows("retrying in background"), 40f, "the parked submission");
         Assert.True(RunLedger.HasPending);
         // The game starts again and a server is back: the sign-in sends the parked submission and claims waves 5 and 10,
-        // the first transfer failing again. The Guild, opened after the sign-in's refresh, shows RETRY once its own comes.
+        // the first transfer failing again. The Guild, opened once the sign-in's quest refresh is no longer fresh (8 s), shows
+        // RETRY when its own refresh comes.
         world.Boot();
         using var back = new Server(failPayouts: 1);
         world.Click("CONNECT WALLET");
