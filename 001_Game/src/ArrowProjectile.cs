@@ -343,7 +343,7 @@ public class ArrowProjectile : MonoBehaviour, IPoolable
                         // Speed is twice distance over duration; with distance 1 and duration 0.3
                         // that is about 6.7, and the minimum of 0.01 avoids dividing by zero.
                         float kbSpd = (2f * adjustedDist) / Mathf.Max(0.01f, kbDur);
-                        StartCoroutine(BaseAttack.KnockbackCoroutine(baseEnemyAI, pushDir, kbSpd, kbDur));
+                        baseEnemyAI.StartCoroutine(BaseAttack.KnockbackCoroutine(baseEnemyAI, pushDir, kbSpd, kbDur));
                     }
                 }
                 else
