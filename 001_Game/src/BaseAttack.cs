@@ -288,8 +288,8 @@ public abstract class BaseAttack : MonoBehaviour
     {
         GameBalanceConfig balance = GameBalanceConfig.Instance;
         // Example: base 10, level 3, 0.1 per level gives 10 * 1.2 = 12, then STR is added flat
-        // before the mana multiplier. This reads the config without a null check.
-        float dmg = baseDamage * (1f + (level - 1) * balance.attackDamagePerLevel);
+        // before the mana multiplier.
+        float dmg = baseDamage * (1f + (level - 1) * (balance != null ? balance.attackDamagePerLevel : 0f));
         if (PlayerStats.Instance != null)
         {
             dmg += PlayerStats.Instance.TotalSTR;
@@ -303,18 +303,18 @@ public abstract class BaseAttack : MonoBehaviour
         // Level reduction is floored at 0.2 s before attack speed applies, then floored again at
         // the configured minimum. Example: 2 s, level 5, 0.1 per level gives 1.2 s; with 1.5x
         // speed that is 0.8 s.
-        float cd = Mathf.Max(0.2f, cooldown * (1f - (level - 1) * balance.attackCooldownReductionPerLevel));
+        float cd = Mathf.Max(0.2f, cooldown * (1f - (level - 1) * (balance != null ? balance.attackCooldownReductionPerLevel : 0f)));
         if (PlayerStats.Instance != null)
         {
             cd /= PlayerStats.Instance.GetAttackSpeedMult();
         }
-        return Mathf.Max(balance.minAttackCooldown, cd);
+        return balance != null ? Mathf.Max(balance.minAttackCooldown, cd) : cd;
     }
 
     public virtual float GetRange()
     {
         GameBalanceConfig balance = GameBalanceConfig.Instance;
-        float r = range * (1f + (level - 1) * balance.attackRangePerLevel);
+        float r = range * (1f + (level - 1) * (balance != null ? balance.attackRangePerLevel : 0f));
         // Range scaling for omni fire applies only while OmniForceFire is set.
         if (OmniForceFire)
         {
