@@ -161,6 +161,8 @@ public class BaseEnemyAI : MonoBehaviour, IDamageable, IPoolable
     /// touch damage are held off while it runs.</summary>
     Coroutine portalArrivalCo;
     bool portalArrivalActive;
+    bool arrivalWasSuppressed;
+    bool arrivalTouchWasDisabled;
     public bool IsEjectInvulnerable => Time.unscaledTime < ejectInvulnerableUntil;
 
     /// <summary>Marks this enemy as just-spawned. Incoming damage is
@@ -192,9 +194,9 @@ public class BaseEnemyAI : MonoBehaviour, IDamageable, IPoolable
     public virtual void BeginPortalArrival(Vector3 landingPosition, float duration)
     {
         // Restarting an arrival stops the old coroutine before its tail can restore the
-        // suppression flags. The new run then snapshots flags the old one had already forced to
-        // true, and restores them to true when it ends.
-        if (portalArrivalCo != null) StopCoroutine(portalArrivalCo);
+        // suppression flags, so the flags it captured are restored here before the new run
+        // snapshots them.
+        if (portalArrivalCo != null) { StopCoroutine(portalArrivalCo); aiSuppressedByExternal = arrivalWasSuppressed; touchDamageDisabled = arrivalTouchWasDisabled; }
         portalArrivalActive = true;
         Coroutine arrival = StartCoroutine(PortalArrivalMotion(landingPosition, duration));
         // A zero-length arrival finishes inside StartCoroutine and has already cleared the handle.
@@ -205,8 +207,8 @@ public class BaseEnemyAI : MonoBehaviour, IDamageable, IPoolable
     {
         // The caller's suppression and touch flags are captured so they can be restored when the
         // motion ends, not blindly cleared.
-        bool wasSuppressed = aiSuppressedByExternal;
-        bool touchWasDisabled = touchDamageDisabled;
+        arrivalWasSuppressed = aiSuppressedByExternal;
+        arrivalTouchWasDisabled = touchDamageDisabled;
         aiSuppressedByExternal = true;
         touchDamageDisabled = true;
         Vector3 startPosition = transform.position;
@@ -241,8 +243,8 @@ public class BaseEnemyAI : MonoBehaviour, IDamageable, IPoolable
         SlimeAnimator slimeAnim = GetComponent<SlimeAnimator>();
         if (slimeAnim != null) slimeAnim.RebaseVerticalMotion();
 
-        aiSuppressedByExternal = wasSuppressed;
-        touchDamageDisabled = touchWasDisabled;
+        aiSuppressedByExternal = arrivalWasSuppressed;
+        touchDamageDisabled = arrivalTouchWasDisabled;
         portalArrivalActive = false;
         portalArrivalCo = null;
     }
