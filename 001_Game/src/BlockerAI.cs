@@ -442,7 +442,10 @@ public partial class BlockerAI : BaseEnemyAI
 
         Vector3 local = transform.InverseTransformDirection(worldDirection);
         // Snap to the nearest of the six body axes; degenerate input falls back to our own front.
-        local = new Vector3(Mathf.Round(local.x), Mathf.Round(local.y), Mathf.Round(local.z));
+        float ax = Mathf.Abs(local.x), ay = Mathf.Abs(local.y), az = Mathf.Abs(local.z);
+        local = ax >= ay && ax >= az ? new Vector3(Mathf.Sign(local.x), 0f, 0f)
+            : ay >= az ? new Vector3(0f, Mathf.Sign(local.y), 0f)
+            : new Vector3(0f, 0f, Mathf.Sign(local.z));
         if (local.sqrMagnitude < 0.5f)
         {
             local = Vector3.forward;
