@@ -14,7 +14,7 @@ public class BlockerKingAI : BlockerAI
     // ---------------------------------------------------------------- King chain
 
     /// <summary>Health fraction at or below which the next attack is armed.</summary>
-    private float armedBelow = -1f;
+    private float armedBelow = float.NaN;
     private bool kingCharging;
     private int kingStepsLeft;
     private float kingTelegraphUntil;
@@ -109,7 +109,7 @@ public class BlockerKingAI : BlockerAI
     protected override void UpdateSettling(Transform target)
     {
         // The first threshold sits one health step below full.
-        if (armedBelow < 0f)
+        if (float.IsNaN(armedBelow))
             armedBelow = 1f - HealthStep();
 
         // While dizzy, nothing runs, not even a leap, charge or smash, so the vulnerability window
