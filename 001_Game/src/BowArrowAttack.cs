@@ -132,19 +132,21 @@ public class BowArrowAttack : BaseAttack
     {
         GameBalanceConfig cfg = GameBalanceConfig.Instance;
         // Linear growth; level 1 gives the base radius.
+        if (cfg == null) return 0f;
         return cfg.bowExplosionRadiusBase + (level - 1) * cfg.bowExplosionRadiusPerLevel;
     }
 
     private float GetKnockbackDist()
     {
         GameBalanceConfig cfg = GameBalanceConfig.Instance;
+        if (cfg == null) return 0f;
         return cfg.bowKnockbackBase + (level - 1) * cfg.bowKnockbackPerLevel;
     }
 
     private float GetKnockbackStun()
     {
         GameBalanceConfig cfg = GameBalanceConfig.Instance;
-        return cfg.bowKnockbackStun;
+        return cfg != null ? cfg.bowKnockbackStun : 0f;
     }
 
     /// <summary>Prefer camera-visible enemies so arrows spawn where the player can see.</summary>
