@@ -111,7 +111,7 @@ public class CharacterSkinManager : MonoBehaviour
     {
         if (skin == null) return;
 
-        // Equip can run before Start found the player; bootstrap then equips the default and this
+        // Equip can run before Start found the player; bootstrap then equips the saved skin and this
         // call replaces it.
         if (visualAnchor == null)
         {
@@ -193,8 +193,8 @@ public class CharacterSkinManager : MonoBehaviour
     }
 
     /// <summary>
-    /// Equips the default skin at startup; the saved or server skin must be applied later by
-    /// another caller.
+    /// Equips the locally saved skin at startup when it is free, else the default; the server skin
+    /// may be applied later by another caller.
     /// </summary>
     private void BootstrapOnPlayer()
     {
@@ -204,7 +204,10 @@ public class CharacterSkinManager : MonoBehaviour
         CleanupLegacyVisuals(player);
         visualAnchor = EnsureVisualAnchor(player);
 
-        CharacterSkinDef initial = LoadSkin(DefaultSkinId);
+        // A saved skin that must be bought waits for the server's equipped skin, as ownership is
+        // only known after sign-in.
+        CharacterSkinDef initial = LoadSkin(PlayerPrefs.GetString(PlayerPrefsEquippedKey, DefaultSkinId));
+        if (initial == null || !initial.unlockedByDefault) initial = LoadSkin(DefaultSkinId);
         if (initial == null) return;
 
         EquipSkin(initial);
