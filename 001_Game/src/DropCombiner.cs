@@ -443,7 +443,7 @@ public class DropCombiner : MonoBehaviour
         for (int i = 0; i < pool.Count; i++)
         {
             XPOrb other = pool[i];
-            if (other == null || other == root) continue;
+            if (other == null || other == root || !other.IsCombinable()) continue;
             // The distance check is strict, so a drop exactly on the radius is left out.
             if ((rp - other.transform.position).sqrMagnitude < radiusSq)
                 cluster.Add(other);
@@ -732,7 +732,7 @@ public class DropCombiner : MonoBehaviour
         for (int i = 0; i < pool.Count; i++)
         {
             MonsterCore other = pool[i];
-            if (other == null || other == root) continue;
+            if (other == null || other == root || !other.IsCombinable()) continue;
             if ((rp - other.transform.position).sqrMagnitude < radiusSq)
                 cluster.Add(other);
         }
