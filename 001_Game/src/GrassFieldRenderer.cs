@@ -22,6 +22,7 @@ public class GrassFieldRenderer : MonoBehaviour
     }
     readonly List<ProtoChunks> protos = new List<ProtoChunks>();
     readonly List<Vector2Int> chunkKeys = new List<Vector2Int>();
+    readonly Dictionary<Vector2Int, Vector2> chunkHeights = new Dictionary<Vector2Int, Vector2>();
     readonly Plane[] frustumPlanes = new Plane[6];
     Camera cam;
 
@@ -119,6 +120,8 @@ public class GrassFieldRenderer : MonoBehaviour
                 // gives key -1, not 0.
                 var key = new Vector2Int(Mathf.FloorToInt(pos.x / CHUNK), Mathf.FloorToInt(pos.z / CHUNK));
                 if (!key2.TryGetValue(key, out var list)) { list = new List<Matrix4x4>(); key2[key] = list; }
+                if (!chunkHeights.TryGetValue(key, out var hr)) hr = new Vector2(pos.y, pos.y);
+                chunkHeights[key] = new Vector2(Mathf.Min(hr.x, pos.y), Mathf.Max(hr.y, pos.y));
                 list.Add(m);
             }
             foreach (var kv in key2)
@@ -171,9 +174,10 @@ public class GrassFieldRenderer : MonoBehaviour
             // Distance culling is horizontal only and measured to the chunk centre, so a chunk may
             // pop in up to about half a diagonal (14 m) late.
             if (ddx * ddx + ddz * ddz > maxDistSqr) continue;
-            // Culling box is fixed at y 1 ± 2 with a 1 m margin on each side; chunks on terrain
-            // outside that height band can be frustum-culled wrongly.
-            var bounds = new Bounds(new Vector3(chunkCenter.x, 1f, chunkCenter.z), new Vector3(CHUNK + 2f, 4f, CHUNK + 2f));
+            // Culling box spans the chunk's instance height range, 1 m below and 3 m above, with a
+            // 1 m margin on each side.
+            var hRange = chunkHeights[key];
+            var bounds = new Bounds(new Vector3(chunkCenter.x, (hRange.x + hRange.y) * 0.5f + 1f, chunkCenter.z), new Vector3(CHUNK + 2f, hRange.y - hRange.x + 4f, CHUNK + 2f));
             if (!GeometryUtility.TestPlanesAABB(frustumPlanes, bounds)) continue;
             for (int p = 0; p < protos.Count; p++)
             {
