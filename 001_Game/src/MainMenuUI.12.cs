@@ -236,7 +236,7 @@ public partial class MainMenuUI : MonoBehaviour
                 // RefreshShopDisplay. Only isStatGemOnCooldown disables its button.
                 return 0; // cooldown handles the free gating; price is 0 so BUY is always enabled when off cooldown
         }
-        if (IsTutorialFreePotion(item.type))
+        if (IsTutorialFreePotion(item.type) || (item.type == ShopItemType.HealthPotion && !TutorialState.ServerPotionClaimed))
         {
             return 0;
         }
