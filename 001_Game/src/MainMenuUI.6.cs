@@ -257,7 +257,7 @@ public partial class MainMenuUI : MonoBehaviour
 
     bool IsStatGemHoldButtonPressed()
     {
-        if (statGemHoldButton == null) return false;
+        if (statGemHoldButton == null || !statGemHoldButton.activeInHierarchy) return false;
         var input = GameInputManager.Instance;
         if (input == null) return false;
         // Keyboard submit or gamepad A counts as holding without regard to pointer position; only
