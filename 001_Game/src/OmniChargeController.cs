@@ -25,6 +25,9 @@ public class OmniChargeController : MonoBehaviour
         BaseAttack.OmniCharging = false;
         BaseEnemyAI.OmniDamageMultiplier = 1f;
         CleanupVfx();
+        charging = false;
+        heldLast = false;
+        ResetHold();
     }
 
     void OnApplicationFocus(bool hasFocus)
