@@ -536,7 +536,7 @@ public class SlimeAnimator : MonoBehaviour, IEnemyAnimator
             // Launch — stretch up
             float p = (cycle - 0.3f) / 0.3f;
             stretch = Mathf.Sin(p * Mathf.PI) * 60f;
-            yOffset = Mathf.Sin(p * Mathf.PI) * hopHeight;
+            yOffset = Mathf.Sin(p * Mathf.PI * 0.5f) * hopHeight;
         }
         else if (cycle < 0.85f)
         {
