@@ -569,13 +569,13 @@ public class SpawnArrowIndicator : MonoBehaviour
         {
             // The modulo closes the ring: the last rim vertex joins the first.
             int next = (i + 1) % sides; // connect last to first
-            // Base face winding: CCW from outside (-Y normal).
+            // Base face winding: CW from outside (-Y normal).
             tris[i * 6 + 0] = 0;
-            tris[i * 6 + 1] = next + 1;
-            tris[i * 6 + 2] = i + 1;
-            // Side face winding: CCW from outside (outward normal).
-            tris[i * 6 + 3] = i + 1;
-            tris[i * 6 + 4] = next + 1;
+            tris[i * 6 + 1] = i + 1;
+            tris[i * 6 + 2] = next + 1;
+            // Side face winding: CW from outside (outward normal).
+            tris[i * 6 + 3] = next + 1;
+            tris[i * 6 + 4] = i + 1;
             tris[i * 6 + 5] = sides + 1;
         }
 
