@@ -253,7 +253,15 @@ public class SpawnBurstVFX : MonoBehaviour
         _sparkleMat.name = "PortalSparkleMat (runtime)";
         // The guards let the same setup work on either shader, since the fallback may lack these
         // properties.
-        if (_sparkleMat.HasProperty("_Surface")) _sparkleMat.SetFloat("_Surface", 1f); // Transparent
+        if (_sparkleMat.HasProperty("_Surface"))
+        {
+            _sparkleMat.SetFloat("_Surface", 1f); // Transparent
+            _sparkleMat.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");
+            _sparkleMat.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Transparent;
+            if (_sparkleMat.HasProperty("_SrcBlend")) _sparkleMat.SetFloat("_SrcBlend", (float)UnityEngine.Rendering.BlendMode.SrcAlpha);
+            if (_sparkleMat.HasProperty("_DstBlend")) _sparkleMat.SetFloat("_DstBlend", (float)UnityEngine.Rendering.BlendMode.One);
+            if (_sparkleMat.HasProperty("_ZWrite")) _sparkleMat.SetFloat("_ZWrite", 0f);
+        }
         if (_sparkleMat.HasProperty("_BlendMode")) _sparkleMat.SetFloat("_BlendMode", 1f); // Additive
         if (_sparkleMat.HasProperty("_BaseColor")) _sparkleMat.SetColor("_BaseColor", Color.white);
 
