@@ -46,7 +46,8 @@ public class SporekinAI : BaseEnemyAI
     }
     private void CacheAnimator()
     {
-        sporekinAnimator = GetComponent<SporekinAnimator>() ?? GetComponentInChildren<SporekinAnimator>(true);
+        sporekinAnimator = GetComponent<SporekinAnimator>();
+        if (sporekinAnimator == null) sporekinAnimator = GetComponentInChildren<SporekinAnimator>(true);
         enemyAnimator = sporekinAnimator;
         if (enemyRenderer == null) enemyRenderer = GetComponentInChildren<Renderer>(true);
     }
