@@ -456,7 +456,7 @@ public class SporekinAnimator : MonoBehaviour, IEnemyAnimator
     private static Mesh BuildVeilRingMesh()
     {
         const int segments = 32;
-        Vector3[] vertices = new Vector3[segments * 2];
+        Vector3[] vertices = new Vector3[segments * 4];
         Vector2[] uv = new Vector2[vertices.Length];
         // The index buffer is sized for both windings, so the thin ring shows from above and from
         // below without needing a two-sided shader.
@@ -479,6 +479,10 @@ public class SporekinAnimator : MonoBehaviour, IEnemyAnimator
             vertices[bottom] = new Vector3(Mathf.Cos(angle) * outerR, dropY, Mathf.Sin(angle) * outerR);
             uv[top] = new Vector2(i / (float)segments, 0f);
             uv[bottom] = new Vector2(i / (float)segments, 1f);
+            vertices[top + segments * 2] = vertices[top];
+            vertices[bottom + segments * 2] = vertices[bottom];
+            uv[top + segments * 2] = uv[top];
+            uv[bottom + segments * 2] = uv[bottom];
         }
 
         int tri = 0;
@@ -497,13 +501,15 @@ public class SporekinAnimator : MonoBehaviour, IEnemyAnimator
             triangles[tri++] = nBottom;
             triangles[tri++] = bottom;
 
-            // This repeats the same quad with reversed winding to make the back faces.
-            triangles[tri++] = top;
-            triangles[tri++] = bottom;
-            triangles[tri++] = nTop;
-            triangles[tri++] = nTop;
-            triangles[tri++] = bottom;
-            triangles[tri++] = nBottom;
+            // This repeats the same quad with reversed winding on the duplicated vertices to make
+            // the back faces.
+            int back = segments * 2;
+            triangles[tri++] = top + back;
+            triangles[tri++] = bottom + back;
+            triangles[tri++] = nTop + back;
+            triangles[tri++] = nTop + back;
+            triangles[tri++] = bottom + back;
+            triangles[tri++] = nBottom + back;
         }
 
         Mesh ring = new Mesh
