@@ -60,8 +60,8 @@ public class TitleScreen : MonoBehaviour
     void Awake()
     {
         // Only one title screen is kept. A duplicate destroys itself before pushing a pause or
-        // building UI, but its OnDestroy still runs. The Instance == this check there keeps it
-        // from clearing the live instance.
+        // building UI, but its OnDestroy still runs. The Instance check there keeps it from
+        // popping the live title's pause or clearing the live instance.
         if (Instance != null)
         {
             Destroy(gameObject);
@@ -739,6 +739,8 @@ public class TitleScreen : MonoBehaviour
 
     void OnDestroy()
     {
+        if (Instance != this)
+            return;
         // This pops the same "titleScreen" key that Awake pushed, so the pause is released however
         // this object goes away.
         if (PauseManager.Instance != null)
@@ -747,7 +749,6 @@ public class TitleScreen : MonoBehaviour
         // without going through DismissTitle's coroutine.
         if (!isDismissed && GameManager.Instance != null)
             GameManager.Instance.OnTitleScreenDismissed();
-        if (Instance == this)
-            Instance = null;
+        Instance = null;
     }
 }
