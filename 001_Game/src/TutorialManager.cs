@@ -492,6 +492,7 @@ public class TutorialManager : MonoBehaviour
     private void Finish()
     {
         ClearStepPause();
+        SetNavigationBlocked(false);   // give keyboard/controller back when the tour ends
         if (overlay != null) overlay.Hide();
         if (bubble != null)
         {
