@@ -65,6 +65,9 @@ public class WalletManager : MonoBehaviour
     /// → one verify → both callers get the resulting JWT.</summary>
     private Task<bool> authInFlight;
 
+    /// <summary>Login signature already sent to verify; it is not sent a second time.</summary>
+    private object usedLastLogin;
+
     /// <summary>
     /// Local mode hides any address, so IsConnected and IsAuthenticated both read false while
     /// offline.
@@ -363,8 +366,10 @@ public class WalletManager : MonoBehaviour
 
             // Desktop browser wallet already signed the exact server challenge during Login().
             // Reuse it instead of opening Phantom a second time.
-            if (wallet is DesktopBrowserWallet desktopWallet && desktopWallet.LastLogin != null)
+            if (wallet is DesktopBrowserWallet desktopWallet && desktopWallet.LastLogin != null
+                && !ReferenceEquals(desktopWallet.LastLogin, usedLastLogin))
             {
+                usedLastLogin = desktopWallet.LastLogin;
                 // The challenge is swapped for the message signed at login so verify receives the
                 // text that matches the reused signature.
                 challenge = desktopWallet.LastLogin.Message;
