@@ -766,7 +766,8 @@ public partial class BlockerAI : BaseEnemyAI
 
     protected float MeasureEdgeLength()
     {
-        var box = GetComponent<BoxCollider>() ?? GetComponentInChildren<BoxCollider>(true);
+        var box = GetComponent<BoxCollider>();
+        if (box == null) box = GetComponentInChildren<BoxCollider>(true);
         if (box != null)
         {
             var s = box.transform.lossyScale;
@@ -775,7 +776,8 @@ public partial class BlockerAI : BaseEnemyAI
             if (edge > 0.01f) return edge;
         }
 
-        var cap = GetComponent<CapsuleCollider>() ?? GetComponentInChildren<CapsuleCollider>(true);
+        var cap = GetComponent<CapsuleCollider>();
+        if (cap == null) cap = GetComponentInChildren<CapsuleCollider>(true);
         if (cap != null)
         {
             var s = cap.transform.lossyScale;
