@@ -218,6 +218,7 @@ public class BootAndHubTests
         // The replay can be skipped, which counts as done.
         world.Click("SKIP TOUR");
         Assert.False(TutorialManager.Instance.IsRunning);
+        Assert.True(UnityEngine.EventSystems.EventSystem.current.sendNavigationEvents, "keys and pads drive the menus again");
         Assert.True(TutorialState.IsComplete);
     }
 

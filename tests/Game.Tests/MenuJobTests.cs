@@ -141,6 +141,19 @@ public class MenuJobTests
         using var world = new World();
         world.Relaunch(("meta_cores", "1200"), ("pUnspent", 2));
         world.ToHub();
+        // With nothing allocated the gem offers only CANCEL, and holding Enter resets nothing and starts no cooldown.
+        world.Click("ADVENTURER'S GUILD");
+        world.Click("SHOP");
+        Arrow(world, Key.DownArrow, 7);
+        world.Hold(Key.Enter, 0.05f);
+        Assert.True(world.Shows("Nothing to reset"));
+        world.Hold(Key.Enter, 3.2f);
+        world.Seconds(4.5f);
+        Assert.True(world.Shows("Nothing to reset"));
+        world.Click("CANCEL");
+        Assert.True(ShopBuyMc(3).IsInteractable(), "no cooldown");
+        world.Click("< BACK");
+        world.Click("< BACK");
         world.Click("CHARACTER");
         world.Click("CPlus_STR");
         world.Click("CPlus_STR");

@@ -196,6 +196,23 @@ public class RunJobTests
         Assert.True(Flat(hit.transform.position - PlayerController3D.Instance.transform.position) > gap, "knocked back");
     }
 
+    // Three orbs in a row merge where they lie; the middle one, in reach of both ends, is counted once.
+    [Fact]
+    public void OrbsInARowMergeAndTheOneInReachOfBothEndsCountsOnce()
+    {
+        using var world = new World();
+        world.FreshRun();
+        foreach (float x in new[] { 20f, 30f, 25f })   // the middle one last, so each end roots a cluster around it
+        {
+            var orb = PoolManager.Instance.GetXPOrb();
+            orb.GetComponent<XPOrb>().ReinitFromPool(new Vector3(x, 0f, 20f), 10);
+            orb.SetActive(true);
+        }
+        world.Until(() => XPOrb.ActiveOrbs.Count(o => o.isActiveAndEnabled) < 3, 20f, "a merge");
+        world.Seconds(8f);
+        Assert.Equal(30, XPOrb.ActiveOrbs.Where(o => o.isActiveAndEnabled).Sum(o => o.GetXPValue()));
+    }
+
     [Fact]
     public void XpOrbsDropFlyToThePlayerAndALevelUpOffersCards()
     {
