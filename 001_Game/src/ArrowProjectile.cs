@@ -30,7 +30,7 @@ public class ArrowProjectile : MonoBehaviour, IPoolable
     private float stuckTimer;
     private float tickTimer;
     private int tickCount;
-    private Coroutine lifetimeCoroutine;   // H4: stored so OnPoolReturn can cancel it
+    private Coroutine lifetimeCoroutine;   // stored so OnPoolReturn can cancel it
 
     // Cached visual child (cross-variant support: root or "ArrowVisual" child)
     private Transform cachedVisualTransform;
@@ -109,7 +109,7 @@ public class ArrowProjectile : MonoBehaviour, IPoolable
         var r = RootRenderer();
         if (r != null) MaterialHelper.SetBaseColor(r, new Color(0.55f, 0.40f, 0.20f)); // brown wood arrow (documented exception — earthy weapon tone)
 
-        // H4: cancel any leftover coroutine from the previous flight, then start a
+        // Cancel any leftover coroutine from the previous flight, then start a
         // fresh self-return timer so arrows that miss everything don't leak.
         if (lifetimeCoroutine != null) StopCoroutine(lifetimeCoroutine);
         // Six-second cap on every flight; OnPoolReturn stops it, so a return by another path does
@@ -135,7 +135,7 @@ public class ArrowProjectile : MonoBehaviour, IPoolable
         state = ArrowState.Exploding;
     }
 
-    /// <summary>H4: return to pool after a fixed duration so misses don't accumulate indefinitely.</summary>
+    /// <summary>Return to pool after a fixed duration so misses don't accumulate indefinitely.</summary>
     private System.Collections.IEnumerator LifetimeReturn()
     {
         yield return WaitCache.Six;
@@ -205,7 +205,7 @@ public class ArrowProjectile : MonoBehaviour, IPoolable
         if (Vector3.Distance(startPos, transform.position) > maxRange)
         {
             state = ArrowState.Exploding;
-            ReturnSelf(); // H4: route max-range path through pool
+            ReturnSelf(); // route max-range path through pool
             return;
         }
 
@@ -243,7 +243,7 @@ public class ArrowProjectile : MonoBehaviour, IPoolable
                 {
                     // Level 1 AND level 2 arrows don't embed — they return on first enemy hit.
                     state = ArrowState.Exploding;
-                    ReturnSelf(); // H4: route through pool instead of Destroy
+                    ReturnSelf(); // route through pool instead of Destroy
                     return;
                 }
 
@@ -364,7 +364,7 @@ public class ArrowProjectile : MonoBehaviour, IPoolable
         if (HitEffectManager.Instance != null)
             HitEffectManager.Instance.SpawnFireExplosion(transform.position, explosionRadius * 0.15f);
 
-        // H4: defer pool return by 0.1s so the explosion VFX can play before the
+        // Defer pool return by 0.1s so the explosion VFX can play before the
         // arrow disappears. Track the coroutine so OnPoolReturn (e.g. player dies
         // mid-animation) can cancel it instead of double-returning.
         if (explodeCoroutine != null) StopCoroutine(explodeCoroutine);

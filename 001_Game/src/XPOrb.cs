@@ -542,7 +542,7 @@ public class XPOrb : MonoBehaviour, IPoolable
     }
 
     /// <summary>
-    /// M4 proximity gate: true once the orb has landed, stopped magneting,
+    /// Proximity gate: true once the orb has landed, stopped magneting,
     /// and is neither collected nor reserved for the combiner.
     /// </summary>
     public bool IsCombinable()

@@ -179,7 +179,7 @@ public class MenuJobTests
         Assert.False(ShopBuyMc(3).IsInteractable(), "the gem cools down");
     }
 
-    // Issue 5: the client refuses a buy it cannot afford without asking the server; the server would answer a refused
+    // The client refuses a buy it cannot afford without asking the server; the server would answer a refused
     // buy with a reason the shop shows as a toast.
     [Fact]
     public void ShopBuyWithTooLittleMcIsRefusedBeforeAnyServerCall()

@@ -6,7 +6,7 @@ using UnityEngine.StandIn;
 using Xunit;
 
 // J23-J28 and J30 (offline parts): loot, perks and the omni burst, pets, the pause menu, the run's end by death
-// or extraction, and the saves after a run; with the rules of issue 3 (stacked pauses, a parked submission).
+// or extraction, and the saves after a run; with the rules of stacked pauses and a parked submission.
 [Collection("Engine")]
 public class RunEndJobTests
 {
@@ -33,7 +33,7 @@ public class RunEndJobTests
         Assert.True(GameManager.Instance.GetLastRunResult().wasAbandoned);
     }
 
-    // Issue 3: the pause menu and the level-up screen ("levelUp", as LevelUpUI pushes it) hold their own keys.
+    // The pause menu and the level-up screen ("levelUp", as LevelUpUI pushes it) hold their own keys.
     [Fact]
     public void PausesFromTwoSourcesStackAndReleaseInAnyOrder()
     {

@@ -6,8 +6,8 @@ using UnityEngine.StandIn;
 using UnityEngine.UI;
 using Xunit;
 
-// J18-J22, the run: the player, waves, enemies, attacks, XP and level-ups; and the rules of issues 3 and 4 (an
-// equipped attack, the tree). Later waves and bosses are reached the way
+// J18-J22, the run: the player, waves, enemies, attacks, XP and level-ups; and the rules of an
+// equipped attack and the tree. Later waves and bosses are reached the way
 // CONTINUE reaches them, through GameManager.StartRun(fromWave).
 [Collection("Engine")]
 public class RunJobTests
@@ -346,7 +346,7 @@ public class RunJobTests
         Assert.NotNull(AttackSlotManager.Instance.GetAttackInSlot(1));
     }
 
-    // ── Rules of issues 3 and 4 ──
+    // ── Rules of an equipped attack and the tree ──
 
     [Fact]
     public void AnEquippedAttackHitsAnEnemyInRangeOnItsCooldown()

@@ -5,7 +5,7 @@ using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
 using Xunit;
 
-// J31 the tutorial tour, J32 the tutorial run, and the tour's step rules (issue 6), played as a player would.
+// J31 the tutorial tour, J32 the tutorial run, and the tour's step rules, played as a player would.
 [Collection("Engine")]
 public class TutorialJobTests
 {
