@@ -5,7 +5,7 @@ using UnityEngine.UI;
 public partial class MainMenuUI : MonoBehaviour
 {
     // ===================================================================
-    //  5. GUILD QUEST BOARD OVERHAUL
+    //  GUILD QUEST BOARD
     // ===================================================================
 
     // --- Build ---
