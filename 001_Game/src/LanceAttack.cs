@@ -89,7 +89,7 @@ public class LanceAttack : BaseAttack
         float travel = cfg != null ? cfg.lanceStabTravelDuration : 0.18f;
         float stabInterval = cfg != null ? cfg.lanceStabInterval : 0.09f;
         float perLevelReduction = cfg != null ? cfg.lanceStabIntervalPerLevel : 0.004f;
-        float stutter = Mathf.Max(0.03f, stabInterval - (level - 1) * perLevelReduction);
+        float restabInterval = Mathf.Max(0.03f, stabInterval - (level - 1) * perLevelReduction);
         float stallDuration = cfg != null ? cfg.lanceStabStutterDuration : 0.05f;
         float tipLength = cfg != null ? cfg.lanceStabTipLength : 2.8f;
         float damageFraction = cfg != null ? cfg.lanceStabDamageFraction : 0.6f;
@@ -196,7 +196,7 @@ public class LanceAttack : BaseAttack
                         stabCounts.TryGetValue(target, out prior);
                         if (prior >= stabCap) continue;
                         if (nextStabTime.TryGetValue(target, out float readyAt) && stabNow < readyAt) continue;
-                        nextStabTime[target] = stabNow + stutter;
+                        nextStabTime[target] = stabNow + restabInterval;
                         stabCounts[target] = prior + 1;
 
                         if (target is BaseEnemyAI ai)

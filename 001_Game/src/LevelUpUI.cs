@@ -455,11 +455,11 @@ public class LevelUpUI : MonoBehaviour
 
         // Soft radial backdrop behind the icon; tinted per card in PopulateCard.
         GameObject artBackObj = CreateUIObject("ArtBack", artFrameObj.transform);
-        RectTransform artBackRev = artBackObj.GetComponent<RectTransform>();
-        artBackRev.anchorMin = new Vector2(0.22f, 0.10f);
-        artBackRev.anchorMax = new Vector2(0.78f, 0.90f);
-        artBackRev.offsetMin = Vector2.zero;
-        artBackRev.offsetMax = Vector2.zero;
+        RectTransform artBackRect = artBackObj.GetComponent<RectTransform>();
+        artBackRect.anchorMin = new Vector2(0.22f, 0.10f);
+        artBackRect.anchorMax = new Vector2(0.78f, 0.90f);
+        artBackRect.offsetMin = Vector2.zero;
+        artBackRect.offsetMax = Vector2.zero;
         cardArtBacks[index] = artBackObj.AddComponent<Image>();
         cardArtBacks[index].sprite = coreSprite;
         cardArtBacks[index].preserveAspect = true;
@@ -642,12 +642,12 @@ public class LevelUpUI : MonoBehaviour
         cardLiveCellDividers[index] = new Image[3];
         // Four cells of 0.215 span 0.07 to 0.93, matching the inner edges of the live plate.
         float liveSegmentWidth = 0.215f;
-        cardStats2[index] = MakeLabel(cardObj.transform, "LiveCell0", cardBodyFont, 14, FontStyle.Bold,
+        cardFirstLiveCells[index] = MakeLabel(cardObj.transform, "LiveCell0", cardBodyFont, 14, FontStyle.Bold,
             new Vector2(0.070f, 0.158f), new Vector2(0.070f + liveSegmentWidth, 0.222f));
-        cardStats2[index].resizeTextForBestFit = true;
-        cardStats2[index].resizeTextMinSize = 8;
-        cardStats2[index].resizeTextMaxSize = 14;
-        cardLiveCells[index][0] = cardStats2[index];
+        cardFirstLiveCells[index].resizeTextForBestFit = true;
+        cardFirstLiveCells[index].resizeTextMinSize = 8;
+        cardFirstLiveCells[index].resizeTextMaxSize = 14;
+        cardLiveCells[index][0] = cardFirstLiveCells[index];
         for (int liveIndex = 1; liveIndex < 4; liveIndex++)
         {
             float x0 = 0.070f + liveSegmentWidth * liveIndex;
@@ -1292,11 +1292,11 @@ public class LevelUpUI : MonoBehaviour
             // just-picked one a little brighter.
             for (int s = 0; s < cardLevelSegs[index].Length; s++)
             {
-                Image seg2 = cardLevelSegs[index][s];
+                Image seg = cardLevelSegs[index][s];
                 // Only the first maxLevel of the 10 pips are shown. The pip array is fixed at 10,
                 // so a max level above 10 still shows 10 pips.
                 bool active = s < maxLevel;
-                seg2.gameObject.SetActive(active);
+                seg.gameObject.SetActive(active);
                 if (!active) continue;
                 // Pips below newLevel are filled. For example, 2 → 3 on a max of 5 gives three
                 // filled pips (the third brighter) and two dim ones.
@@ -1307,10 +1307,10 @@ public class LevelUpUI : MonoBehaviour
                     Color pipFill = SegmentElement(elementColor);
                     if (isNewest)
                         pipFill = Color.Lerp(pipFill, Color.white, 0.18f);
-                    seg2.color = new Color(pipFill.r, pipFill.g, pipFill.b, 1f);
+                    seg.color = new Color(pipFill.r, pipFill.g, pipFill.b, 1f);
                 }
                 else
-                    seg2.color = DraftSegmentOff;
+                    seg.color = DraftSegmentOff;
             }
         }
 
@@ -2056,7 +2056,7 @@ public class LevelUpUI : MonoBehaviour
     Text[] cardStats         = new Text[3];
     Text[] cardBonusLabels   = new Text[3];
     Text[] cardAffixLabels   = new Text[3];
-    Text[] cardStats2        = new Text[3];       // first live balance cell
+    Text[] cardFirstLiveCells = new Text[3];       // first live balance cell
     Text[][] cardLiveCells = new Text[3][];
     Image[][] cardRollDividers = new Image[3][]; // note-paper column rules across the roll row
     Image[][] cardLiveCellDividers = new Image[3][];

@@ -62,13 +62,13 @@ public class LightBeamAttack : BaseAttack
         return baseDur + (level - 1) * step; // L1=1.0,  L10=2.35
     }
 
-    float GetTickRate()
+    float GetTickInterval()
     {
         var cfg = GameBalanceConfig.Instance;
         float baseTPS = cfg != null ? cfg.lightBeamTicksPerSecondBase : 4f;
         float stepTPS = cfg != null ? cfg.lightBeamTicksPerSecondPerLevel : 0.5f;
         float tps = baseTPS + (level - 1) * stepTPS; // L1=4/s, L10=8.5/s
-        // Returns seconds per tick, not ticks per second: 1 / 4 = 0.25s at level 1 and 1 / 8.5 ≈
+        // Returns seconds per tick: 1 / 4 = 0.25s at level 1 and 1 / 8.5 ≈
         // 0.118s at level 10.
         return 1f / tps;
     }
@@ -175,7 +175,7 @@ public class LightBeamAttack : BaseAttack
         var cfg = GameBalanceConfig.Instance;
         float maxRange = GetRange();
         float duration = GetBeamDuration();
-        float tickRate = GetTickRate();
+        float tickInterval = GetTickInterval();
         float tickDmg = GetTickDamage();
         bool tickHitstop = HasTickHitstop();
         float crushDmg = GetCrushDamage();
@@ -315,11 +315,11 @@ public class LightBeamAttack : BaseAttack
             if (beamStart != null) { beamStart.transform.position = startPos; beamStart.transform.LookAt(endPos); }
             if (beamImpact != null) { beamImpact.transform.position = endPos; beamImpact.transform.LookAt(startPos); }
 
-            if (tickTimer >= tickRate)
+            if (tickTimer >= tickInterval)
             {
                 // Subtracting instead of zeroing keeps the leftover time, so the average tick rate
                 // holds even when frames are long.
-                tickTimer -= tickRate;
+                tickTimer -= tickInterval;
                 // Re-sweep the stop distance on the next update after every tick.
                 beamStopDirty = true;
                 // Damage uses this frame's length, which was swept before the flag was set; the

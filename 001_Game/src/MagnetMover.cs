@@ -24,11 +24,11 @@ public static class MagnetMover
         float safeRange = Mathf.Max(0.1f, range);
         // Speed is 1× baseSpeed at dist == range and 2× at dist == 0. Example: range 4, dist 1
         // gives baseSpeed × 1.75. Beyond the range it drops below 1× and can go negative.
-        float speedMul = baseSpeed * (1f + (safeRange - dist) / safeRange);
+        float speed = baseSpeed * (1f + (safeRange - dist) / safeRange);
         Vector3 dir = (targetPos - self.position).normalized;
         // The step is not clamped to the distance, so a fast drop can overshoot the target. The
         // returned distance reflects this.
-        self.position += dir * speedMul * Time.deltaTime;
+        self.position += dir * speed * Time.deltaTime;
         return Vector3.Distance(self.position, targetPos);
     }
 }

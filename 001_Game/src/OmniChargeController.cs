@@ -658,8 +658,8 @@ public class OmniFullChargeOutline : MonoBehaviour
             sources[i].BakeMesh(glowBaked[i]);
             glowBaked[i].GetVertices(_v);
             glowBaked[i].GetNormals(_n);
-            int count2 = Mathf.Min(_v.Count, _n.Count);
-            for (int k = 0; k < count2; k++) _v[k] += _n[k] * glowInflate;
+            int count = Mathf.Min(_v.Count, _n.Count);
+            for (int k = 0; k < count; k++) _v[k] += _n[k] * glowInflate;
             glowBaked[i].SetVertices(_v);
             glowBaked[i].RecalculateBounds();
             glowFilters[i].sharedMesh = glowBaked[i];

@@ -57,11 +57,10 @@ public class PlayerHunterAI : BaseEnemyAI
             }
         }
 
-        // Despite its name, this value is compared straight against attackRange.
-        float distanceSqr = DistanceToSurface(playerTransform);
+        float distanceToPlayer = DistanceToSurface(playerTransform);
         currentTarget = playerTransform;
 
-        if (distanceSqr <= attackRange)
+        if (distanceToPlayer <= attackRange)
         {
             // Close enough to attack — stop moving and strike
             hasDestination = false;

@@ -617,13 +617,13 @@ public class PooledParticleCache : MonoBehaviour
         for (int i = 0; i < systems.Length; i++)
         {
             if (systems[i] == null) continue;
-            ParticleSystem.SubEmittersModule counts = systems[i].subEmitters;
-            if (!counts.enabled) continue;
-            for (int j = 0; j < counts.subEmittersCount; j++)
+            ParticleSystem.SubEmittersModule subEmitters = systems[i].subEmitters;
+            if (!subEmitters.enabled) continue;
+            for (int j = 0; j < subEmitters.subEmittersCount; j++)
             {
                 // Only targets found among this object's own child systems are flagged; a
                 // sub-emitter outside the hierarchy has no index here.
-                ParticleSystem target = counts.GetSubEmitterSystem(j);
+                ParticleSystem target = subEmitters.GetSubEmitterSystem(j);
                 for (int k = 0; k < systems.Length; k++)
                     if (systems[k] == target) driven[k] = true;
             }

@@ -213,8 +213,8 @@ public class PunchAttack : BaseAttack
         // isFlashing blocks overlapping swings, since both coroutines share one fist object and
         // one damaged set.
         if (playerTransform == null || isFlashing) return;
-        Vector3 target = RotateTowardNearest(1.5f);
-        StartCoroutine(PunchCombo(target));
+        Vector3 direction = RotateTowardNearest(1.5f);
+        StartCoroutine(PunchCombo(direction));
     }
 
     protected override void ExecuteDirectional(Vector3 direction)
