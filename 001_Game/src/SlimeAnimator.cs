@@ -47,7 +47,7 @@ public class SlimeAnimator : MonoBehaviour, IEnemyAnimator
 
     // --- Dizzy Swirl ---
     private GameObject swirlL, swirlR;
-    private LineRenderer swirlLRL, swirlLRR;
+    private LineRenderer swirlLineL, swirlLineR;
     private static Material _sharedSwirlMat;
     private static Material SharedSwirlMaterial
     {
@@ -200,8 +200,8 @@ public class SlimeAnimator : MonoBehaviour, IEnemyAnimator
             SetBlendSafe(eyeRRenderer, eyeLookUp, 0f);
 
             float spinAngle = Time.time * 5f;
-            UpdateSwirlPoints(swirlLRL, eyeLRenderer, spinAngle, clockwise: true);
-            UpdateSwirlPoints(swirlLRR, eyeRRenderer, -spinAngle, clockwise: false);
+            UpdateSwirlPoints(swirlLineL, eyeLRenderer, spinAngle, clockwise: true);
+            UpdateSwirlPoints(swirlLineR, eyeRRenderer, -spinAngle, clockwise: false);
 
             // Fully bunched mouth — squeezed shut
             SetTarget(mouthTargets, mouthWavy, 70f);
@@ -430,8 +430,8 @@ public class SlimeAnimator : MonoBehaviour, IEnemyAnimator
 
     void BuildDizzySwirls()
     {
-        swirlL = CreateSwirlObject(out swirlLRL);
-        swirlR = CreateSwirlObject(out swirlLRR);
+        swirlL = CreateSwirlObject(out swirlLineL);
+        swirlR = CreateSwirlObject(out swirlLineR);
         if (swirlL != null) swirlL.SetActive(false);
         if (swirlR != null) swirlR.SetActive(false);
     }

@@ -933,13 +933,12 @@ public class SporekinAnimator : MonoBehaviour, IEnemyAnimator
     private void UpdateJumpVisual(float t)
     {
         float arc = Mathf.Sin(jumpProgress * Mathf.PI);
-        // Although this is named grounded, it is the clamped lift. More lift drops the body less
-        // and tilts the cap back further.
-        float grounded = Mathf.Clamp01(jumpLift);
+        // More lift drops the body less and tilts the cap back further.
+        float lift = Mathf.Clamp01(jumpLift);
 
         modelRoot.localPosition = new Vector3(
             jumpWiggle * 0.055f,
-            -0.015f * (1f - grounded),
+            -0.015f * (1f - lift),
             0f);
         modelRoot.localScale = new Vector3(
             1f - (arc * 0.06f),
@@ -948,8 +947,8 @@ public class SporekinAnimator : MonoBehaviour, IEnemyAnimator
         modelRoot.localRotation = Quaternion.Euler(bossHeadTiltDegrees * 0.36f, 0f, 0f);
 
         capRoot.localEulerAngles = new Vector3(
-            (-9f * grounded) + (jumpWiggle * 6f) + bossHeadTiltDegrees * 0.45f,
-            jumpWiggle * 18f + Mathf.Sin(t * 8f) * 2f * grounded,
+            (-9f * lift) + (jumpWiggle * 6f) + bossHeadTiltDegrees * 0.45f,
+            jumpWiggle * 18f + Mathf.Sin(t * 8f) * 2f * lift,
             jumpWiggle * 15f);
     }
 

@@ -256,8 +256,8 @@ public class SwordShieldAttack : BaseAttack
         var slash = WeaponSpriteUtil.CreateSpriteVisual(
             "SwordSlash", SwordSpritePath, null, 1f, 110);
         slash.AddComponent<CombatCleanupTag>();
-        var arenderer = slash.GetComponent<SpriteRenderer>();
-        if (arenderer != null) arenderer.color = Color.white;
+        var slashRenderer = slash.GetComponent<SpriteRenderer>();
+        if (slashRenderer != null) slashRenderer.color = Color.white;
         AddSwordAura(slash);
 
         // ---- Tip trail ----
@@ -275,7 +275,7 @@ public class SwordShieldAttack : BaseAttack
         // Mesh trails need a material (or they draw nothing).
         var trailMat = GetSwingTrailMaterial();
         if (trailMat != null) tr.material = trailMat;
-        var sr = arenderer;
+        var sr = slashRenderer;
         Vector3 spriteSize = sr != null && sr.sprite != null
             ? sr.sprite.bounds.size : new Vector3(5f, 1f, 0f);
         var balanceCfg = GameBalanceConfig.Instance;

@@ -21,7 +21,7 @@ public class TitleScreen : MonoBehaviour
     private Image fadeOverlay;
     private Image flashOverlay;
 
-    private Text pressAnyKeyText;
+    private Text statusText;
     private Image dividerImage;
     private Image dividerGlow;
     private Text surviveText;
@@ -185,7 +185,7 @@ public class TitleScreen : MonoBehaviour
                 promptVisible = true;
                 if (connectWalletButton != null) connectWalletButton.gameObject.SetActive(true);
                 if (playOfflineButton != null) playOfflineButton.gameObject.SetActive(true);
-                if (pressAnyKeyText != null) pressAnyKeyText.gameObject.SetActive(true);
+                if (statusText != null) statusText.gameObject.SetActive(true);
             }
         }
 
@@ -424,15 +424,14 @@ public class TitleScreen : MonoBehaviour
         statusRT.anchorMax = new Vector2(0.5f, 0f);
         statusRT.sizeDelta = new Vector2(900, 46);
         statusRT.anchoredPosition = new Vector2(0, 40);
-        // Despite its name, this text is the wallet status line. SetStatusText writes to it, and
-        // Update reveals it together with the buttons.
-        pressAnyKeyText = statusGO.AddComponent<Text>();
-        pressAnyKeyText.text = ""; // start blank
-        pressAnyKeyText.font = Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");
-        pressAnyKeyText.fontSize = 28;
-        pressAnyKeyText.fontStyle = FontStyle.Bold;
-        pressAnyKeyText.alignment = TextAnchor.MiddleCenter;
-        pressAnyKeyText.color = new Color(0.88f, 0.92f, 1f, 0.8f);
+        // SetStatusText writes to it, and Update reveals it together with the buttons.
+        statusText = statusGO.AddComponent<Text>();
+        statusText.text = ""; // start blank
+        statusText.font = Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");
+        statusText.fontSize = 28;
+        statusText.fontStyle = FontStyle.Bold;
+        statusText.alignment = TextAnchor.MiddleCenter;
+        statusText.color = new Color(0.88f, 0.92f, 1f, 0.8f);
         statusGO.SetActive(false); // hidden until the prompt timer expires
 
         // The overlays are parented to the canvas after rootPanel, so they draw above everything
@@ -720,13 +719,13 @@ public class TitleScreen : MonoBehaviour
 
     private void SetStatusText(string text)
     {
-        if (pressAnyKeyText == null) return;
-        pressAnyKeyText.text = text;
-        var c = pressAnyKeyText.color;
+        if (statusText == null) return;
+        statusText.text = text;
+        var c = statusText.color;
         // Status text is forced to 0.9 alpha every time it is written, whatever alpha it had
         // before.
         c.a = 0.9f;
-        pressAnyKeyText.color = c;
+        statusText.color = c;
     }
 
     private static string ShortAddress(string pubkey)

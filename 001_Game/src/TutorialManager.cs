@@ -422,15 +422,15 @@ public class TutorialManager : MonoBehaviour
             {
                 // If the anchor has no interactable Button on or under it, nothing fires and the
                 // latch stays open, so a later confirm press can try again.
-                if (TutorialAnchors.TryGetRect(step.anchorKey, out RectTransform fzRect))
+                if (TutorialAnchors.TryGetRect(step.anchorKey, out RectTransform anchorRect))
                 {
-                    Button fzBtn = fzRect.GetComponentInChildren<Button>();
-                    if (fzBtn != null && fzBtn.IsInteractable())
+                    Button anchorButton = anchorRect.GetComponentInChildren<Button>();
+                    if (anchorButton != null && anchorButton.IsInteractable())
                     {
                         // The latch is set before Invoke, so the button fires once per step even
                         // if its handler leaves the step in place.
                         menuConfirmFired = true;
-                        fzBtn.onClick.Invoke();
+                        anchorButton.onClick.Invoke();
                     }
                 }
             }

@@ -243,10 +243,10 @@ public class WaveManager : MonoBehaviour, IWaveContributor
         int m = Mathf.Min(spreadWidth, maxWidth);
 
         int[] ids = new int[count];
-        int startIdl = (int)(rng.NextDouble() * 8);
-        if (startIdl > 7) startIdl = 7;
-        ids[0] = startIdl;
-        int cur = startIdl;
+        int startRing = (int)(rng.NextDouble() * 8);
+        if (startRing > 7) startRing = 7;
+        ids[0] = startRing;
+        int cur = startRing;
         for (int i = 1; i < count; i++)
         {
             // Each link advances one to 1 + m ring positions. With m 0 this is always a run of
@@ -596,11 +596,11 @@ public class WaveManager : MonoBehaviour, IWaveContributor
         float normalSpawnDelay = IsBossWave(wave) ? 0f : PortalPreSpawnDelay();
 
         // King splitters come out of the wave's portals in turn.
-        int wave1Splitters = GetSplitterCount(wave);
-        if (wave1Splitters > 0)
+        int splitterCount = GetSplitterCount(wave);
+        if (splitterCount > 0)
         {
-            enemiesToSpawnThisWave += wave1Splitters;
-            StartCoroutine(SpawnSplittersDelayed(wave, spawnPoints, wave1Splitters, normalSpawnDelay));
+            enemiesToSpawnThisWave += splitterCount;
+            StartCoroutine(SpawnSplittersDelayed(wave, spawnPoints, splitterCount, normalSpawnDelay));
         }
 
         StartCoroutine(SpawnFromPlan(wave, plan, spawnPoints, slotCount, normalSpawnDelay));
@@ -1215,8 +1215,7 @@ public class WaveManager : MonoBehaviour, IWaveContributor
             ai.BeginPortalArrival(landingPos, dropDuration);
 
             StartCoroutine(EnableBossBehaviorAfterPortal(bossBehavior, ai));
-            GameBalanceConfig balCfg2 = GameBalanceConfig.Instance;
-            Color burstColor = balCfg2 != null ? balCfg2.enemySpawnEdgeColor : new Color(0.4f, 0.9f, 1.5f, 1f);
+            Color burstColor = balCfg != null ? balCfg.enemySpawnEdgeColor : new Color(0.4f, 0.9f, 1.5f, 1f);
             SpawnBurstVFX.Spawn(spawnPos, burstColor);
         }
         
@@ -2059,11 +2058,11 @@ public class WaveManager : MonoBehaviour, IWaveContributor
             // units out and the midpoint is 28.5 units out. smashDelta is therefore 11.5 units
             // toward the tree, times the eject distance multiplier.
             Vector3 ringPoint = tree - fromTreeDir.normalized * ringR;
-            Vector3 middleRadius = (center + ringPoint) * 0.5f; // on the tree->portal ray
-            smashDelta = middleRadius - center;
+            Vector3 midpoint = (center + ringPoint) * 0.5f; // on the tree->portal ray
+            smashDelta = midpoint - center;
             smashDelta.y = 0f;
-            float dividerM = cfg != null ? Mathf.Max(0.1f, cfg.portalEjectDistanceMultiplier) : 1f;
-            smashDelta *= dividerM;
+            float ejectDistanceMult = cfg != null ? Mathf.Max(0.1f, cfg.portalEjectDistanceMultiplier) : 1f;
+            smashDelta *= ejectDistanceMult;
         }
         else
         {
@@ -2171,7 +2170,7 @@ public class WaveManager : MonoBehaviour, IWaveContributor
             elapsed += dt;
             float t = Mathf.Clamp01(elapsed / implosionDuration);
             float smoothT = t * t * (3f - 2f * t); // smoothstep — eased ramp
-            float gyroTimer = Mathf.Lerp(1f, 1.2f, smoothT);
+            float implosionScale = Mathf.Lerp(1f, 1.2f, smoothT);
 
             if (portalT != null)
             {
@@ -2179,7 +2178,7 @@ public class WaveManager : MonoBehaviour, IWaveContributor
                 portalT.localScale = startScale;
             }
 
-            portalVfx?.StepFinalImplosion(dt, t, gyroTimer);
+            portalVfx?.StepFinalImplosion(dt, t, implosionScale);
             yield return null;
         }
 
@@ -2259,8 +2258,8 @@ public class WaveManager : MonoBehaviour, IWaveContributor
             // Stops quietly if the effect object was destroyed from outside during the animation.
             if (fx == null) yield break;
             t += Time.unscaledDeltaTime;
-            float dt = Mathf.Clamp01(t / drawIn);
-            float smooth = dt * dt;
+            float progress = Mathf.Clamp01(t / drawIn);
+            float smooth = progress * progress;
 
             core.transform.localScale = Vector3.one * Mathf.Lerp(0.3f, 3.6f, smooth);
             MaterialHelper.SetBaseColor(coreR, new Color(0.92f, 0.58f, 1f, Mathf.Lerp(0.35f, 1f, smooth)));
@@ -2276,14 +2275,14 @@ public class WaveManager : MonoBehaviour, IWaveContributor
         {
             if (fx == null) yield break;
             t += Time.unscaledDeltaTime;
-            float dt = Mathf.Clamp01(t / expandDuration);
-            float curve = Mathf.Lerp(0.5f, 10f, dt);
+            float progress = Mathf.Clamp01(t / expandDuration);
+            float curve = Mathf.Lerp(0.5f, 10f, progress);
             burst.transform.localScale = Vector3.one * curve;
-            MaterialHelper.SetBaseColor(burstR, new Color(0.55f, 0.16f, 0.9f, 0.70f * (1f - dt)));
+            MaterialHelper.SetBaseColor(burstR, new Color(0.55f, 0.16f, 0.9f, 0.70f * (1f - progress)));
 
             // Core recoil and vanish.
-            core.transform.localScale = Vector3.one * Mathf.Lerp(3.6f, 0.1f, dt);
-            MaterialHelper.SetBaseColor(coreR, new Color(0.92f, 0.58f, 1f, 1f - dt));
+            core.transform.localScale = Vector3.one * Mathf.Lerp(3.6f, 0.1f, progress);
+            MaterialHelper.SetBaseColor(coreR, new Color(0.92f, 0.58f, 1f, 1f - progress));
             yield return null;
         }
 

@@ -532,18 +532,18 @@ public sealed class WavePortalVFX : MonoBehaviour
     {
         for (int s = 0; s < particleStates.Count; s++)
         {
-            ParticleSystem ps2 = particleStates[s].system;
-            if (ps2 == null)
+            ParticleSystem ps = particleStates[s].system;
+            if (ps == null)
             {
                 continue;
             }
 
             if (clearLive)
             {
-                ps2.Clear(true);
+                ps.Clear(true);
             }
 
-            ParticleSystem.EmissionModule em = ps2.emission;
+            ParticleSystem.EmissionModule em = ps.emission;
             em.enabled = on;
         }
     }
