@@ -1540,11 +1540,10 @@ public class LevelUpUI : MonoBehaviour
                 ? PerkManager.Instance.GetStacks(choice.perkType)
                 : 0;
 
-            int prev = currentStacks;
             // The new level is clamped to [1, maxStacks]. A perk already at 10 of 10 shows 10 → 10
             // rather than 11.
             int newLvl = Mathf.Clamp(currentStacks + 1, 1, maxStacks);
-            return (prev, newLvl, maxStacks);
+            return (currentStacks, newLvl, maxStacks);
         }
 
         int maxAttackLevel = BaseAttack.MAX_LEVEL;
@@ -1554,9 +1553,8 @@ public class LevelUpUI : MonoBehaviour
             BaseAttack existing = AttackSlotManager.Instance.GetAttackInSlot(choice.slotIndex);
             // A missing attack in the slot is treated as level 1, so the card reads LEVEL 1 → 2.
             int currentLvl = existing != null ? existing.level : 1;
-            int prev = currentLvl;
             int newLvl = Mathf.Clamp(currentLvl + 1, 1, maxAttackLevel);
-            return (prev, newLvl, maxAttackLevel);
+            return (currentLvl, newLvl, maxAttackLevel);
         }
 
         // New attacks (and swaps not handled above) always show as LEVEL 1 with no previous level.

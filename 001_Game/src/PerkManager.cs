@@ -100,10 +100,9 @@ public class PerkManager : MonoBehaviour
             activePerks[type] = 1;
         }
 
-        int newStacks = activePerks[type];
         // OnPerkAcquired gets the stack count after the increment, which is 1 for a new type.
         // OnPerksChanged fires after it.
-        OnPerkAcquired?.Invoke(type, newStacks);
+        OnPerkAcquired?.Invoke(type, activePerks[type]);
         OnPerksChanged?.Invoke();
     }
 

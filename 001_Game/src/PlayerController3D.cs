@@ -466,8 +466,7 @@ public class PlayerController3D : MonoBehaviour
         float baseSpeed = GetSpeed();
         // The burst is at least 1.3× the enemy's speed, so the player can always outrun the
         // attacker that triggered it.
-        float burstSpeed = Mathf.Max(baseSpeed * mult, enemyMoveSpeed * 1.3f);
-        dodgeBurstSpeed = burstSpeed;
+        dodgeBurstSpeed = Mathf.Max(baseSpeed * mult, enemyMoveSpeed * 1.3f);
         dodgeBurstEndTime = Time.time + dur;
     }
     

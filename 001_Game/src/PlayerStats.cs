@@ -885,8 +885,7 @@ public class PlayerStats : MonoBehaviour
             // The most active stat gets a full point, and others get a share proportional to their
             // activity. Remainders carry over in statFractionalBuffer between credited levels.
             // Example: activities of 200 and 50 give 1.0 and 0.25.
-            float bonusPts = (playstyleActivity[i] / maxVal);
-            statFractionalBuffer[i] += bonusPts;
+            statFractionalBuffer[i] += playstyleActivity[i] / maxVal;
         }
         for (int i = 0; i < 8; i++)
         {

@@ -86,8 +86,7 @@ public class PotionPickup : MonoBehaviour, IPoolable
         // bottle, liquid and cork under the root.
         if (visualBuilt) return;
         BuildVisual();
-        int pickupsLayer = LayerMask.NameToLayer("Pickups");
-        UIHelper.SetLayerRecursive(gameObject, pickupsLayer);
+        UIHelper.SetLayerRecursive(gameObject, LayerMask.NameToLayer("Pickups"));
         visualBuilt = true;
     }
 

@@ -762,11 +762,10 @@ public class QuestSystem : MonoBehaviour
             };
         }
 
-        string msg = AcceptReasonToText(resp.reason_code, resp);
         return new TakeOutcome
         {
             ok = false,
-            reason = msg,
+            reason = AcceptReasonToText(resp.reason_code, resp),
         };
     }
 
