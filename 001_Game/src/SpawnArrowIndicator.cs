@@ -460,8 +460,7 @@ public class SpawnArrowIndicator : MonoBehaviour
         int rootLayer = LayerMask.NameToLayer("Pickups");
 
         // Body: horizontal cylinder (log) lying flat on ground.
-        float bodyDiameter = BODY_DIAMETER;
-        float bodyXZ       = bodyDiameter;
+        float bodyXZ       = BODY_DIAMETER;
         float bodyLength   = BODY_LENGTH;
 
         GameObject bodyObj = UIHelper.CreatePrimitive(PrimitiveType.Cylinder);

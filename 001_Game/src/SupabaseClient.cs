@@ -1434,8 +1434,7 @@ public static class SupabaseClient
     /// </summary>
     public static async Task<ForfeitContractsResult> ForfeitActiveContractsAsync()
     {
-        var bodyStr = "{}";
-        var raw = await CallWithReauthAsync("forfeit-active-contracts", bodyStr);
+        var raw = await CallWithReauthAsync("forfeit-active-contracts", "{}");
         if (string.IsNullOrEmpty(raw)) return null;
         try { return JsonUtility.FromJson<ForfeitContractsResult>(raw); }
         catch (Exception) { return null; }

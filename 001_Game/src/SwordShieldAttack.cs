@@ -275,9 +275,8 @@ public class SwordShieldAttack : BaseAttack
         // Mesh trails need a material (or they draw nothing).
         var trailMat = GetSwingTrailMaterial();
         if (trailMat != null) tr.material = trailMat;
-        var sr = slashRenderer;
-        Vector3 spriteSize = sr != null && sr.sprite != null
-            ? sr.sprite.bounds.size : new Vector3(5f, 1f, 0f);
+        Vector3 spriteSize = slashRenderer != null && slashRenderer.sprite != null
+            ? slashRenderer.sprite.bounds.size : new Vector3(5f, 1f, 0f);
         var balanceCfg = GameBalanceConfig.Instance;
         // Values at or below 0.01 count as unset and use the default fraction.
         float paintedLength = balanceCfg != null && balanceCfg.swordArtPaintedLengthFraction > 0.01f

@@ -98,8 +98,7 @@ public class TreeHealth : MonoBehaviour, IDamageable
             // A tutorial run heals only inside its heal lesson.
             if (!TutorialRunController.IsActive || TutorialRunController.TreeHealAllowed)
             {
-                float healed = ApplyHeal(ringHealPerSecond * Time.deltaTime);
-                pendingHealNumber += healed;
+                pendingHealNumber += ApplyHeal(ringHealPerSecond * Time.deltaTime);
             }
         }
 

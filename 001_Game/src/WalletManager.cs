@@ -448,7 +448,7 @@ public class WalletManager : MonoBehaviour
         try
         {
             IRpcClient rpc = wallet.ActiveRpcClient;
-            PublicKey owner = (PublicKey)wallet.Account?.PublicKey;
+            PublicKey owner = wallet.Account?.PublicKey;
             // Returns -1 without touching the cache; finally still clears the in-flight flag.
             if (rpc == null || owner == null) return -1L;
 

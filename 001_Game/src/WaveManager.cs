@@ -849,8 +849,7 @@ public class WaveManager : MonoBehaviour, IWaveContributor
 
             ai.BeginPortalSpawn(dissolveDuration, spawnInvulDuration);
             ai.BeginPortalArrival(landingPos, dropDuration);
-            GameBalanceConfig balCfg = GameBalanceConfig.Instance;
-            Color burstColor = balCfg != null ? balCfg.enemySpawnEdgeColor : new Color(0.4f, 0.9f, 1.5f, 1f);
+            Color burstColor = cfg != null ? cfg.enemySpawnEdgeColor : new Color(0.4f, 0.9f, 1.5f, 1f);
             SpawnBurstVFX.Spawn(spawnPos, burstColor);
         }
         activeEnemies.Add(enemy);
@@ -1080,8 +1079,7 @@ public class WaveManager : MonoBehaviour, IWaveContributor
             ai.BeginPortalArrival(landingPos, dropDuration);
 
             StartCoroutine(EnableBossBehaviorAfterPortal(bossBehavior, ai));
-            GameBalanceConfig balCfg = GameBalanceConfig.Instance;
-            Color burstColor = balCfg != null ? balCfg.enemySpawnEdgeColor : new Color(0.4f, 0.9f, 1.5f, 1f);
+            Color burstColor = cfg != null ? cfg.enemySpawnEdgeColor : new Color(0.4f, 0.9f, 1.5f, 1f);
             SpawnBurstVFX.Spawn(spawnPos, burstColor);
         }
         
@@ -2525,8 +2523,7 @@ public class WaveManager : MonoBehaviour, IWaveContributor
             // cannot be hit mid-air.
             ai.BeginPortalSpawn(dissolveDuration, Mathf.Max(spawnInvulDuration, knockbackDuration));
             ai.BeginPortalArrival(landing, knockbackDuration);
-            GameBalanceConfig balCfg = GameBalanceConfig.Instance;
-            Color burstColor = balCfg != null ? balCfg.enemySpawnEdgeColor : new Color(0.4f, 0.9f, 1.5f, 1f);
+            Color burstColor = cfg != null ? cfg.enemySpawnEdgeColor : new Color(0.4f, 0.9f, 1.5f, 1f);
             SpawnBurstVFX.Spawn(origin, burstColor);
         }
         activeEnemies.Add(enemy);
