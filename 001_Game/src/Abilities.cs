@@ -123,7 +123,7 @@ public class WaterWaveAttack : BaseAttack
         if (activeWave != null) return;
 
         GameBalanceConfig cfg = GameBalanceConfig.Instance;
-        float w = GetRange();
+        float travelRange = GetRange();
         float dmg = GetDamage();
         float width = cfg != null ? Mathf.Max(1f, cfg.waterWaveWidth) : 3.5f;
         float kbSpeed = CalculateKnockbackSpeed(knockbackWeight);
@@ -133,7 +133,7 @@ public class WaterWaveAttack : BaseAttack
         waveObj.transform.position = OutwardSpawnPoint(0.1f);
 
         TidalWaveProjectile proj = waveObj.AddComponent<TidalWaveProjectile>();
-        proj.Initialize(fwd, dmg, w, width, level, kbSpeed);
+        proj.Initialize(fwd, dmg, travelRange, width, level, kbSpeed);
         // activeWave becomes null again only after the projectile object is destroyed.
         activeWave = proj;
     }
@@ -325,10 +325,10 @@ public class TidalWaveProjectile : MonoBehaviour
         // Trail from first hit forward — fixed spacing, fewer but larger puddles
         if (hasFirstHit)
         {
-            float dot = Vector3.Distance(firstHitPoint, transform.position);
+            float distFromFirstHit = Vector3.Distance(firstHitPoint, transform.position);
             // Starts from 0, so a puddle is placed at the first hit point. Puddles then follow at
             // a fixed spacing up to the wave's current position.
-            while (nextPuddleDist <= dot)
+            while (nextPuddleDist <= distFromFirstHit)
             {
                 HitEffectManager.Instance?.SpawnTrailPuddle(
                     firstHitPoint + dir * nextPuddleDist,

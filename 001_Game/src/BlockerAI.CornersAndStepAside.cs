@@ -388,8 +388,8 @@ public partial class BlockerAI : BaseEnemyAI
         setFlashSeconds = 0f;                  // the stationing cue replaces the Set flash
 
         float pitch = IsFenceSlot(mySlot) ? 1.35f : 1.35f;
-        float len = IsFenceSlot(mySlot) ? LockFlashSeconds : 0.5f;
-        SFXManager.Instance?.PlayPitched(SFXType.UIClick, len, pitch);   // not StoneHit — nothing broke
+        float volume = IsFenceSlot(mySlot) ? LockFlashSeconds : 0.5f;
+        SFXManager.Instance?.PlayPitched(SFXType.UIClick, volume, pitch);   // not StoneHit — nothing broke
         if (CanSquashVisual()) StartCoroutine(LockPop());
     }
 
@@ -675,9 +675,9 @@ public partial class BlockerAI : BaseEnemyAI
         state = FlipState.Settling; flipProgress = 0f;
         landedThisFlip = true;
         ResetShieldOrb();
-        Transform target2 = playerTransform != null ? playerTransform
-                          : TreeHealth.Instance != null ? TreeHealth.Instance.transform : null;
-        faceFacing = target2 != null ? SnapToAxis(target2.position - transform.position) : Vector3.forward;
+        Transform faceTarget = playerTransform != null ? playerTransform
+                             : TreeHealth.Instance != null ? TreeHealth.Instance.transform : null;
+        faceFacing = faceTarget != null ? SnapToAxis(faceTarget.position - transform.position) : Vector3.forward;
 
         PlantFaceOnBody(faceFacing);
         // ReleaseTrapSlot runs before locked is cleared so that a locked cube plays its unlock cue
@@ -734,18 +734,18 @@ public partial class BlockerAI : BaseEnemyAI
     {
         float cap = Mathf.Max(0.5f, cfg.blockerFormingSpeedUnitsMax);
         float early = Mathf.Clamp(cfg.blockerFormingSpeedUnitsEarly, 0.5f, cap);
-        float noSend = cap;
+        float speed = cap;
         int ramp = cfg.blockerFormingSpeedCapWave;
         if (ramp > 1)
         {
             // Speed ramps linearly from early to cap over waves 1 to ramp. With ramp 5, wave 3
             // gives t = 0.5. Ramp values of 1 or less use the cap from wave 1.
             float t = Mathf.Clamp01((GetWaveNumber() - 1) / (float)(ramp - 1));
-            noSend = Mathf.Lerp(early, cap, t);
+            speed = Mathf.Lerp(early, cap, t);
         }
         // Flip time is one edge divided by speed. An edge of 1 at 4 units per second gives 0.25
         // seconds, never below 0.03.
-        return Mathf.Max(0.03f, edgeLength / noSend);
+        return Mathf.Max(0.03f, edgeLength / speed);
     }
 
     protected virtual float SettleSeconds()

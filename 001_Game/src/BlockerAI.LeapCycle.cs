@@ -231,8 +231,8 @@ public partial class BlockerAI : BaseEnemyAI
         // Waiting for all of them can take forever once one is a long way off, so after the
         // timeout the cage counts as closed anyway.
         if (boxFirstLockAt <= 0f) { boxFirstLockAt = Time.time; }
-        GameBalanceConfig gate = GameBalanceConfig.Instance;
-        float timeout = gate != null ? Mathf.Max(0f, gate.blockerBoxCloseTimeoutSeconds) : 12f;
+        GameBalanceConfig cfg = GameBalanceConfig.Instance;
+        float timeout = cfg != null ? Mathf.Max(0f, cfg.blockerBoxCloseTimeoutSeconds) : 12f;
         // A timeout of zero turns the fallback off, so every qualifying corner must then lock.
         if (timeout > 0f && Time.time - boxFirstLockAt > timeout) { return true; }
 
@@ -286,7 +286,7 @@ public partial class BlockerAI : BaseEnemyAI
     {
         // The edge the trap is built at is read off a LOCKED blocker; any other living one is
         // only ever a fallback.
-        float fence = 0f;
+        float fallbackEdge = 0f;
         for (int i = 0; i < LiveBlockers.Count; i++)
         {
             BlockerAI blocker = LiveBlockers[i];
@@ -294,9 +294,9 @@ public partial class BlockerAI : BaseEnemyAI
             // The first locked blocker wins at once. An unlocked one is only remembered as a
             // fallback, and 1 is used when nobody is alive.
             if (blocker.locked) { return blocker.edgeLength; }
-            if (fence <= 0f) { fence = blocker.edgeLength; }
+            if (fallbackEdge <= 0f) { fallbackEdge = blocker.edgeLength; }
         }
-        return fence > 0f ? fence : 1f;
+        return fallbackEdge > 0f ? fallbackEdge : 1f;
     }
 
     float LeapRiseSeconds()
@@ -662,11 +662,11 @@ public partial class BlockerAI : BaseEnemyAI
             return;
         }
 
-        float speed = Mathf.Max(0.0001f, Time.deltaTime);
+        float dt = Mathf.Max(0.0001f, Time.deltaTime);
         // The shove lasts at least 0.03 s, or 1.5 frames when frames are longer. The distance is
         // scaled by duration/deltaTime, so the push per frame matches the distance still to cover.
-        float duration = Mathf.Max(0.03f, speed * 1.5f);
-        player.Shove(push, remaining * (duration / speed), duration);
+        float duration = Mathf.Max(0.03f, dt * 1.5f);
+        player.Shove(push, remaining * (duration / dt), duration);
     }
 
     /// <summary>The collider's radius, cached off the player it belongs to.</summary>

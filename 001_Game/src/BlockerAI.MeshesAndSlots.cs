@@ -408,8 +408,8 @@ public partial class BlockerAI : BaseEnemyAI
         BuildSlotTable();
         // Only the rings allowed by the config are scanned, and never more slots than the table
         // holds.
-        int slotCursor = Mathf.Min(slotOffsets.Length, CageRings() * 4);
-        for (int slot = 0; slot < slotCursor; slot++)
+        int slotCount = Mathf.Min(slotOffsets.Length, CageRings() * 4);
+        for (int slot = 0; slot < slotCount; slot++)
         {
             Vector3 wantsHere = SlotPosition(slot);
             if (!SlotUsable(slot, wantsHere)) continue;
@@ -585,12 +585,12 @@ public partial class BlockerAI : BaseEnemyAI
     private void TryCornerThePlayer(Transform player)
     {
         BuildSlotTable();
-        int slotCursor = Mathf.Min(slotOffsets.Length, CageRings() * 4);
-        if (slotCursor <= 0) return;
+        int slotCount = Mathf.Min(slotOffsets.Length, CageRings() * 4);
+        if (slotCount <= 0) return;
         bool anyUsable = false;
         // Any usable slot that is unclaimed, held by a dead or disabled blocker, or not on station
         // cancels the close. Unusable slots are skipped.
-        for (int slot = 0; slot < slotCursor; slot++)
+        for (int slot = 0; slot < slotCount; slot++)
         {
             Vector3 wantsHere = SlotPosition(slot);
             if (!SlotUsable(slot, wantsHere)) continue;
@@ -637,7 +637,7 @@ public partial class BlockerAI : BaseEnemyAI
             return;
         }
 
-        bool hasContract = false;
+        bool anyUsable = false;
         for (int slot = 0; slot < slotCountForShrink; slot++)
         {
             Vector3 wantsHere = SlotPosition(slot);
@@ -647,10 +647,10 @@ public partial class BlockerAI : BaseEnemyAI
             // Every usable slot must be held by a live, enabled blocker that has locked before the
             // cage is set.
             if (!bl.locked) return;
-            hasContract = true;
+            anyUsable = true;
         }
 
-        if (!hasContract) return;
+        if (!anyUsable) return;
         cagePhase = CagePhase.Set;
         FlashTheCage();
     }

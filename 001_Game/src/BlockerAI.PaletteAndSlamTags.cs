@@ -72,7 +72,7 @@ public partial class BlockerAI : BaseEnemyAI
     static BlockerAI[] fenceHeaders = System.Array.Empty<BlockerAI>();
     static int fencePollFrame = -1;
     static int fenceCrowdFrame = -1;
-    static int aliveCountFrame = -1;
+    static int cageCandidateFrame = -1;
     static Color shieldBarColorCached = Color.clear;
 
     protected enum FlipState { Settling, Flipping, Bouncing, Leaping }
@@ -132,8 +132,8 @@ public partial class BlockerAI : BaseEnemyAI
 
             // While the announce window runs, the tags show random numbers instead of the real
             // order.
-            bool rolling01 = Time.time < slamAnnounceUntil;
-            if (rolling01 && Time.time >= nextRollAt)
+            bool rollingNumbers = Time.time < slamAnnounceUntil;
+            if (rollingNumbers && Time.time >= nextRollAt)
             {
                 // Fast at first, slowing toward the end, so it is seen rolling rather than blurred.
                 float t = Mathf.Clamp01((slamAnnounceUntil - Time.time) / Mathf.Max(
@@ -162,14 +162,14 @@ public partial class BlockerAI : BaseEnemyAI
                     continue;
                 }
                 // Zero or less means the corner has no place in the order, so its tag is hidden.
-                int number = rolling01 ? rolling[c] : SlamNumberFor(c);
+                int number = rollingNumbers ? rolling[c] : SlamNumberFor(c);
                 if (number <= 0)
                 {
                     Show(label, false);
                     continue;
                 }
                 // Numbers already spent are hidden, unless it is the pending leaper.
-                if (!rolling01 && number - 1 < slamTurn && b != pendingLeaper)
+                if (!rollingNumbers && number - 1 < slamTurn && b != pendingLeaper)
                 {
                     Show(label, false);
                     continue;
@@ -179,7 +179,7 @@ public partial class BlockerAI : BaseEnemyAI
                 // The pending leaper, if there is one, is the one marked as next.
                 bool isNext = pendingLeaper != null
                     ? b == pendingLeaper
-                    : (!rolling01 && number - 1 == slamTurn && !AnyCornerAway());
+                    : (!rollingNumbers && number - 1 == slamTurn && !AnyCornerAway());
                 label.color = isNext ? Next : Waiting;
                 // The lift scales with the blocker's edge length, so larger blockers carry their
                 // number higher.

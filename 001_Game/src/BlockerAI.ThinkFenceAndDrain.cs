@@ -225,9 +225,9 @@ public partial class BlockerAI : BaseEnemyAI
 
         // Within 1.5 body-lengths of its seat, a queue ahead no longer turns it aside. This lets
         // holders close in on a crowded seat.
-        bool casePending = locked || (mySlot >= 0 && toSpot.sqrMagnitude < edgeLength * 1.5f * (edgeLength * 1.5f));
+        bool nearOwnSeat = locked || (mySlot >= 0 && toSpot.sqrMagnitude < edgeLength * 1.5f * (edgeLength * 1.5f));
         // Two or more queued ahead count as blocked, the same as an occupied square.
-        if (SquareBlocked(SquareAhead(step), transform.position) || (!casePending && QueueAhead(step) >= 2))
+        if (SquareBlocked(SquareAhead(step), transform.position) || (!nearOwnSeat && QueueAhead(step) >= 2))
         {
             // During the escort a blocker holding a cage corner in the way is knocked off its station.
             if (cagePhase == CagePhase.Escort)
@@ -566,15 +566,15 @@ public partial class BlockerAI : BaseEnemyAI
     private static int CageCandidateCount()
     {
         // Counted once per frame for all blockers, like the fence crowd.
-        if (aliveCountFrame == Time.frameCount) return aliveCount;
-        aliveCountFrame = Time.frameCount;
+        if (cageCandidateFrame == Time.frameCount) return cageCandidateCount;
+        cageCandidateFrame = Time.frameCount;
         int count = 0;
         for (int i = 0; i < LiveBlockers.Count; i++)
         {
             BlockerAI b = LiveBlockers[i];
             if (b != null && b.IsAlive() && b.isActiveAndEnabled && b.StopsNearPlayer && b.NearTheFight()) count++;
         }
-        aliveCount = count;
+        cageCandidateCount = count;
         return count;
     }
     private static bool EnoughForACage()

@@ -95,7 +95,7 @@ public partial class BlockerAI : BaseEnemyAI
 
     bool beingCrushedByCube;
     bool opened;
-    static int aliveCount;
+    static int cageCandidateCount;
     float shieldHealth;
     static int chargersRightNow;
 
@@ -491,23 +491,23 @@ public partial class BlockerAI : BaseEnemyAI
         // Preserves volume. The up axis scales by amount and the other two by 1/√amount, so their
         // product stays 1. For example, amount 0.64 gives 1.25 on each side. The 0.05 floor keeps
         // the division finite.
-        float sync = 1f / Mathf.Sqrt(amount);
+        float sideScale = 1f / Mathf.Sqrt(amount);
         // The body rolls between flips, so the axis pointing world-up can be any local axis. The
         // largest component picks it.
-        Vector3 axisWorld = transform.InverseTransformDirection(Vector3.up);
-        float ax = Mathf.Abs(axisWorld.x), ay = Mathf.Abs(axisWorld.y), az = Mathf.Abs(axisWorld.z);
+        Vector3 upLocal = transform.InverseTransformDirection(Vector3.up);
+        float ax = Mathf.Abs(upLocal.x), ay = Mathf.Abs(upLocal.y), az = Mathf.Abs(upLocal.z);
         Vector3 local;
         if (ax >= ay && ax >= az)
         {
-            local = new Vector3(amount, sync, sync);
+            local = new Vector3(amount, sideScale, sideScale);
         }
         else if (ay >= az)
         {
-            local = new Vector3(sync, amount, sync);
+            local = new Vector3(sideScale, amount, sideScale);
         }
         else
         {
-            local = new Vector3(sync, sync, amount);
+            local = new Vector3(sideScale, sideScale, amount);
         }
         enemyRenderer.transform.localScale = local;
     }

@@ -189,9 +189,9 @@ public class BlockerBeam
         Vector3 toStart = p - new Vector3(start.x, 0f, start.z);
         float lastWide = Vector3.Dot(toLastStart, lastNormal);
         float wide = Vector3.Dot(toStart, normal);
-        float along01 = Vector3.Dot(toStart, along);
+        float alongDist = Vector3.Dot(toStart, along);
         // Points past either end, beyond the clearance, are not carried. The wall ends there.
-        if (along01 < -clearance || along01 > length + clearance)
+        if (alongDist < -clearance || alongDist > length + clearance)
         {
             return false;
         }

@@ -159,19 +159,19 @@ public class BlockerKingAI : BlockerAI
     /// flop's end. A step that hits the player arms the leap.</summary>
     protected override bool DoLandingDamage()
     {
-        bool lethal = base.DoLandingDamage();
+        bool hitPlayer = base.DoLandingDamage();
         // Charge flips skip the slam and splash, so hits taken during a charge never arm a leap.
         if (!kingCharging)
         {
             PlayKingStepSlam();
             // The splash is tried only when the base landing damage did not already hit, so the
             // player is not damaged twice by one step.
-            if (!lethal)
-                lethal = KingStepSplash();
-            if (lethal)
+            if (!hitPlayer)
+                hitPlayer = KingStepSplash();
+            if (hitPlayer)
                 kingLeapArmed = true;   // a hit arms the leap
         }
-        return lethal;
+        return hitPlayer;
     }
 
     /// <summary>The King's step sound, shake and ground effect at its square.</summary>
@@ -221,16 +221,16 @@ public class BlockerKingAI : BlockerAI
         Vector3 d = player.position - transform.position; d.y = 0f;
         if (d.sqrMagnitude < 0.0001f) return false;
         GameBalanceConfig cfg = GameBalanceConfig.Instance;
-        bool want = false;
-        // An axis is tested only when the player is more than half an edge away along it. want is
-        // true if any tested square toward the player is free.
-        if (Mathf.Abs(d.x) > edgeLength * 0.5f) want |= StepFree(new Vector3(Mathf.Sign(d.x), 0f, 0f), cfg);
-        if (Mathf.Abs(d.z) > edgeLength * 0.5f) want |= StepFree(new Vector3(0f, 0f, Mathf.Sign(d.z)), cfg);
+        bool anyFree = false;
+        // An axis is tested only when the player is more than half an edge away along it. anyFree
+        // is true if any tested square toward the player is free.
+        if (Mathf.Abs(d.x) > edgeLength * 0.5f) anyFree |= StepFree(new Vector3(Mathf.Sign(d.x), 0f, 0f), cfg);
+        if (Mathf.Abs(d.z) > edgeLength * 0.5f) anyFree |= StepFree(new Vector3(0f, 0f, Mathf.Sign(d.z)), cfg);
         // The overlap test runs after the free-square checks, so an overlapping player always
         // returns false.
         if (Mathf.Abs(d.x) <= edgeLength * 0.5f && Mathf.Abs(d.z) <= edgeLength * 0.5f) return false; // overlapping
         // Wedged only when no square toward the player is free.
-        return !want;
+        return !anyFree;
     }
 
     private bool StepFree(Vector3 dir, GameBalanceConfig cfg)
@@ -519,7 +519,7 @@ public class BlockerKingAI : BlockerAI
 
         // Half a blocker's edge (default 2.2, so 1.1) is added, so cubes whose bodies touch the
         // circle are caught.
-        float shield = (cfg != null ? Mathf.Max(0.5f, cfg.blockerCubeEdge) : 2.2f) * 0.5f;
+        float halfCubeEdge = (cfg != null ? Mathf.Max(0.5f, cfg.blockerCubeEdge) : 2.2f) * 0.5f;
         // Iterating backward keeps the remaining indices valid if entries leave the list during
         // the loop.
         for (int i = BlockerAI.LiveBlockers.Count - 1; i >= 0; i--)
@@ -527,7 +527,7 @@ public class BlockerKingAI : BlockerAI
             BlockerAI other = BlockerAI.LiveBlockers[i];
             if (other == null || other == this || !other.IsAlive()) continue;
             Vector3 d = other.transform.position - land; d.y = 0f;
-            if (d.magnitude <= radius + shield) BlockerAI.KingChargeKill(other);
+            if (d.magnitude <= radius + halfCubeEdge) BlockerAI.KingChargeKill(other);
         }
 
         BeginKingDizzy();
@@ -614,13 +614,13 @@ public class BlockerKingAI : BlockerAI
             }
         }
 
-        float shield = (cfg != null ? Mathf.Max(0.5f, cfg.blockerCubeEdge) : 2.2f) * 0.5f;
+        float halfCubeEdge = (cfg != null ? Mathf.Max(0.5f, cfg.blockerCubeEdge) : 2.2f) * 0.5f;
         for (int i = BlockerAI.LiveBlockers.Count - 1; i >= 0; i--)
         {
             BlockerAI other = BlockerAI.LiveBlockers[i];
             if (other == null || other == this || !other.IsAlive()) continue;
             Vector3 d = other.transform.position - c; d.y = 0f;
-            if (d.magnitude <= radius + shield) BlockerAI.KingChargeKill(other);
+            if (d.magnitude <= radius + halfCubeEdge) BlockerAI.KingChargeKill(other);
         }
 
         BeginKingDizzy();
@@ -678,14 +678,14 @@ public class BlockerKingAI : BlockerAI
         Vector3 c = transform.position + kingChargeDir * (length * 0.5f + edgeLength * 0.5f);
         c.y = 0f;
         // The lane is one cube wide along the charge path; the margin extends it on both sides.
-        bool z = Mathf.Abs(kingChargeDir.z) > 0.5f;
+        bool alongZ = Mathf.Abs(kingChargeDir.z) > 0.5f;
         float halfForward = length * 0.5f;
         float halfSide = edgeLength * 0.5f;
         // The wider margin marker is created first, so the lane marker sits inside it.
         marginMarker = MakeGroundRect("BlockerKingChargeMargin", c,
-            z ? halfSide + margin : halfForward, z ? halfForward : halfSide + margin, TelegraphShoulderColor);
+            alongZ ? halfSide + margin : halfForward, alongZ ? halfForward : halfSide + margin, TelegraphShoulderColor);
         laneMarker = MakeGroundRect("BlockerKingChargeLane", c,
-            z ? halfSide : halfForward, z ? halfForward : halfSide, TelegraphColor);
+            alongZ ? halfSide : halfForward, alongZ ? halfForward : halfSide, TelegraphColor);
         FlowAlong(marginMarker, kingChargeDir);
         FlowAlong(laneMarker, kingChargeDir);
     }

@@ -217,8 +217,8 @@ public class BossBehavior : MonoBehaviour
         // exactly on the tree, normalized gives zero and the target is the tree itself.
         Vector3 targetPos = treePos + (transform.position - treePos).normalized * circleRadius;
         targetPos.y = bossGroundY;
-        // This local name hides the chargeSpeed field. The intro run always moves at 25.
-        float chargeSpeed = 25f;
+        // The intro run always moves at 25.
+        float introRunSpeed = 25f;
         while (IsAlive())
         {
             Vector3 dir = targetPos - transform.position;
@@ -227,7 +227,7 @@ public class BossBehavior : MonoBehaviour
             // can't overshoot back and forth; CirclePhase then snaps the boss onto the ring.
             if (dir.magnitude < 1.5f) break;
 
-            transform.position += dir.normalized * chargeSpeed * Time.deltaTime;
+            transform.position += dir.normalized * introRunSpeed * Time.deltaTime;
             Vector3 pos = transform.position;
             pos.y = bossGroundY;
             transform.position = pos;

@@ -462,9 +462,9 @@ public class DropCombiner : MonoBehaviour
         List<MonsterCore> srcCores = MonsterCore.ActiveCoins;
         for (int i = 0; i < srcCores.Count; i++)
         {
-            MonsterCore orb = srcCores[i];
-            if (orb != null && orb.isActiveAndEnabled && orb.IsCombinable())
-                coreAllBuf.Add(orb);
+            MonsterCore core = srcCores[i];
+            if (core != null && core.isActiveAndEnabled && core.IsCombinable())
+                coreAllBuf.Add(core);
         }
 
         for (int i = 0; i < coreAllBuf.Count; i++)
@@ -609,9 +609,9 @@ public class DropCombiner : MonoBehaviour
 
             for (int i = 0; i < absorbed.Count; i++)
             {
-                MonsterCore orb = absorbed[i];
-                if (orb == null) continue;
-                orb.transform.position = Vector3.Lerp(startPos[i], targetPos, eased);
+                MonsterCore core = absorbed[i];
+                if (core == null) continue;
+                core.transform.position = Vector3.Lerp(startPos[i], targetPos, eased);
             }
 
             yield return null;
@@ -676,11 +676,11 @@ public class DropCombiner : MonoBehaviour
 
         for (int i = 0; i < cluster.Count; i++)
         {
-            MonsterCore orb = cluster[i];
-            if (orb == null || orb == root) continue;
-            absorbed.Add(orb);
-            startPos.Add(orb.transform.position);
-            orb.SetInCombinerSuction(true);
+            MonsterCore core = cluster[i];
+            if (core == null || core == root) continue;
+            absorbed.Add(core);
+            startPos.Add(core.transform.position);
+            core.SetInCombinerSuction(true);
         }
 
         root.StartVibrating(suckDur);
@@ -694,9 +694,9 @@ public class DropCombiner : MonoBehaviour
 
             for (int i = 0; i < absorbed.Count; i++)
             {
-                MonsterCore orb = absorbed[i];
-                if (orb == null) continue;
-                orb.transform.position = Vector3.Lerp(startPos[i], rootPos, eased);
+                MonsterCore core = absorbed[i];
+                if (core == null) continue;
+                core.transform.position = Vector3.Lerp(startPos[i], rootPos, eased);
             }
 
             yield return null;

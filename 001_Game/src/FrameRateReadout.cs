@@ -11,7 +11,7 @@ public sealed class FrameRateReadout : MonoBehaviour
 
     private Text label;
     private int windowFrames;
-    private float windowSeconds;
+    private float elapsedSeconds;
 
     /// <summary>
     /// Runs before the first scene loads and survives scene loads, so the readout is there in every
@@ -36,10 +36,10 @@ public sealed class FrameRateReadout : MonoBehaviour
         label.enabled = SettingsDisplay.ShowFps;
         windowFrames++;
         // Unscaled time keeps the count going while the game is paused.
-        windowSeconds += Time.unscaledDeltaTime;
-        if (windowSeconds < WindowSeconds) return;
-        label.text = Mathf.RoundToInt(windowFrames / windowSeconds) + " FPS";
+        elapsedSeconds += Time.unscaledDeltaTime;
+        if (elapsedSeconds < WindowSeconds) return;
+        label.text = Mathf.RoundToInt(windowFrames / elapsedSeconds) + " FPS";
         windowFrames = 0;
-        windowSeconds = 0f;
+        elapsedSeconds = 0f;
     }
 }

@@ -681,7 +681,7 @@ public class GameManager : MonoBehaviour
             if (!string.IsNullOrEmpty(result.run_id) && submittedWave >= 5)
                 FireClaimBossRewards(result.run_id, submittedWave);
 
-            long directed = result.mc_total_kept;
+            long kept = result.mc_total_kept;
             long pending = result.mc_pending;
             // The note is chosen from the last local run result, which is always set in EndRun
             // before a submit starts.
@@ -689,12 +689,12 @@ public class GameManager : MonoBehaviour
             string statusLine;
             // Example: 120 kept and 80 pending reads "+120 MC banked - 80 queued to Guild Vault".
             // 0 kept with 80 pending takes the daily-cap wording instead.
-            if (pending > 0 && directed > 0)
-                statusLine = $"+{directed:N0} MC banked - {pending:N0} queued to Guild Vault{penaltyNote}";
+            if (pending > 0 && kept > 0)
+                statusLine = $"+{kept:N0} MC banked - {pending:N0} queued to Guild Vault{penaltyNote}";
             else if (pending > 0)
                 statusLine = $"Daily cap hit - {pending:N0} MC queued to Guild Vault{penaltyNote}";
             else
-                statusLine = $"+{directed:N0} MC banked{penaltyNote}";
+                statusLine = $"+{kept:N0} MC banked{penaltyNote}";
 
             const string promoLine = "Devnet alpha. Convert MC to CCORE at the Guild Bank.";
 
@@ -900,7 +900,7 @@ public class GameManager : MonoBehaviour
         int cores = coresEarnedThisRun;
         // Pre-run values are taken before ProcessExtraction or ProcessDeath changes
         // MetaProgression, so the results bar can animate from them.
-        int preRunCore = MetaProgression.Instance != null ? MetaProgression.Instance.creditedLevel : 0;
+        int preRunCreditedLevel = MetaProgression.Instance != null ? MetaProgression.Instance.creditedLevel : 0;
         long preRunBanked = MetaProgression.Instance != null ? MetaProgression.Instance.permanentCores : 0;
 
         // Process run end
@@ -923,7 +923,7 @@ public class GameManager : MonoBehaviour
         lastRunResult.wasAbandoned = !wasExtraction && reason == "Run Aborted";
 
         // Snapshot for results screen progress bar
-        lastRunResult.preRunCreditedLevel = preRunCore;
+        lastRunResult.preRunCreditedLevel = preRunCreditedLevel;
         lastRunResult.preRunBankedMC = preRunBanked;
 
         // Scrapper's Receipt - Pets: snapshot pet state for the results screen.
@@ -1475,7 +1475,7 @@ public class GameManager : MonoBehaviour
         
         // Offsets are relative to the tree position, or to the origin when there is no tree: two
         // rows, 18 and 22 units toward -z.
-        Vector3[] treeMats = new Vector3[]
+        Vector3[] cratePositions = new Vector3[]
         {
             new Vector3(treePos.x - 6, 0, treePos.z - 18),
             new Vector3(treePos.x,     0, treePos.z - 18),
@@ -1485,12 +1485,12 @@ public class GameManager : MonoBehaviour
             new Vector3(treePos.x + 8, 0, treePos.z - 22)
         };
         
-        for (int i = 0; i < treeMats.Length; i++)
+        for (int i = 0; i < cratePositions.Length; i++)
         {
             GameObject obj = UIHelper.CreatePrimitive(PrimitiveType.Cube);
             obj.name = "DestructibleObject";
             // Raised by 0.5 so a unit cube rests on y = 0 instead of sinking halfway.
-            obj.transform.position = treeMats[i] + Vector3.up * 0.5f;
+            obj.transform.position = cratePositions[i] + Vector3.up * 0.5f;
             obj.transform.localScale = new Vector3(1f, 1f, 1f);
             obj.AddComponent<DestructibleObject>();
         }

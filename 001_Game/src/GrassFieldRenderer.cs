@@ -36,11 +36,11 @@ public class GrassFieldRenderer : MonoBehaviour
 
         // One flat instance list per detail prototype, indexed like protoList; it is filled first
         // and split into chunks and batches afterwards.
-        var tempChunks = new List<List<Matrix4x4>>();
+        var instancesByProto = new List<List<Matrix4x4>>();
         var protoList = data.detailPrototypes;
         for (int p = 0; p < protoList.Length; p++)
         {
-            tempChunks.Add(new List<Matrix4x4>());
+            instancesByProto.Add(new List<Matrix4x4>());
             var pc = new ProtoChunks();
             var src = protoList[p].prototype;
             if (src != null)
@@ -104,27 +104,27 @@ public class GrassFieldRenderer : MonoBehaviour
                         var hv = Hash(h);
                         float angle = (hv & 0xFFFFu) / 65535f * 360f;
                         float scale = Mathf.Lerp(minScale, maxScale, ((hv >> 16) & 0xFFFFu) / 65535f);
-                        tempChunks[p].Add(Matrix4x4.TRS(new Vector3(wx, wy, wz), Quaternion.Euler(0f, angle, 0f), Vector3.one * scale));
+                        instancesByProto[p].Add(Matrix4x4.TRS(new Vector3(wx, wy, wz), Quaternion.Euler(0f, angle, 0f), Vector3.one * scale));
                     }
                 }
         }
 
-        var key2 = new Dictionary<Vector2Int, List<Matrix4x4>>();
+        var instancesByChunk = new Dictionary<Vector2Int, List<Matrix4x4>>();
         for (int p = 0; p < protos.Count; p++)
         {
-            key2.Clear();
-            foreach (var m in tempChunks[p])
+            instancesByChunk.Clear();
+            foreach (var m in instancesByProto[p])
             {
                 var pos = m.GetColumn(3);
                 // FloorToInt keeps negative coordinates in the correct chunk; for example x = -3
                 // gives key -1, not 0.
                 var key = new Vector2Int(Mathf.FloorToInt(pos.x / CHUNK), Mathf.FloorToInt(pos.z / CHUNK));
-                if (!key2.TryGetValue(key, out var list)) { list = new List<Matrix4x4>(); key2[key] = list; }
+                if (!instancesByChunk.TryGetValue(key, out var list)) { list = new List<Matrix4x4>(); instancesByChunk[key] = list; }
                 if (!chunkHeights.TryGetValue(key, out var hr)) hr = new Vector2(pos.y, pos.y);
                 chunkHeights[key] = new Vector2(Mathf.Min(hr.x, pos.y), Mathf.Max(hr.y, pos.y));
                 list.Add(m);
             }
-            foreach (var kv in key2)
+            foreach (var kv in instancesByChunk)
             {
                 var batches = new List<Matrix4x4[]>();
                 // Splits each chunk into arrays of at most BATCH instances; for example 2500

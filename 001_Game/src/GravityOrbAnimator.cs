@@ -26,10 +26,10 @@ public class GravityOrbAnimator : MonoBehaviour
 
         // (2) Jitter — small offset on each local axis around the start position.
 
-        Vector3 snap = new Vector3(
+        Vector3 jitter = new Vector3(
             Mathf.Sin(t * 47f) * 0.05f,
             Mathf.Cos(t * 61f) * 0.05f,
             Mathf.Sin(t * 53f) * 0.05f);
-        transform.localPosition = basePos + snap;
+        transform.localPosition = basePos + jitter;
     }
 }

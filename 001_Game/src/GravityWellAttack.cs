@@ -840,7 +840,7 @@ public class GravityWellAttack : BaseAttack
 
         FxRig rig = RentFxRig(burstRigPool, BuildBurstRig);
         GameObject burst = rig.go; GameObject core = rig.coreT.gameObject; GameObject ring = rig.ringT.gameObject;
-        Renderer coreR = rig.coreR; Renderer rr = rig.ringR;
+        Renderer coreR = rig.coreR; Renderer ringR = rig.ringR;
         int moteCount = rig.motes.Length;
         Transform[] motes = rig.motes;
         float[] moteAng = rig.moteAng;
@@ -849,7 +849,7 @@ public class GravityWellAttack : BaseAttack
         rig.coreT.localScale = Vector3.one * 2.4f * coreGrow;
         rig.ringT.localScale = new Vector3(0.4f, 0.02f, 0.4f);
         SetWellMatColor(coreR, new Color(0.85f, 0.55f, 1f, 1f));
-        SetWellMatColor(rr, new Color(0.5f, 0.15f, 0.85f, 0.7f));
+        SetWellMatColor(ringR, new Color(0.5f, 0.15f, 0.85f, 0.7f));
 
         // Swarm starts tight around the core and swells out to the pull radius.
         for (int i = 0; i < moteCount; i++)
@@ -882,9 +882,9 @@ public class GravityWellAttack : BaseAttack
             float flare = 1f + Mathf.Sin(u * 40f) * 0.18f * (1f - u); // flickers, then stills
             if (core != null) core.transform.localScale = Vector3.one * Mathf.Lerp(2.4f, 1.1f, u) * flare * coreGrow;
             SetWellMatColor(coreR, new Color(0.85f, 0.55f, 1f, Mathf.Lerp(1f, 0.5f, u)));
-            float rr2 = Mathf.Lerp(0.4f, pullRadius * 2f, u);
-            if (ring != null) ring.transform.localScale = new Vector3(rr2, 0.02f, rr2);
-            SetWellMatColor(rr, new Color(0.5f, 0.15f, 0.85f, 0.7f * (1f - u)));
+            float rr = Mathf.Lerp(0.4f, pullRadius * 2f, u);
+            if (ring != null) ring.transform.localScale = new Vector3(rr, 0.02f, rr);
+            SetWellMatColor(ringR, new Color(0.5f, 0.15f, 0.85f, 0.7f * (1f - u)));
             yield return null;
         }
         for (int i = 0; i < moteCount; i++)

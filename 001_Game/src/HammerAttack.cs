@@ -258,11 +258,11 @@ public class HammerAttack : BaseAttack
         Camera cam = WeaponSpriteUtil.Cam;
         if (cam == null) return false;
 
-        Vector3 camFwd = cam.transform.right; camFwd.y = 0f;
-        if (camFwd.sqrMagnitude < 0.001f) return false;
+        Vector3 camRight = cam.transform.right; camRight.y = 0f;
+        if (camRight.sqrMagnitude < 0.001f) return false;
         // A dot with the flattened camera right under 0.45 in size means the direction is within
         // about 27 degrees of straight up or down on screen.
-        return Mathf.Abs(Vector3.Dot(dir, camFwd.normalized)) < 0.45f;
+        return Mathf.Abs(Vector3.Dot(dir, camRight.normalized)) < 0.45f;
     }
 
     /// <summary>Flip slam: the handle starts in front of the chest above the
@@ -275,10 +275,10 @@ public class HammerAttack : BaseAttack
         Camera cam = WeaponSpriteUtil.Cam; float side = 1f;
         if (cam != null)
         {
-            Vector3 camFwd = cam.transform.right; camFwd.y = 0f;
+            Vector3 camRight = cam.transform.right; camRight.y = 0f;
             // Side is -1 when the slam points to the camera's left, mirroring the flip so the
             // hammer always turns away from the player's side.
-            if (camFwd.sqrMagnitude > 0.001f && Vector3.Dot(dir, camFwd.normalized) < 0f) side = -1f;
+            if (camRight.sqrMagnitude > 0.001f && Vector3.Dot(dir, camRight.normalized) < 0f) side = -1f;
         }
         GameBalanceConfig cfg = GameBalanceConfig.Instance;
         float slamTime = Mathf.Max(0.02f, cfg != null ? cfg.hammerFlipDuration : 0.2f);
@@ -361,11 +361,11 @@ public class HammerAttack : BaseAttack
             Vector3 headDir = handleDir.normalized;
 
             // the hammer grows under its OWN scale
-            float nailScale = baseScale * Mathf.Lerp(1.12f, 1f, eased);
+            float hammerScale = baseScale * Mathf.Lerp(1.12f, 1f, eased);
             // The hammer center sits back along the handle by half its scaled height less 0.1, so
             // its head end rests at the handle tip.
-            hammer.transform.position = pivot + handleDir - headDir * (VisualHeight * nailScale / baseScale * 0.5f - 0.1f);
-            hammer.transform.localScale = Vector3.one * nailScale;
+            hammer.transform.position = pivot + handleDir - headDir * (VisualHeight * hammerScale / baseScale * 0.5f - 0.1f);
+            hammer.transform.localScale = Vector3.one * hammerScale;
             OrientHeadAlong(hammer.transform, headDir);
 
             t += Time.deltaTime;
