@@ -434,8 +434,8 @@ public class SpawnArrowIndicator : MonoBehaviour
         }
 
         mat.SetFloat("_Surface", 0f);  // Opaque
-        // Smoothness reuses the 0.3 constant as its value.
-        mat.SetFloat("_Smoothness", ROOT_Y_VISIBLE);  // slightly crystalline
+        // Smoothness is a plain 0.3.
+        mat.SetFloat("_Smoothness", 0.3f);  // slightly crystalline
         mat.SetColor("_BaseColor", new Color(0.1f, 0.1f, 0.15f));  // dark slate
         mat.EnableKeyword("_EMISSION");
         mat.SetColor("_EmissionColor", rockGlowOff);  // start dim, Update() ramps
@@ -523,7 +523,7 @@ public class SpawnArrowIndicator : MonoBehaviour
             rockObj.layer = rootLayer;
 
             // Place along upper portion of log — distribute across Y-axis.
-            float rockY = Mathf.Lerp(-0.3f, ROOT_Y_VISIBLE, (r + 0.5f) / ROCKS_PER_ROOT);
+            float rockY = Mathf.Lerp(-0.3f, 0.3f, (r + 0.5f) / ROCKS_PER_ROOT);
             float rockZ = (r % 2 == 0) ? 0.5f : -0.5f; // alternate sides
             rockObj.transform.localPosition = new Vector3(rockZ, rockY, 0f);
             // The local scale of 0.4375 is multiplied by the parent's (0.8, 1.75, 0.8), so the

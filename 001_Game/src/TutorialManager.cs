@@ -586,7 +586,7 @@ public class TutorialManager : MonoBehaviour
             // Example at s=1: a target with yMax 350 and a 160-high body puts the "above" centre
             // at 350+70+80 = 500. On 1920x1080 an x of 400 returns about (0.208, 0.463), before
             // clamping.
-            float gap = 70f * s;
+            float gap = DockGap * s;
             bool leftSide = tr.center.x <= Screen.width * 0.5f;
             Vector2 above = new Vector2(tr.center.x, tr.yMax + gap + h * 0.5f);
             Vector2 outerSide = new Vector2(tr.xMax + gap + w * 0.5f, tr.center.y);

@@ -542,7 +542,7 @@ public class TutorialRunController : MonoBehaviour
         dodgeLessonActive = true;
         ReleaseRevealCamera();
         // The marks count up to 3, matching DodgeTeachCount.
-        TutorialDodgeMarks.Get().Show(3);
+        TutorialDodgeMarks.Get().Show(DodgeTeachCount);
         if (dodgeCo == null) dodgeCo = StartCoroutine(KeepDodgeTarget());
     }
 

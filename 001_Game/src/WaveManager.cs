@@ -719,7 +719,7 @@ public class WaveManager : MonoBehaviour, IWaveContributor
             {
                 slotKind = EnemySlotKind.Hunter,
                 enemyType = EnemyType.Hunter,
-                scale = 0.5f,
+                scale = HUNTER_SCALE,
                 namePrefix = "Thrall",
                 getPrefab = () => GetHunterPrefab()
             },
@@ -727,7 +727,7 @@ public class WaveManager : MonoBehaviour, IWaveContributor
             {
                 slotKind = EnemySlotKind.Attacker,
                 enemyType = EnemyType.Attacker,
-                scale = 1f,
+                scale = ATTACKER_SCALE,
                 namePrefix = "Reaver",
                 getPrefab = () => attackerPrefab
             },
