@@ -330,11 +330,11 @@ public class OmniChargeController : MonoBehaviour
         m.color = c;
         m.SetFloat("_Surface", 1f);
         m.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");
-        if (m.HasProperty("_SrcBlend")) m.SetInt("_SrcBlend", 5);   // SrcAlpha
-        if (m.HasProperty("_DstBlend")) m.SetInt("_DstBlend", 1);   // One — additive, so overlapping motes/light layers LIGHT UP instead of compounding translucent fog
+        if (m.HasProperty("_SrcBlend")) m.SetInt("_SrcBlend", (int)UnityEngine.Rendering.BlendMode.SrcAlpha);
+        if (m.HasProperty("_DstBlend")) m.SetInt("_DstBlend", (int)UnityEngine.Rendering.BlendMode.One);   // additive, so overlapping motes/light layers LIGHT UP instead of compounding translucent fog
         if (m.HasProperty("_ZWrite")) m.SetInt("_ZWrite", 0);
         m.SetOverrideTag("RenderType", "Transparent");
-        m.renderQueue = 3000;
+        m.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Transparent;
         omniMatCache[key] = m;
         return m;
     }
@@ -444,7 +444,7 @@ public class OmniChargeBar : MonoBehaviour
         bg.transform.SetParent(transform, false);
 
         // golden fill that grows with charge (drawn just IN FRONT of the backing; anchored at its left edge)
-        GameObject fg = MakeBarPiece("OmniBarFill", new Color(1f, 0.75f, 0.3f), 0.95f, true, BarWidth, BarHeight * 0.78f, -0.03f);
+        GameObject fg = MakeBarPiece("OmniBarFill", new Color(1f, 0.75f, 0.3f), 0.95f, true, BarWidth, BarHeight * 0.78f, -BarDepth);
         fg.transform.SetParent(transform, false);
         fill = fg.transform;
         fillRend = fg.GetComponent<Renderer>();
@@ -673,13 +673,13 @@ public class OmniFullChargeOutline : MonoBehaviour
         Material m = new Material(orig);
         m.SetOverrideTag("RenderType", "Transparent");
         if (m.HasProperty("_Surface")) m.SetFloat("_Surface", 1f);
-        if (m.HasProperty("_SrcBlend")) m.SetInt("_SrcBlend", 5);   // SrcAlpha
-        if (m.HasProperty("_DstBlend")) m.SetInt("_DstBlend", 10);  // OneMinusSrcAlpha
+        if (m.HasProperty("_SrcBlend")) m.SetInt("_SrcBlend", (int)UnityEngine.Rendering.BlendMode.SrcAlpha);
+        if (m.HasProperty("_DstBlend")) m.SetInt("_DstBlend", (int)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha);
         if (m.HasProperty("_ZWrite")) m.SetInt("_ZWrite", 0);
         m.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");
         // Alpha-test is turned off so cutout clipping does not fight the translucent blending.
         m.DisableKeyword("_ALPHATEST_ON");
-        m.renderQueue = 3000;
+        m.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Transparent;
         Color c = m.HasProperty("_BaseColor") ? m.GetColor("_BaseColor") : m.color;
         c.a = alpha;
         if (m.HasProperty("_BaseColor")) m.SetColor("_BaseColor", c);

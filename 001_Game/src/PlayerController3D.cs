@@ -119,7 +119,7 @@ public class PlayerController3D : MonoBehaviour
                 {
                     // config.spdXPPerSecond SPD XP for each second spent moving.
                     GameBalanceConfig cfg = GameBalanceConfig.Instance;
-                    PlayerStats.Instance.AddStatXP(2, cfg != null ? cfg.spdXPPerSecond : 4.7f);
+                    PlayerStats.Instance.AddStatXP((int)StatType.SPD, cfg != null ? cfg.spdXPPerSecond : 4.7f);
                 }
             }
             lastSPDPosition = currentPos;

@@ -121,7 +121,7 @@ public class PlayerHealth : MonoBehaviour
                 regenXPAccumulator += (cfg != null ? cfg.vitXPPerRegenTick : 0.8f) * Time.deltaTime;
                 if (regenXPAccumulator >= 1f)
                 {
-                    PlayerStats.Instance.AddStatXP(1, regenXPAccumulator); // 1 = Vitality
+                    PlayerStats.Instance.AddStatXP((int)StatType.VIT, regenXPAccumulator);
                     regenXPAccumulator = 0f;
                 }
             }
@@ -226,8 +226,8 @@ public class PlayerHealth : MonoBehaviour
             var cfg = GameBalanceConfig.Instance;
             // Stat XP is granted for every hit, even the fatal one, and the amount does not scale
             // with the damage.
-            PlayerStats.Instance.AddStatXP(5, cfg != null ? cfg.defXPPerDamageTaken : 4.2f);
-            PlayerStats.Instance.AddStatXP(1, cfg != null ? cfg.vitXPPerDamageTaken : 3f);
+            PlayerStats.Instance.AddStatXP((int)StatType.DEF, cfg != null ? cfg.defXPPerDamageTaken : 4.2f);
+            PlayerStats.Instance.AddStatXP((int)StatType.VIT, cfg != null ? cfg.vitXPPerDamageTaken : 3f);
         }
 
         if (currentHealth > 0)
@@ -296,7 +296,7 @@ public class PlayerHealth : MonoBehaviour
                 if (PlayerStats.Instance != null)
                 {
                     var cfg = GameBalanceConfig.Instance;
-                    PlayerStats.Instance.AddStatXP(1, cfg != null ? cfg.vitXPPerHealTick : 4.5f);
+                    PlayerStats.Instance.AddStatXP((int)StatType.VIT, cfg != null ? cfg.vitXPPerHealTick : 4.5f);
                 }
             }
 

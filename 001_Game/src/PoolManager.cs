@@ -138,9 +138,8 @@ public class PoolManager : MonoBehaviour
             deathShardSharedMat.SetFloat("_Surface", 1f);
             deathShardSharedMat.EnableKeyword("_SURFACE_TYPE_TRANSPARENT");
             deathShardSharedMat.SetInt("_SrcBlend", (int)UnityEngine.Rendering.BlendMode.SrcAlpha);
-            // 10 is the BlendMode value OneMinusSrcAlpha; together with SrcAlpha this gives
-            // standard alpha blending.
-            deathShardSharedMat.SetInt("_DstBlend", 10);
+            // Together with SrcAlpha this gives standard alpha blending.
+            deathShardSharedMat.SetInt("_DstBlend", (int)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha);
             // Depth writes are off so that overlapping transparent shards do not hide one another.
             deathShardSharedMat.SetInt("_ZWrite", 0);
             deathShardSharedMat.SetOverrideTag("RenderType", "Transparent");

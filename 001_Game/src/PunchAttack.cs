@@ -442,7 +442,7 @@ public class PunchAttack : BaseAttack
 
         // Fist sits just in front of the body along the attack direction. Slight
         // forward bias so the apex of the swing is what lands the hit.
-        float startAlong = fistHalfAlong + 0.5f;
+        float startAlong = fistHalfAlong + BODY_CLEARANCE;
         // Travel is at least minTravel even when range is shorter than the fist, so a big fist
         // still visibly moves.
         float endAlong = Mathf.Max(startAlong + minTravel, currentRange - fistHalfAlong);
