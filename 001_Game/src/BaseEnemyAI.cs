@@ -1476,8 +1476,7 @@ public class BaseEnemyAI : MonoBehaviour, IDamageable, IPoolable
             if (critChance > 0f && UnityEngine.Random.value < critChance)
             {
                 isCrit = true;
-                GameBalanceConfig critCfg = GameBalanceConfig.Instance;
-                damageAmount *= critCfg != null ? critCfg.critMultiplier : 2f;
+                damageAmount *= cfg != null ? cfg.critMultiplier : 2f;
             }
         }
 
@@ -1500,8 +1499,7 @@ public class BaseEnemyAI : MonoBehaviour, IDamageable, IPoolable
         float numberAnchorY = float.NegativeInfinity;
         if (MobDamageBarRenderer.TryGetBarTopY(this, out float barTopY))
         {
-            GameBalanceConfig numberGapCfg = GameBalanceConfig.Instance;
-            numberAnchorY = barTopY + (numberGapCfg != null ? numberGapCfg.mobBarNumberGap : 0.05f);
+            numberAnchorY = barTopY + (cfg != null ? cfg.mobBarNumberGap : 0.05f);
         }
         // NegativeInfinity tells the number spawner there is no bar anchor, for enemies without a
         // visible bar.
@@ -1523,9 +1521,8 @@ public class BaseEnemyAI : MonoBehaviour, IDamageable, IPoolable
             {
                 // Hit-stop fires on crits, or on every positive hit once StunStone reaches 10
                 // stacks. The throttle's minimum gap limits how often it happens.
-                GameBalanceConfig hitStopCfg = GameBalanceConfig.Instance;
-                HitJuice.HitStopThrottled(hitStopCfg != null ? hitStopCfg.critFreezeDuration : 0.05f,
-                                          hitStopCfg != null ? hitStopCfg.critFreezeMinGap : 1f);
+                HitJuice.HitStopThrottled(cfg != null ? cfg.critFreezeDuration : 0.05f,
+                                          cfg != null ? cfg.critFreezeMinGap : 1f);
             }
         }
 

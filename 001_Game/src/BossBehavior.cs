@@ -985,8 +985,7 @@ public class BossBehavior : MonoBehaviour
     {
         if (chargeArrow == null) return;
         Vector3 start = new Vector3(origin.x, 0.07f, origin.z);
-        float clampedProgress = progress;
-        Vector3 arrowPos = start + new Vector3(dir.x, 0f, dir.z) * length * clampedProgress;
+        Vector3 arrowPos = start + new Vector3(dir.x, 0f, dir.z) * length * progress;
         chargeArrow.transform.position = arrowPos;
         // Fade in over the first 10% of each sweep and out over the last 15%; between them alpha
         // is 0.7.

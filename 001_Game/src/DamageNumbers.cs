@@ -443,8 +443,7 @@ public class DamageNumbers : MonoBehaviour
 
             // Settle scale in while we wait
             Vector3 cur = obj.transform.localScale;
-            Vector3 target = baseScale;
-            obj.transform.localScale = Vector3.Lerp(cur, target, 5f * PausedAwareDelta);
+            obj.transform.localScale = Vector3.Lerp(cur, baseScale, 5f * PausedAwareDelta);
             yield return null;
         }
 

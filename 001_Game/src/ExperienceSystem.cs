@@ -102,8 +102,7 @@ public class ExperienceSystem : MonoBehaviour
     {
         // The reward scales linearly with the wave number. For example, wave 4 with the bonus at
         // 50 gives 200 XP.
-        int xp = waveCompleteBonus * waveNumber;
-        GainXP(xp);
+        GainXP(waveCompleteBonus * waveNumber);
     }
 
     // ── public API ────────────────────────────────────────────────────────────
