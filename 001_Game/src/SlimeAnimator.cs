@@ -33,7 +33,7 @@ public class SlimeAnimator : MonoBehaviour, IEnemyAnimator
     private float[] eyeRTargets;
     private float[] mouthTargets;
 
-    // Cached state (B1.4: no per-frame LINQ/reflection)
+    // Cached state (no per-frame LINQ/reflection)
     private float breathTimer;
     private bool isMoving;
     private bool isDead;

@@ -138,8 +138,8 @@ public static class SupabaseClient
         public bool flagged;
         public int flag_count;
         public bool banned;
-        // Permanent stat investments — added in Phase 1 of the Stats
-        // System. Authoritative server-side; never write from client.
+        // Permanent stat investments. Authoritative server-side; never
+        // write from client.
         // All default to 0 if the DB rejects the column reads.
         public int permanent_str;
         public int permanent_vit;
@@ -151,7 +151,7 @@ public static class SupabaseClient
         public int permanent_eva;
         public int permanent_favor;
         public int unspent_points;
-        // MC (Matrix Codes) — soft currency, Phase 13. DISPLAY-ONLY on
+        // MC (Matrix Codes) — soft currency. DISPLAY-ONLY on
         // the client. Never written back. The client must NOT compute or
         // predict MC mutations.
         // All default to 0 if the DB rejects the column reads.
@@ -159,7 +159,7 @@ public static class SupabaseClient
         public long total_mc_earned;
         public long total_mc_spent;
         public long total_mc_converted;
-        // MC pending-credit system, Phase 16.0 (Option E). DISPLAY-ONLY.
+        // MC pending-credit system. DISPLAY-ONLY.
         // Server-authoritative — the client NEVER predicts pending. The
         // local <see cref="Player.mcPendingBalance"/> mirror is overwritten
         // from this field at every hydrate, never added to.
@@ -167,21 +167,20 @@ public static class SupabaseClient
         public long mc_credited_today;
         public string mc_credited_today_date;
         public string mc_last_release_at;
-        // CC daily-credit accounting, Phase 16.0 Step 6. DISPLAY-ONLY
+        // CC daily-credit accounting. DISPLAY-ONLY
         // (canonical on the edge function side). The credited_today
         // counter mirrors mc_credited_today but for CC, denominated
         // in u128 dust.
         public long cc_credited_today_dust;
         public string cc_credited_today_date;
         public long cc_daily_cap_dust;
-        // Server inventory snapshot (Phase 13.3). Read-only on the client.
+        // Server inventory snapshot. Read-only on the client.
         public InventoryEntry[] inventory;
-        // Phase 15.4.D — Call L scaffold. Server-driven only; client
+        // Server-driven only; client
         // state never authors credits.
         public int  stat_gem_free_resets_remaining;
         public long stat_gem_next_cost_mc;
 
-        // -------- Cluster G / Call O (2026-05-13, v3) -------
         // Per-track stat-XP totals + per-track derived ranks.
         // Server-authoritative; client doesn't compute these.
         public long stat_xp_str;
@@ -218,16 +217,16 @@ public static class SupabaseClient
         // Server-authoritative localStorage-replacement blob for the
         // saved run.
         public string run_save;
-        // Phase 2: per-wallet reset generation. Client stamps this onto
+        // Per-wallet reset generation. Client stamps this onto
         // bridge calls to detect a mid-run reset (stale gen => mutation
         // refused + state refreshed). See RunLedger.ResetGeneration.
         public long reset_generation;
 
-        // Stage 2 pet-side XP. Server-authoritative; client never writes.
+        // Pet-side XP. Server-authoritative; client never writes.
         public int  equipped_pet_level;
         public long equipped_pet_xp;
 
-        // 2026-05-25 / Phase A: server-authoritative tutorial flag.
+        // 2026-05-25: server-authoritative tutorial flag.
         public bool tutorial_done;
         // Server-authoritative marker that the tutorial potion claim
         // has been made.
@@ -357,9 +356,9 @@ public static class SupabaseClient
     }
 
     // ---- get-run-history --------------------------------------------------
-    // Wave A reverse-direction read --- recent run-history rows + flat-shape
-    // pending MC->CC conversions for THIS wallet. Per CLAUDE.md #39 (MC mutations
-    // are server-authoritative with no optimistic concurrency) this surface is
+    // Reverse-direction read --- recent run-history rows + flat-shape
+    // pending MC->CC conversions for THIS wallet. MC mutations are
+    // server-authoritative with no optimistic concurrency, so this surface is
     // strictly read-only; the modal that consumes it MUST NOT push state into
     // RunLedger. Each row mirrors a single public.run_reports outcome.
     [Serializable]
@@ -433,7 +432,7 @@ public static class SupabaseClient
     }
 
     // ---- get-payouts ------------------------------------------------------
-    // Phase 15.3c — record-keeper read for the >>RES>> PROTOCOL payouts
+    // Record-keeper read for the >>RES>> PROTOCOL payouts
     // panel. Returns the most-recent payout_attempts rows for the JWT-resolved
     // wallet, newest-first, max 50. Record-keeper shape: failed entries
     // surface with reason text rather than zeroed amounts.
@@ -490,7 +489,7 @@ public static class SupabaseClient
     }
 
     // ---- ScoreInsuranceModal: run-start + submit-extract ------------------------
-    // Phase 8.12a: run-start issues the per-run row + seed_commitment. Modal
+    // Run-start issues the per-run row + seed_commitment. Modal
     // awaits the response before committing the Ashveil swap. Submit-extract
     // then carries the run_id in its body and the server enforces three-way
     // run_id match + commitment match + use_status='issued' before flipping
@@ -515,23 +514,23 @@ public static class SupabaseClient
         public string reason_code;
         public string[] flags;
 
-        // Phase 15.3c V1 fields. Server always returns; older edge function
+        // Server always returns these fields; older edge function
         // revisions (pre-15.3c deploy) don't include them — JsonUtility leaves
         // them at default so consumers must null-check before branching.
         public string run_id;
-        public string security_mode;     // 'strict_sign' in 15.3c V1
+        public string security_mode;     // 'strict_sign'
         public string payout_status;     // 'confirmed' | 'pending_reconciliation' | 'failed' | 'skipped'
         public string tx_signature;
         public string explorer_url;
         public string payout_error;
 
-        // Phase 16.0 Step 3B MC fields. Server computes the MC split;
+        // MC fields. Server computes the MC split;
         // these are the canonical numbers the client splashes on a
         // 'paid' or 'partial' response.
         // Server gating: pending=0 ⇒ direct>0; pending>0 ⇒ direct=0.
         public long mc_direct;
         public long mc_pending;
-        // Option E (2026-05-10): when cap is reached the un-collected
+        // 2026-05-10: when cap is reached the un-collected
         // band is silently discarded server-side. Field kept in JSON for
         // forward-compatibility (older clients tolerate it as 0).
         public long mc_penalty_kept;
@@ -575,7 +574,7 @@ public static class SupabaseClient
     }
 
     // submitJson carries the full payload, including optional run_id +
-    // client_seed_reveal (Phase 8.12a binding fields). Caller builds the
+    // client_seed_reveal. Caller builds the
     // JSON; this stays a thin transport wrapper.
     public static async Task<SubmitExtractResult> SubmitExtractAsync(string submitJson)
     {
@@ -609,7 +608,7 @@ public static class SupabaseClient
         catch (Exception) { return null; }
     }
 
-    // ---- convert-mc-to-cc (Phase 16.0 Step 3B) -----------------------------
+    // ---- convert-mc-to-cc -----------------------------
     // Client POSTs mc_amount + reference_id. Server returns tx signature
     // on success, or a reason code on failure. Client decides the UI.
     public static async Task<ConvertMcResult> ConvertMcToCcAsync(long mcAmount, string referenceId)
@@ -654,8 +653,8 @@ public static class SupabaseClient
         public long cc_remaining_today_dust;
     }
 
-    // ---- reset-stats (Phase 15.4.B Stat Gem) -------------------------------
-    // 2026-07-26 (Player Guide v2.1 reversal): reset is now CC-PRIMARY —
+    // ---- reset-stats -------------------------------
+    // 2026-07-26: reset is now CC-PRIMARY —
     // 1 CC + 10% treasury tax for free resets 1-3, 2 CC for every paid
     // reset. The 2026-07-06 MC-primary pivot is reverted. Wire shape
     // unchanged: new_mc_balance is now explicitly UNCHANGED on the
@@ -772,7 +771,7 @@ public static class SupabaseClient
     }
 
     /// <summary>
-    /// Phase 15.4.C Dispatch Pack — atomic spend_mc RPC. Idempotency
+    /// Atomic spend_mc RPC. Idempotency
     /// continues server-side via the MC in-memory replay registry.
     /// </summary>
     public static async Task<SpendMcResult> SpendMcAsync(string itemType, string referenceId = null)
@@ -895,7 +894,7 @@ public static class SupabaseClient
     private static long ResetGen() =>
         RunLedger.Instance != null ? RunLedger.Instance.ResetGeneration : 0;
 
-    // ---- equip-skin (Phase 13.5b — Stage 2 WRITE) --------------------
+    // ---- equip-skin --------------------
     // Server-validated EquipSkin. The client sends skin_id only; the
     // edge function canonicalizes via classifyItem (CLIENT_KEY_TABLE)
     // and writes the canonical key in. UI sends the short name; DB
@@ -964,7 +963,7 @@ public static class SupabaseClient
         public BossSummary summary;
     }
 
-    // 2026-08-14 1.h.i — POSTs to the claim-boss-rewards edge fn to
+    // 2026-08-14 — POSTs to the claim-boss-rewards edge fn to
     // pay out pending boss-kill rewards for the given run. Returns null
     // on invalid input or transport failure (network/timeout); a 200 OK
     // with ok=false is a normal not-claimable outcome and is surfaced to
@@ -1023,7 +1022,7 @@ public static class SupabaseClient
         return result.statusCode == 200;
     }
 
-    // Round-16 — mirror the wallet-global tutorial-done flag server-side
+    // Mirror the wallet-global tutorial-done flag server-side
     // (players.tutorial_done, 2026-08-28 columns). Local-hospital path only;
     // P2PHospitalTutorialPipeline owns the P2P equivalent. Best-effort —
     // the local PlayerPrefs flag stays authoritative either way.
@@ -1228,7 +1227,7 @@ public static class SupabaseClient
         public PlayerGuildState player;
         public string error;
 
-        // Cluster F (2026-06-09): wallet-global sample counts and stat gem
+        // 2026-06-09: wallet-global sample counts and stat gem
         // state read via the same one-roundtrip fetch. Server emits null for
         // fields where the read failed; client should retain its current
         // display state in that case.
@@ -1310,9 +1309,9 @@ public static class SupabaseClient
         public long new_mc_balance;
     }
 
-    // ---- turn-in-contract v3 (Call 5 follow-up) -------------------------
+    // ---- turn-in-contract v3 -------------------------
     // Click-only direct-to-wallet CC payout. Mirror of accept-contract.
-    // Per docs/ABILITY_CONTRACTS_CONTRACT.md sec.7.2; locked design in
+    // Per docs/ABILITY_CONTRACTS_CONTRACT.md; locked design in
     // CONTRACT_TURN_IN_NOTIFICATION_TOAST.md.
     // Server-authoritative turn-in outcome, discriminated by payout_outcome.
     [Serializable]

@@ -60,7 +60,7 @@ public class WaveManager : MonoBehaviour, IWaveContributor
         BossKind.SporeKing,
         BossKind.BlockerKing
     };
-    // Stream class (§5.14): boss kind selection is its own derived stream,
+    // Stream class: boss kind selection is its own derived stream,
     // independent of rush/retries/splits.
     private const ulong BossDrawSalt = 0xB0550BEDUL;
 
@@ -73,7 +73,7 @@ public class WaveManager : MonoBehaviour, IWaveContributor
     public void SetRunSeed(ulong seed) { runSeed = seed; }
     public ulong CurrentRunSeed => runSeed;
 
-    // Registered enemy kinds (§5.11).
+    // Registered enemy kinds.
     private Dictionary<EnemySlotKind, EnemyKindDef> enemyKinds;
 
     private GameObject GetHunterPrefab()
@@ -171,7 +171,7 @@ public class WaveManager : MonoBehaviour, IWaveContributor
         WaveContributorRegistry.Register(this);
     }
 
-    // ========== PER-WAVE ROUTING (§5.3) ==========
+    // ========== PER-WAVE ROUTING ==========
     // <= bottomOnlyUntilWave: a run of the bottom ring slots.
     // <= adjacencyUntilWave: a run of consecutive ring slots.
     // else: a spread chain whose step widens over time.
@@ -710,7 +710,7 @@ public class WaveManager : MonoBehaviour, IWaveContributor
         }
     }
 
-    // ==================== ENEMY KIND REGISTRY (§5.4) ====================
+    // ==================== ENEMY KIND REGISTRY ====================
     private void BuildEnemyKindRegistry()
     {
         enemyKinds = new Dictionary<EnemySlotKind, EnemyKindDef>
@@ -2534,7 +2534,7 @@ public class WaveManager : MonoBehaviour, IWaveContributor
 
     // ========== PORTAL HP SCALING ==========
 
-    // Compute enemy HP for a specific wave — delegates to GameBalanceConfig.ComputeEnemyHPInt (§5.6).
+    // Compute enemy HP for a specific wave — delegates to GameBalanceConfig.ComputeEnemyHPInt.
     private int ComputeEnemyHPForWave(int wave)
     {
         GameBalanceConfig cfg = GameBalanceConfig.Instance;
@@ -2542,7 +2542,7 @@ public class WaveManager : MonoBehaviour, IWaveContributor
         return cfg.ComputeEnemyHPInt(wave);
     }
 
-    // Compute enemy XP for a specific wave — delegates to GameBalanceConfig.ComputeEnemyXP (§5.6).
+    // Compute enemy XP for a specific wave — delegates to GameBalanceConfig.ComputeEnemyXP.
     private int ComputeEnemyXPForWave(int wave)
     {
         GameBalanceConfig cfg = GameBalanceConfig.Instance;
@@ -2550,7 +2550,7 @@ public class WaveManager : MonoBehaviour, IWaveContributor
         return cfg.ComputeEnemyXP(wave);
     }
 
-    // IWaveContributor — model-twin (§5.6, derived). Per-enemy HP/XP/cores over the
+    // IWaveContributor — model-twin. Per-enemy HP/XP/cores over the
     // estimated enemy count, plus the boss share on boss waves.
 
     public void ContributeBudget(int wave, ref WaveBudget b)
@@ -2703,7 +2703,7 @@ public class WaveManager : MonoBehaviour, IWaveContributor
     }
 
     // Drives a boss HP bar by reading the boss's own health. Edge-state only
-    // (plus a one-shot flash on damage) so it stays allocation-free (§22).
+    // (plus a one-shot flash on damage) so it stays allocation-free.
     private class BossHealthBarDriver : MonoBehaviour
     {
         private BaseEnemyAI source;

@@ -319,7 +319,7 @@ public class XPOrb : MonoBehaviour, IPoolable
         // Collected or pooled orbs skip all motion and magnet logic.
         if (isCollected) return;
 
-        // Phase D: suspended during combiner suction
+        // Suspended during combiner suction
         if (isInCombinerSuction) return;
 
         // Cache the config once at function entry and reuse the reference
@@ -400,7 +400,7 @@ public class XPOrb : MonoBehaviour, IPoolable
             }
         }
 
-        // 3n: suppress all magnet behavior while reserved for combiner
+        // Suppress all magnet behavior while reserved for combiner
         if (isReservedForCombiner) return;
 
         bool wasMagneting = false;
@@ -476,7 +476,7 @@ public class XPOrb : MonoBehaviour, IPoolable
     private void OnTriggerEnter(Collider other)
     {
         if (isCollected) return;
-        // 3n: suppress trigger collection while reserved for combiner
+        // Suppress trigger collection while reserved for combiner
         if (isReservedForCombiner) return;
         if (other.CompareTag("Player") && !TutorialRunController.AutoCollectSuppressed)
             CollectOrb();
@@ -611,13 +611,13 @@ public class XPOrb : MonoBehaviour, IPoolable
         mergeCount++;
     }
 
-    /// <summary>Phase D: marks this orb as belonging to a suction cluster.</summary>
+    /// <summary>Marks this orb as belonging to a suction cluster.</summary>
     public void SetReservedForCombiner(bool on)
     {
         isReservedForCombiner = on;
     }
 
-    /// <summary>Phase E: marks this orb as in a suction cluster.</summary>
+    /// <summary>Marks this orb as in a suction cluster.</summary>
     public void SetInCombinerSuction(bool on)
     {
         isInCombinerSuction = on;
