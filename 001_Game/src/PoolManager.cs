@@ -325,7 +325,7 @@ public class PoolManager : MonoBehaviour
     }
     #endregion
 
-    #region Enemy pools (Phase 2A)
+    #region Enemy pools
     // One pool per enemy slot kind, keyed by EnemySlotKind.
 
     private readonly Dictionary<EnemySlotKind, ObjectPool> enemyPools = new Dictionary<EnemySlotKind, ObjectPool>(4);
@@ -371,7 +371,7 @@ public class PoolManager : MonoBehaviour
     }
     #endregion
 
-    #region Player VFX pool (Phase 2B.4)
+    #region Player VFX pool
     // Melee bite VFX — PoolManager recycles the GameObjects rather than
     // paying Instantiate/Destroy on every swing.
     private ObjectPool biteVFXPool;
@@ -401,7 +401,7 @@ public class PoolManager : MonoBehaviour
     }
     #endregion
 
-    #region Player projectile pools (Phase 2B.3 — Arrow + Rock + Boomerang + OrbyProjectile)
+    #region Player projectile pools (Arrow, Rock, Boomerang, OrbyProjectile)
     private ObjectPool arrowPool;
     private ObjectPool rockPool;
     private ObjectPool boomerangPool;
