@@ -173,7 +173,7 @@ public partial class BlockerAI : BaseEnemyAI
         SFXManager.Instance?.Play(SFXType.SlamHit, 0.8f);
         HitJuice.Shake(DeathShakeStrength, DeathShakeSeconds);
         // The effect is raised to 40% of edge height so it sits above the floor.
-        contact.y = 0f + edgeLength * 0.4f;
+        contact.y = groundY + edgeLength * 0.4f;
         HitEffectManager.Instance?.SpawnHit(contact, HitEffectType.GroundSlam, 1.5f);
         BeginImpactDizzy();
     }
@@ -336,7 +336,7 @@ public partial class BlockerAI : BaseEnemyAI
         {
             return false;
         }
-        if (state != default(FlipState))
+        if (state != FlipState.Settling)
         {
             return false;
         }
@@ -503,7 +503,7 @@ public partial class BlockerAI : BaseEnemyAI
             for (int i = 0; i < LiveBlockers.Count; i++)
             {
                 BlockerAI other = LiveBlockers[i];
-                if (other != null && other != this && other.IsAlive() && other.state == default(FlipState))
+                if (other != null && other != this && other.IsAlive() && other.state == FlipState.Settling)
                 {
                     Vector3 offset = other.transform.position - square;
                     offset.y = 0f;
@@ -633,7 +633,7 @@ public partial class BlockerAI : BaseEnemyAI
             pushAccum = Vector3.zero;
             return true;
         }
-        if (state != default(FlipState))
+        if (state != FlipState.Settling)
         {
             return false;
         }
@@ -932,7 +932,7 @@ public partial class BlockerAI : BaseEnemyAI
     {
         // Cubes can be moved only once the perk reaches 5 stacks. Even then they stay fixed
         // mid-flip or while settling, but not while leaping.
-        get { return !GravityCanShove() || (state != default(FlipState) && !InTheAir); }
+        get { return !GravityCanShove() || (state != FlipState.Settling && !InTheAir); }
     }
 
     public override bool RefusesSoftSeparation

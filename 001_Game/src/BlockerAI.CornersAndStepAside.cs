@@ -12,7 +12,7 @@ public partial class BlockerAI : BaseEnemyAI
         BuildSlotTable();
         // Only the first four posts per active cage ring count, capped by the offset table, so
         // posts of retired outer rings are never offered or claimed.
-        int slotCount = Mathf.Min(slotOffsets.Length, CageRings() * 4);
+        int slotCount = Mathf.Min(slotOffsets.Length, CageRings() * CornersPerRing);
         if (slotCount == 0) return;
 
         // Re-anchor the header table to this sweep's own snapshot.
@@ -211,7 +211,7 @@ public partial class BlockerAI : BaseEnemyAI
         if (HoldsCageCorner) return -1;
 
         BuildSlotTable();
-        int slotCount = Mathf.Min(slotOffsets.Length, CageRings() * 4);
+        int slotCount = Mathf.Min(slotOffsets.Length, CageRings() * CornersPerRing);
         int best = -1;
         // Seeding bestGap with the reach means only posts strictly closer than the reach can be
         // chosen. A reach of 0 always returns -1.
@@ -259,7 +259,7 @@ public partial class BlockerAI : BaseEnemyAI
         if (!hasTrapAnchor || siegingTree || !StopsNearPlayer) return false;
 
         BuildSlotTable();
-        int slotCount = Mathf.Min(slotOffsets.Length, CageRings() * 4);
+        int slotCount = Mathf.Min(slotOffsets.Length, CageRings() * CornersPerRing);
         if (slotCount <= 0) return false;
 
         // Computed once a frame and shared by every cube.
@@ -472,7 +472,7 @@ public partial class BlockerAI : BaseEnemyAI
         get
         {
             var cfg = GameBalanceConfig.Instance;
-            return 0f + (cfg != null ? Mathf.Max(0f, cfg.blockerGroundClearance) : 0.5f);
+            return groundY + (cfg != null ? Mathf.Max(0f, cfg.blockerGroundClearance) : 0.5f);
         }
     }
 

@@ -165,7 +165,7 @@ public partial class BlockerAI : BaseEnemyAI
     {
         // Four corners per ring. A slot index at or above this count belongs to a ring that is not
         // built, so it is passed over in the order.
-        int corners = CageRings() * 4;
+        int corners = CageRings() * CornersPerRing;
         if (corners <= 0) { return null; }
 
         // This guard bounds the scan at one pass over the order. Each skipped slot advances
@@ -587,14 +587,14 @@ public partial class BlockerAI : BaseEnemyAI
 
         // The number of rings drawn is capped by the slot table, so a larger ring count cannot
         // index past slotOffsets.
-        int rings = Mathf.Min(slotOffsets.Length / 4, CageRings());
+        int rings = Mathf.Min(slotOffsets.Length / CornersPerRing, CageRings());
         for (int ring = 0; ring < rings; ring++)
         {
             for (int side = 0; side < 4; side++)
             {
                 // (side+1)%4 closes each ring: side 3 connects back to side 0, which makes four
                 // walls per ring.
-                UpdateOneSide(ring * 4 + side, ring * 4 + (side + 1) % 4,
+                UpdateOneSide(ring * CornersPerRing + side, ring * CornersPerRing + (side + 1) % CornersPerRing,
                               edge, height, thick, floorY, nodeY, nodeSize, glow);
             }
         }
@@ -733,14 +733,14 @@ public partial class BlockerAI : BaseEnemyAI
         GameBalanceConfig config = GameBalanceConfig.Instance;
         float coast = config != null ? Mathf.Max(0.05f, config.blockerCagePreviewGrowSeconds) : StepAsideRequestSeconds;
         float half = edge * (config != null ? Mathf.Max(0.01f, config.blockerCagePreviewWidthEdges) : RoundedBoxRadius) * 0.5f;
-        int rings = Mathf.Min(slotOffsets.Length / 4, CageRings());
+        int rings = Mathf.Min(slotOffsets.Length / CornersPerRing, CageRings());
         int used = 0;
         for (int ring = 0; ring < rings && ring < 4; ring++)
         {
             for (int side = 0; side < 4; side++)
             {
-                int a = ring * 4 + side;
-                int b = ring * 4 + (side + 1) % 4;
+                int a = ring * CornersPerRing + side;
+                int b = ring * CornersPerRing + (side + 1) % CornersPerRing;
                 // A side that already has a real beam needs no preview, and its growth timer is
                 // reset.
                 if (LiveBeams.ContainsKey(a)) { previewBornAt[a] = 0f; continue; }

@@ -68,11 +68,10 @@ public partial class BlockerAI : BaseEnemyAI
         }
         else
         {
-            const int band = 4;
-            for (int k = 0; k <= band; k++)
-                coords.Add(Mathf.Lerp(0f, 0.5f - half, k / (float)band));
-            for (int k = 0; k <= band; k++)
-                coords.Add(Mathf.Lerp(0.5f + half, 1f, k / (float)band));
+            for (int k = 0; k <= RoundedBoxSegments; k++)
+                coords.Add(Mathf.Lerp(0f, 0.5f - half, k / (float)RoundedBoxSegments));
+            for (int k = 0; k <= RoundedBoxSegments; k++)
+                coords.Add(Mathf.Lerp(0.5f + half, 1f, k / (float)RoundedBoxSegments));
         }
         int m = coords.Count;
 
@@ -228,10 +227,10 @@ public partial class BlockerAI : BaseEnemyAI
 
         // The table always holds 16 rings of the same four RingCorners offsets. Ring size comes
         // only from RingHalfWidth, so a slot's ring is its index divided by 4.
-        var list = new List<Vector2>(16 * 4);
+        var list = new List<Vector2>(16 * CornersPerRing);
         for (int ring = 0; ring < 16; ring++)
         {
-            for (int corner = 0; corner < 4; corner++)
+            for (int corner = 0; corner < CornersPerRing; corner++)
                 list.Add(RingCorners[corner]);
         }
 
@@ -242,7 +241,7 @@ public partial class BlockerAI : BaseEnemyAI
     /// <summary>
     /// Negative slots count as ring 0. Example: slot 9 is ring 2, corner 1.
     /// </summary>
-    private static int SlotRing(int slot) { return Mathf.Max(0, slot) / 4; }
+    private static int SlotRing(int slot) { return Mathf.Max(0, slot) / CornersPerRing; }
 
     /// <summary>Rings a cage may use, from the balance config.</summary>
     private static int CageRings()
@@ -408,7 +407,7 @@ public partial class BlockerAI : BaseEnemyAI
         BuildSlotTable();
         // Only the rings allowed by the config are scanned, and never more slots than the table
         // holds.
-        int slotCount = Mathf.Min(slotOffsets.Length, CageRings() * 4);
+        int slotCount = Mathf.Min(slotOffsets.Length, CageRings() * CornersPerRing);
         for (int slot = 0; slot < slotCount; slot++)
         {
             Vector3 wantsHere = SlotPosition(slot);
@@ -585,7 +584,7 @@ public partial class BlockerAI : BaseEnemyAI
     private void TryCornerThePlayer(Transform player)
     {
         BuildSlotTable();
-        int slotCount = Mathf.Min(slotOffsets.Length, CageRings() * 4);
+        int slotCount = Mathf.Min(slotOffsets.Length, CageRings() * CornersPerRing);
         if (slotCount <= 0) return;
         bool anyUsable = false;
         // Any usable slot that is unclaimed, held by a dead or disabled blocker, or not on station
@@ -623,7 +622,7 @@ public partial class BlockerAI : BaseEnemyAI
     private void TryFinishShrink()
     {
         BuildSlotTable();
-        int slotCountForShrink = Mathf.Min(slotOffsets.Length, CageRings() * 4);
+        int slotCountForShrink = Mathf.Min(slotOffsets.Length, CageRings() * CornersPerRing);
         if (slotCountForShrink <= 0) return;
 
         GameBalanceConfig balance = GameBalanceConfig.Instance;

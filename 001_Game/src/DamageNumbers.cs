@@ -548,7 +548,7 @@ public class DamageNumbers : MonoBehaviour
         // CameraPull.
         obj.transform.position = worldPos + Random.insideUnitSphere * 0.2f;
         if (Cam != null)
-            obj.transform.position += Cam.transform.forward * -2f;
+            obj.transform.position += Cam.transform.forward * -CameraPull;
         obj.transform.rotation = Cam != null ? Cam.transform.rotation : Quaternion.identity;
 
         Text txt = obj.GetComponent<Text>();
@@ -606,7 +606,7 @@ public class DamageNumbers : MonoBehaviour
             // Same 2-unit camera pull as a fresh heal, with no jitter, eased 35% toward the new
             // point.
             Vector3 rest = worldPos;
-            if (Cam != null) rest += Cam.transform.forward * -2f;
+            if (Cam != null) rest += Cam.transform.forward * -CameraPull;
             stack.basePos = Vector3.Lerp(stack.basePos, rest, 0.35f);
             activeHealStacks[targetId] = stack;
             return;
@@ -617,7 +617,7 @@ public class DamageNumbers : MonoBehaviour
 
         obj.transform.position = worldPos + Random.insideUnitSphere * 0.2f;
         if (Cam != null)
-            obj.transform.position += Cam.transform.forward * -2f;
+            obj.transform.position += Cam.transform.forward * -CameraPull;
         obj.transform.rotation = Cam != null ? Cam.transform.rotation : Quaternion.identity;
 
         Text txt = obj.GetComponent<Text>();

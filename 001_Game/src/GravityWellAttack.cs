@@ -323,7 +323,7 @@ public class GravityWellAttack : BaseAttack
     private static readonly List<BridgeRig> bridgeRigPool = new List<BridgeRig>(4);
 
     // Fixed-size stain array, reused on every push instead of allocating per call.
-    private static readonly Vector4[] groundStains = new Vector4[8];
+    private static readonly Vector4[] groundStains = new Vector4[GroundStainMax];
     private static readonly int GroundStainsId = Shader.PropertyToID("_GroundStains");
     private static readonly int GroundStainTintId = Shader.PropertyToID("_GroundStainTint");
     private static readonly int GroundStainCountId = Shader.PropertyToID("_GroundStainCount");
@@ -515,7 +515,7 @@ public class GravityWellAttack : BaseAttack
         {
             (1.45f, new Color(0.85f, 0.55f, 1f),  0.45f),
             (1.75f, new Color(0.55f, 0.14f, 0.85f), 0.34f),
-            (2.15f, new Color(0.32f, 0.05f, 0.55f), 0.20f),
+            (GravityWellParts.OuterShellScale, new Color(0.32f, 0.05f, 0.55f), 0.20f),
         };
         foreach ((float scale, Color shell, float wallAlpha) in shellLayers)
         {
@@ -727,10 +727,10 @@ public class GravityWellAttack : BaseAttack
         float basePull = config != null ? config.gravityWellPullRadius : 3.5f;
         // The core grows faster than the radius above the base. At twice the base radius, 1.8 * (1
         // + 1 * 1.2) = 3.96; at or below the base it stays 1.8.
-        float coreGrow = 1.8f * (1f + Mathf.Max(0f, pullRadius / basePull - 1f) * 1.2f);
+        float coreGrow = GravityWellParts.CoreBaseScale * (1f + Mathf.Max(0f, pullRadius / basePull - 1f) * 1.2f);
 
         // Motes grow with the well, by the square root of the radius ratio.
-        float moteScale = Mathf.Sqrt(Mathf.Max(1f, pullRadius / basePull)) * 6.5f;
+        float moteScale = Mathf.Sqrt(Mathf.Max(1f, pullRadius / basePull)) * GravityWellParts.MoteBaseBoost;
         FxRig rig = RentFxRig(crushRigPool, BuildCrushRig);
         GameObject crush = rig.go; GameObject core = rig.coreT.gameObject; GameObject ring = rig.ringT.gameObject;
         Renderer coreR = rig.coreR; Renderer ringR = rig.ringR;
@@ -835,8 +835,8 @@ public class GravityWellAttack : BaseAttack
     {
         GameBalanceConfig config = GameBalanceConfig.Instance;
         float basePull = config != null ? config.gravityWellPullRadius : 3.5f;
-        float coreGrow = 1.8f * (1f + Mathf.Max(0f, pullRadius / basePull - 1f) * 1.2f);
-        float moteScale = Mathf.Sqrt(Mathf.Max(1f, pullRadius / basePull)) * 6.5f;
+        float coreGrow = GravityWellParts.CoreBaseScale * (1f + Mathf.Max(0f, pullRadius / basePull - 1f) * 1.2f);
+        float moteScale = Mathf.Sqrt(Mathf.Max(1f, pullRadius / basePull)) * GravityWellParts.MoteBaseBoost;
 
         FxRig rig = RentFxRig(burstRigPool, BuildBurstRig);
         GameObject burst = rig.go; GameObject core = rig.coreT.gameObject; GameObject ring = rig.ringT.gameObject;
