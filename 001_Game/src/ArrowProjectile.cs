@@ -53,7 +53,7 @@ public class ArrowProjectile : MonoBehaviour, IPoolable
     // Weapon cooldown (copied from BowAttack at spawn)
     private float weaponCooldown;
 
-    // Knockback params (Override 62 — Power Shot copies BaseAttack's enemy knockback)
+    // Knockback params (Power Shot copies BaseAttack's enemy knockback)
     private float knockbackDist;
     private float knockbackStun;
 
@@ -90,7 +90,7 @@ public class ArrowProjectile : MonoBehaviour, IPoolable
         attackLevel = 1;
         hitsThisFlight.Clear();
 
-        // PERF: cache visual child once per prefab instance (F3)
+        // PERF: cache visual child once per prefab instance
         if (cachedVisualTransform == null)
         {
             var visual = transform.Find("ArrowVisual");

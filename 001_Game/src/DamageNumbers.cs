@@ -10,9 +10,9 @@ using UnityEngine.UI;
 /// - Color/size scale by damage
 /// - Text labels also used for dodge/miss/stat-up/collect toasts
 /// - Same-target damage stacks collapse into one number and tick it up in place
-/// - OPS-13: labels are pulled ~2m toward the camera so ones spawned behind an actor
+/// - Labels are pulled ~2m toward the camera so ones spawned behind an actor
 ///   (tree center, depleted stone) don't vanish depth-tested behind its model
-/// - OPS-22: per-target clear radius so big stacked numbers
+/// - Per-target clear radius so big stacked numbers
 ///   (tree combos) don't sit on top of the gather-action buttons
 /// </summary>
 public class DamageNumbers : MonoBehaviour
@@ -57,10 +57,10 @@ public class DamageNumbers : MonoBehaviour
 
     private const float DAMAGE_NUMBER_HEIGHT = 1.8f;
     private const float HealStackWindow = 2.0f;   // heals tick on their own cadence
-    private const float CameraPull = 2.0f;        // OPS-13: world units toward the camera
+    private const float CameraPull = 2.0f;        // world units toward the camera
     private static Camera cachedCam;
 
-    // Number crowding (OPS-06): HUD density only — nothing feeds back into combat.
+    // Number crowding: HUD density only — nothing feeds back into combat.
     private const int SoftCrowd = 24;             // up to this many live: full-size numbers
     private const int HardCrowd = 64;             // live cap: beyond this new numbers are skipped
     private const float CrowdedAlpha = 0.22f;     // faint at hard cap (never one-glyph-thin)
@@ -197,9 +197,9 @@ public class DamageNumbers : MonoBehaviour
 
     // Call this to spawn a floating number
     // Optional targetId: hits on the same target stack previous numbers into one bigger number
-    // minWorldY: clamp floor for the number's y (OPS-17)
+    // minWorldY: clamp floor for the number's y
     // clearRadius: extra pull toward the camera on top of the base pull, keeping the
-    // number clear of UI stacked over the spawn spot (OPS-22)
+    // number clear of UI stacked over the spawn spot
     public static void Spawn(Vector3 worldPos, float damage, bool isCritical = false)
     {
         if (Instance == null) return;
@@ -269,16 +269,16 @@ public class DamageNumbers : MonoBehaviour
         Instance?.SpawnLabel(worldPos + Vector3.up * 0.4f, 0.3f, label, color, 52, 1.3f, true);
     }
 
-    // M4-IS-5: island core pickup toast (gold) — drifts off the object it collects from
+    // Island core pickup toast (gold) — drifts off the object it collects from
     public static void SpawnCorePickup(Vector3 worldPos, int amount)
     {
         Instance?.SpawnLabel(worldPos + Vector3.up * 2.5f, 0.3f, $"◆ +{amount}",
             new Color(1f, 0.85f, 0.15f), 44, 1f, true);
     }
 
-    // OPS-13 camera pull: shift a label spawn a few units toward the camera so it is never
+    // Camera pull: shift a label spawn a few units toward the camera so it is never
     // parented *behind* the model it describes (tree center, depleted stone).
-    // OPS-22: clearRadius (per target) adds on top of the base pull — the drift positions
+    // clearRadius (per target) adds on top of the base pull — the drift positions
     // lerp off this final point, so big stacked numbers stop clear of the gather-action buttons.
     private static Vector3 PullTowardCamera(Vector3 pos, float clearRadius = 0f)
     {
@@ -289,7 +289,7 @@ public class DamageNumbers : MonoBehaviour
         return pos - Cam.transform.forward * (CameraPull + Mathf.Max(0f, clearRadius));
     }
 
-    // OPS-17: face the number toward the camera at spawn, so a fresh label doesn't show
+    // Face the number toward the camera at spawn, so a fresh label doesn't show
     // whatever rotation the pooled object had before its animation updates it.
     private static Quaternion FaceCamera()
     {
@@ -374,7 +374,7 @@ public class DamageNumbers : MonoBehaviour
         Text txt = obj.GetComponent<Text>();
         UpdateNumberAppearance(txt, damage, isCritical, isTree);
 
-        // OPS-06 crowding fade: translucent while many numbers are live, so a fight
+        // Crowding fade: translucent while many numbers are live, so a fight
         // doesn't bury the HUD. Scales alpha at spawn only — the fade-out later owns alpha.
         if (txt != null)
         {
@@ -411,7 +411,7 @@ public class DamageNumbers : MonoBehaviour
         Color startColor = txt.color;
         Vector3 baseScale = obj.transform.localScale;
 
-        // SharpFix: critical stacks pop bigger
+        // Critical stacks pop bigger
         bool crit = activeStacks.TryGetValue(targetId, out StackEntry popEntry) && popEntry.isCritical;
         // Reads the entry written just before this coroutine started, so a critical opening hit
         // pops to 2.4x and any other to 1.5x.
@@ -501,7 +501,7 @@ public class DamageNumbers : MonoBehaviour
             if (damage < 15f) c = new Color(1f, 0.75f, 0.4f);
         }
 
-        // SharpFix: critical hits are gold and much bigger
+        // Critical hits are gold and much bigger
         if (isCritical) c = new Color(1f, 0.9f, 0.25f);
 
         txt.color = c;
@@ -558,7 +558,7 @@ public class DamageNumbers : MonoBehaviour
         StartCoroutine(AnimateNumber(obj, 1.6f, true));
     }
 
-    // Green floaters escalate with amount; trees read larger (OPS-06).
+    // Green floaters escalate with amount; trees read larger.
     void ApplyHealAppearance(Text txt, float amount, bool isTree)
     {
         int healAmt = Mathf.RoundToInt(amount);
@@ -691,7 +691,7 @@ public class DamageNumbers : MonoBehaviour
             activeHealStacks.Remove(targetId);
     }
 
-    // --- Crowding (OPS-06) ---
+    // --- Crowding ---
 
     // How many pooled numbers are live right now (linear scan; the pool is small).
     int LiveNumbers()
