@@ -210,9 +210,9 @@ public partial class BlockerAI : BaseEnemyAI
         {
             return;
         }
-        SFXManager.Instance?.Play(SFXType.StoneHit, CornerShimmyEdges);
+        SFXManager.Instance?.Play(SFXType.StoneHit, 0.9f);
         HitEffectManager.Instance?.SpawnHit(victim.transform.position, HitEffectType.Heavy, 1.6f);
-        HitJuice.Shake(DeathShakeSeconds, 0.12f);
+        HitJuice.Shake(0.18f, 0.12f);
         victim.beingCrushedByCube = true;
         victim.SetStatus(EnemyStatus.Normal);
         // A hundred times max health makes the hit lethal whatever the armour or scaling.
@@ -293,7 +293,7 @@ public partial class BlockerAI : BaseEnemyAI
         GameBalanceConfig config = GameBalanceConfig.Instance;
         if (config == null)
         {
-            return DeathShakeSeconds;
+            return 0.18f;
         }
         return Mathf.Max(0.05f, config.blockerShoveSeconds);
     }
@@ -405,7 +405,7 @@ public partial class BlockerAI : BaseEnemyAI
         Vector3 toSlot = slot - transform.position;
         toSlot.y = 0f;
         // Already close enough, so it snaps straight in without the shimmy animation.
-        if (toSlot.sqrMagnitude < edgeLength * RoundedBoxRadius * (edgeLength * RoundedBoxRadius))
+        if (toSlot.sqrMagnitude < edgeLength * 0.06f * (edgeLength * 0.06f))
         {
             transform.position = new Vector3(slot.x, FloorY + edgeLength * 0.5f, slot.z);
             transform.rotation = SnapToRightAngles(transform.rotation);
@@ -418,7 +418,7 @@ public partial class BlockerAI : BaseEnemyAI
         shimmyFrom = transform.position;
         shimmyTo = slot;
         SetMood(FaceMood.Set);
-        SFXManager.Instance?.Play(SFXType.StoneHit, DeathShakeStrength);
+        SFXManager.Instance?.Play(SFXType.StoneHit, 0.25f);
     }
 
     private void UpdateShimmy()
@@ -569,7 +569,7 @@ public partial class BlockerAI : BaseEnemyAI
             Stun(hitstop);
         }
         SFXManager.Instance?.Play(SFXType.StoneHit, 0.55f);
-        HitJuice.Shake(0.1f, ShieldCapLift);
+        HitJuice.Shake(0.1f, 0.08f);
         HitEffectManager.Instance?.SpawnPoof(transform.position, 0.7f);
         // This flag must be set before BeginFlip so the return flip skips the blocked check when
         // it lands. State is overwritten after BeginFlip, because BeginFlip sets it to Flipping.
@@ -615,7 +615,7 @@ public partial class BlockerAI : BaseEnemyAI
         {
             pushAccum = Vector3.zero;
         }
-        pushAccumUntil = Time.time + ShieldBreakSeconds;
+        pushAccumUntil = Time.time + 0.35f;
         offset.y = 0f;
         pushAccum += offset;
         // In mid-leap a push can drift the leap only once.
@@ -662,7 +662,7 @@ public partial class BlockerAI : BaseEnemyAI
         GameBalanceConfig config = GameBalanceConfig.Instance;
         float damage = GetAttackDamage() * (config != null ? Mathf.Max(0f, config.blockerCrushDamageMult) : 1.5f);
         SFXManager.Instance?.Play(SFXType.StoneHit, 0.8f);
-        HitJuice.Shake(DeathShakeSeconds, 0.12f);
+        HitJuice.Shake(0.18f, 0.12f);
         HitEffectManager.Instance?.SpawnHit(landing, HitEffectType.Heavy, 1.1f);
         for (int i = 0; i < LiveBlockers.Count; i++)
         {
@@ -693,10 +693,10 @@ public partial class BlockerAI : BaseEnemyAI
     private IEnumerator SmashSquash()
     {
         float elapsed = 0f;
-        while (elapsed < LockFlashSeconds && CanSquashVisual())
+        while (elapsed < 0.22f && CanSquashVisual())
         {
             elapsed += Time.deltaTime;
-            float squash = 1f - Mathf.Sin(elapsed / LockFlashSeconds * Mathf.PI) * DeathShakeSeconds;
+            float squash = 1f - Mathf.Sin(elapsed / 0.22f * Mathf.PI) * 0.18f;
             ApplySquash(squash);
             yield return null;
         }
@@ -870,7 +870,7 @@ public partial class BlockerAI : BaseEnemyAI
             return false;
         }
         health.TakeDamage(touchDamage);
-        HitJuice.Shake(DeathShakeSeconds, 0.12f);
+        HitJuice.Shake(0.18f, 0.12f);
         SFXManager.Instance?.Play(SFXType.StoneHit, 0.5f);
         // Only a charging hit shocks, grants invulnerability, shoves and marks the charge as
         // struck.
@@ -919,7 +919,7 @@ public partial class BlockerAI : BaseEnemyAI
         }
         GameBalanceConfig config = GameBalanceConfig.Instance;
         float edges = config != null ? Mathf.Max(0f, config.blockerChargeShoveEdges) : 1f;
-        float seconds = config != null ? Mathf.Max(0.05f, config.blockerChargeShoveSeconds) : DeathShakeSeconds;
+        float seconds = config != null ? Mathf.Max(0.05f, config.blockerChargeShoveSeconds) : 0.18f;
         // A shove distance of zero turns the shove off.
         if (edges <= 0f)
         {

@@ -388,7 +388,7 @@ public partial class BlockerAI : BaseEnemyAI
         setFlashSeconds = 0f;                  // the stationing cue replaces the Set flash
 
         float pitch = IsFenceSlot(mySlot) ? 1.35f : 1.35f;
-        float volume = IsFenceSlot(mySlot) ? LockFlashSeconds : 0.5f;
+        float volume = IsFenceSlot(mySlot) ? 0.22f : 0.5f;
         SFXManager.Instance?.PlayPitched(SFXType.UIClick, volume, pitch);   // not StoneHit — nothing broke
         if (CanSquashVisual()) StartCoroutine(LockPop());
     }
@@ -751,7 +751,7 @@ public partial class BlockerAI : BaseEnemyAI
     protected virtual float SettleSeconds()
     {
         var cfg = GameBalanceConfig.Instance;
-        if (cfg == null) return charging || fleeingCage ? 0.02f : ShieldBreakSeconds;
+        if (cfg == null) return charging || fleeingCage ? 0.02f : 0.35f;
         if (charging || fleeingCage) return Mathf.Max(0f, cfg.blockerChargeSettleSeconds);
         return HurryingToAPlace ? Mathf.Max(0f, cfg.blockerFormingSettleSeconds) : Mathf.Max(0f, cfg.blockerSettleSeconds);
     }
@@ -761,7 +761,7 @@ public partial class BlockerAI : BaseEnemyAI
     protected virtual float JiggleAmount()
     {
         var cfg = GameBalanceConfig.Instance;
-        return cfg != null ? Mathf.Max(0f, cfg.blockerJiggleAmount) : ShieldCapLift;
+        return cfg != null ? Mathf.Max(0f, cfg.blockerJiggleAmount) : 0.08f;
     }
 
     protected float MeasureEdgeLength()

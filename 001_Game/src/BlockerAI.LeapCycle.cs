@@ -204,7 +204,7 @@ public partial class BlockerAI : BaseEnemyAI
         // zero or negative.
         leapPhaseUntil = Time.time + (config != null
             ? Mathf.Max(0.05f, config.blockerLeapGapSeconds)
-            : StepAsideRequestSeconds);
+            : 1.2f);
     }
 
     /// <summary>Stops the leap cycle: nobody leaps and the turn order is cleared.</summary>
@@ -307,7 +307,7 @@ public partial class BlockerAI : BaseEnemyAI
     float LeapHangSeconds()
     {
         GameBalanceConfig config = GameBalanceConfig.Instance;
-        return config != null ? Mathf.Max(0.05f, config.blockerLeapHangSeconds) : CornerShimmyEdges;
+        return config != null ? Mathf.Max(0.05f, config.blockerLeapHangSeconds) : 0.9f;
     }
     float LeapFallSeconds()
     {
@@ -317,7 +317,7 @@ public partial class BlockerAI : BaseEnemyAI
     float LeapApex()
     {
         GameBalanceConfig config = GameBalanceConfig.Instance;
-        return edgeLength * (config != null ? Mathf.Max(0.2f, config.blockerLeapHeightEdges) : ShieldBreakFlash);
+        return edgeLength * (config != null ? Mathf.Max(0.2f, config.blockerLeapHeightEdges) : 2.2f);
     }
     float SmashHalfWidth()
     {
@@ -384,7 +384,7 @@ public partial class BlockerAI : BaseEnemyAI
                 // Rise eases out: lift = apex*(1-(1-t)^2). For example, at t = 0.5 the lift is
                 // already 75% of the apex.
                 float t = 1f - Mathf.Clamp01(left / LeapRiseSeconds());
-                PlaceLeapBody(leapFrom, LeapApex() * (1f - (1f - t) * (1f - t)), 1f + t * DeathShakeSeconds);
+                PlaceLeapBody(leapFrom, LeapApex() * (1f - (1f - t) * (1f - t)), 1f + t * 0.18f);
                 if (left <= 0f)
                 {
                     leapStep = LeapStep.Hang;
@@ -411,7 +411,7 @@ public partial class BlockerAI : BaseEnemyAI
                 float t = 1f - Mathf.Clamp01(left / LeapFallSeconds());
                 // Fall eases in: lift = apex*(1-t^2). It starts slow and is fastest on impact,
                 // mirroring the rise.
-                PlaceLeapBody(leapTo, LeapApex() * (1f - t * t), 1f + t * DeathShakeStrength);
+                PlaceLeapBody(leapTo, LeapApex() * (1f - t * t), 1f + t * 0.25f);
                 if (left <= 0f) { Smash(); }
                 break;
             }
@@ -434,7 +434,7 @@ public partial class BlockerAI : BaseEnemyAI
         hasClaim = false;
 
         SFXManager.Instance?.Play(SFXType.SlamHit, 0.8f);
-        HitJuice.Shake(LockFlashSeconds, DeathShakeSeconds);
+        HitJuice.Shake(0.22f, DeathShakeSeconds);
         HitEffectManager.Instance?.SpawnHit(point, HitEffectType.GroundSlam, 1.4f);
         if (CanSquashVisual()) { StartCoroutine(SmashSquash()); }
 
@@ -576,7 +576,7 @@ public partial class BlockerAI : BaseEnemyAI
             HideCagePreview();
         }
         float height = edge * (config != null ? Mathf.Max(0.05f, config.blockerBeamHeightEdges) : 1f);
-        float glow = edge * (config != null ? Mathf.Max(0.02f, config.blockerBeamGlowHeightEdges) : ShieldBreakSeconds);
+        float glow = edge * (config != null ? Mathf.Max(0.02f, config.blockerBeamGlowHeightEdges) : 0.35f);
         float thick = edge * (config != null ? Mathf.Max(0.02f, config.blockerBeamThicknessEdges) : 0.16f);
         float floorY = config != null ? Mathf.Max(0f, config.blockerGroundClearance) : 0f;
         float nodeY = floorY + edge * 0.5f;
@@ -731,8 +731,8 @@ public partial class BlockerAI : BaseEnemyAI
         }
 
         GameBalanceConfig config = GameBalanceConfig.Instance;
-        float coast = config != null ? Mathf.Max(0.05f, config.blockerCagePreviewGrowSeconds) : StepAsideRequestSeconds;
-        float half = edge * (config != null ? Mathf.Max(0.01f, config.blockerCagePreviewWidthEdges) : RoundedBoxRadius) * 0.5f;
+        float coast = config != null ? Mathf.Max(0.05f, config.blockerCagePreviewGrowSeconds) : 1.2f;
+        float half = edge * (config != null ? Mathf.Max(0.01f, config.blockerCagePreviewWidthEdges) : 0.06f) * 0.5f;
         int rings = Mathf.Min(slotOffsets.Length / CornersPerRing, CageRings());
         int used = 0;
         for (int ring = 0; ring < rings && ring < 4; ring++)

@@ -161,7 +161,7 @@ public partial class BlockerAI : BaseEnemyAI
         {
             case FaceMood.Set:
                 // Each mood mesh is built once on first use and then cached in its static field.
-                return eyesSet ?? (eyesSet = BuildEyes("BlockerEyesSet", 0.15f, RoundedBoxRadius, 0.085f, 0.062f, 0f));
+                return eyesSet ?? (eyesSet = BuildEyes("BlockerEyesSet", 0.15f, 0.06f, 0.085f, 0.062f, 0f));
             case FaceMood.Angry:
                 // Eyes narrowed toward the middle of the face read as a frown.
                 return eyesAngry ?? (eyesAngry = BuildEyes("BlockerEyesAngry", 0.155f, 0.05f, 0.085f, 0.075f, 0.055f));
@@ -169,14 +169,14 @@ public partial class BlockerAI : BaseEnemyAI
                 // Narrow square eyes, set a little higher.
                 return eyesHurt ?? (eyesHurt = BuildEyes("BlockerEyesHurt", 0.145f, 0.1f, 0.055f, 0.055f, 0f));
             default:
-                return eyesCalm ?? (eyesCalm = BuildEyes("BlockerEyesCalm", 0.15f, RoundedBoxRadius, 0.075f, 0.11f, 0f));
+                return eyesCalm ?? (eyesCalm = BuildEyes("BlockerEyesCalm", 0.15f, 0.06f, 0.075f, 0.11f, 0f));
         }
     }
 
     /// <summary>The blinked frame: wide thin slits across the eyes.</summary>
     protected static Mesh EyesBlink()
     {
-        return eyesShut ?? (eyesShut = BuildEyes("BlockerEyesShut", 0.15f, RoundedBoxRadius, 0.085f, 0.016f, 0f));
+        return eyesShut ?? (eyesShut = BuildEyes("BlockerEyesShut", 0.15f, 0.06f, 0.085f, 0.016f, 0f));
     }
 
     /// <summary>
@@ -557,7 +557,7 @@ public partial class BlockerAI : BaseEnemyAI
         GameBalanceConfig balance = GameBalanceConfig.Instance;
         // A slide time of zero means no smoothing: the box jumps to the wanted spot and any
         // leftover velocity is cleared.
-        float time = balance != null ? Mathf.Max(0f, balance.blockerCageSlideSeconds) : ShieldBreakSeconds;
+        float time = balance != null ? Mathf.Max(0f, balance.blockerCageSlideSeconds) : 0.35f;
         float cap = balance != null ? Mathf.Max(1f, balance.blockerCageSlideSpeed) : 15f;
         if (time <= 0f)
         {
@@ -672,7 +672,7 @@ public partial class BlockerAI : BaseEnemyAI
                 blocker.StartCoroutine(blocker.SetPlant(flash));
         }
         SFXManager.Instance?.PlayPitched(SFXType.SlamHit, 0.95f, 0.62f);
-        SFXManager.Instance?.PlayPitched(SFXType.SlamHit, 0.7f, FenceShimmyEdges);
+        SFXManager.Instance?.PlayPitched(SFXType.SlamHit, 0.7f, 1.25f);
         HitJuice.Shake(0.45f, 0.34f);
         BlockerBeam.Flare(flash);
     }
@@ -684,9 +684,9 @@ public partial class BlockerAI : BaseEnemyAI
         {
             elapsed += Time.deltaTime;
             float k = Mathf.Clamp01(elapsed / seconds);
-            float scale = k < DeathShakeSeconds
-                ? Mathf.Lerp(1f, 0.62f, k / DeathShakeSeconds)
-                : Mathf.Lerp(0.62f, 1f, (k - DeathShakeSeconds) / (1f - DeathShakeSeconds));
+            float scale = k < 0.18f
+                ? Mathf.Lerp(1f, 0.62f, k / 0.18f)
+                : Mathf.Lerp(0.62f, 1f, (k - 0.18f) / (1f - 0.18f));
             ApplySquash(scale);
             yield return null;
         }

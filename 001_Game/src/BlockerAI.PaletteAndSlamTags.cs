@@ -139,8 +139,8 @@ public partial class BlockerAI : BaseEnemyAI
                 float t = Mathf.Clamp01((slamAnnounceUntil - Time.time) / Mathf.Max(
                     0.01f, SlamAnnounceSeconds()));
                 // t is the fraction of the announce still left. At the start t is 1, so the next
-                // roll comes in 0.04s. As t falls toward 0 the wait grows toward LockFlashSeconds.
-                nextRollAt = Time.time + Mathf.Lerp(LockFlashSeconds, 0.04f, t);
+                // roll comes in 0.04s. As t falls toward 0 the wait grows toward 0.22s.
+                nextRollAt = Time.time + Mathf.Lerp(0.22f, 0.04f, t);
                 for (int i = 0; i < rolling.Length; i++)
                 {
                     // The integer Random.Range excludes its upper bound, so each tag rolls 1 to 4.
@@ -236,7 +236,7 @@ public partial class BlockerAI : BaseEnemyAI
                 t.horizontalOverflow = HorizontalWrapMode.Overflow;
                 t.verticalOverflow = VerticalWrapMode.Overflow;
                 Outline o = go.AddComponent<Outline>();
-                o.effectColor = new Color(0f, 0f, 0f, CornerShimmyEdges);
+                o.effectColor = new Color(0f, 0f, 0f, 0.9f);
                 o.effectDistance = new Vector2(3f, -3f);
                 go.GetComponent<RectTransform>().sizeDelta = new Vector2(120f, 120f);
                 // Labels start hidden, and Tick turns on only those it places.

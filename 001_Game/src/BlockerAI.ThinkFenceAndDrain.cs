@@ -740,7 +740,7 @@ public partial class BlockerAI : BaseEnemyAI
         {
             if (lastHitWasMana)
             {
-                HitEffectManager.Instance?.SpawnHit(GetHitEffectSurfacePosition(), HitEffectType.Magic, Mathf.Max(0.8f, transform.localScale.x * CornerShimmyEdges));
+                HitEffectManager.Instance?.SpawnHit(GetHitEffectSurfacePosition(), HitEffectType.Magic, Mathf.Max(0.8f, transform.localScale.x * 0.9f));
             }
             else
             {
@@ -756,7 +756,7 @@ public partial class BlockerAI : BaseEnemyAI
         Vector3 shellOpenCenter = transform.position;
         // 1.4 body-lengths above the floor.
         shellOpenCenter.y = FloorY + edgeLength * 1.4f;
-        HitEffectManager.Instance?.SpawnHit(shellOpenCenter, HitEffectType.Magic, StepAsideRequestSeconds);
+        HitEffectManager.Instance?.SpawnHit(shellOpenCenter, HitEffectType.Magic, 1.2f);
 
         // Breaking the shell dazes the blocker.
         BeginImpactDizzy();

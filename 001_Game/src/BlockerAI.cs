@@ -245,7 +245,7 @@ public partial class BlockerAI : BaseEnemyAI
             return;
         }
         GameBalanceConfig cfg = GameBalanceConfig.Instance;
-        float lift = cfg != null ? cfg.blockerStunStarsLift : DeathShakeSeconds;
+        float lift = cfg != null ? cfg.blockerStunStarsLift : 0.18f;
         float diameter = cfg != null ? Mathf.Max(0.01f, cfg.blockerStunStarsSize) : 0.5f;
         Vector3 centre = transform.position;
         // Stars sit above the body top, which is FloorY + edgeLength, by a fraction of the edge
