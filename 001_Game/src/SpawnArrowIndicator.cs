@@ -434,7 +434,6 @@ public class SpawnArrowIndicator : MonoBehaviour
         }
 
         mat.SetFloat("_Surface", 0f);  // Opaque
-        // Smoothness is a plain 0.3.
         mat.SetFloat("_Smoothness", 0.3f);  // slightly crystalline
         mat.SetColor("_BaseColor", new Color(0.1f, 0.1f, 0.15f));  // dark slate
         mat.EnableKeyword("_EMISSION");
