@@ -446,7 +446,7 @@ public partial class MainMenuUI : MonoBehaviour
         licOut.effectDistance = new Vector2(2, -2);
         unlocksLicenseText = MakeTextClean("LicenseText", unlocksLicenseBadge.transform,
             0.02f, 0f, 0.98f, 1f,
-            "G LICENSE - LOCKED", HubBtnCorner, TextAnchor.MiddleLeft, InvSubText);
+            "G LICENSE - LOCKED", 22, TextAnchor.MiddleLeft, InvSubText);
         unlocksLicenseText.fontStyle = FontStyle.Bold;
 
         MakeTextClean("BossHeader", v, 0.05f, 0.59f, 0.65f, 0.64f,
@@ -486,7 +486,7 @@ public partial class MainMenuUI : MonoBehaviour
             cellImg.color = UNLOCKS_LOCKED_COLOR;
             Outline cellOut = cell.AddComponent<Outline>();
             cellOut.effectColor = UNLOCKS_BORDER_DIM;
-            cellOut.effectDistance = new Vector2(MOBILE_FONT_SCALE, -1.5f);
+            cellOut.effectDistance = new Vector2(1.5f, -1.5f);
 
             Text label = MakeTextClean("Label", cell.transform,
                 0f, 0f, 1f, 1f,

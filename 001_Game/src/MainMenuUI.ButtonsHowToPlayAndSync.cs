@@ -181,7 +181,7 @@ public partial class MainMenuUI : MonoBehaviour
         htpScrollRect.horizontal = false; htpScrollRect.vertical = true; htpScrollRect.movementType = ScrollRect.MovementType.Clamped;
         htpScrollRect.scrollSensitivity = 20f;
 
-        howToPlayButtons.Add(MakeBrightHubButton("HTPBackBtn", howToPlayPanel.transform, 0.02f, 0.915f, 0.12f, 0.985f, "< BACK", InvGold, OnBackClicked, HubBtnCorner).GetComponentInChildren<Button>());
+        howToPlayButtons.Add(MakeBrightHubButton("HTPBackBtn", howToPlayPanel.transform, 0.02f, 0.915f, 0.12f, 0.985f, "< BACK", InvGold, OnBackClicked, 22).GetComponentInChildren<Button>());
 
         SelectHowToPlayTab(0);
     }

@@ -571,7 +571,7 @@ public partial class MainMenuUI
         {
             previewCamera.transform.localPosition = previewCamOffset;
             previewCamera.transform.localRotation = Quaternion.Euler(previewCamRotation);
-            previewCamera.fieldOfView = previewCamFOV > 0f ? previewCamFOV : SYNC_POLL_INTERVAL;
+            previewCamera.fieldOfView = previewCamFOV > 0f ? previewCamFOV : 30f;
             return;
         }
 

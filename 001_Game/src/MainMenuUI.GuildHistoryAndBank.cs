@@ -141,7 +141,7 @@ using System.Collections.Generic;
             bankPreviewText = MakeTextClean("BankPreview", guildBankPanel.transform, 0.08f, 0.30f, 0.92f, 0.37f, "You receive 0 CC  ·  Guild takes 0 MC", 16, TextAnchor.MiddleCenter, new Color(0.1f, 0.45f, 0.4f));
 
             // CONVERT button is registered as a tutorial anchor
-            var btnGo = MakeBrightHubButton("BankConvertBtn", guildBankPanel.transform, 0.30f, 0.17f, 0.70f, 0.28f, "CONVERT", new Color(0.2f, 0.72f, 0.56f), OnBankConvertClicked, HubBtnCorner);
+            var btnGo = MakeBrightHubButton("BankConvertBtn", guildBankPanel.transform, 0.30f, 0.17f, 0.70f, 0.28f, "CONVERT", new Color(0.2f, 0.72f, 0.56f), OnBankConvertClicked, 22);
             bankConvertButton = btnGo.GetComponentInChildren<Button>();
             bankConvertButtonLabel = btnGo.GetComponentInChildren<Text>();
             // The CONVERT button's RectTransform is registered under "BankConvert" with

@@ -303,7 +303,7 @@ public partial class MainMenuUI : MonoBehaviour
         float gap = 0.010f;
 
         GameObject defendBtnObj = MakeBrightHubButton("DefendBtn", hubPanel.transform,
-            0.28f, by, 0.72f, by + bh, "FRESH RUN", HubBtnFresh, OnDefendClicked, HubBtnCorner);
+            0.28f, by, 0.72f, by + bh, "FRESH RUN", HubBtnFresh, OnDefendClicked, 22);
         hubButtons.Add(defendBtnObj.GetComponentInChildren<Button>());
         // Registered by name so the tutorial can highlight this button; renaming it would break
         // the tutorial steps that use it.
@@ -312,41 +312,41 @@ public partial class MainMenuUI : MonoBehaviour
 
         continueBtnObj = MakeBrightHubButton("ContinueBtn", hubPanel.transform,
             0.28f, by, 0.72f, by + bh, "CONTINUE", HubBtnContinue,
-            () => Navigate(MenuScreen.Continue), HubBtnCorner);
+            () => Navigate(MenuScreen.Continue), 22);
         hubButtons.Add(continueBtnObj.GetComponentInChildren<Button>());
         by -= (bh + gap);
 
         hubButtons.Add(MakeBrightHubButton("StoreBtn", hubPanel.transform,
             0.28f, by, 0.72f, by + bh, "STORE", HubBtnStore,
-            () => Navigate(MenuScreen.Store), HubBtnCorner).GetComponentInChildren<Button>());
+            () => Navigate(MenuScreen.Store), 22).GetComponentInChildren<Button>());
         by -= (bh + gap);
 
         hubButtons.Add(MakeBrightHubButton("CharBtn", hubPanel.transform,
             0.28f, by, 0.72f, by + bh, "CHARACTER", HubBtnChar,
-            () => Navigate(MenuScreen.Character), HubBtnCorner).GetComponentInChildren<Button>());
+            () => Navigate(MenuScreen.Character), 22).GetComponentInChildren<Button>());
         by -= (bh + gap);
 
         hubButtons.Add(MakeBrightHubButton("LoadoutBtn", hubPanel.transform,
             0.28f, by, 0.72f, by + bh, "LOADOUT", HubBtnLoadout,
-            () => Navigate(MenuScreen.Loadout), HubBtnCorner).GetComponentInChildren<Button>());
+            () => Navigate(MenuScreen.Loadout), 22).GetComponentInChildren<Button>());
         by -= (bh + gap);
 
         hubButtons.Add(MakeBrightHubButton("HowToPlayBtn", hubPanel.transform,
             0.28f, by, 0.72f, by + bh, "HOW TO PLAY", HubBtnHowTo,
-            () => Navigate(MenuScreen.HowToPlay), HubBtnCorner).GetComponentInChildren<Button>());
+            () => Navigate(MenuScreen.HowToPlay), 22).GetComponentInChildren<Button>());
         by -= (bh + gap);
 
         // Guild entry — the tutorial anchors onto this one.
         GameObject guildBtnObj = MakeBrightHubButton("GuildBtn", hubPanel.transform,
             0.28f, by, 0.72f, by + bh, "ADVENTURER'S GUILD", HubBtnGuild,
-            () => Navigate(MenuScreen.Guild), HubBtnCorner);
+            () => Navigate(MenuScreen.Guild), 22);
         hubButtons.Add(guildBtnObj.GetComponentInChildren<Button>());
         // Named tutorial anchor, like DefendBtn; the act1_open_guild step depends on it.
         TutorialAnchors.Register("GuildBtn", guildBtnObj.GetComponent<RectTransform>());
         by -= (bh + gap);
 
         logoutBtnObj = MakeBrightHubButton("LogoutBtn", hubPanel.transform,
-            0.28f, by, 0.72f, by + bh, "DISCONNECT WALLET", HubBtnLogout, OnLogoutClicked, HubBtnCorner);
+            0.28f, by, 0.72f, by + bh, "DISCONNECT WALLET", HubBtnLogout, OnLogoutClicked, 22);
         hubButtons.Add(logoutBtnObj.GetComponentInChildren<Button>());
 
         // Settings — compact top-right corner button, last in the nav list.
@@ -487,7 +487,7 @@ public partial class MainMenuUI : MonoBehaviour
         Color color = highlight ? new Color(0.3f, 0.8f, 0.46f) : new Color(0.36f, 0.7f, 1f);
         Button btn = MakeBrightHubButton($"CP_{wave}", checkpointPanel.transform,
             0.3f, y, 0.7f, y + h, label, color,
-            () => OnCheckpointSelected(wave), HubBtnCorner).GetComponentInChildren<Button>();
+            () => OnCheckpointSelected(wave), 22).GetComponentInChildren<Button>();
         checkpointButtons.Add(btn);
         checkpointNavButtons.Add(btn);
     }

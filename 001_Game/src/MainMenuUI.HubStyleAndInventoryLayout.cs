@@ -205,9 +205,7 @@ public partial class MainMenuUI : MonoBehaviour
         t.raycastTarget = false;
         var outline = g.GetComponent<Outline>();
         outline.effectColor = new Color(0.08f, 0.12f, 0.25f, 0.65f);
-        // The x distance reuses MOBILE_FONT_SCALE, so the outline's horizontal thickness follows
-        // that constant rather than a fixed pixel count.
-        outline.effectDistance = new Vector2(MOBILE_FONT_SCALE, -1.5f);
+        outline.effectDistance = new Vector2(1.5f, -1.5f);
 
         return root;
     }
@@ -291,7 +289,7 @@ public partial class MainMenuUI : MonoBehaviour
 
         // Header + item count on the same row (right-aligned count)
         var headerT = MakeTextClean("StorageTitle", storage.transform,
-            0.030f, 0.900f, 0.500f, 0.990f, "Storage", HubBtnCorner, TextAnchor.MiddleLeft, InvInk);
+            0.030f, 0.900f, 0.500f, 0.990f, "Storage", 22, TextAnchor.MiddleLeft, InvInk);
         headerT.fontStyle = FontStyle.Bold;
         MakeTextClean("StorageSub", storage.transform,
             0.030f, 0.840f, 0.500f, 0.900f, "everything you own", 13, TextAnchor.MiddleLeft, InvMuted);
@@ -404,7 +402,7 @@ public partial class MainMenuUI : MonoBehaviour
 
         // Name
         invDetailName = MakeTextClean("DetName", detail.transform,
-            0.340f, 0.900f, 0.960f, 0.965f, "Select an item", HubBtnCorner, TextAnchor.MiddleLeft, InvInk);
+            0.340f, 0.900f, 0.960f, 0.965f, "Select an item", 22, TextAnchor.MiddleLeft, InvInk);
         invDetailName.fontStyle = FontStyle.Bold;
 
         // Stack pill (under name, only for stacking consumables)

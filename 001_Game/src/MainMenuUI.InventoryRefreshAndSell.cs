@@ -252,9 +252,7 @@ public partial class MainMenuUI : MonoBehaviour
             img.color = new Color(tint.r, tint.g, tint.b, 0.32f);
             Outline o = slot.AddComponent<Outline>();
             o.effectColor = InvBagBorder;
-            // The horizontal outline offset uses MOBILE_FONT_SCALE while the vertical one is a
-            // fixed -1.5.
-            o.effectDistance = new Vector2(MOBILE_FONT_SCALE, -1.5f);
+            o.effectDistance = new Vector2(1.5f, -1.5f);
             Sprite carryIcon = ItemIconStudio.GetShop(type);
             if (carryIcon != null)
             {
@@ -306,7 +304,7 @@ public partial class MainMenuUI : MonoBehaviour
             img.color = new Color(0.961f, 0.761f, 0.294f, 0.14f);
             Outline o = slot.AddComponent<Outline>();
             o.effectColor = new Color(0.878f, 0.565f, 0.165f, 0.7f);
-            o.effectDistance = new Vector2(MOBILE_FONT_SCALE, -1.5f);
+            o.effectDistance = new Vector2(1.5f, -1.5f);
             MakeTextClean($"CarryEmpty_{slotIndex}", slot.transform,
                 0f, 0f, 1f, 1f,
                 "EMPTY", 12, TextAnchor.MiddleCenter,

@@ -84,7 +84,7 @@ public partial class MainMenuUI : MonoBehaviour
         rowImg.color = progress.isComplete ? new Color(0.85f, 0.97f, 0.88f, 0.7f) : QUEST_BG_COLOR;
         var rowOutline = rowGo.AddComponent<Outline>();
         rowOutline.effectColor = progress.isComplete ? QUEST_GREEN : QUEST_BLUE;
-        rowOutline.effectDistance = new Vector2(MOBILE_FONT_SCALE, -1.5f);
+        rowOutline.effectDistance = new Vector2(1.5f, -1.5f);
 
         float colName = 0.03f, colProg = 0.42f, colBtn = 0.64f, colAbandon = 0.87f;
 
@@ -287,32 +287,32 @@ public partial class MainMenuUI : MonoBehaviour
             "SETTINGS", 40, TextAnchor.MiddleCenter, new Color(0.12f, 0.52f, 0.62f));
         title.fontStyle = FontStyle.Bold;
 
-        MakeTextClean("SfxLabel", settingsPanel.transform, 0.2f, 0.69f, 0.62f, 0.75f, "SOUND EFFECTS", HubBtnCorner, TextAnchor.MiddleLeft, InvInk);
-        sfxValueText = MakeTextClean("SfxValue", settingsPanel.transform, 0.62f, 0.69f, 0.8f, 0.75f, "100%", HubBtnCorner, TextAnchor.MiddleRight, new Color(0.1f, 0.55f, 0.3f));
+        MakeTextClean("SfxLabel", settingsPanel.transform, 0.2f, 0.69f, 0.62f, 0.75f, "SOUND EFFECTS", 22, TextAnchor.MiddleLeft, InvInk);
+        sfxValueText = MakeTextClean("SfxValue", settingsPanel.transform, 0.62f, 0.69f, 0.8f, 0.75f, "100%", 22, TextAnchor.MiddleRight, new Color(0.1f, 0.55f, 0.3f));
         sfxSlider = MakeVolumeSlider("SfxSlider", settingsPanel.transform, 0.2f, 0.62f, 0.8f, 0.68f,
             SettingsAudio.SfxVolume, OnSfxVolumeChanged);
 
-        MakeTextClean("MusicLabel", settingsPanel.transform, 0.2f, 0.53f, 0.62f, 0.59f, "MUSIC", HubBtnCorner, TextAnchor.MiddleLeft, InvInk);
-        musicValueText = MakeTextClean("MusicValue", settingsPanel.transform, 0.62f, 0.53f, 0.8f, 0.59f, "50%", HubBtnCorner, TextAnchor.MiddleRight, new Color(0.1f, 0.55f, 0.3f));
+        MakeTextClean("MusicLabel", settingsPanel.transform, 0.2f, 0.53f, 0.62f, 0.59f, "MUSIC", 22, TextAnchor.MiddleLeft, InvInk);
+        musicValueText = MakeTextClean("MusicValue", settingsPanel.transform, 0.62f, 0.53f, 0.8f, 0.59f, "50%", 22, TextAnchor.MiddleRight, new Color(0.1f, 0.55f, 0.3f));
         musicSlider = MakeVolumeSlider("MusicSlider", settingsPanel.transform, 0.2f, 0.46f, 0.8f, 0.52f,
             SettingsAudio.MusicVolume, OnMusicVolumeChanged);
 
-        MakeTextClean("FpsLabel", settingsPanel.transform, 0.2f, 0.37f, 0.62f, 0.43f, "SHOW FRAME RATE", HubBtnCorner, TextAnchor.MiddleLeft, InvInk);
+        MakeTextClean("FpsLabel", settingsPanel.transform, 0.2f, 0.37f, 0.62f, 0.43f, "SHOW FRAME RATE", 22, TextAnchor.MiddleLeft, InvInk);
         var fpsToggle = MakeButton("FpsToggleBox", settingsPanel.transform, 0.62f, 0.37f, 0.68f, 0.43f,
             "", new Color(0.92f, 0.94f, 0.97f), OnShowFpsToggled, 20);
-        fpsCheckMark = MakeText("FpsToggleMark", fpsToggle.transform, 0f, 0f, 1f, 1f, "", HubBtnCorner, TextAnchor.MiddleCenter, new Color(0.1f, 0.5f, 0.28f));
+        fpsCheckMark = MakeText("FpsToggleMark", fpsToggle.transform, 0f, 0f, 1f, 1f, "", 22, TextAnchor.MiddleCenter, new Color(0.1f, 0.5f, 0.28f));
         fpsCheckMark.fontStyle = FontStyle.Bold;
         fpsCheckMark.raycastTarget = false;
 
-        MakeTextClean("AutoLevelLabel", settingsPanel.transform, 0.2f, 0.10f, 0.62f, 0.16f, "AUTO LEVEL UP", HubBtnCorner, TextAnchor.MiddleLeft, InvInk);
+        MakeTextClean("AutoLevelLabel", settingsPanel.transform, 0.2f, 0.10f, 0.62f, 0.16f, "AUTO LEVEL UP", 22, TextAnchor.MiddleLeft, InvInk);
         var autoLevelToggle = MakeButton("AutoLevelToggleBox", settingsPanel.transform, 0.62f, 0.10f, 0.68f, 0.16f,
             "", new Color(0.92f, 0.94f, 0.97f), OnAutoLevelUpToggled, 20);
-        autoLevelCheckMark = MakeText("AutoLevelToggleMark", autoLevelToggle.transform, 0f, 0f, 1f, 1f, "", HubBtnCorner, TextAnchor.MiddleCenter, new Color(0.1f, 0.5f, 0.28f));
+        autoLevelCheckMark = MakeText("AutoLevelToggleMark", autoLevelToggle.transform, 0f, 0f, 1f, 1f, "", 22, TextAnchor.MiddleCenter, new Color(0.1f, 0.5f, 0.28f));
         autoLevelCheckMark.fontStyle = FontStyle.Bold;
         autoLevelCheckMark.raycastTarget = false;
 
-        MakeTextClean("FpsCapLabel", settingsPanel.transform, 0.2f, 0.19f, 0.62f, 0.25f, "FRAME RATE", HubBtnCorner, TextAnchor.MiddleLeft, InvInk);
-        fpsCapValue = MakeTextClean("FpsCapValue", settingsPanel.transform, 0.62f, 0.19f, 0.71f, 0.25f, "60", HubBtnCorner, TextAnchor.MiddleRight, new Color(0.1f, 0.55f, 0.3f));
+        MakeTextClean("FpsCapLabel", settingsPanel.transform, 0.2f, 0.19f, 0.62f, 0.25f, "FRAME RATE", 22, TextAnchor.MiddleLeft, InvInk);
+        fpsCapValue = MakeTextClean("FpsCapValue", settingsPanel.transform, 0.62f, 0.19f, 0.71f, 0.25f, "60", 22, TextAnchor.MiddleRight, new Color(0.1f, 0.55f, 0.3f));
         var fpsCapBtn = MakeButton("FpsCapBtn", settingsPanel.transform, 0.73f, 0.19f, 0.80f, 0.25f,
             "NEXT", new Color(0.92f, 0.94f, 0.97f), OnFrameRateStepped, 20);
 

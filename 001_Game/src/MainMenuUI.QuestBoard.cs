@@ -49,7 +49,7 @@ public partial class MainMenuUI : MonoBehaviour
         signUpBg.type = Image.Type.Sliced;
         signUpBg.color = new Color(1f, 1f, 1f, 0.55f);
         signUpLoreText = MakeText("SignUpLore", signUpSection.transform,
-            0.05f, 0.5f, 0.95f, 0.95f, "", HubBtnCorner, TextAnchor.MiddleCenter, QUEST_LORE_COLOR);
+            0.05f, 0.5f, 0.95f, 0.95f, "", 22, TextAnchor.MiddleCenter, QUEST_LORE_COLOR);
         signUpLoreText.fontStyle = FontStyle.Italic;
         GameObject btnGO = MakeButton("SignUpBtn", signUpSection.transform,
             0.3f, 0.1f, 0.7f, 0.4f,

@@ -655,7 +655,7 @@ public partial class MainMenuUI : MonoBehaviour
             underlineRt.anchorMin = new Vector2(0.15f, 0f);
             underlineRt.anchorMax = new Vector2(0.85f, 0f);
             underlineRt.sizeDelta = new Vector2(0f, 3f);
-            underlineRt.anchoredPosition = new Vector2(0f, MOBILE_FONT_SCALE);
+            underlineRt.anchoredPosition = new Vector2(0f, 1.5f);
             Image underlineImg = underlineObj.GetComponent<Image>();
             underlineImg.sprite = UITheme.GetRoundedRect(2);
             underlineImg.type = Image.Type.Sliced;

@@ -320,7 +320,7 @@ public partial class MainMenuUI : MonoBehaviour
         {
             GameObject box = MakeButton("OfferNeverBox", card.transform, 0.30f, 0.24f, 0.36f, 0.35f, "", new Color(0.92f, 0.94f, 0.97f),
                 () => { tutorialOfferNeverTicked = !tutorialOfferNeverTicked; if (tutorialOfferCheckMark != null) tutorialOfferCheckMark.text = tutorialOfferNeverTicked ? "X" : ""; }, 20);
-            tutorialOfferCheckMark = MakeText("OfferNeverMark", box.transform, 0f, 0f, 1f, 1f, "", HubBtnCorner, TextAnchor.MiddleCenter, new Color(0.10f, 0.50f, 0.28f));
+            tutorialOfferCheckMark = MakeText("OfferNeverMark", box.transform, 0f, 0f, 1f, 1f, "", 22, TextAnchor.MiddleCenter, new Color(0.10f, 0.50f, 0.28f));
             tutorialOfferCheckMark.fontStyle = FontStyle.Bold;
             tutorialOfferCheckMark.raycastTarget = false;
             MakeText("OfferNeverLabel", card.transform, 0.38f, 0.24f, 0.90f, 0.35f, "Don't ask me again", 19, TextAnchor.MiddleLeft, new Color(0.35f, 0.40f, 0.48f));

@@ -435,7 +435,7 @@ public partial class MainMenuUI : MonoBehaviour
         }
 
         charPendingText = MakeTextClean("PendingSummary", characterPanel.transform, 0.01f, 0.16f, 0.28f, 0.22f, "", 16, TextAnchor.MiddleCenter, InvGoldText);
-        charApplyButton = MakeBrightHubButton("CharApplyBtn", characterPanel.transform, 0.01f, 0.09f, 0.28f, 0.15f, "APPLY", InvGreen, OnApplyStatsClicked, HubBtnCorner).GetComponentInChildren<Button>();
+        charApplyButton = MakeBrightHubButton("CharApplyBtn", characterPanel.transform, 0.01f, 0.09f, 0.28f, 0.15f, "APPLY", InvGreen, OnApplyStatsClicked, 22).GetComponentInChildren<Button>();
         // characterButtons gathers this screen's buttons. Apply is added here and Back further
         // down.
         characterButtons.Add(charApplyButton);
@@ -502,7 +502,7 @@ public partial class MainMenuUI : MonoBehaviour
         // The count starts at "0" and is only a placeholder until stats are loaded into it.
         charPointsCountText = MakeTextClean("PointsCount", characterPanel.transform, 0.31f, 0.18f, 0.67f, 0.28f, "0", 36, TextAnchor.MiddleCenter, InvMuted);
 
-        charBackButton = MakeBrightHubButton("CharBackBtn", characterPanel.transform, 0.02f, 0.915f, 0.12f, 0.985f, "< BACK", InvGold, OnBackClicked, HubBtnCorner).GetComponentInChildren<Button>();
+        charBackButton = MakeBrightHubButton("CharBackBtn", characterPanel.transform, 0.02f, 0.915f, 0.12f, 0.985f, "< BACK", InvGold, OnBackClicked, 22).GetComponentInChildren<Button>();
         characterButtons.Add(charBackButton);
 
         // Right column: slot grids
