@@ -12,13 +12,13 @@ public partial class MainMenuUI : MonoBehaviour
     void RecalculateCcPerMcFromConfig()
     {
         int rate = RemoteStrings.GetInt("core_to_ccore_rate", CC_RATE_FALLBACK);
-        int discount = RemoteStrings.GetInt("cc_discount_vs_mc_pct", 20);
+        int discount = RemoteStrings.GetInt("cc_discount_vs_mc_pct", CC_DISCOUNT_PCT_FALLBACK);
         // A zero or negative rate would divide by zero or flip the sign, so it falls back to the
         // fixed constant and ignores the discount.
         if (rate <= 0) { CC_PER_MC = CC_PER_MC_FALLBACK; return; }
         // A discount outside 0..99 would make prices zero or negative, so it resets to the 20
         // percent default.
-        if (discount < 0 || discount >= 100) discount = 20;
+        if (discount < 0 || discount >= 100) discount = CC_DISCOUNT_PCT_FALLBACK;
         // Price in CC for one MC: the fraction of a core per CC rate, minus the discount. Example:
         // rate 100, discount 20 gives (1/100) * 0.8 = 0.008.
         CC_PER_MC = (1f / rate) * (1f - discount / 100f);

@@ -123,8 +123,8 @@ public partial class MainMenuUI : MonoBehaviour
         float tabW = 0.115f, tabGap = 0.01f;
         // Centres the row of 7 tabs. The row is 7 × 0.115 + 6 × 0.01 = 0.865 wide, so it starts at
         // 0.5 − 0.4325 = 0.0675.
-        float startX = 0.5f - (7 * tabW + 6 * tabGap) * 0.5f;
-        for (int i = 0; i < 7; i++)
+        float startX = 0.5f - (HTP_TAB_COUNT * tabW + (HTP_TAB_COUNT - 1) * tabGap) * 0.5f;
+        for (int i = 0; i < HTP_TAB_COUNT; i++)
         {
             // The index is copied into a loop-local variable so each lambda keeps its own tab
             // index.
@@ -190,12 +190,12 @@ public partial class MainMenuUI : MonoBehaviour
     {
         // Clamped to the seven tabs that BuildHowToPlayPanel creates. htpTabBgs and htpTabContent
         // are indexed by this same value.
-        htpActiveTab = Mathf.Clamp(index, 0, 6);
+        htpActiveTab = Mathf.Clamp(index, 0, HTP_TAB_COUNT - 1);
         if (htpContentText != null) htpContentText.text = htpTabContent[htpActiveTab];
         // 1 is the top in the ScrollRect's normalized range, so each tab opens scrolled to its
         // start.
         if (htpScrollRect != null) htpScrollRect.verticalNormalizedPosition = 1f;
-        for (int i = 0; i < 7; i++) if (htpTabBgs[i] != null) htpTabBgs[i].color = (i == htpActiveTab) ? htpTabActiveColor : htpTabInactiveColor;
+        for (int i = 0; i < HTP_TAB_COUNT; i++) if (htpTabBgs[i] != null) htpTabBgs[i].color = (i == htpActiveTab) ? htpTabActiveColor : htpTabInactiveColor;
     }
 
     private void Update()
@@ -336,8 +336,8 @@ public partial class MainMenuUI : MonoBehaviour
                 if (howToPlayPanel != null && howToPlayPanel.activeSelf)
                 {
                     int newTab = forward
-                        ? (htpActiveTab + 1) % 7
-                        : (htpActiveTab + 7 - 1) % 7;
+                        ? (htpActiveTab + 1) % HTP_TAB_COUNT
+                        : (htpActiveTab + HTP_TAB_COUNT - 1) % HTP_TAB_COUNT;
                     SelectHowToPlayTab(newTab);
                 }
                 else if (characterPanel.activeSelf && selectedStatIndex > 7)

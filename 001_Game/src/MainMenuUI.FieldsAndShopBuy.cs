@@ -261,7 +261,7 @@ public partial class MainMenuUI : MonoBehaviour
     /// <summary>
     /// Seven backgrounds, one per How to Play tab.
     /// </summary>
-    private Image[] htpTabBgs = new Image[7];
+    private Image[] htpTabBgs = new Image[HTP_TAB_COUNT];
 
     private static readonly Color GUILD_CC_COLOR = new Color(0.45f, 0.95f, 0.85f);
 

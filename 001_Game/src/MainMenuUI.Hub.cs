@@ -568,7 +568,7 @@ public partial class MainMenuUI : MonoBehaviour
         grid.spacing = new Vector2(14f, 14f);
         grid.padding = new RectOffset(8, 8, 6, 10);
         grid.constraint = GridLayoutGroup.Constraint.FixedColumnCount;
-        grid.constraintCount = 5;
+        grid.constraintCount = CARDS_COLS;
         grid.childAlignment = TextAnchor.UpperLeft;
         ContentSizeFitter fitter = gridGo.AddComponent<ContentSizeFitter>();
         fitter.verticalFit = ContentSizeFitter.FitMode.PreferredSize;

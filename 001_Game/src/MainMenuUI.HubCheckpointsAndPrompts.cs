@@ -561,7 +561,7 @@ public partial class MainMenuUI : MonoBehaviour
         // Seconds left on the lockout, rounded up so the label never reads 0 while Yes is still
         // locked. Example: 0.3 s elapsed gives ceil(3.7) = 4; 3.2 s gives 1; at 4.0 s or later it
         // is 0 or less and Yes unlocks.
-        int remaining = Mathf.CeilToInt(4f - elapsed);
+        int remaining = Mathf.CeilToInt(WARNING_COUNTDOWN - elapsed);
         if (remaining > 0)
         {
             warningYesButton.interactable = false;

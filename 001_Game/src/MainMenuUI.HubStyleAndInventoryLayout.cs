@@ -366,7 +366,7 @@ public partial class MainMenuUI : MonoBehaviour
         grid.constraint = GridLayoutGroup.Constraint.FixedColumnCount;
         // Seven 150 px cells with 14 px gaps and 16 px of padding need 1,144 px of width. A
         // narrower viewport cuts off columns, because the column count is fixed.
-        grid.constraintCount = 7;
+        grid.constraintCount = STORAGE_COLS;
         grid.childAlignment = TextAnchor.UpperLeft;  // flow top-to-bottom
         var csf = gridGo.AddComponent<ContentSizeFitter>();
         // The height follows the number of rows, and this lets the clamped ScrollRect scroll

@@ -189,7 +189,7 @@ public partial class MainMenuUI : MonoBehaviour
         // counted in the label.
         int realMax = InventoryManager.Instance.GetMaxBagSlots();
         int filled = 0;
-        const int cap = 4;
+        const int cap = InventoryManager.MaxBagSlotsEver;
         const float spacing = 0.012f;
         // Four slots with three gaps of 0.012 fill the row: (1 - 0.036) / 4 = 0.241 each.
         const float slotW = (1f - spacing * (cap - 1)) / cap;

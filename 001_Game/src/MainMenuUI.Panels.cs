@@ -12,7 +12,7 @@ public partial class MainMenuUI : MonoBehaviour
     {
         var defs = QuestSystem.QUEST_DEFS;
         // Five active contracts is the cap; it also matches the "MAX 5/5" label below.
-        bool full = qs.ActiveCount >= 5;
+        bool full = qs.ActiveCount >= QuestSystem.MAX_CONCURRENT;
         for (int i = 0; i < defs.Length; i++)
         {
             var def = defs[i];

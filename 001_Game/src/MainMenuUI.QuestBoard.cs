@@ -279,7 +279,7 @@ public partial class MainMenuUI : MonoBehaviour
         var recent = qs.RecentCompleted;
         // At most five rows are shown. Each row takes 0.20 of the container height, so five rows
         // fill it exactly.
-        int count = Mathf.Min(recent.Count, 5);
+        int count = Mathf.Min(recent.Count, RECENT_COMPLETED_VISIBLE);
         if (count <= 0) return;
         float rowHeight = 0.20f;
         for (int i = 0; i < count; i++)
@@ -453,10 +453,10 @@ public partial class MainMenuUI : MonoBehaviour
             return;
         }
         // Five is the active-contract cap; the header in RefreshQuestsPanel uses the same number.
-        if (qs.ActiveCount >= 5)
+        if (qs.ActiveCount >= QuestSystem.MAX_CONCURRENT)
         {
             ShowQuestsToast(string.Format("Max contracts ({0}/{1}). Turn one in or abandon.",
-                5, 5));
+                QuestSystem.MAX_CONCURRENT, QuestSystem.MAX_CONCURRENT));
             return;
         }
         OpenQuestDetailModal(questId);
@@ -685,7 +685,7 @@ public partial class MainMenuUI : MonoBehaviour
             {
                 QuestSystem.ProvingProgress prog = qs.CurrentRunProgress;
                 // The boss count is clamped to 2, so the line never reads above "2/2".
-                int boss = Mathf.Min(prog.bossKills, 2);
+                int boss = Mathf.Min(prog.bossKills, QuestSystem.PROVING_BOSS_KILLS_REQUIRED);
                 const string unchecked_ = "[X]";
                 // Any other proving state leaves the lore text and button from the last render
                 // unchanged.
@@ -705,15 +705,15 @@ public partial class MainMenuUI : MonoBehaviour
 
                     case QuestSystem.ProvingQuestState.Active:
                         string treeLine = (prog.treeHealed ? "[v]" : unchecked_)
-                            + string.Format("  Heal the Tree to {0:0} HP", 500f);
-                        string bossLine = (prog.bossKills >= 2 ? "[v]" : unchecked_)
+                            + string.Format("  Heal the Tree to {0:0} HP", QuestSystem.PROVING_TREE_HP_REQUIRED);
+                        string bossLine = (prog.bossKills >= QuestSystem.PROVING_BOSS_KILLS_REQUIRED ? "[v]" : unchecked_)
                             + string.Format("  Defeat {0} Bosses  ({1}/{2})",
-                                2,
+                                QuestSystem.PROVING_BOSS_KILLS_REQUIRED,
                                 boss,
-                                2);
+                                QuestSystem.PROVING_BOSS_KILLS_REQUIRED);
                         string levelLine = (prog.levelReached ? "[v]" : unchecked_)
-                            + string.Format("  Reach Level {0}", 10);
-                        string upgradeLine = (prog.cardUpgrades >= 1 ? "[v]" : unchecked_)
+                            + string.Format("  Reach Level {0}", QuestSystem.PROVING_LEVEL_REQUIRED);
+                        string upgradeLine = (prog.cardUpgrades >= QuestSystem.PROVING_CARD_UPGRADES_REQUIRED ? "[v]" : unchecked_)
                             + "  Upgrade a Card";
                         if (signUpLoreText != null)
                         {
@@ -752,7 +752,7 @@ public partial class MainMenuUI : MonoBehaviour
         int active = qs.ActiveCount;
         if (contractsHeaderText != null)
             contractsHeaderText.text = string.Format("ACTIVE CONTRACTS   {0}/{1}",
-                active, 5);
+                active, QuestSystem.MAX_CONCURRENT);
         if (contractsSection != null)
             contractsSection.SetActive(showBoard);
         if (contractsEmptyText != null)
