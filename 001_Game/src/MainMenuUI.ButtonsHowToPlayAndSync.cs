@@ -128,8 +128,8 @@ public partial class MainMenuUI : MonoBehaviour
         {
             // The index is copied into a loop-local variable so each lambda keeps its own tab
             // index.
-            int tabIndex = i; float x1 = startX + i * (tabW + tabGap);
-            GameObject tabGO = MakeButton($"HTPTab_{i}", howToPlayPanel.transform, x1, tabY, x1 + tabW, tabY + tabH,
+            int tabIndex = i; float tabX = startX + i * (tabW + tabGap);
+            GameObject tabGO = MakeButton($"HTPTab_{i}", howToPlayPanel.transform, tabX, tabY, tabX + tabW, tabY + tabH,
                 htpTabNames[i], htpTabInactiveColor, () => SelectHowToPlayTab(tabIndex), 20);
             htpTabBgs[i] = tabGO.GetComponent<Image>();
             Text tabLabel = tabGO.GetComponentInChildren<Text>(); if (tabLabel != null) tabLabel.fontSize = 14;
@@ -294,17 +294,17 @@ public partial class MainMenuUI : MonoBehaviour
         // --- CHARACTER SCREEN: vertical arrow navigation (10 items) + L1/R1 stat adjust ---
         if (characterPanel.activeSelf)
         {
-            float navY2 = GameInputManager.Instance != null ? GameInputManager.Instance.NavigateVertical : 0f;
-            if (Mathf.Abs(navY2) > 0.5f && Time.unscaledTime > lastStatNavTime + 0.2f)
+            float statNavY = GameInputManager.Instance != null ? GameInputManager.Instance.NavigateVertical : 0f;
+            if (Mathf.Abs(statNavY) > 0.5f && Time.unscaledTime > lastStatNavTime + 0.2f)
             {
                 lastStatNavTime = Time.unscaledTime;
-                // Ten items in all, with the wrap using totalItems + 1. Indices 0 to 7 are stat
+                // Ten items in all, so the wrap uses lastItemIndex + 1. Indices 0 to 7 are stat
                 // rows, 8 is Apply and 9 is Back. For example, moving up from 0 gives (0 - 1 + 10)
                 // % 10 = 9.
-                int totalItems = 9; // indices 0–9
-                selectedStatIndex = (navY2 > 0)
-                    ? (selectedStatIndex - 1 + totalItems + 1) % (totalItems + 1)
-                    : (selectedStatIndex + 1) % (totalItems + 1);
+                int lastItemIndex = 9; // indices 0–9
+                selectedStatIndex = (statNavY > 0)
+                    ? (selectedStatIndex - 1 + lastItemIndex + 1) % (lastItemIndex + 1)
+                    : (selectedStatIndex + 1) % (lastItemIndex + 1);
                 RefreshStatHighlight();
                 // Move arrow to the new item position
                 if (selectedStatIndex <= 7)

@@ -419,13 +419,13 @@ public partial class MainMenuUI : MonoBehaviour
         // Ownership cap from RemoteStrings; an equipped pet counts as owned.
         if (InventoryManager.Instance != null)
         {
-            string abKey = MapShopItemToServerKey(item.type);
+            string capKey = MapShopItemToServerKey(item.type);
             // Items with no server key skip the ownership cap here but are rejected further down
             // before any spend.
-            if (!string.IsNullOrEmpty(abKey))
+            if (!string.IsNullOrEmpty(capKey))
             {
                 int owned = InventoryManager.Instance.GetInventoryCount(item.type);
-                int cap = RemoteStrings.GetInt("item_max_count_" + abKey, 1);
+                int cap = RemoteStrings.GetInt("item_max_count_" + capKey, 1);
                 if (IsPetItem(item.type) && InventoryManager.Instance.GetPetSlot() == item.type)
                     owned++;
                 if (owned >= cap) return;

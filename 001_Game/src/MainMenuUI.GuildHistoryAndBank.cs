@@ -37,8 +37,8 @@ using System.Collections.Generic;
             // when clicked.
             btn.onClick.AddListener(() => { onClick?.Invoke(); });
 
-            var label1 = MakeTextClean("TileLabel", card.transform, 0.05f, 0.55f, 0.95f, 0.78f, label, 34, TextAnchor.MiddleCenter, InvInk);
-            label1.fontStyle = FontStyle.Bold;
+            var labelText = MakeTextClean("TileLabel", card.transform, 0.05f, 0.55f, 0.95f, 0.78f, label, 34, TextAnchor.MiddleCenter, InvInk);
+            labelText.fontStyle = FontStyle.Bold;
             MakeTextClean("TileSub", card.transform, 0.08f, 0.10f, 0.92f, 0.52f, sublabel, 16, TextAnchor.UpperCenter, InvSubText);
             return btn;
         }

@@ -177,9 +177,9 @@ public partial class MainMenuUI : MonoBehaviour
         var fr = panel.gameObject.AddComponent<Outline>();
         fr.effectColor = accent; fr.effectDistance = new Vector2(2f, -2f);
 
-        Text title0 = MakeTextClean("Title", panel.transform, 0.06f, 0.8f, 0.94f, 0.95f, title, 22,
+        Text titleText = MakeTextClean("Title", panel.transform, 0.06f, 0.8f, 0.94f, 0.95f, title, 22,
             TextAnchor.MiddleCenter, InvInk);
-        title0.fontStyle = FontStyle.Bold;
+        titleText.fontStyle = FontStyle.Bold;
 
         MakeTextClean("Body", panel.transform, 0.08f, 0.34f, 0.92f, 0.78f, body, 15,
             TextAnchor.UpperCenter, InvSubText);

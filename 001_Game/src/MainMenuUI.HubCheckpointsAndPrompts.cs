@@ -171,13 +171,13 @@ public partial class MainMenuUI : MonoBehaviour
         if (questsCCBalanceText != null) questsCCBalanceText.text = line;
         // Store balance reads the precise micro-CC ledger so sub-integer
         // rewards show instead of rounding to zero.
-        float cc6 = q != null ? q.LocalCCBalanceDust / 1000000f : 0f;
+        float ccPrecise = q != null ? q.LocalCCBalanceDust / 1000000f : 0f;
         // Store amount formatting: a whole value of at least 1 gets thousands separators and no
         // decimals, anything else keeps up to three decimals. Example: 2500000000 dust is 2500 CC,
         // shown "2,500"; 1500000 dust is 1.5, shown "1.5"; 400000 dust is 0.4, shown "0.4" rather
         // than rounding to zero.
-        string storeCc = (cc6 >= 1f && Mathf.Approximately(cc6, Mathf.Round(cc6)))
-            ? Mathf.Round(cc6).ToString("N0") : cc6.ToString("0.###");
+        string storeCc = (ccPrecise >= 1f && Mathf.Approximately(ccPrecise, Mathf.Round(ccPrecise)))
+            ? Mathf.Round(ccPrecise).ToString("N0") : ccPrecise.ToString("0.###");
         if (shopCcText != null) shopCcText.text = "CC: " + storeCc;
         if (storeCcAmountText != null) storeCcAmountText.text = storeCc;
     }

@@ -132,14 +132,14 @@ public partial class MainMenuUI : MonoBehaviour
         // a fallback when no sprite exists.
         if (icon != null)
         {
-            GameObject ibj = new GameObject("Icon", typeof(RectTransform), typeof(Image));
-            ibj.transform.SetParent(cell.transform, false);
-            RectTransform irt = ibj.GetComponent<RectTransform>();
+            GameObject iconGo = new GameObject("Icon", typeof(RectTransform), typeof(Image));
+            iconGo.transform.SetParent(cell.transform, false);
+            RectTransform irt = iconGo.GetComponent<RectTransform>();
             irt.anchorMin = new Vector2(0.08f, 0.10f);
             irt.anchorMax = new Vector2(0.92f, 0.94f);
             irt.offsetMin = Vector2.zero;
             irt.offsetMax = Vector2.zero;
-            Image iimg = ibj.GetComponent<Image>();
+            Image iimg = iconGo.GetComponent<Image>();
             iimg.sprite = icon;
             iimg.preserveAspect = true;
             iimg.raycastTarget = false;

@@ -66,8 +66,8 @@ public partial class MainMenuUI : MonoBehaviour
             var progress = qs.GetProgress(ac.questId);
             // Each row steps down 0.19 of the container and is 0.16 tall, leaving a 0.03 gap.
             // Index 3 spans 0.27-0.43 and index 4 spans 0.08-0.24, so the five-contract cap fits.
-            float rank = 1f - i * 0.19f;   // rank 1.0 top, then 0.81, 0.62
-            BuildContractRow(def.Value, progress, rank - 0.16f, rank);
+            float rowTop = 1f - i * 0.19f;   // 1.0 for the top row, then 0.81, 0.62
+            BuildContractRow(def.Value, progress, rowTop - 0.16f, rowTop);
         }
     }
 

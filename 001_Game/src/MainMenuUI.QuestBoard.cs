@@ -176,10 +176,10 @@ public partial class MainMenuUI : MonoBehaviour
 
         // The displayed gross includes the Guild tax on top of the base reward;
         // the player receives the base reward.
-        int grossCredit = QuestSystem.Ensure().ComputeGuildTaxCC(def.rewardCC);
+        int tax = QuestSystem.Ensure().ComputeGuildTaxCC(def.rewardCC);
         // The displayed gross is base plus tax. For example, with a base of 100 and a tax of 10,
         // the card shows "110 - 10 Tax = 100 CC".
-        int displayReward = def.rewardCC + grossCredit;
+        int displayReward = def.rewardCC + tax;
         string rewardText;
         // MC-paying quests show only the MC reward; the CC tax line is skipped for them.
         if (def.paysMc)
@@ -188,8 +188,8 @@ public partial class MainMenuUI : MonoBehaviour
         }
         else
         {
-            rewardText = grossCredit > 0
-                ? string.Format("Reward: {0:N0} - {1:N0} Tax = {2:N0} CC", displayReward, grossCredit, def.rewardCC)
+            rewardText = tax > 0
+                ? string.Format("Reward: {0:N0} - {1:N0} Tax = {2:N0} CC", displayReward, tax, def.rewardCC)
                 : string.Format("Reward: {0:N0} CC", def.rewardCC);
         }
         MakeText("CardReward", card.transform,
@@ -606,9 +606,9 @@ public partial class MainMenuUI : MonoBehaviour
                 QuestSystem taxQs = QuestSystem.Ensure();
                 // The tax shown on the turn-in banner is computed again from the credited amount,
                 // not taken from the server result.
-                int grossCredit = taxQs.ComputeGuildTaxCC(outcome.rewardCredited);
+                int tax = taxQs.ComputeGuildTaxCC(outcome.rewardCredited);
                 ShowLoudQuestEvent(outcome.rewardCredited, defBefore.Value.displayName,
-                    true, false, grossCredit);
+                    true, false, tax);
             }
             if (questsToastText != null) questsToastText.text = "";
         }

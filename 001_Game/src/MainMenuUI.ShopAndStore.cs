@@ -698,7 +698,7 @@ public partial class MainMenuUI : MonoBehaviour
         // Ownership is read once at build time. The card's price, badge and click handler do not
         // update afterwards on their own.
         bool ybotOwned = IsSkinOwned(StorePreviewSkinId);
-        GameObject cardA = BuildStandardCard(sectionRt, new Vector2(0.05f, 0.3f), new Vector2(0.22f, 0.55f),
+        GameObject skinCard = BuildStandardCard(sectionRt, new Vector2(0.05f, 0.3f), new Vector2(0.22f, 0.55f),
             "YBOT", "Unlockable character", "A sleek blue Guardian. More skins land here over time.",
             ybotOwned ? "✓ OWNED" : "100",
             ybotOwned ? (Sprite)null : UITheme.GetCcIcon(),
@@ -706,7 +706,7 @@ public partial class MainMenuUI : MonoBehaviour
             ybotOwned ? "✓ OWNED" : "NEW",
             UITheme.AccentEmerald,
             ybotOwned ? (System.Action)null : OnYbotPurchaseClicked);
-        AttachStoreSkinPreview(cardA);
+        AttachStoreSkinPreview(skinCard);
 
         return section;
     }

@@ -72,11 +72,11 @@ public partial class MainMenuUI : MonoBehaviour
     var comingSoon = UITheme.MakeText(sectionRt, "ComingSoon",
       UITheme.SpaceLetters("COIN PACKS - COMING SOON", 3), 34,
       TextAnchor.MiddleCenter, UITheme.TextMuted, true);
-    var commentRt = comingSoon.GetComponent<RectTransform>();
-    commentRt.anchorMin = Vector2.zero;
-    commentRt.anchorMax = Vector2.one;
-    commentRt.offsetMin = Vector2.zero;
-    commentRt.offsetMax = Vector2.zero;
+    var comingSoonRt = comingSoon.GetComponent<RectTransform>();
+    comingSoonRt.anchorMin = Vector2.zero;
+    comingSoonRt.anchorMax = Vector2.one;
+    comingSoonRt.offsetMin = Vector2.zero;
+    comingSoonRt.offsetMax = Vector2.zero;
     return section;
   }
 
@@ -591,12 +591,12 @@ public partial class MainMenuUI : MonoBehaviour
 
     // Fit camera to the combined world-space renderer bounds (local bounds
     // are unreliable for skinned models).
-    var rendererBounds = inst.GetComponentsInChildren<Renderer>();
-    if (rendererBounds.Length > 0)
+    var renderers = inst.GetComponentsInChildren<Renderer>();
+    if (renderers.Length > 0)
     {
-      Bounds combined = rendererBounds[0].bounds;
-      for (int i = 1; i < rendererBounds.Length; i++)
-        combined.Encapsulate(rendererBounds[i].bounds);
+      Bounds combined = renderers[0].bounds;
+      for (int i = 1; i < renderers.Length; i++)
+        combined.Encapsulate(renderers[i].bounds);
       float maxExt = Mathf.Max(combined.extents.y, combined.extents.x);
       // The distance fits the larger half-extent inside half the vertical field of view, with 25%
       // margin. It never gets closer than 1.5 units. For example, an extent of 1 at 30° FOV gives

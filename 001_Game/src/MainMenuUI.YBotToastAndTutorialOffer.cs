@@ -16,16 +16,16 @@ public partial class MainMenuUI : MonoBehaviour
     {
         EnsureStoreSkinPreview();
         if (storeSkinRT == null || card == null) return;
-        GameObject img = new GameObject("YBotPreview", typeof(RectTransform), typeof(RawImage));
-        img.transform.SetParent(card.transform, false);
-        RectTransform itr = img.GetComponent<RectTransform>();
+        GameObject previewGo = new GameObject("YBotPreview", typeof(RectTransform), typeof(RawImage));
+        previewGo.transform.SetParent(card.transform, false);
+        RectTransform itr = previewGo.GetComponent<RectTransform>();
         // The preview sits over the card's middle band: 30% to 92% of its width, 30% to 66% of its
         // height. Zeroed offsets make it track those anchors exactly.
         itr.anchorMin = new Vector2(0.30f, 0.30f);
         itr.anchorMax = new Vector2(0.92f, 0.66f);
         itr.offsetMin = Vector2.zero;
         itr.offsetMax = Vector2.zero;
-        RawImage ri = img.GetComponent<RawImage>();
+        RawImage ri = previewGo.GetComponent<RawImage>();
         ri.texture = storeSkinRT;
         // Raycasts are off so the preview never swallows taps meant for the card's own buttons.
         ri.raycastTarget = false;
@@ -56,27 +56,27 @@ public partial class MainMenuUI : MonoBehaviour
     private void ShowStoreToast(string text)
     {
         if (storePanel == null) return;
-        GameObject a = new GameObject("StorePurchaseToast", typeof(RectTransform), typeof(Image));
-        a.transform.SetParent(storePanel.transform, false);
-        RectTransform ar = a.GetComponent<RectTransform>();
+        GameObject toastGo = new GameObject("StorePurchaseToast", typeof(RectTransform), typeof(Image));
+        toastGo.transform.SetParent(storePanel.transform, false);
+        RectTransform ar = toastGo.GetComponent<RectTransform>();
         ar.anchorMin = new Vector2(0.34f, 0.08f); ar.anchorMax = new Vector2(0.66f, 0.17f);
         ar.offsetMin = Vector2.zero; ar.offsetMax = Vector2.zero;
-        Image ai = a.GetComponent<Image>(); ai.color = new Color(0.08f, 0.10f, 0.14f, 0.92f);
+        Image ai = toastGo.GetComponent<Image>(); ai.color = new Color(0.08f, 0.10f, 0.14f, 0.92f);
         ai.raycastTarget = false;
         GameObject br = new GameObject("Border", typeof(RectTransform), typeof(Image));
         // Sibling index 0 draws the border behind the label. It overhangs the toast by 2 units on
         // every side, which makes a 2-unit frame.
-        br.transform.SetParent(a.transform, false); br.transform.SetSiblingIndex(0);
+        br.transform.SetParent(toastGo.transform, false); br.transform.SetSiblingIndex(0);
         RectTransform brt = br.GetComponent<RectTransform>();
         brt.anchorMin = Vector2.zero; brt.anchorMax = Vector2.one;
         brt.offsetMin = new Vector2(-2f, -2f); brt.offsetMax = new Vector2(2f, 2f);
         Image brb = br.GetComponent<Image>(); brb.color = new Color(0.45f, 0.85f, 1f, 0.95f);
         brb.raycastTarget = false;
-        Text t = MakeText("Label", a.transform, 0.04f, 0.10f, 0.96f, 0.90f, text, 30, TextAnchor.MiddleCenter, new Color(0.85f, 0.95f, 1f));    
+        Text t = MakeText("Label", toastGo.transform, 0.04f, 0.10f, 0.96f, 0.90f, text, 30, TextAnchor.MiddleCenter, new Color(0.85f, 0.95f, 1f));    
         if (t != null) t.fontStyle = FontStyle.Bold;
         // Each call builds a separate toast, so quick repeated purchases stack toasts on top of
         // each other, and each one expires on its own timer.
-        StartCoroutine(DismissStoreToast(a, 2.5f));
+        StartCoroutine(DismissStoreToast(toastGo, 2.5f));
     }
     private IEnumerator DismissStoreToast(GameObject go, float seconds)
     {

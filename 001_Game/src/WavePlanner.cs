@@ -176,7 +176,7 @@ public static class WavePlanner
                 effectiveCounts = new int[debutCount];
                 effectiveCounts[introIdx] = introTarget;
                 var assigned = 0;
-                var lastNon = -1;
+                var lastNonZeroIdx = -1;
                 for (var i = 0; i < debutCount; i++)
                 {
                     if (i == introIdx || slotCounts[i] == 0) continue;
@@ -186,10 +186,10 @@ public static class WavePlanner
                     var share = remainderTotal * slotCounts[i] / otherBaseTotal;
                     effectiveCounts[i] = share;
                     assigned += share;
-                    lastNon = i;
+                    lastNonZeroIdx = i;
                 }
-                if (lastNon >= 0 && assigned < remainderTotal)
-                    effectiveCounts[lastNon] += (remainderTotal - assigned);
+                if (lastNonZeroIdx >= 0 && assigned < remainderTotal)
+                    effectiveCounts[lastNonZeroIdx] += (remainderTotal - assigned);
             }
         }
 
