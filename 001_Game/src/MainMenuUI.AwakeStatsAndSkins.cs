@@ -318,8 +318,7 @@ public partial class MainMenuUI : MonoBehaviour
         Color bodyTint = Color.Lerp(bg, glow, totalProgress);
         if (charModelDisplay != null)
         {
-            Color finalColor = Color.Lerp(Color.white, bodyTint, 0.2f);
-            charModelDisplay.color = finalColor;
+            charModelDisplay.color = Color.Lerp(Color.white, bodyTint, 0.2f);
         }
 
         if (charGlow != null)

@@ -378,8 +378,7 @@ public partial class MainMenuUI : MonoBehaviour
         RectTransform arrowRT = selectionArrow.GetComponent<RectTransform>();
 
         // Position arrow to the left of the target
-        Vector3 pos = targetRT.TransformPoint(new Vector3(-targetRT.rect.width * 0.5f - 20f, 0, 0));
-        arrowRT.position = pos;
+        arrowRT.position = targetRT.TransformPoint(new Vector3(-targetRT.rect.width * 0.5f - 20f, 0, 0));
     }
 
     private void MoveArrowTo(Button btn)

@@ -499,8 +499,7 @@ public partial class MainMenuUI : MonoBehaviour
             // The fill is sized through its right anchor, so the fraction is clamped to 0..1. At
             // 0.4, the fill spans 40% of the track width.
             float pct = ps != null ? Mathf.Clamp01(ps.GetXPProgressPercent(pet.type)) : 0f;
-            RectTransform frt = petsXpFill.rectTransform;
-            frt.anchorMax = new Vector2(pct, 1f);
+            petsXpFill.rectTransform.anchorMax = new Vector2(pct, 1f);
         }
         if (petsXpText != null)
         {

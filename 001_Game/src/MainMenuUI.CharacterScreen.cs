@@ -352,8 +352,7 @@ public partial class MainMenuUI
                 var outline = go.AddComponent<Outline>(); outline.effectColor = new Color(c.r, c.g, c.b, 0.9f); outline.effectDistance = new Vector2(1, -1);
             }
             else bg.color = new Color(0.86f, 0.88f, 0.93f, 0.95f);
-            string label = getLabel(i);
-            MakeText($"{prefix}Label_{i}", go.transform, Vector2.zero, Vector2.one, label, unlocked ? 13 : 10, TextAnchor.MiddleCenter, unlocked ? InvInk : InvMuted);
+            MakeText($"{prefix}Label_{i}", go.transform, Vector2.zero, Vector2.one, getLabel(i), unlocked ? 13 : 10, TextAnchor.MiddleCenter, unlocked ? InvInk : InvMuted);
         }
     }
 

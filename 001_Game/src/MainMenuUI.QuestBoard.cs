@@ -603,10 +603,9 @@ public partial class MainMenuUI : MonoBehaviour
         {
             if (!outcome.rewardIsMc)
             {
-                QuestSystem taxQs = QuestSystem.Ensure();
                 // The tax shown on the turn-in banner is computed again from the credited amount,
                 // not taken from the server result.
-                int tax = taxQs.ComputeGuildTaxCC(outcome.rewardCredited);
+                int tax = QuestSystem.Ensure().ComputeGuildTaxCC(outcome.rewardCredited);
                 ShowLoudQuestEvent(outcome.rewardCredited, defBefore.Value.displayName,
                     true, false, tax);
             }

@@ -458,8 +458,7 @@ public partial class MainMenuUI : MonoBehaviour
         var failedRunIds = new HashSet<string>();
         if (rewards != null)
         {
-            int cnt = rewards.Count;
-            for (int i = 0; i < cnt; i++)
+            for (int i = 0; i < rewards.Count; i++)
             {
                 var r = rewards[i];
                 // Only rows with status "failed" count; a null row is skipped.
@@ -505,8 +504,7 @@ public partial class MainMenuUI : MonoBehaviour
         // that run's waves.
         var byRun = new Dictionary<string, List<int>>();
         var rewards = QuestSystem.Instance.BossKillRewards;
-        int rewardCount = rewards.Count;
-        for (int i = 0; i < rewardCount; i++)
+        for (int i = 0; i < rewards.Count; i++)
         {
             var r = rewards[i];
             if (r == null || r.status != "failed") continue;
@@ -547,7 +545,7 @@ public partial class MainMenuUI : MonoBehaviour
             txBar?.Complete(
                 $"Claimed {paidGroups} reward group{(paidGroups == 1 ? "" : "s")}",
                 url: null,
-                ccDeltaDust: (long?)totalPaidDust);
+                ccDeltaDust: totalPaidDust);
         }
         else
         {

@@ -54,8 +54,7 @@ public class WavePlan
         if (perPortal == null || !perPortal.ContainsKey(spawnIndex)) return 0;
         // A missing cursor reads as 0, meaning nothing has been pulled yet.
         cursors.TryGetValue(spawnIndex, out var cursor);
-        var list = perPortal[spawnIndex];
-        return Math.Max(0, list.Count - cursor);
+        return Math.Max(0, perPortal[spawnIndex].Count - cursor);
     }
 
     public bool TryPullForPortal(int spawnIndex, out EnemySlotKind kind)
