@@ -28,10 +28,10 @@ public partial class MainMenuUI : MonoBehaviour
         if (howToPlayPanel != null) howToPlayPanel.SetActive(false);
         if (warningPanel  != null) warningPanel.SetActive(false);
         if (bossPromptPanel != null) bossPromptPanel.SetActive(false);
-        if (guildPanel    != null) guildPanel.SetActive(false);          // v2: Guild Hub
-        if (guildHistoryPanel != null) guildHistoryPanel.SetActive(false); // v10: History screen
-        if (guildBankPanel != null) guildBankPanel.SetActive(false);       // v10: Bank (CC) screen
-        if (guildQuestsPanel != null) guildQuestsPanel.SetActive(false);   // v10: Quests screen
+        if (guildPanel    != null) guildPanel.SetActive(false);          // Guild Hub
+        if (guildHistoryPanel != null) guildHistoryPanel.SetActive(false); // History screen
+        if (guildBankPanel != null) guildBankPanel.SetActive(false);       // Bank (CC) screen
+        if (guildQuestsPanel != null) guildQuestsPanel.SetActive(false);   // Quests screen
         if (settingsPanel != null) settingsPanel.SetActive(false);
 
         // Disable the character preview cameras so they stop rendering
@@ -91,12 +91,12 @@ public partial class MainMenuUI : MonoBehaviour
         BuildHowToPlayPanel(canvas.transform);
         BuildWarningPanel(canvas.transform);
         BuildBossPromptPanel(canvas.transform);
-        BuildGuildPanel(canvas.transform);         // v2: Guild Hub
+        BuildGuildPanel(canvas.transform);         // Guild Hub
         BuildSettingsPanel(canvas.transform);
-        BuildLoadoutScreen(canvas.transform);      // v8: Loadout
-        BuildCardCollectionScreen(canvas.transform); // v11: Card Archive
-        BuildPetsScreen(canvas.transform);         // v12: Pets archive + slots
-        BuildEquipmentScreen(canvas.transform);    // v18: Equipment collection
+        BuildLoadoutScreen(canvas.transform);      // Loadout
+        BuildCardCollectionScreen(canvas.transform); // Card Archive
+        BuildPetsScreen(canvas.transform);         // Pets archive + slots
+        BuildEquipmentScreen(canvas.transform);    // Equipment collection
 
         // Transaction progress bar, stretched across the whole canvas.
         txBar = SolanaTxBar.Create(canvas.transform,
