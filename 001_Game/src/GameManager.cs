@@ -653,6 +653,9 @@ public class GameManager : MonoBehaviour
 
     private void HandleSubmitResult(SupabaseClient.SubmitExtractResult result, string submitJson)
     {
+        // The results screen and lastRunResult belong to the current run. A parked earlier run
+        // settles without touching them.
+        bool currentRun = RunLedger.Instance != null && RunLedger.RunIdOf(submitJson) == RunLedger.Instance.CurrentRunId;
         // Null means no server answer, so the pending payload is deliberately left on disk for the
         // retry paths.
         if (result == null)
@@ -661,7 +664,7 @@ public class GameManager : MonoBehaviour
             // and is retried by the background loop and on the next login.
             Debug.LogWarning("[GameManager] Submit returned null with hardening layer in place - " +
                 "falling back to standard offline-first retry");
-            if (RunResultsUI.Instance != null)
+            if (currentRun && RunResultsUI.Instance != null)
                 RunResultsUI.Instance.UpdatePayoutStatus(RemoteStrings.Get("ui_str_payout_offline_retry", "No internet detected - retrying in background"), false, null, null);
             return;
         }
@@ -698,7 +701,7 @@ public class GameManager : MonoBehaviour
 
             const string promoLine = "Devnet alpha. Convert MC to CCORE at the Guild Bank.";
 
-            if (RunResultsUI.Instance != null)
+            if (currentRun && RunResultsUI.Instance != null)
                 RunResultsUI.Instance.UpdatePayoutStatus(statusLine, true, null, promoLine);
 
             // Stamp server-authoritative totals before the results segments are rebound.
@@ -707,17 +710,20 @@ public class GameManager : MonoBehaviour
 
             // Server payout fields are copied into the cached result before ApplyServerSegments,
             // which reads them together with serverSegmentsPresent.
-            lastRunResult.mcDirect = result.mc_direct;
-            lastRunResult.mcPending = result.mc_pending;
-            lastRunResult.mcPenaltyKept = result.mc_penalty_kept;
-            lastRunResult.mcToTreasury = result.mc_to_treasury;
-            lastRunResult.dailyCap = result.daily_cap;
-            lastRunResult.vaultCap = result.vault_cap;
-            lastRunResult.creditedToday = result.credited_today;
-            lastRunResult.serverSegmentsPresent = true;
+            if (currentRun)
+            {
+                lastRunResult.mcDirect = result.mc_direct;
+                lastRunResult.mcPending = result.mc_pending;
+                lastRunResult.mcPenaltyKept = result.mc_penalty_kept;
+                lastRunResult.mcToTreasury = result.mc_to_treasury;
+                lastRunResult.dailyCap = result.daily_cap;
+                lastRunResult.vaultCap = result.vault_cap;
+                lastRunResult.creditedToday = result.credited_today;
+                lastRunResult.serverSegmentsPresent = true;
 
-            if (RunResultsUI.Instance != null)
-                RunResultsUI.Instance.ApplyServerSegments(lastRunResult);
+                if (RunResultsUI.Instance != null)
+                    RunResultsUI.Instance.ApplyServerSegments(lastRunResult);
+            }
 
             // Pull fresh progression from Supabase so the displayed totals
             // reflect the server's verified reward. The updates above give
@@ -757,7 +763,7 @@ public class GameManager : MonoBehaviour
                 case "impossible_wave_reached":     failMsg = "Submission rejected: the run is too short for the waves it reports"; break;
                 default:                         failMsg = "Submission rejected"; break;
             }
-            if (RunResultsUI.Instance != null)
+            if (currentRun && RunResultsUI.Instance != null)
                 RunResultsUI.Instance.UpdatePayoutStatus(failMsg, false, null, null);
         }
     }

@@ -377,7 +377,7 @@ public class RunLedger : MonoBehaviour
         File.WriteAllText(path, JsonUtility.ToJson(new PendingList { submissions = submissions }));
     }
 
-    private static string RunIdOf(string submitJson)
+    public static string RunIdOf(string submitJson)
     {
         SubmitBody parsed = Parse(submitJson);
         return parsed != null && parsed.run_id != null ? parsed.run_id : "";

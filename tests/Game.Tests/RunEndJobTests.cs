@@ -169,7 +169,7 @@ public class RunEndJobTests
     }
 
     // J28 offline: signed in, the server gone at extraction: the submission is parked on disk, and once a server is
-    // back the background loop signs in again and sends it. (A restart's sign-in sending it: ServerRunTests.)
+    // back the background loop signs in again and sends it, the oldest first. (A restart's sign-in sending it: ServerRunTests.)
     [Fact]
     public void ExtractionWithTheServerGoneIsParkedAndSentByTheBackgroundLoopOnceItIsBack()
     {
@@ -190,8 +190,15 @@ public class RunEndJobTests
         world.Until(() => world.Shows("EXTRACTED"), 8f, "extraction");
         world.Until(() => world.Shows("retrying in background"), 30f, "the payout status");
         Assert.Contains(runId, RunLedger.LoadPending());
+        // A second run is parked behind it, and the first run's payout, sent first, stays off the second run's results.
+        GameManager.Instance.StartRun(10, false, true);
+        ClearLevelUps(world);
+        WalkTo(world, TreeHealth.Instance.transform.position + BossPortal.ExtractOffsetFromTree);
+        world.Until(() => world.Shows("retrying in background"), 30f, "the second payout status");
 
         using var back = new Server();
+        world.Until(() => !RunLedger.LoadPending().Contains(runId), 90f, "the first parked submission sent");
+        Assert.False(world.Shows("MC banked"));
         world.Until(() => !RunLedger.HasPending, 90f, "the parked submission sent");
         Assert.True(world.Shows("MC banked"));
     }
