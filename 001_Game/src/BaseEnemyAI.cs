@@ -792,8 +792,10 @@ public class BaseEnemyAI : MonoBehaviour, IDamageable, IPoolable
         }
 
         // The player bite has no cooldown of its own and tries every frame in range. Any gap
-        // between bites comes from the receiver, and only the VFX is throttled.
+        // between bites comes from the receiver's i-frames, which also hold back the evasion roll,
+        // and only the VFX is throttled.
         if (cachedPlayerTransform != null && cachedPlayerHealth != null && cachedPlayerHealth.IsAlive()
+            && !cachedPlayerHealth.IsInvulnerable()
             && DistanceToSurface(cachedPlayerTransform.gameObject) <= touchRange)
         {
             // A dodge returns 0 and skips the damage. Otherwise at least 1 damage lands.

@@ -70,6 +70,19 @@ public class RunJobTests
         // The attackers bite the tree; the hunters bite the player who meets them.
         var player = PlayerHealth.Local;
         world.Until(() => { Steer(Nearest<PlayerHunterAI>()); return player.GetCurrentHealth() < player.GetMaxHealth(); }, 30f, "a bite on the player");
+        // With evasion, a bite held in reach rolls it only when the bite could land, not every frame.
+        PlayerStats.Instance.RestoreFromSaveData(0, 100, 0, 0, 0, 0, 0, 100, 0, 0);
+        int dodges = 0;
+        float evaXp = 0f, until = Time.time + 2f;
+        world.Until(() =>
+        {
+            Steer(Nearest<PlayerHunterAI>(), 0.3f);
+            PlayerStats.Instance.SnapshotStatXP(out var xp, out _);
+            if (xp[(int)StatType.EVA] != evaXp) dodges++;
+            evaXp = xp[(int)StatType.EVA];
+            return Time.time > until;
+        }, 3f, "two seconds in reach");
+        Assert.InRange(dodges, 0, 10);
         Steer(null);
         world.Until(() => TreeHealth.Instance.GetCurrentHealth() < TreeHealth.Instance.GetMaxHealth(), 30f, "a bite on the tree");
     }
